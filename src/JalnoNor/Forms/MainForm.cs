@@ -1,0 +1,460 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+using JalnoNor.Graphics;
+using System.Threading;
+using JalnoNor.Controls;
+using JalnoNor.Assistants;
+using System.IO;
+using UpdateServer.CommonFunctions;
+using System.Net.Mime;
+using System.Net.Mail;
+using JalnoNor.Properties;
+using JalnoNor.Forms;
+
+namespace JalnoNor.Forms
+{
+    public partial class MainForm : DXForm
+    {
+        #region internal member variables
+        public EventHandler OnFormLoaded;
+        public QuantitiesHolder quantitiesHolder { get; private set; } = null;
+        public WidgetPagesCollection Pages { get; private set; } = null;
+        public DXControl AddNewExtensionsButton { get; private set; } = null;
+        private Thread recordThread = null;
+        private bool isRecording = false;
+        private DXControl recordB;
+        private DXControl playPauseB;
+        private DXControl clearDataB;
+        public DXVerticalTabsControl QMenu { get; private set; } = null;
+        private bool qsListIsShowing = false;
+        private bool AutoStartFireOnFirstDrop = false;
+        private KeyEventArgs CurrentlyDownKey = null;
+        private List<string> alreadyShownNotification = new List<string>();
+        private IContainer components = null;
+        #endregion
+
+        /// <summary>
+        /// The parameterless form passes null resources and dontInit true to the base.
+        /// </summary>
+        public MainForm() : this(null, true) { }
+
+        #region constructors
+
+        private RectangularPatch qPageIcon;
+        private RectangularPatch BottomPaneContainer;
+        public RectangularPatch scanTheBus;
+
+        private bool isPaused = false;
+
+        private uint dataID = 0;
+        private UpdateServer.CommonFunctions.ProjectSummary projectSummary;
+
+        /// <summary>
+        /// Feeds the watchdog before anything else and then tries to start the external watchdog
+        /// process. A failed start is only logged, so the form still opens without it.
+        /// </summary>
+        public MainForm(SharedResources themedResources, bool dontInit = true) : base(dontInit, themedResources) {
+            SharedResources.FeedWatchDog();
+
+            try
+            {
+                System.Diagnostics.Process.Start("WatchdogThread.exe");
+            }
+            catch
+            {
+                SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "system", $"Watchdog process could not be started.");
+            }
+            StartingFormText = "PhysLogger Gen. 2";
+            InitializeComponent();
+            MouseMove += MainForm_MouseMove;
+
+            // The primary monitor's video mode sets the form size and SharedResources.WindowSize.
+            // Every control below positions itself from WindowSize, so this must run before any of
+            // them is built.
+            var vidMode = GLFW.Glfw.GetVideoMode(GLFW.Glfw.PrimaryMonitor);
+            SharedResources.WindowSize = new Size(vidMode.Width, vidMode.Height);
+            Size = SharedResources.WindowSize;
+
+            #region extensions menu
+            RectangularPatch wizardOption = new RectangularPatch("wizard", SharedResources, new VisualState()
+            {
+                Width = 220,
+                Height = 240,
+                Radius = 10,
+                Image = SharedResources.GetDXImage("wizard option icon"),
+                Text = new DXString(SharedResources, "extensions wizard", 22, true)
+            });
+            wizardOption.ImageAllignment = RectangularPatch.ContentAllignment.Center_ImageOnTop;
+            wizardOption.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            wizardOption.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            RectangularPatch extensionsMenuOption = new RectangularPatch("extensions menu", SharedResources, new VisualState()
+            {
+                Width = 220,
+                Height = 240,
+                Radius = 10,
+                Image = SharedResources.GetDXImage("extension menu option icon"),
+                Text = new DXString(SharedResources, "extensions menu", 22, true)
+            });
+            extensionsMenuOption.ImageAllignment = RectangularPatch.ContentAllignment.Center_ImageOnTop;
+            extensionsMenuOption.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            extensionsMenuOption.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            DXControl options = new DXControl("options container", SharedResources, 0, 0, 600, 220);
+            options.AddDXControl(wizardOption, extensionsMenuOption);
+            options.DistributeHorizontally(wizardOption, extensionsMenuOption);
+            #endregion
+
+            #region bottom pane
+            RectangularPatch addNewQuantity = new RectangularPatch("add new quantity", SharedResources, new VisualState()
+            {
+                Width = 60,
+                Height = 60,
+                Left = SharedResources.WindowSize.Width - 66,
+                FaceColor = Color.White,
+                Image = ThemedDXImage.Create(SharedResources, "add extension"),
+                Radius = 5
+            });
+            addNewQuantity.Cursor = Cursors.Hand;
+            AddNewExtensionsButton = addNewQuantity;
+            AddNewExtensionsButton.TutorialID = "MainLayout";
+            // Pages is still null here and is only assigned near the end of the constructor. This
+            // lambda, like every click handler below, reads Pages when it runs, not when it is
+            // attached, so none of them may fire before construction finishes.
+            AddNewExtensionsButton.TutorialActions.Add("go to canvas root", () => Pages.FocusedCanvas = Pages.CanvasRoot);
+            AddNewExtensionsButton.CreateTootlTip(1000, 3000).SetTitle("Extensions Menu").SetMessage("Extends the workspace using guided tours and by adding quantities and widgets."); ;
+            AddNewExtensionsButton.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            AddNewExtensionsButton.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            // Shows the extensions options, then raises a size-changed event with the current size
+            // so the layout code runs again and places the newly visible container. It is then
+            // brought to the front so it draws above the pages.
+            AddNewExtensionsButton.OnClick += delegate
+            {
+                options.Show(true);
+                this.OnSizeChanged(new SizeChangedEventArgs((int)Size.Width, (int)Size.Height));
+                options.BringToFront();
+            };
+            wizardOption.OnClick += delegate
+            {
+                projectSummary = new ProjectSummary(SharedResources);
+                projectSummary.Show();
+            };
+            string arthListName = "";
+            // Before closing the options this may offer to save the project. allowed stays true
+            // only if every requested quantity on the selected page has an entry with the same
+            // alias whose counter matches the collector's current QuantityCNTR. The first one
+            // without a match stops the loop. With no requested quantities, allowed stays true.
+            extensionsMenuOption.OnClick += delegate
+            {
+                bool allowed = true;
+                foreach(var canvasBlockQs in from canvasBlock in Pages.SelectedOp.Canvas.QuantitiesHolder.QuantitiesList where canvasBlock.IsRequested select canvasBlock)
+                {
+                    if (Pages.SelectedOp.Canvas.QuantitiesHolder.QuantitiesList.FindBy(x => x.QuantityAlias == canvasBlockQs.QuantityAlias && x.ThisQuantityCNTR == quantitiesHolder._CollectQuantityValues.QuantityCNTR).Length > 0)
+                    {
+                    }
+                    else
+                    {
+                        allowed = false;
+                        break;
+                    }
+
+                }
+                // The save prompt appears only when allowed is true and either no search tag is
+                // selected, or the catalog parsed from QsListTitle has a different count than the
+                // spooler holds for the selected tag.
+                if ((quantitiesHolder.SelectedSearchTag == null && allowed == true) || (ExtensionsManager.MyEntireCatalog.FromJson(QsListTitle.Text).Length != quantitiesHolder.QuantitiesListSpooler.Cntr(quantitiesHolder.SelectedSearchTag) && allowed == true))
+                {
+                    if (MessageBox.Show(@"Your workspace has been updated.
+Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                    {
+                        SaveProjectFileFromThis();
+                    }
+                }
+                // The options are hidden whether or not the user chose to save.
+                options.Hide(true);
+            };
+            // The bottom-pane buttons form a chain leftward from the extensions button. Each takes
+            // the previous Left minus 54, which is its 44 px width plus a 10 px gap. For a 1920 px
+            // wide screen: extensions 1854, preview 1780, save 1726, record 1672, play/pause 1618,
+            // clear 1564, clean session 1510, scan 1456. Moving or resizing one button shifts
+            // every button built after it.
+            RectangularPatch thisCanvas = new RectangularPatch("make preview", SharedResources, new VisualState()
+            {
+                Width = 64,
+                Height = 48,
+                Left = AddNewExtensionsButton.Left - 74,
+                Top = 12,
+                Image = ThemedDXImage.Create(SharedResources, "layout preview"),
+                Radius = 5
+            });
+            thisCanvas.Cursor = Cursors.Hand;
+            thisCanvas.ZOrder = 49;
+            RectangularPatch pagesPreview = thisCanvas;
+            pagesPreview.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            pagesPreview.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            pagesPreview.OnClick += delegate
+            {
+                Pages.ShowPagesPreview();
+            };
+            // save data button
+            RectangularPatch thisSaveDataButton = new RectangularPatch("save data button", SharedResources, new VisualState()
+            {
+                Width = 44,
+                Height = 44,
+                Left = pagesPreview.Left - 54,
+                Top = AddNewExtensionsButton.Top + 15,
+                Image = SharedResources.GetDXImage("SaveIcon"),
+                Radius = 7
+            });
+            thisSaveDataButton.Cursor = Cursors.Hand;
+            thisSaveDataButton.ZOrder = 49;
+            thisSaveDataButton.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            thisSaveDataButton.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            thisSaveDataButton.CreateTootlTip(1000, 3000).SetTitle("Save data").SetMessage("Save the recorded data in the LivePlots and the Manual Data Entry Tables present on the current page of the workspace.");
+            // The confirmation appears only when SaveCurrentData returns true. Any other result
+            // shows nothing.
+            thisSaveDataButton.OnClick += delegate
+            {
+                if (Pages.SelectedOp.Canvas.SaveCurrentData() == true)
+                {
+                    MessageBox.Show("Your data has been stored.");
+                }
+            };
+            //record button
+            recordB = new RectangularPatch("record", SharedResources, new VisualState()
+            {
+                Width = 44,
+                Height = 44,
+                Left = thisSaveDataButton.Left - 54,
+                Top = thisSaveDataButton.Top,
+                Image = SharedResources.GetDXImage("record"),
+                Radius = 7
+            });
+            recordB.Cursor = Cursors.Hand;
+            recordB.ZOrder = 49;
+            recordB.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            recordB.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            recordB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("record_active");
+            recordB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("record_active");
+            recordB.CreateTootlTip(1000, 3000).SetTitle("Record data").SetMessage($"Clears all the live plots and records the data for the specified amount of time.");
+            // Each click toggles recording through SignalRecording. dataID advances only when a
+            // recording is stopped, so each finished recording gets the next number.
+            recordB.OnClick += delegate
+            {
+                if (isRecording == true)
+                {
+                    SignalRecording(false);
+                    dataID++;
+                }
+                else
+                {
+                    SignalRecording(true);
+                }
+            };
+            playPauseB = new RectangularPatch("play pause button", SharedResources, new VisualState()
+            {
+                Width = 44,
+                Height = 44,
+                Left = recordB.Left - 54,
+                Top = recordB.Top,
+                Image = SharedResources.GetDXImage("pause"),
+                Radius = 7,
+            });
+            playPauseB.Cursor = Cursors.Hand;
+            // Uses ZOrder 100 where its neighbours use 49, so this button stays above them.
+            playPauseB.ZOrder = 100;
+            playPauseB.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            playPauseB.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            playPauseB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("pause_active");
+            playPauseB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("pause_active");
+            playPauseB.CreateTootlTip(1000, 3000).SetTitle("Play/Pause").SetMessage("Pauses/resumes time quantity on the desktop app. Time will keep running on the PhysLogger hardware while paused.");
+            // isPaused flips on every click. The hover and pressed images and the tooltip are
+            // rebuilt to show the action the next click will take: "play" while paused, "pause"
+            // while running.
+            playPauseB.OnClick += delegate
+            {
+                isPaused = !isPaused;
+                if (isPaused == true)
+                {
+                    playPauseB.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+                    playPauseB.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+                    playPauseB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("play");
+                    playPauseB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("play");
+                    playPauseB.UpdateValue("image", "play");
+                    playPauseB.CreateTootlTip(1000, 3000).SetTitle("Play/Pause").SetMessage($"Resume connected physinstruments.");
+                }
+                else
+                {
+                    playPauseB.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+                    playPauseB.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+                    playPauseB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("pause_active");
+                    playPauseB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("pause_active");
+                    playPauseB.UpdateValue("image", "pause");
+                    playPauseB.CreateTootlTip(1000, 3000).SetTitle("Play/Pause").SetMessage($"Pauses connected physinstruments.");
+                }
+            };
+            clearDataB = new RectangularPatch("clear", SharedResources, new VisualState()
+            {
+                Width = 44,
+                Height = 44,
+                Left = playPauseB.Left - 54,
+                Top = playPauseB.Top,
+                Image = SharedResources.GetDXImage("clear plot"),
+                Radius = 7
+            });
+            clearDataB.Cursor = Cursors.Hand;
+            clearDataB.ZOrder = 49;
+            clearDataB.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            clearDataB.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            clearDataB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("clear plot_active");
+            clearDataB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("clear plot_active");
+            clearDataB.CreateTootlTip(1000, 3000).SetTitle("Clear Data").SetMessage("Clear all the recorded data in all the LivePlots in the workspace.");
+            // Clearing forces the paused state and shows the play image, but leaves the hover
+            // images as they were. Because isPaused is now true, the next play/pause click
+            // resumes.
+            clearDataB.OnClick += delegate
+            {
+                isPaused = true;
+                playPauseB.UpdateValue("image", "play");
+                Pages.SelectedOp.Canvas.ClearAutosaveStates();
+            };
+            RectangularPatch cleanSession = new RectangularPatch("clean session", SharedResources, new VisualState()
+            {
+                Width = 44,
+                Height = 44,
+                Left = clearDataB.Left - 54,
+                Top = playPauseB.Top,
+                Image = SharedResources.GetDXImage("ClearSession"),
+                Radius = 7
+            });
+            cleanSession.Cursor = Cursors.Hand;
+            cleanSession.ZOrder = 49;
+            cleanSession.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            cleanSession.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            cleanSession.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("clearSession_active");
+            cleanSession.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("clearSession_active");
+            cleanSession.CreateTootlTip(1000, 3000).SetTitle("Clean the session").SetMessage("Clears the workspace and any configuration done on PhysLogger");
+            // The steps run only after a Yes. Order matters: quantities and folders are emptied
+            // first, then the Main folder gets a fresh option, and the first folder is selected
+            // before anything is shown. After the rebuild every quantity is set as level, the
+            // quantities-list tab is recalculated and selected, and the search tag is cleared.
+            cleanSession.OnClick += delegate
+            {
+                if (MessageBox.Show("ALL the level and custom quantites (but not hardware or software quantities) will be deleted from this PhysLogger. Conntinue?", "Clean Session Manager", MessageBoxButtons.YesNo) == DialogResult.Yes)
+                {
+                    quantitiesHolder.ClearAllQuantities();
+                    Pages.CanvasRoot.DeleteAllFolders();
+                    Pages.CanvasRoot.DeleteAllQuantities();
+                    Pages.GotoFolder("Main");
+                    Pages.CreateNewOption();
+                    // First() throws if Folders is empty. It relies on CreateNewOption having just
+                    // added an entry.
+                    Pages.SelectedOp = Pages.Folders.First();
+                    Pages.Show();
+                    Pages.SelectedOp.Show();
+                    Pages.ShowPagesPreview();
+                    CreateBlankFileName();
+                    Pages.SelectedOp.Show();
+                    Pages.CanvasRoot.SetAllQuantitiesAsLevel();
+                    this.QMenu.ReCalculateWithTab(this.QMenu.Tabs.Find(x => x.InitialContentText == "QUANTITIES LIST"));
+                    this.QMenu.SelectedTab = this.QMenu.Tabs.Find(x => x.InitialContentText == "QUANTITIES LIST");
+                    this.quantitiesHolder.SelectedSearchTag = null;
+                }
+            };
+            RectangularPatch scanBus = new RectangularPatch("scan the bus", SharedResources, new VisualState()
+            {
+                Width = 44,
+                Height = 44,
+                Left = cleanSession.Left - 54,
+                Top = playPauseB.Top,
+                Image = SharedResources.GetDXImage("ScanBus"),
+                Radius = 7
+            });
+            scanBus.Cursor = Cursors.Hand;
+            scanBus.ZOrder = 49;
+            this.scanTheBus = scanBus;
+            this.scanTheBus.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+            this.scanTheBus.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            scanTheBus.CreateTootlTip(1000, 3000).SetTitle("Scan the Bus").SetMessage("Scans the PhysInstruments bus for changes. Add devices that have been physically connected and remove those which have been unplugged.");
+            // Asks the tag searcher to rescan and hides the unverified-quantity marker in the list
+            // heading, then brings the form forward.
+            scanTheBus.OnClick += delegate
+            {
+                quantitiesHolder.tagSearcher.RequestToScanTheBus();
+                quantitiesHolder.QuantitiesListHeading.ShowQuantityUnverified = false;
+                this.BringToFront();
+            };
+            // This local shadows the qPageIcon field. The next assignment is what stores it in the
+            // field.
+            RectangularPatch qPageIcon = new RectangularPatch("q page", SharedResources, new VisualState()
+            {
+                Left = 5,
+                Top = AddNewExtensionsButton.Bottom - 50,
+                Height = 55,
+                Width = 105,
+                Image = SharedResources.GetDXImage("Q Page Icon"),
+            });
+            qPageIcon.Cursor = Cursors.Hand;
+            this.qPageIcon = qPageIcon;
+            // A 60 px strip whose top is 66 px above the screen bottom, leaving a 6 px margin
+            // below it. For a 1080 px screen its top is 1014.
+            BottomPaneContainer = new RectangularPatch("Bottom pane", SharedResources, new VisualState()
+            {
+                Top = SharedResources.WindowSize.Height - 66,
+                Width = SharedResources.WindowSize.Width,
+                Height = 60,
+                FaceColor = SharedResources.GetColor("background")
+            });
+            BottomPaneContainer.TutorialID = "TestTutorial";
+            // Starts 65 px from the top and is WindowSize.Height - 6 tall, as wide as the bottom
+            // pane.
+            quantitiesHolder = new QuantitiesHolder("quantities container", SharedResources, new VisualState() {
+                Width = BottomPaneContainer.Width, 
+                Height = SharedResources.WindowSize.Height - 6, 
+                Top = 65,
+            });
+            // Going to the widgets hides the bottom pane, shows the pages with the "Junior"
+            // layout, then raises the pane in z-order so it stays above the pages once visible
+            // again.
+            quantitiesHolder.RequestToGoToWidgets += (obj, arg) =>
+            {
+                BottomPaneContainer.Visible = false;
+                Pages.Show();
+                Pages.SetLayout("Junior", true);
+                BottomPaneContainer.BringToFront();
+            };
+            // The reverse path shows the bottom pane again and hides the pages.
+            quantitiesHolder.RequestToGoToQsList += (obj, arg) =>
+            {
+                BottomPaneContainer.Visible = true;
+                Pages.Hide();
+            };
+            qPageIcon.CreateTootlTip(1000, 3000).SetTitle("Quantities menu").SetMessage("View and edit all the hardware, software and PhysInstrument quantities.");
+            qPageIcon.OnClick += delegate { this.StartAHandleForMyControl(quantitiesHolder); this.quantitiesHolder.BringToFront(); };
+            // Only these seven controls become children of the bottom pane.
+            BottomPaneContainer.AddDXControl(
+                AddNewExtensionsButton,
+                thisSaveDataButton,
+                playPauseB,
+                recordB,
+                pagesPreview,
+                clearDataB,
+                qPageIcon);
+            AddDXControl(BottomPaneContainer);
+            #endregion
+            // The pages fill the window with a 10 px margin and stop 90 px short of the bottom,
+            // which leaves room for the bottom pane. For 1920×1080 that is 1900×990.
+            Pages = new WidgetPagesCollection(SharedResources, this, 10, 10, SharedResources.WindowSize.Width - 20, SharedResources.WindowSize.Height - 90);
+            Pages.OnStateChanged += PagesOnStateChanged;
+            Pages.OnRequestToPauseAutoSaveState += PagesOnRequestToPauseAutoSaveState;
+            Pages.OnRequestToResumeAutoSaveState += PagesOnRequestToResumeAutoSaveState;
+            OnGetDebugData += MainForm_OnGetDebugData;
+            FormClosing += AppOnFormClosing;
+            KeyDown += MainForm_KeyDown;
+            KeyUp += MainForm_KeyUp;
+        }
+        #endregion
+    }
+}

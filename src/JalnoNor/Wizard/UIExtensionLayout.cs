@@ -1,0 +1,33 @@
+using JalnoNor.Controls.Quantity;
+using JalnoNor.Forms;
+using JalnoNor.Widgets;
+using System.Threading;
+
+namespace JalnoNor.Wizard
+{
+    public class UIExtensionLayout : LayoutSetup
+    {
+
+        /// <summary>
+        /// Uses no quantity configurations, so QuantityConfigurationSets is null.
+        /// </summary>
+        public UIExtensionLayout() : base(null)
+        {
+
+        }
+
+        public override void Populate(MainForm mainForm)
+        {
+            mainForm.Pages.DefaultUIExtension.PageAdded(mainForm.Pages.AddNewPage(mainForm.Pages.DefaultUIExtension, false));
+            // Waits on a background thread so the new page can settle before the extensions button
+            // is clicked and the Widgets tab is opened.
+            new Thread(
+                new ThreadStart(()=> {
+                    Thread.Sleep(2000);
+                    mainForm.AddNewExtensionsButton.NotifyClick();
+                    Thread.Sleep(300);
+                    mainForm.QMenu.GotoTab("Widgets");
+                })).Start();
+        }
+    }
+}
