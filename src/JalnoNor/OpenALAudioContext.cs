@@ -1,5 +1,4 @@
 using Silk.NET.OpenAL;
-using Silk.NET.OpenAL.Extensions.Enumeration;
 using System;
 using System.Buffers.Binary;
 using System.IO;

@@ -127,6 +127,13 @@ namespace JalnoNor
             screenShotLoc = location;
             SaveAppSetting("screenshot location", location);
         }
+        /// <summary>
+        /// Opens the folder of the saved data in the system's file browser.
+        /// </summary>
+        public void OpenSavedData()
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(GetSavedDataLocation()) { UseShellExecute = true });
+        }
         public bool CheckDirectoryStructure()
         {
             try
@@ -151,6 +158,10 @@ namespace JalnoNor
         Dictionary<string, Dictionary<int, JalnoNor.Graphics.DXFont>> FontsCache = new Dictionary<string, Dictionary<int, DXFont>>();
         private string currentSoundsTheme = "default";
         private Dictionary<string, OpenALAudioContext.WaveAudioSource> SoundsCache = new Dictionary<string, OpenALAudioContext.WaveAudioSource>();
+        /// <summary>
+        /// The loaded sounds, by key.
+        /// </summary>
+        public Dictionary<string, OpenALAudioContext.WaveAudioSource> Sounds => SoundsCache;
         /// <summary>
         /// An internal key-value pair data container shared globally to prevent strings omission
         /// Note that the recurring calls to this cache will impact rendering performance
@@ -485,6 +496,7 @@ namespace JalnoNor
         {
             return str.Trim().Replace(",", "<$comma$>").Replace("=", "<$equal$>").Replace(":", "<$collon$>").Replace("\n", "<$lb$>").Replace("\r", "<$cr$>");
         }
+        public void SetAppSetting(string stag, object svalue) => SaveAppSetting(stag, svalue);
         public void SaveAppSetting(string stag, object svalue)
         {
             if (!Directory.Exists(Path.GetDirectoryName(SettingsFile))) Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
@@ -615,7 +627,7 @@ namespace JalnoNor
         public void ArchieveFont(DXFont font)
         {
         }
-        public DXFont GetSharedFont(int size, string family)
+        public DXFont GetSharedFont(int size, string family = "ARIAL")
         {
             family = family.ToUpper();
             if (!FontsCache.ContainsKey(family)) FontsCache[family] = new Dictionary<int, DXFont>();
@@ -638,6 +650,27 @@ namespace JalnoNor
         /// </summary>
         public DXImage GetDXImage(float padding, DXImageCollage.OrientationEnum orientation, DXImageCollage.ImageAnchor anchor, params string[] names)
         { return DXImageCollage.Create(padding, orientation, anchor, names.Select(name => GetDXImage(name)).ToArray()); }
+        /// <summary>
+        /// Builds a menu tile showing the named image, which levitates when hovered and pressed.
+        /// </summary>
+        public RectangularPatch MakeMenuIcon(string imageName)
+        {
+            var icon = GetDXImage(imageName);
+            var tile = new RectangularPatch(imageName + "_MenuIcon", this, new VisualState(0, 0, icon.Width + 30, icon.Height + 30)
+            {
+                Image = icon,
+                FaceColor = Color.White,
+                Radius = 10,
+                Text = new DXString(this, "", 10)
+            })
+            {
+                Cursor = Cursors.Hand,
+                ImageAllignment = RectangularPatch.ContentAllignment.Center_ImageOnTop
+            };
+            tile.VisualStates.SetupMouseHover(VisualPresets.Levitate, this);
+            tile.VisualStates.SetupMouseClick(VisualPresets.Levitate, this);
+            return tile;
+        }
         /// <summary>
         /// Tries to retreive the requested image from the file
         /// </summary>
@@ -912,6 +945,7 @@ namespace JalnoNor
         private JalnoNor.Graphics.Language _selectedLanguageIndex;
 
         public JalnoNor.Graphics.Language[] SupportedLanguages { get; private set; }
+        public JalnoNor.Graphics.Language[] Languages => SupportedLanguages;
         public int SignificantFiguresAfterDecimal { get; set; }
         public int SignificantFiguresAfterDecimalForFiles { get; set; }
         public enum NumberFormatting { Exponents, None, Suffix }

@@ -75,5 +75,7 @@ namespace JalnoNor
         /// </summary>
         /// <param name="c">The real color to base on</param>
         public static implicit operator ThemedColor(System.Drawing.Color c) => new ThemedColor(c);
+
+        public static ThemedColor Black => new ThemedColor(System.Drawing.Color.Black);
     }
 }

@@ -17,6 +17,10 @@ namespace UpdateServer
     public static class CommonFunctions
     {
         /// <summary>
+        /// The update server repository: its projects.txt lists the project roots to look in.
+        /// </summary>
+        public static string Repository = "https://github.com/sampleowner/ZenvoVexUpdateServer";
+        /// <summary>
         /// Blocks the caller until the asynchronous fetch finishes; exceptions from the task
         /// surface here wrapped in an AggregateException.
         /// </summary>
@@ -172,7 +176,7 @@ namespace UpdateServer
             List<ManualResetEvent> mres = new List<ManualResetEvent>();
             List<Thread> threads = new List<Thread>();
             Thread main = new Thread(new ThreadStart(() => {
-                string projectsUrl = "https://raw.githubusercontent.com/sampleowner/ZenvoVexUpdateServer/master/projects.txt";
+                string projectsUrl = "https://raw.githubusercontent.com" + Repository.Substring(Repository.IndexOf("github.com") + "github.com".Length) + "/master/projects.txt";
                 using (var webClient = new WebClient())
                 {
                     // Ugly fix to avoid being booted out by Github, may throw random string errors

@@ -10,12 +10,9 @@ using JalnoNor;
 using JalnoNor.Controls;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
-using JalnoNor.Plotting;
 using JalnoNor.Wizard;
 
 using static JalnoNor.SharedResources;
-using JalnoNor.Tools.SerialPortsBrowser;
-using JalnoNor.Sounds;
 
 namespace ZennoZo_Test
 {
@@ -120,7 +117,7 @@ namespace ZennoZo_Test
 
                 // The default splash is recopied on every start with overwrite, so the folder
                 // always holds at least one png and allImages is never empty.
-                File.Copy("visuals\\DefaultSplash.png", Path.Combine(path, "DefaultSplash.png"), true);
+                File.Copy(Path.Combine("visuals", "DefaultSplash.png"), Path.Combine(path, "DefaultSplash.png"), true);
                 List<string> list = Directory.GetFiles(path, "*.png").ToList();
                 // The default is used only when no other splash images exist. When others exist it
                 // is dropped from the random choice.

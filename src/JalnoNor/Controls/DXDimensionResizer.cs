@@ -239,7 +239,7 @@ namespace JalnoNor.Controls
 	/// the change.
 	/// </summary>
 	public delegate void _1DDimensionChangeHandler(ResizerContainer sender, _1dDimensionChangeEventArgs e);
-	public delegate void _2DDimensionChangeHandler(ResizerContainer sender, _2dDimensionChangeEventArgs e);
+	public delegate void _2DDimensionChangeHandler(JalnoNor.Graphics.RectangularPatch sender, _2dDimensionChangeEventArgs e);
 	public class _2dDimensionChangeEventArgs
 	{
 		public _2dDimensionChangeEventArgs()

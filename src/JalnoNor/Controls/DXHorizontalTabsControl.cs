@@ -1,5 +1,7 @@
 using JalnoNor.Graphics;
-using JalnoNor.SharedResources;
+using static JalnoNor.SharedResources;
+using System.Drawing;
+using System.Linq;
 
 namespace JalnoNor.Controls
 {

@@ -1,4 +1,6 @@
 using JalnoNor.Graphics;
+using System;
+using System.Windows.Forms;
 
 namespace JalnoNor.Controls
 {

@@ -1,7 +1,8 @@
 using JalnoNor.Graphics;
-using JalnoNor.SharedResources;
+using static JalnoNor.SharedResources;
 using System.Text;
 using System.Windows.Forms;
+using System.Drawing;
 
 namespace JalnoNor.Controls
 {

@@ -1,5 +1,6 @@
 using JalnoNor.Graphics;
-using JalnoNor.SharedResources;
+using static JalnoNor.SharedResources;
+using System;
 
 namespace JalnoNor.Controls
 {
@@ -14,7 +15,7 @@ namespace JalnoNor.Controls
         /// <summary>
         /// The img argument is not used here.
         /// </summary>
-        public DXListBoxItem(string name, SharedResources SharedResources, string text, System.Drawing.Image img, bool selected) :
+        public DXListBoxItem(string name, SharedResources SharedResources, string text, System.Drawing.Image2 img, bool selected) :
             base(name, SharedResources, new VisualState() { Text = new DXString(SharedResources, text) })
         {
             this.Selected = selected;

@@ -1,8 +1,11 @@
 using JalnoNor.Graphics;
 using System.Windows.Forms;
 using JalnoNor.Widgets.Plotting;
-using JalnoNor.SharedResources;
-using JalnoNor.Core.Controls;
+using static JalnoNor.SharedResources;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
 namespace JalnoNor.Controls
 {
     /// <summary>
@@ -62,7 +65,24 @@ namespace JalnoNor.Controls
             };
         }
 
-        
+        bool _enabled = true;
+        /// <summary>
+        /// A disabled field takes no presses, so it can be neither dragged nor edited, and is
+        /// drawn at half opacity.
+        /// </summary>
+        public bool Enabled
+        {
+            get { return _enabled; }
+            set
+            {
+                _enabled = value;
+                CanReceiveMouseClick = value;
+                this.Cursor = value ? Cursors.SizeNS : Cursors.Default;
+                VisualStates.SetOpacity(value ? 1 : 0.5f);
+                this.NeedsToRedraw = true;
+            }
+        }
+
         public float Minimum
         {
             get { return _min; }

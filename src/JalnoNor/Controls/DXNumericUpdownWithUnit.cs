@@ -1,5 +1,7 @@
 using JalnoNor.Graphics;
 using JalnoNor.PhysLoggerMath.Quantity;
+using System;
+using System.Windows.Forms;
 
 namespace JalnoNor.Controls
 {

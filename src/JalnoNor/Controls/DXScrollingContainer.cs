@@ -157,12 +157,77 @@ namespace JalnoNor.Controls
                 sb.ScrollFactor = 0;
             }
         }
+        /// <summary>
+        /// Smallest side given to the items holder when it is not clipped to the view; the
+        /// relayout grows it to fit the items.
+        /// </summary>
+        const float RISINGFIX = 1;
+        /// <summary>
+        /// Items outside the view are not drawn. Read while the holder is made, so only the
+        /// default applies to it.
+        /// </summary>
+        public bool OverflowHidden { get; set; } = true;
         public DXScrollingContainer(SharedResources themedResources, float left, float top, float width, float height, Orientation orientation) :
-            base("scrolling container", themedResources, new VisualState(left, top, width, height))
+            this("scrolling container", themedResources, new VisualState(left, top, width, height, 1), orientation)
+        {
+        }
+        /// <summary>
+        /// itemPad is the gap between items; shadeSize is the depth of the two edge shades that
+        /// fade in while content is hidden beyond an edge (0 gives none).
+        /// </summary>
+        public DXScrollingContainer(string name, SharedResources themedResources, float left, float top, float width, float height, Orientation orientation, float itemPad = 0, float shadeSize = 0) :
+            this(name, themedResources, new VisualState(left, top, width, height, 1), orientation, itemPad, shadeSize)
+        {
+        }
+        public DXScrollingContainer(string name, SharedResources themedResources, VisualState state, Orientation orientation = Orientation.Vertical, float itemPad = 0, float shadeSize = 0) :
+            base(name, themedResources, state)
         {
             Orientation = orientation;
+            ItemPad = (int)itemPad;
             Container = AddDXControl(new RectangularPatch("scrolling container items holder",
                 themedResources, new VisualState(0, 0, OverflowHidden ? Width : RISINGFIX, OverflowHidden ? Height : RISINGFIX, 1)));
+            Container.ClipDrawingOutsideParent = OverflowHidden;
+
+            sb = DXScrollBar.Create(themedResources, this, orientation);
+            sb.Anchor = Orientation == Orientation.Horizontal ? AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom : AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
+            AddDXControl(sb);
+            sb.OnScrollFactorChanged += (s, e) =>
+            {
+                // The factor 0..1 maps onto the part of the holder that does not fit in the view.
+                float hidden = Orientation == Orientation.Horizontal ? Container.Width - Width : Container.Height - Height;
+                ScrollInPx = hidden > 0 ? -sb.ScrollFactor * hidden : 0;
+            };
+
+            bool horizontal = Orientation == Orientation.Horizontal;
+            shade1 = new RectangularPatch("shade start", themedResources,
+                new VisualState(0, 0, horizontal ? shadeSize : Width, horizontal ? Height : shadeSize, 0))
+            {
+                CanReceiveMouseClick = false,
+                CanReceiveMouseMove = false,
+                Anchor = horizontal ? AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Bottom : AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top
+            };
+            shade2 = new RectangularPatch("shade end", themedResources,
+                new VisualState(horizontal ? Width - shadeSize : 0, horizontal ? 0 : Height - shadeSize, horizontal ? shadeSize : Width, horizontal ? Height : shadeSize, 0))
+            {
+                CanReceiveMouseClick = false,
+                CanReceiveMouseMove = false,
+                Anchor = horizontal ? AnchorStyles.Right | AnchorStyles.Top | AnchorStyles.Bottom : AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom
+            };
+            AddDXControl(shade1);
+            AddDXControl(shade2);
+
+            CanReceiveMouseScroll = true;
+            OnMouseWheel += DXScrollingContainer_OnMouseWheel;
+
+            // Eases the holder towards ScrollInPx at about 33 Hz for as long as the process lives.
+            new System.Threading.Thread(() =>
+            {
+                while (true)
+                {
+                    System.Threading.Thread.Sleep(30);
+                    smoothScrollLoop();
+                }
+            }) { IsBackground = true }.Start();
         }
         public float ScrollInPx { get;  set; }
         float appliedScrollPx = 0;

@@ -1,6 +1,5 @@
-using CSharpMath.Enumerations;
 using JalnoNor.Graphics;
-using JalnoNor.SharedResources;
+using static JalnoNor.SharedResources;
 using System;
 using System.Diagnostics;
 using System.Drawing;
@@ -19,7 +18,7 @@ namespace JalnoNor.Controls
         float commonButtonWidth = 300;
         float commonButtonHeight = 50;
 
-        public DXVerticalTabsControl(String name, SharedResources.SharedResources themedResources, float left, float top, float width, float height, float division) : base(name, themedResources, new VisualState
+        public DXVerticalTabsControl(String name, SharedResources themedResources, float left, float top, float width, float height, float division) : base(name, themedResources, new VisualState
         {
             Left = left,
             Top = top,

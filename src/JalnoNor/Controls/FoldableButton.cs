@@ -1,5 +1,5 @@
 using JalnoNor.Graphics;
-using JalnoNor.SharedResources;
+using static JalnoNor.SharedResources;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -16,12 +16,12 @@ namespace JalnoNor.Controls
         /// <summary>
         /// A folded width of -1 makes the folded stub square, with its side equal to the height.
         /// </summary>
-        public FoldableButton(string name, SharedResources.SharedResources themedResources, PointF location, SizeF sizeF, Color normalColor, DXString dXString, FoldingStyle foldingStyle = FoldingStyle.None, float radius = 0, DXImage backgroundImage = null, PointF backgroundImageLocation = new()) : this(name, themedResources, location, sizeF, -1, normalColor, dXString, foldingStyle, radius, backgroundImage, backgroundImageLocation)
+        public FoldableButton(string name, SharedResources themedResources, PointF location, SizeF sizeF, Color normalColor, DXString dXString, FoldingStyle foldingStyle = FoldingStyle.None, float radius = 0, DXImage backgroundImage = null, PointF backgroundImageLocation = new()) : this(name, themedResources, location, sizeF, -1, normalColor, dXString, foldingStyle, radius, backgroundImage, backgroundImageLocation)
         {
 
         }
 
-        public FoldableButton(string name, SharedResources.SharedResources themedResources, PointF location, SizeF sizeF, float foldedWidth, Color normalColor, DXString dXString, FoldingStyle foldingStyle = FoldingStyle.None, float radius = 0, DXImage backgroundImage = null, PointF backgroundImageLocation = new()) : base(name, themedResources, new VisualState
+        public FoldableButton(string name, SharedResources themedResources, PointF location, SizeF sizeF, float foldedWidth, Color normalColor, DXString dXString, FoldingStyle foldingStyle = FoldingStyle.None, float radius = 0, DXImage backgroundImage = null, PointF backgroundImageLocation = new()) : base(name, themedResources, new VisualState
         {
             Left = location.X,
             Top = location.Y,

@@ -1,12 +1,7 @@
-using CSharpMath.Rendering.FrontEnd;
 using JalnoNor.Controls.Quantity;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
-using JalnoNor.LoggerLogic;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.PhysLoggerMath.Expression.Evaluatable;
-using JalnoNor.PhysLoggerMath.Statistics.Linear;
-using JalnoNor.Spatial;
 using JalnoNor.Widgets;
 using JalnoNor.Widgets.Plotting;
 using SkiaSharp;
@@ -16,6 +11,7 @@ using System.Linq;
 using System.Security.Policy;
 using System.Text;
 using System.Windows.Forms;
+using System.Drawing;
 
 namespace JalnoNor.Controls
 {
@@ -69,7 +65,7 @@ namespace JalnoNor.Controls
                             groupPairs[0].Key.SaveAgainst(SharedResources, loc, groupPairs[finalI].Value);
                         }
                     };
-                    var dz = column.AddDropZone(i.ToString() + " dz", new RectangleF(2, 2, column.Width - 4, column.Height - 4));
+                    var dz = column.AddDropZone(i.ToString() + " dz", new RectangleF(2, 2, column.Width - 4, column.Height - 4), null);
                     dz.OnCheckPackageForAdvertisementRequest += (s, e) =>
                     {
                         if (e.Control is QuantityVisual)

@@ -1,13 +1,13 @@
 using CSharpMath.SkiaSharp;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Clicking;
 using System;
 using System.Linq;
 using System.Security.Policy;
 using System.Text;
 using System.Windows.Forms;
 using static JalnoNor.Graphics.DXImage;
+using System.Drawing;
 
 namespace JalnoNor.Controls
 {

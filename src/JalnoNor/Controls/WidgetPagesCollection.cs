@@ -8,11 +8,8 @@ using System.Drawing;
 using JalnoNor.Graphics;
 using JalnoNor.Wizard;
 using JalnoNor.Widgets;
-using JalnoNor.Controls.Dialogs;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.PhysLoggerMath.Quantity.PhysLoggerWGMeasure;
 using JalnoNor.PhysLoggerMath;
-using JalnoNor.Hardware.Sensors;
 using System.Linq.Expressions;
 using JalnoNor.Forms;
 using JalnoNor.Hardware;
@@ -195,7 +192,7 @@ namespace JalnoNor.Controls
                 {
                     // After the animation the final position is committed as the resting state, so
                     // later hover or click states start from it instead of the old location.
-                    addNewPageB.VisualStates.SetLocation(addNewPageB.CurrentVisualState.Left, addNewPageB.CurrentVisualState.Top, performCalcOnEnclosingControls: false);
+                    addNewPageB.VisualStates.SetLocation(addNewPageB.CurrentVisualState.Left, addNewPageB.CurrentVisualState.Top, relativeToNormal: false);
                 };
                 addNewPageB.VisualStates.AnimateInto(addNewPageTarget, VisualState.MixType.EaseInEaseOut, 300);
 
@@ -204,8 +201,8 @@ namespace JalnoNor.Controls
                 addNewPageTarget.Left += (preview.Width + 10) / 2;
                 addNewPageTarget.OnAnimationComplete += (s1, e1) =>
                 {
-                    NavigationPane.VisualStates.SetLocation(NavigationPane.CurrentVisualState.Left, NavigationPane.CurrentVisualState.Top, performCalcOnEnclosingControls: false);
-                    NavigationPane.VisualStates.SetSize(NavigationPane.CurrentVisualState.Width, NavigationPane.CurrentVisualState.Height, performCalcOnEnclosingControls: false);
+                    NavigationPane.VisualStates.SetLocation(NavigationPane.CurrentVisualState.Left, NavigationPane.CurrentVisualState.Top, relativeToNormal: false);
+                    NavigationPane.VisualStates.SetSize(NavigationPane.CurrentVisualState.Width, NavigationPane.CurrentVisualState.Height, relativeToNormal: false);
                 };
                 for (int i = NavigationPane.DXControls.IndexOf(preview) + 1; i < NavigationPane.DXControls.Count; i++)
                 {
@@ -266,7 +263,7 @@ namespace JalnoNor.Controls
                 addNewPageTarget.Left += preview.Width + 10;
                 addNewPageTarget.OnAnimationComplete += (s, e) =>
                 {
-                    addNewPageB.VisualStates.SetLocation(addNewPageB.CurrentVisualState.Left, addNewPageB.CurrentVisualState.Top, performCalcOnEnclosingControls: false);
+                    addNewPageB.VisualStates.SetLocation(addNewPageB.CurrentVisualState.Left, addNewPageB.CurrentVisualState.Top, relativeToNormal: false);
                 };
                 addNewPageB.VisualStates.AnimateInto(addNewPageTarget, VisualState.MixType.EaseIn, 300);
 
@@ -275,8 +272,8 @@ namespace JalnoNor.Controls
                 addNewPageTarget.Left -= preview.Width + 10;
                 addNewPageTarget.OnAnimationComplete += (s, e) =>
                 {
-                    NavigationPane.VisualStates.SetLocation(NavigationPane.CurrentVisualState.Left, NavigationPane.CurrentVisualState.Top, performCalcOnEnclosingControls: false);
-                    NavigationPane.VisualStates.SetSize(NavigationPane.CurrentVisualState.Width, NavigationPane.CurrentVisualState.Height, performCalcOnEnclosingControls: false);
+                    NavigationPane.VisualStates.SetLocation(NavigationPane.CurrentVisualState.Left, NavigationPane.CurrentVisualState.Top, relativeToNormal: false);
+                    NavigationPane.VisualStates.SetSize(NavigationPane.CurrentVisualState.Width, NavigationPane.CurrentVisualState.Height, relativeToNormal: false);
                     NavigationPane.AddDXControl(preview);
                     GotoPage(page);
                 };
@@ -355,6 +352,40 @@ namespace JalnoNor.Controls
                 }
             }
             return page;
+        }
+
+        /// <summary>
+        /// Places a widget the user picked from the menu on the current page, making room among
+        /// its widgets. With no page, or no room on the current one, a new page takes it. The
+        /// page that receives the widget is shown.
+        /// </summary>
+        public void AddWidgetByUser(IPhysLoggerWidget widget)
+        {
+            WidgetHolder page = CurrentPage;
+            if (page == null || !page.MakeSpaceForNewWidget(widget))
+                page = AddNewPage(dontAnimate: true);
+            page.AddWidget(widget);
+            GotoPage(page);
+        }
+
+        /// <summary>
+        /// Places a widget on the page kept for the given tab name, making that page on first use.
+        /// Several widgets can share one tab; room is made among them, and a full tab gets the
+        /// widget on a new page of the same name. A new page is shown as every added page is; an
+        /// existing one is shown only with gotoTab.
+        /// </summary>
+        public void AddWidgetTab(string tabName, IPhysLoggerWidget widget, bool gotoTab = true)
+        {
+            string pageName = "widget tab " + tabName;
+            WidgetHolder page = Pages.FindLast(p => p.Name == pageName);
+            if (page == null || !page.MakeSpaceForNewWidget(widget))
+            {
+                page = AddNewPage(dontAnimate: true);
+                page.Name = pageName;
+            }
+            page.AddWidget(widget);
+            if (gotoTab)
+                GotoPage(page);
         }
 
         internal void FeedData(uint dataID)

@@ -37,7 +37,7 @@ namespace JalnoNor.Forms
         {
             if (exit)
             {
-                while (this.Handle == null) Thread.Sleep(30);
+                while (this.HyG == null) Thread.Sleep(30);
                 Close();
                 exit = false;
             }

@@ -212,13 +212,13 @@ namespace JalnoNor.Forms
 
 		protected virtual void TogglePhysLoggerConsole()
 		{
-			if (PhysLoggerConsole.ActiveConsole != null)
+			if (Hardware.PhysLoggerConsole.ActiveConsole != null)
 			{
 				((PhysLoggerConsole)DXControls.Find(dxc => dxc is PhysLoggerConsole)).SafeExit();
 			}
 			else
 			{
-				var console = PhysLoggerConsole.OpenOverlayConsole(PhysLoggerConsole.Devices, PhysLoggerConsole.ConnectedDevice, PhysLoggerConsole.ConnectedHW, this);
+				var console = Hardware.PhysLoggerConsole.OpenOverlayConsole(Hardware.PhysLoggerConsole.Devices, Hardware.PhysLoggerConsole.ConnectedDevice, Hardware.PhysLoggerConsole.ConnectedHW, this);
 				console.VisualStates.SetWidth(800, true);
 				console.VisualStates.SetHeight(Height, true);
 				console.entryTB.Focus();
@@ -235,7 +235,7 @@ namespace JalnoNor.Forms
 				"help button", SharedResources, new PointF(2, 2), new SizeF(120, 30),
 				Color.FromArgb(34, 177, 76),
 				new DXString(SharedResources, "help button", 20, true) { Color = Color.White },
-				Controls.FoldableButton.FoldingStyle.FoldToLeft
+				JalnoNor.Controls.FoldableButton.FoldingStyle.FoldToLeft
 			)
 			{
 				Cursor = Cursors.Hand,
@@ -328,7 +328,7 @@ namespace JalnoNor.Forms
 					"options button", SharedResources, new PointF(Width - 32, 2), new(120, 30),
 					Color.FromArgb(200, 150, 46),
 					new DXString(SharedResources, "options button", 20, true) { Color = Color.White },
-					Controls.FoldableButton.FoldingStyle.FoldToRight)
+					JalnoNor.Controls.FoldableButton.FoldingStyle.FoldToRight)
 				{
 					Cursor = Cursors.Hand,
 					ZOrder = 1000
@@ -1200,7 +1200,7 @@ namespace JalnoNor.Forms
 			set
 			{
 				// A null cursor is ignored, and failures from the base setter are swallowed.
-				if (value == null) return;
+				if (value is null) return;
 				try
 				{
 					base.Cursor = value;

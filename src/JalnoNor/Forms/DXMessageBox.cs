@@ -1027,8 +1027,8 @@ namespace JalnoNor.Forms {
                     foreach (DXString paragraph in str.Text.Split('\n').Select((string txt) => new DXString(SharedResources, "") { Text = txt, Color = str.Color, DXFont = str.DXFont }).ToArray()) {
                         // The paragraph is wrapped twice, once for each decoded language slot.
                         // Index 0 and index 1 feed String1 and String2 of the result.
-                        built1.Append(((string)WordWrap(paragraph, width)).DecodeUniversalText()[0] + "\r\n");
-                        built2.Append(((string)WordWrap(paragraph, width)).DecodeUniversalText()[1] + "\r\n");
+                        built1.Append(MultilingualText.DecodeUniversalText((string)WordWrap(paragraph, width))[0] + "\r\n");
+                        built2.Append(MultilingualText.DecodeUniversalText((string)WordWrap(paragraph, width))[1] + "\r\n");
                     }
                     return new MultilingualText(SharedResources, built1.ToString(), built2.ToString());
                 }

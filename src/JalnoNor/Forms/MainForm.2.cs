@@ -1,15 +1,10 @@
 using System;
-using JalnoNor.Treadable;
 using JalnoNor.Hardware;
-using JalnoNor.Generics;
 using JalnoNor.Graphics;
-using JalnoNor.Utilities;
 using System.Linq;
 using static System.Windows.Forms.AnchorStyles;
 using JalnoNor.PhysLoggerMath;
-using JalnoNor.Widgets.Actuating;
 using JalnoNor.Widgets.Plotting;
-using JalnoNor.Widgets.Actuating.Sweeping;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -20,20 +15,16 @@ using JalnoNor.Widgets.ManualQuantityValue;
 using JalnoNor.Controls.Quantity;
 using JalnoNor.PhysLoggerMath.Quantity;
 using System.Text;
-using JalnoNor.Controls.Quantity.Typical;
-using JalnoNor.Automation;
 namespace JalnoNor.Forms
 {
 	public partial class MainForm : DXForm
 	{
 		#region Public Override
-		void RescanTheBusWithUIUpdate()
+		void UpdateDevicesAfterBusRescan()
 		{
-			// Snapshot taken before the bus is reinitialised, so the diff below compares the
-			// previous device set with the freshly reported one.
+			// Called once the bus has been rescanned; HW.Devices still holds the previous device
+			// set, so the diff below compares it with the freshly reported one.
 			var oldList = HW.Devices.ToList();
-
-			InitializeSophisticatedBus();
 
 			var qs = HW.GetHWQuantities();
 			var dvs = HW.GetHWDevices();
@@ -259,7 +250,7 @@ namespace JalnoNor.Forms
 					};
 
 
-					indSave.OnClick += delegate { PlottingDataSaver.Save(pair.Key, pair.Value, getTextBox); };
+					indSave.OnClick += delegate { pair.Key.SaveAgainst(SharedResources, SharedResources.GetSavedDataLocation(), pair.Value); };
 
 					// The simulated click runs the toggle once, which removes the pair from the
 					// selected list and greys the button, so the dialog opens with every dataset
@@ -290,14 +281,14 @@ namespace JalnoNor.Forms
 				{
 					// Saving all also ends the recording, which itself calls SaveData and opens
 					// the newer save dialog.
-					PlottingDataSaver.Save(x, selectedPairs, getTextBox);
+					x.SaveAgainst(SharedResources, SharedResources.GetSavedDataLocation(), selectedPairs.Select(ds => ds.Value).ToArray());
 					EndRecording();
-					SharedResources.Logger.RecordOutput("Data has been recorded");
+					SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.AppEvent, tag, "Data has been recorded");
 					DXMessageBox.Build(SharedResources, DXMessageBox.Style.Inform).SetTitle("Data Saved").SetMessage("The chosen datasets has been saved to the specified file location in csv format. You may now view or edit the data-set in an external spread-sheet viewer").AddButton("View Data", DXMessageBox.ButtonStyle.Extra, () => SharedResources.OpenSavedData()).ShowDialog();
 
 				};
 				FoldableButton fbi = new FoldableButton("indSave", SharedResources, new PointF(msb.Right + 8, msb.Top - 3), new SizeF(150, msb.Height - 7), Color.White, new DXString(SharedResources, "Save individually", 22), FoldableButton.FoldingStyle.FoldToRight, 6);
-				fbi.OnClick += delegate { PlottingDataSaver.SaveToFolder(x, selectedPairs, getTextBox); };
+				fbi.OnClick += delegate { foreach (var sp in selectedPairs) x.SaveAgainst(SharedResources, SharedResources.GetSavedDataLocation(), sp.Value); };
 				mp.AddDXControl(fbi);
 				mp.AddDXControl(msb);
 				// The group height is fitted to the last added control, the Save all button, plus

@@ -1,29 +1,26 @@
-using CSMath2;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using FolderDialog.Bll;
 using JalnoNor.Controls;
-using JalnoNor.Controls.Aesthetics;
 using JalnoNor.Controls.Quantity;
 using JalnoNor.Graphics;
 using JalnoNor.Hardware;
-using JalnoNor.Hardware.CommModule;
-using JalnoNor.Logging;
+using static JalnoNor.Hardware.CommModule;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.SharedResources;
-using JalnoNor.Variables;
+using static JalnoNor.SharedResources;
 using JalnoNor.Wizard;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
-using JalnoNor.Graphics.Async;
 using JalnoNor.Hardware.DataHandling;
 using UpdateServer;
 using static JalnoNor.Hardware.DataHandling.FileWriterComponent;
 using static JalnoNor.Hardware.DataHandling.FileWriterComponent.CSVSaveSettings;
-using JalnoNor.Widgets.Clilizer.Controls;
 using System.Linq;
 using static JalnoNor.PhysLoggerMath.Quantity.ClassIDs;
-using JalnoNor.Widgets.Clilizer.Scripting;
 
 namespace JalnoNor.Forms
 {
@@ -47,7 +44,7 @@ namespace JalnoNor.Forms
                         EventLogs.LogEvent(EventLogs.LogType.AppEvent, x, "App update thread started");
                         try
                         {
-                            CommonFunctions.GetApplicationSummary(Application.StartupPath
+                            CommonFunctions.GetApplicationSummary(System.Windows.Forms.Application.StartupPath
                                     ,
                                     (projectSummary) =>
                                     {
@@ -102,10 +99,10 @@ namespace JalnoNor.Forms
                 SerialInstrumentFinder.Device connectedDevice = null;
                 // The console list holds every port that answered, accepted or rejected, so the
                 // console can list them later.
-                PhysLoggerConsole.Devices = new List<SerialInstrumentFinder.Device>();
+                Hardware.PhysLoggerConsole.Devices = new List<SerialInstrumentFinder.Device>();
                 DI.OnOptionRejected += (s, d) =>
                 {
-                    PhysLoggerConsole.Devices.Add(d);
+                    Hardware.PhysLoggerConsole.Devices.Add(d);
                 };
                 DI.OnOptionReady += (s, d) =>
                 {
@@ -116,7 +113,7 @@ namespace JalnoNor.Forms
                         connectedDevice = d;
                         EventLogs.LogEvent(EventLogs.LogType.AppEvent, tag, "Connected a device");
                     }
-                    PhysLoggerConsole.Devices.Add(d);
+                    Hardware.PhysLoggerConsole.Devices.Add(d);
                 };
                 //establish availability
                 new System.Threading.Thread(() =>
@@ -229,7 +226,7 @@ namespace JalnoNor.Forms
 
                     // From here on HW is final. The console and the event handlers are attached to
                     // this one instance.
-                    PhysLoggerConsole.ConnectedHW = HW;
+                    Hardware.PhysLoggerConsole.ConnectedHW = HW;
                     // Firing is stopped while the session is inspected and the UI is built. Each
                     // branch below calls beginFire once its quantities are in place.
                     HW.stopFire(true);
@@ -698,6 +695,20 @@ namespace JalnoNor.Forms
                     }
                 }).Start();
             }).Start();
+        }
+        /// <summary>
+        /// Tells the user about the newer version found by the update check of MainForm_Load; it
+        /// can be installed from the settings ("check for updates"). A summary that is not newer
+        /// than the installed version shows nothing.
+        /// </summary>
+        private void AsyncUpdateCheck(UpdateServer.CommonFunctions.ProjectSummary summary)
+        {
+            if (!(summary.CurrentVersion < summary.LatestVersion))
+                return;
+            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform, true)
+                .SetTitle("Update PhysLogger", false)
+                .SetMessage("Updates are available (" + summary.LastUpdated + ")\n" + summary.WhatsNew, false)
+                .ShowNotification(600);
         }
         /// <summary>
         /// Quantities added by the hardware at run time, for example from a newly attached device,

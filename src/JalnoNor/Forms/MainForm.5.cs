@@ -49,7 +49,7 @@ namespace JalnoNor.Forms
 							msg.CloseDialog();
 						})).Start();
 			};
-			wizard.ShowDialog();
+			wizard.ShowDialog(false);
 			wizard.GoToStep(new MainMenuWizardStep(SharedResources, HW));
 		}
 
@@ -510,40 +510,13 @@ namespace JalnoNor.Forms
 								// Releasing the key first lets a later failure open a new dialog.
 								alreadyShownNotification.Remove(msg);
 								mainQuestion.CloseDialog();
-								for (int i = 0; i < dev.GetSourceCount(); i++)
-								{
-									LoggerTerminalQuantity p = dev[i];
-									List<Widget> usages = p.Usages;
-									// Looping over the list returned by ConvertAll keeps the loop
-									// valid even if removing a widget changes p.Usages.
-									foreach (Widget w in usages.ConvertAll<Widget>(t => (Widget)t))
-									{
-										if (w.WidgetHolder == null) continue;
-										w.WidgetHolder.removeWidget(w);
-									}
-									p.Delete();
-									quantitiesHolder.RemoveQuantity(p);
-								}
-								// The device is dropped from the list only after all its
-								// quantities and their widgets are gone.
-								HW.Devices.Remove(dev);
-								for (int i = 0; i < HW.Devices.Count; i++)
-								{
-									PhysInstrumentDevice d = HW.Devices[i];
-									for (int j = 0; j < d.GetSourceCount(); j++)
-									{
-										LoggerTerminalQuantity q = d[j];
-										// Quantities locate their data by device and source index,
-										// so every quantity is renumbered after a device is
-										// removed. For example, with devices A, B and C, removing
-										// B moves C's quantities from device index 2 to 1.
-										q.BaseCell = new ushort[] { (ushort)0, (ushort)0, (ushort)i, (ushort)j };
-									}
-								}
+								// The device's quantities leave the logger, the holder and every widget,
+								// and the remaining devices move up on the bus.
+								HW.RemoveDevice(dev);
 								// Firing resumes only if it was running before the dialog stopped
 								// it.
 								if (wasRunning)
-									HW.startFire();
+									HW.beginFire();
 							})
 							.AddButton("Retry", DXMessageBox.ButtonStyle.Extra,
 							delegate
@@ -553,8 +526,8 @@ namespace JalnoNor.Forms
 								// report again.
 								try
 								{
-									dev.ReadSharedRaw(8);
-									dev.begin();
+									if (!HW.RescanDeviceHealth(dev))
+										throw new Exception(dev.ParseName() + " is still not responding.");
 								}
 								catch (Exception e2)
 								{
@@ -564,7 +537,7 @@ namespace JalnoNor.Forms
 								alreadyShownNotification.Remove(msg);
 								mainQuestion.CloseDialog();
 								if (wasRunning)
-									HW.startFire();
+									HW.beginFire();
 							}, false)
 							.ShowDialog();
 				}

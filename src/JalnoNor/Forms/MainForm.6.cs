@@ -6,23 +6,18 @@ using System.Linq;
 using System.Threading;
 using SkiaSharp;
 using JalnoNor.PhysLoggerMath;
-using JalnoNor.PhysLoggerMath.Walks;
 using JalnoNor.Widgets;
 using JalnoNor.Widgets.Plotting;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Brushes;
 using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.SharedResources;
+using static JalnoNor.SharedResources;
 using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
 using System.Diagnostics;
-using JalnoNor.FileOperations;
 using System.Security.Cryptography;
 using System.Security.Policy;
 using System.Windows.Forms;
-using FolderDialog;
-using JalnoNor.SharedResources.LANL;
 using System.Net.Sockets;
 
 namespace JalnoNor.Forms;
@@ -477,6 +472,8 @@ public partial class MainForm : DXForm
                     }, true)
                     .ShowDialog(true);
         }
+        else
+            UpdateDevicesAfterBusRescan();
     }
 
     private byte[] ReadEEPROMData(ushort start, ushort len8)

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
@@ -32,16 +33,16 @@ public partial class MainForm : DXForm
                                                250 );
             DXScrollingContainer arithTab =
                 (DXScrollingContainer)QMenu.AddTab(new DXString( SharedResources, "arithmetic", 26, true),
-                null,Color.FromArgb( 166, 195, 137 ));string arthListName = SharedResources.GetDXText("arithmetic").ActiveString;
+                null,Color.FromArgb( 166, 195, 137 ), true);string arthListName = SharedResources.GetDXText("arithmetic").ActiveString;
             DXScrollingContainer genTab =
                 (DXScrollingContainer)QMenu.AddTab(new DXString( SharedResources, "signal generators", 26, true),
-                                       null,Color.FromArgb( 163, 200, 200 ));
+                                       null,Color.FromArgb( 163, 200, 200 ), true);
             DXScrollingContainer advTab =
                 (DXScrollingContainer)QMenu.AddTab(new DXString( SharedResources, "advanced", 26, true),
-                null,Color.FromArgb( 213, 180, 180 ));
+                null,Color.FromArgb( 213, 180, 180 ), true);
             DXScrollingContainer widgetsTab =
                 (DXScrollingContainer)QMenu.AddTab(new DXString( SharedResources, "widgets", 26, true),
-                                       null,Color.FromArgb( 160, 140, 200 ));
+                                       null,Color.FromArgb( 160, 140, 200 ), true);
             //--------------------------- Arithmetic ---------------------------
             arithTab.AddItem( QuantityVisualGenerator.CreateMenuPreview(SharedResources, ClassIDs.Defined.BAND) )
                 .OnClick += (_, _) =>
@@ -461,6 +462,6 @@ public partial class MainForm : DXForm
         }
         
         // This runs on every call, whether the menu was just built or is being reused.
-        QMenu.ShowDialog();
+        QMenu.ShowDialog(true, false);
     }
 }

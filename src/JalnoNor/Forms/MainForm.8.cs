@@ -11,46 +11,61 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using UpdateServer.CommonFunctions;
+using static UpdateServer.CommonFunctions;
 
 namespace JalnoNor.Forms
 {
     public partial class MainForm : DXForm
     {
+        // The pane that grows over the pages preview on hover, and the preview's label. Made by
+        // HoverShowPages, which the constructor calls (a field initialiser cannot reach
+        // SharedResources).
+        RectangularPatch PagesPane, PagesLabel;
+
         void HoverShowPages()
         {
+            PagesPane = new RectangularPatch("Pages pane", SharedResources, new VisualState(0, 0, 160, 40));
+            PagesLabel = new RectangularPatch("Pages label", SharedResources, new VisualState(0, 0, 160, 40) { Text = new DXString(SharedResources, "Pages", 18) });
+
             RectangularPatch pagesPreview = new RectangularPatch("Pages preview",
-                SharedResources, VisualPresets.TripleVisualState)
-            { Width = 160 };
+                SharedResources, VisualPresets.TripleVisualState);
+            pagesPreview.VisualStates.SetWidth(160);
 
             RectangularPatch cleanSession;
 
-            pagesPreview.VisualStates.SetupMouseHover(
-              new VisualState(pagesPreview.CurrentVisualState.Position, 200) { Width = 260 }, this
+            VisualState pvHover = pagesPreview.VisualStates.NormalVisualState.Clone();
+            pvHover.Width = 260;
+            pvHover.Height = 200;
+            pagesPreview.VisualStates.SetupMouseHover(pvHover
             ).SetupMouseClick(VisualPresets.SetActive, SharedResources, "select button click");
 
             VisualState vs = PagesPane.VisualStates.NormalVisualState.Clone();
             vs.Height = 180;
             vs.Width = 260;
-            PagesPane.VisualStates.SetupMouseHover(vs, this);
+            PagesPane.VisualStates.SetupMouseHover(vs);
 
-            PagesPane.VisualStates.SetParent(pagesPreview.VisualStates);
+            pagesPreview.AddDXControl(PagesPane);
 
             PagesPane.ZOrder = 5;
 
+            PagesPane.VisualStates.SetupMouseClick(PagesPane.VisualStates.NormalVisualState);
             pagesPreview
-              .SetupInnerMouseClick(PagesPane.VisualStates.NormalVisualState, SharedResources, null)
               .AddDXControl(PagesLabel)
-              .VisualStates.SetBorderColor(Color.Black, true);
+              .VisualStates.SetBorderColor(Color.Black);
 
             AddDXControl(pagesPreview);
+
+            HandleClickOnQShortcutPage();
 
             cleanSession = new RectangularPatch("Clean session",
                SharedResources, VisualPresets.TripleVisualState);
 
-            cleanSession.VisualStates.SetImage(SharedResources.GetDXImage("Shred Session Dark"), true);
+            cleanSession.VisualStates.SetImage(SharedResources.GetDXImage("Shred Session Dark"));
             cleanSession.VisualStates.SetBorderColor(cleanSession.CurrentVisualState.BackgroundColor);
-            cleanSession.VisualStates.SetupMouseClick(1, 1000, false, Color.Empty, Color.FromArgb(50, 50, 50));
+            VisualState csDown = cleanSession.VisualStates.NormalVisualState.Clone();
+            csDown.FaceColor = Color.FromArgb(50, 50, 50);
+            cleanSession.VisualStates.SetupMouseClick(csDown);
+            cleanSession.OnClick += rebootAction;
 
             cleanSession.VisualStates.SetToolTipText("❗ This removes all the data from the current workspace.");
 
@@ -119,6 +134,7 @@ namespace JalnoNor.Forms
                     BottomPaneContainer.AddDXControl(quantitiesHolder);
                     BottomPaneContainer.AddDXControl(scanTheBus);
                     BottomPaneContainer.AddDXControl(cleanSession);
+                    BottomPaneContainer.AddDXControl(qsOpen, qsSave, qsMakeTemplate);
                 }
                 else
                 {
@@ -136,16 +152,41 @@ namespace JalnoNor.Forms
                     {
                     };
 
-                    // Only these two controls are detached on collapse; quantitiesHolder stays
+                    // Only these controls are detached on collapse; quantitiesHolder stays
                     // attached to the container.
                     BottomPaneContainer.RemoveDXControl(scanTheBus);
                     BottomPaneContainer.RemoveDXControl(cleanSession);
+                    BottomPaneContainer.RemoveDXControls(qsOpen, qsSave, qsMakeTemplate);
                 }
             };
         }
 
+        // The Q page's shortcuts to open a workspace file, save the workspace and make a
+        // template. HandleClickOnQShortcutPage makes them; the q page icon shows them beside the
+        // scan the bus button.
+        RectangularPatch qsOpen, qsSave, qsMakeTemplate;
+
         void HandleClickOnQShortcutPage()
         {
+            // 44 px buttons chained leftward from the scan the bus button, 54 px apart, like the
+            // bottom pane buttons.
+            RectangularPatch qsButton(string title, string imageName, string tip, float left)
+            {
+                RectangularPatch b = new RectangularPatch(title, SharedResources, new VisualState(left, scanTheBus.Top, 44, 44)
+                {
+                    Image = SharedResources.GetDXImage(imageName),
+                    Radius = 7
+                });
+                b.Cursor = Cursors.Hand;
+                b.ZOrder = 49;
+                b.VisualStates.SetupMouseHover(VisualPresets.Levitate).SetupMouseClick(VisualPresets.Levitate);
+                b.CreateTootlTip(1000, 3000).SetTitle(title).SetMessage(tip);
+                return b;
+            }
+            qsOpen = qsButton("Open a workspace", "workspace open icon", "Opens a PhysLogger workspace file (*.plf).", scanTheBus.Left - 54);
+            qsSave = qsButton("Save the workspace", "workspace save icon", "Saves the current workspace as a PhysLogger workspace file (*.plf).", qsOpen.Left - 54);
+            qsMakeTemplate = qsButton("Make a template", "workspace to template icon", "Makes a template of the current workspace to share.", qsSave.Left - 54);
+
             // Both dialogs are created on first use and then reused for every later click.
             OpenFileDialog ofd = null;
             SaveFileDialog sfd = null;
@@ -418,8 +459,8 @@ namespace JalnoNor.Forms
             };
 
             // Both spinners allow 0 to 14 digits and start at 0.
-            DXNumericUpdown significantFigures = new DXNumericUpdown(SharedResources, 0, 14, 0) { hasReservedCharSpace = false },
-                significantFiguresForFiles = new DXNumericUpdown(SharedResources, 0, 14, 0) { hasReservedCharSpace = false };
+            DXNumericUpdown significantFigures = new DXNumericUpdown("significant figures", SharedResources, new VisualState() { Width = 100, Height = 30, FaceColor = Color.White, Text = new DXString(SharedResources, "0", 22) }) { Minimum = 0, Maximum = 14, Value = 0, Format = "F0" },
+                significantFiguresForFiles = new DXNumericUpdown("significant figures for files", SharedResources, new VisualState() { Width = 100, Height = 30, FaceColor = Color.White, Text = new DXString(SharedResources, "0", 22) }) { Minimum = 0, Maximum = 14, Value = 0, Format = "F0" };
 
             significantFigures.OnValueChanged += (s, e) =>
             {
@@ -443,11 +484,11 @@ namespace JalnoNor.Forms
                 rfn();
             };
 
-            RectangularPatch dataLoc = new RectangularPatch("Saved data", SharedResources,
+            RectangularPatch dataLoc = (RectangularPatch)new RectangularPatch("Saved data", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetSavedDataLocation(), true)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources);
+                SharedResources.GetSavedDataLocation())
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core;
 
             dataLoc.OnMouseClick += (s, e) =>
             {
@@ -458,11 +499,11 @@ namespace JalnoNor.Forms
                 dataLoc.VisualStates.SetText(SharedResources.GetSavedDataLocation());
             };
 
-            RectangularPatch screenShotLoc = new RectangularPatch("ScreenShot", SharedResources,
+            RectangularPatch screenShotLoc = (RectangularPatch)new RectangularPatch("ScreenShot", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetScreenShotsLocation(), true)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources);
+                SharedResources.GetScreenShotsLocation())
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core;
 
             screenShotLoc.OnMouseClick += (s, e) =>
             {
@@ -474,37 +515,37 @@ namespace JalnoNor.Forms
             SettingsPageOuter spsett = new SettingsPageOuter("settings tab",
               SharedResources, aboutPageProtoVS);
 
-            RectangularPatch startRegularSess = new RectangularPatch("start normal session", SharedResources,
+            RectangularPatch startRegularSess = (RectangularPatch)new RectangularPatch("start normal session", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetDXText("normal session"), false)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources),
-            startLastSess = new RectangularPatch("start last session", SharedResources,
+                SharedResources.GetDXText("normal session"))
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core,
+            startLastSess = (RectangularPatch)new RectangularPatch("start last session", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetDXText("restore previous session"), false)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources),
-            startShowTut = new RectangularPatch("show tutorial", SharedResources,
+                SharedResources.GetDXText("restore previous session"))
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core,
+            startShowTut = (RectangularPatch)new RectangularPatch("show tutorial", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetDXText("startup tutorial"), false)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources),
-            startHideTut = new RectangularPatch("don't show tutorial", SharedResources,
+                SharedResources.GetDXText("startup tutorial"))
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core,
+            startHideTut = (RectangularPatch)new RectangularPatch("don't show tutorial", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetDXText("no startup tutorial"), false)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources);
+                SharedResources.GetDXText("no startup tutorial"))
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core;
 
-            RectangularPatch soundsOn = new RectangularPatch("sounds on", SharedResources,
+            RectangularPatch soundsOn = (RectangularPatch)new RectangularPatch("sounds on", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetDXText("sounds on"), false)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources),
-            soundsOff = new RectangularPatch("sounds off", SharedResources,
+                SharedResources.GetDXText("sounds on"))
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core,
+            soundsOff = (RectangularPatch)new RectangularPatch("sounds off", SharedResources,
               VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetDXText("sounds off"), false)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources);
+                SharedResources.GetDXText("sounds off"))
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core;
 
             soundsOn.OnMouseClick += (s, e) =>
             {
@@ -659,11 +700,11 @@ namespace JalnoNor.Forms
           screenShotLoc
             });
 
-            RectangularPatch restoreDefaults = new RectangularPatch("restore defaults",
+            RectangularPatch restoreDefaults = (RectangularPatch)new RectangularPatch("restore defaults",
               SharedResources, VisualPresets.TripleVisualState).VisualStates.SetText(
-                SharedResources.GetDXText("restore defaults"), false)
-              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources).Core
-              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources);
+                SharedResources.GetDXText("restore defaults"))
+              .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
+              .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core;
 
             restoreDefaults.OnMouseClick += (s, e) =>
             {

@@ -1,7 +1,7 @@
 using JalnoNor.Controls.Quantity;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.SharedResources;
+using static JalnoNor.SharedResources;
 using JalnoNor.Widgets;
 using JalnoNor.Wizard;
 using SkiaSharp;

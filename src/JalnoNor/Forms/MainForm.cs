@@ -7,12 +7,10 @@ using System.Windows.Forms;
 using JalnoNor.Graphics;
 using System.Threading;
 using JalnoNor.Controls;
-using JalnoNor.Assistants;
 using System.IO;
-using UpdateServer.CommonFunctions;
+using static UpdateServer.CommonFunctions;
 using System.Net.Mime;
 using System.Net.Mail;
-using JalnoNor.Properties;
 using JalnoNor.Forms;
 
 namespace JalnoNor.Forms
@@ -105,6 +103,9 @@ namespace JalnoNor.Forms
             DXControl options = new DXControl("options container", SharedResources, 0, 0, 600, 220);
             options.AddDXControl(wizardOption, extensionsMenuOption);
             options.DistributeHorizontally(wizardOption, extensionsMenuOption);
+            // The options sit on the form, hidden until the extensions button shows them.
+            options.Visible = false;
+            AddDXControl(options);
             #endregion
 
             #region bottom pane
@@ -122,8 +123,9 @@ namespace JalnoNor.Forms
             AddNewExtensionsButton.TutorialID = "MainLayout";
             // Pages is still null here and is only assigned near the end of the constructor. This
             // lambda, like every click handler below, reads Pages when it runs, not when it is
-            // attached, so none of them may fire before construction finishes.
-            AddNewExtensionsButton.TutorialActions.Add("go to canvas root", () => Pages.FocusedCanvas = Pages.CanvasRoot);
+            // attached, so none of them may fire before construction finishes. The canvas root is
+            // the first page; with no page yet the workspace shows its no-pages prompt.
+            AddNewExtensionsButton.TutorialActions.Add("go to canvas root", () => { if (Pages.Count > 0) Pages.GotoPage(Pages.Pages[0]); });
             AddNewExtensionsButton.CreateTootlTip(1000, 3000).SetTitle("Extensions Menu").SetMessage("Extends the workspace using guided tours and by adding quantities and widgets."); ;
             AddNewExtensionsButton.VisualStates.SetupMouseHover(VisualPresets.Levitate);
             AddNewExtensionsButton.VisualStates.SetupMouseClick(VisualPresets.Levitate);
@@ -133,46 +135,21 @@ namespace JalnoNor.Forms
             AddNewExtensionsButton.OnClick += delegate
             {
                 options.Show(true);
-                this.OnSizeChanged(new SizeChangedEventArgs((int)Size.Width, (int)Size.Height));
+                this.NotifySizeChanged(this, new SizeChangedEventArgs((int)Size.Width, (int)Size.Height));
                 options.BringToFront();
             };
+            // The wizard option opens the wizard's main menu, like the extensions menu option below
+            // it hides the options.
             wizardOption.OnClick += delegate
             {
-                projectSummary = new ProjectSummary(SharedResources);
-                projectSummary.Show();
+                OpenMainMenu(null, null);
+                options.Hide(true);
             };
             string arthListName = "";
-            // Before closing the options this may offer to save the project. allowed stays true
-            // only if every requested quantity on the selected page has an entry with the same
-            // alias whose counter matches the collector's current QuantityCNTR. The first one
-            // without a match stops the loop. With no requested quantities, allowed stays true.
+            // Opens the quantities and widgets menu, then hides the options.
             extensionsMenuOption.OnClick += delegate
             {
-                bool allowed = true;
-                foreach(var canvasBlockQs in from canvasBlock in Pages.SelectedOp.Canvas.QuantitiesHolder.QuantitiesList where canvasBlock.IsRequested select canvasBlock)
-                {
-                    if (Pages.SelectedOp.Canvas.QuantitiesHolder.QuantitiesList.FindBy(x => x.QuantityAlias == canvasBlockQs.QuantityAlias && x.ThisQuantityCNTR == quantitiesHolder._CollectQuantityValues.QuantityCNTR).Length > 0)
-                    {
-                    }
-                    else
-                    {
-                        allowed = false;
-                        break;
-                    }
-
-                }
-                // The save prompt appears only when allowed is true and either no search tag is
-                // selected, or the catalog parsed from QsListTitle has a different count than the
-                // spooler holds for the selected tag.
-                if ((quantitiesHolder.SelectedSearchTag == null && allowed == true) || (ExtensionsManager.MyEntireCatalog.FromJson(QsListTitle.Text).Length != quantitiesHolder.QuantitiesListSpooler.Cntr(quantitiesHolder.SelectedSearchTag) && allowed == true))
-                {
-                    if (MessageBox.Show(@"Your workspace has been updated.
-Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) == DialogResult.Yes)
-                    {
-                        SaveProjectFileFromThis();
-                    }
-                }
-                // The options are hidden whether or not the user chose to save.
+                ShowChoosePlotsMenu(null, null);
                 options.Hide(true);
             };
             // The bottom-pane buttons form a chain leftward from the extensions button. Each takes
@@ -194,9 +171,11 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             RectangularPatch pagesPreview = thisCanvas;
             pagesPreview.VisualStates.SetupMouseHover(VisualPresets.Levitate);
             pagesPreview.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+            // The pages' navigation pane is toggled by the bottom pane's click handler, which
+            // HoverShowPages sets up below.
             pagesPreview.OnClick += delegate
             {
-                Pages.ShowPagesPreview();
+                BottomPaneContainer.NotifyClick();
             };
             // save data button
             RectangularPatch thisSaveDataButton = new RectangularPatch("save data button", SharedResources, new VisualState()
@@ -213,15 +192,8 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             thisSaveDataButton.VisualStates.SetupMouseHover(VisualPresets.Levitate);
             thisSaveDataButton.VisualStates.SetupMouseClick(VisualPresets.Levitate);
             thisSaveDataButton.CreateTootlTip(1000, 3000).SetTitle("Save data").SetMessage("Save the recorded data in the LivePlots and the Manual Data Entry Tables present on the current page of the workspace.");
-            // The confirmation appears only when SaveCurrentData returns true. Any other result
-            // shows nothing.
-            thisSaveDataButton.OnClick += delegate
-            {
-                if (Pages.SelectedOp.Canvas.SaveCurrentData() == true)
-                {
-                    MessageBox.Show("Your data has been stored.");
-                }
-            };
+            // Saving pauses the plots (unless a recording runs) and opens the save data dialog.
+            thisSaveDataButton.OnClick += SaveDataClicked;
             //record button
             recordB = new RectangularPatch("record", SharedResources, new VisualState()
             {
@@ -239,20 +211,8 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             recordB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("record_active");
             recordB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("record_active");
             recordB.CreateTootlTip(1000, 3000).SetTitle("Record data").SetMessage($"Clears all the live plots and records the data for the specified amount of time.");
-            // Each click toggles recording through SignalRecording. dataID advances only when a
-            // recording is stopped, so each finished recording gets the next number.
-            recordB.OnClick += delegate
-            {
-                if (isRecording == true)
-                {
-                    SignalRecording(false);
-                    dataID++;
-                }
-                else
-                {
-                    SignalRecording(true);
-                }
-            };
+            // Each click toggles recording: starting asks for the duration, stopping saves.
+            recordB.OnClick += RecordClicked;
             playPauseB = new RectangularPatch("play pause button", SharedResources, new VisualState()
             {
                 Width = 44,
@@ -270,31 +230,8 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             playPauseB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("pause_active");
             playPauseB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("pause_active");
             playPauseB.CreateTootlTip(1000, 3000).SetTitle("Play/Pause").SetMessage("Pauses/resumes time quantity on the desktop app. Time will keep running on the PhysLogger hardware while paused.");
-            // isPaused flips on every click. The hover and pressed images and the tooltip are
-            // rebuilt to show the action the next click will take: "play" while paused, "pause"
-            // while running.
-            playPauseB.OnClick += delegate
-            {
-                isPaused = !isPaused;
-                if (isPaused == true)
-                {
-                    playPauseB.VisualStates.SetupMouseHover(VisualPresets.Levitate);
-                    playPauseB.VisualStates.SetupMouseClick(VisualPresets.Levitate);
-                    playPauseB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("play");
-                    playPauseB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("play");
-                    playPauseB.UpdateValue("image", "play");
-                    playPauseB.CreateTootlTip(1000, 3000).SetTitle("Play/Pause").SetMessage($"Resume connected physinstruments.");
-                }
-                else
-                {
-                    playPauseB.VisualStates.SetupMouseHover(VisualPresets.Levitate);
-                    playPauseB.VisualStates.SetupMouseClick(VisualPresets.Levitate);
-                    playPauseB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("pause_active");
-                    playPauseB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("pause_active");
-                    playPauseB.UpdateValue("image", "pause");
-                    playPauseB.CreateTootlTip(1000, 3000).SetTitle("Play/Pause").SetMessage($"Pauses connected physinstruments.");
-                }
-            };
+            // isPaused flips on every click; the plots and the hardware pause or resume with it.
+            playPauseB.OnClick += clearAction;
             clearDataB = new RectangularPatch("clear", SharedResources, new VisualState()
             {
                 Width = 44,
@@ -311,15 +248,8 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             clearDataB.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("clear plot_active");
             clearDataB.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("clear plot_active");
             clearDataB.CreateTootlTip(1000, 3000).SetTitle("Clear Data").SetMessage("Clear all the recorded data in all the LivePlots in the workspace.");
-            // Clearing forces the paused state and shows the play image, but leaves the hover
-            // images as they were. Because isPaused is now true, the next play/pause click
-            // resumes.
-            clearDataB.OnClick += delegate
-            {
-                isPaused = true;
-                playPauseB.UpdateValue("image", "play");
-                Pages.SelectedOp.Canvas.ClearAutosaveStates();
-            };
+            // Clears the live plots (asking which pages when there are several) and resets time.
+            clearDataB.OnClick += recordAction;
             RectangularPatch cleanSession = new RectangularPatch("clean session", SharedResources, new VisualState()
             {
                 Width = 44,
@@ -336,33 +266,8 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             cleanSession.VisualStates.MouseHoverState.Image = SharedResources.GetDXImage("clearSession_active");
             cleanSession.VisualStates.MouseDownState.Image = SharedResources.GetDXImage("clearSession_active");
             cleanSession.CreateTootlTip(1000, 3000).SetTitle("Clean the session").SetMessage("Clears the workspace and any configuration done on PhysLogger");
-            // The steps run only after a Yes. Order matters: quantities and folders are emptied
-            // first, then the Main folder gets a fresh option, and the first folder is selected
-            // before anything is shown. After the rebuild every quantity is set as level, the
-            // quantities-list tab is recalculated and selected, and the search tag is cleared.
-            cleanSession.OnClick += delegate
-            {
-                if (MessageBox.Show("ALL the level and custom quantites (but not hardware or software quantities) will be deleted from this PhysLogger. Conntinue?", "Clean Session Manager", MessageBoxButtons.YesNo) == DialogResult.Yes)
-                {
-                    quantitiesHolder.ClearAllQuantities();
-                    Pages.CanvasRoot.DeleteAllFolders();
-                    Pages.CanvasRoot.DeleteAllQuantities();
-                    Pages.GotoFolder("Main");
-                    Pages.CreateNewOption();
-                    // First() throws if Folders is empty. It relies on CreateNewOption having just
-                    // added an entry.
-                    Pages.SelectedOp = Pages.Folders.First();
-                    Pages.Show();
-                    Pages.SelectedOp.Show();
-                    Pages.ShowPagesPreview();
-                    CreateBlankFileName();
-                    Pages.SelectedOp.Show();
-                    Pages.CanvasRoot.SetAllQuantitiesAsLevel();
-                    this.QMenu.ReCalculateWithTab(this.QMenu.Tabs.Find(x => x.InitialContentText == "QUANTITIES LIST"));
-                    this.QMenu.SelectedTab = this.QMenu.Tabs.Find(x => x.InitialContentText == "QUANTITIES LIST");
-                    this.quantitiesHolder.SelectedSearchTag = null;
-                }
-            };
+            // After a confirmation the session is cleared and the logger restarted like new.
+            cleanSession.OnClick += rebootAction;
             RectangularPatch scanBus = new RectangularPatch("scan the bus", SharedResources, new VisualState()
             {
                 Width = 44,
@@ -378,14 +283,9 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             this.scanTheBus.VisualStates.SetupMouseHover(VisualPresets.Levitate);
             this.scanTheBus.VisualStates.SetupMouseClick(VisualPresets.Levitate);
             scanTheBus.CreateTootlTip(1000, 3000).SetTitle("Scan the Bus").SetMessage("Scans the PhysInstruments bus for changes. Add devices that have been physically connected and remove those which have been unplugged.");
-            // Asks the tag searcher to rescan and hides the unverified-quantity marker in the list
-            // heading, then brings the form forward.
-            scanTheBus.OnClick += delegate
-            {
-                quantitiesHolder.tagSearcher.RequestToScanTheBus();
-                quantitiesHolder.QuantitiesListHeading.ShowQuantityUnverified = false;
-                this.BringToFront();
-            };
+            // Rescans the bus behind a busy box and updates the quantities of added or removed
+            // devices.
+            scanTheBus.OnClick += fastListAction;
             // This local shadows the qPageIcon field. The next assignment is what stores it in the
             // field.
             RectangularPatch qPageIcon = new RectangularPatch("q page", SharedResources, new VisualState()
@@ -415,24 +315,24 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
                 Height = SharedResources.WindowSize.Height - 6, 
                 Top = 65,
             });
-            // Going to the widgets hides the bottom pane, shows the pages with the "Junior"
-            // layout, then raises the pane in z-order so it stays above the pages once visible
-            // again.
+            // Going to the widgets hides the bottom pane, shows the current page, then raises the
+            // pane in z-order so it stays above the pages once visible again.
             quantitiesHolder.RequestToGoToWidgets += (obj, arg) =>
             {
                 BottomPaneContainer.Visible = false;
-                Pages.Show();
-                Pages.SetLayout("Junior", true);
+                Pages.CurrentPage?.Show(true);
                 BottomPaneContainer.BringToFront();
             };
-            // The reverse path shows the bottom pane again and hides the pages.
+            // The reverse path shows the bottom pane again and hides the current page.
             quantitiesHolder.RequestToGoToQsList += (obj, arg) =>
             {
                 BottomPaneContainer.Visible = true;
-                Pages.Hide();
+                Pages.CurrentPage?.Hide(true);
             };
             qPageIcon.CreateTootlTip(1000, 3000).SetTitle("Quantities menu").SetMessage("View and edit all the hardware, software and PhysInstrument quantities.");
-            qPageIcon.OnClick += delegate { this.StartAHandleForMyControl(quantitiesHolder); this.quantitiesHolder.BringToFront(); };
+            // Sets up the q page icon (it expands the bottom pane over the window with the quantities
+            // holder, the scan and clean session buttons) and the pages preview.
+            HoverShowPages();
             // Only these seven controls become children of the bottom pane.
             BottomPaneContainer.AddDXControl(
                 AddNewExtensionsButton,
@@ -447,11 +347,11 @@ Do you want to save the project?", "Project Update", MessageBoxButtons.YesNo) ==
             // The pages fill the window with a 10 px margin and stop 90 px short of the bottom,
             // which leaves room for the bottom pane. For 1920×1080 that is 1900×990.
             Pages = new WidgetPagesCollection(SharedResources, this, 10, 10, SharedResources.WindowSize.Width - 20, SharedResources.WindowSize.Height - 90);
-            Pages.OnStateChanged += PagesOnStateChanged;
-            Pages.OnRequestToPauseAutoSaveState += PagesOnRequestToPauseAutoSaveState;
-            Pages.OnRequestToResumeAutoSaveState += PagesOnRequestToResumeAutoSaveState;
+            Pages.OnStateChanged += _directiveArea_FullyLoaded;
+            Pages.OnRequestToPauseAutoSaveState += _directiveArea_DisableSaving;
+            Pages.OnRequestToResumeAutoSaveState += _directiveArea_EnableSaving;
             OnGetDebugData += MainForm_OnGetDebugData;
-            FormClosing += AppOnFormClosing;
+            FormClosing += _directiveArea_OnShutdown;
             KeyDown += MainForm_KeyDown;
             KeyUp += MainForm_KeyUp;
         }

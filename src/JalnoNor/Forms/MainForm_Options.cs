@@ -11,15 +11,16 @@ using System.IO;
 using JalnoNor.Hardware;
 using System.Diagnostics;
 using System.ComponentModel.Design;
-using FolderDialog = Bll.FolderDialog;
 using UpdateServer;
 
 namespace JalnoNor.Forms
 {
     public partial class MainForm : DXForm
     {
-
-        UpdateServer.CommonFunctions.ProjectSummary? projectSummary;
+        // The "check for updates" panel of the settings dialog, and whether a click on it is
+        // ignored; Reporter writes an update-check result into it.
+        RectangularPatch checkForUpdate;
+        bool noUpdates = true;
 
         public override void ShowSettings()
         {
@@ -111,7 +112,7 @@ namespace JalnoNor.Forms
 
             soundEnabled.OnClick += (object s, MouseEventArgs e) =>
             {
-                AudioDevices.Play(Waves.InputSelected);
+                SharedResources.PlayAudioAsync(s, "input selected");
                 SharedResources.SetAppSetting("sounds", true);
                 ShowSettings();
             };
@@ -155,7 +156,7 @@ namespace JalnoNor.Forms
 
             tutorialenabled.OnClick += (object s, MouseEventArgs e) =>
             {
-                AudioDevices.Play(Waves.InputSelected);
+                SharedResources.PlayAudioAsync(s, "input selected");
                 SharedResources.SetAppSetting("startup tutorial", true);
                 ShowSettings();
             };
@@ -176,7 +177,7 @@ namespace JalnoNor.Forms
             // The "No" option is passed before "Yes", so it is laid out first in the row.
             numSettings(generalTab, 220f, "startup tutorial", tutorialdisabled, tutorialenabled);
 
-            formatNone = new RectangularPatch("regular num", SharedResources, new VisualState()
+            RectangularPatch formatNone = new RectangularPatch("regular num", SharedResources, new VisualState()
             {
                 Width = 500,
                 Height = 30,
@@ -188,7 +189,7 @@ namespace JalnoNor.Forms
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 10,
             };
-            formatSuffix = new RectangularPatch("with suffix", SharedResources, new VisualState()
+            RectangularPatch formatSuffix = new RectangularPatch("with suffix", SharedResources, new VisualState()
             {
                 Width = 500,
                 Height = 30,
@@ -200,7 +201,7 @@ namespace JalnoNor.Forms
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 10,
             };
-            formatExponent = new RectangularPatch("with exp", SharedResources, new VisualState()
+            RectangularPatch formatExponent = new RectangularPatch("with exp", SharedResources, new VisualState()
             {
                 Width = 500,
                 Height = 30,
@@ -212,7 +213,7 @@ namespace JalnoNor.Forms
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 10,
             };
-            formatNoneForFiles = new RectangularPatch("regular num", SharedResources, new VisualState()
+            RectangularPatch formatNoneForFiles = new RectangularPatch("regular num", SharedResources, new VisualState()
             {
                 Width = 500,
                 Height = 30,
@@ -224,7 +225,7 @@ namespace JalnoNor.Forms
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 10,
             };
-            formatSuffixForFiles = new RectangularPatch("with suffix", SharedResources, new VisualState()
+            RectangularPatch formatSuffixForFiles = new RectangularPatch("with suffix", SharedResources, new VisualState()
             {
                 Width = 500,
                 Height = 30,
@@ -236,7 +237,7 @@ namespace JalnoNor.Forms
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 10,
             };
-            formatExponentForFiles = new RectangularPatch("with exp", SharedResources, new VisualState()
+            RectangularPatch formatExponentForFiles = new RectangularPatch("with exp", SharedResources, new VisualState()
             {
                 Width = 500,
                 Height = 30,
@@ -258,18 +259,18 @@ namespace JalnoNor.Forms
 
             formatSuffix.OnClick += (object s, MouseEventArgs e) =>
             {
-                AudioDevices.Play(Waves.InputSelected);
-                SharedResources.SetAppSetting("number format", "suffix");
+                SharedResources.PlayAudioAsync(s, "input selected");
+                SharedResources.SetAppSetting("number format", "Suffix");
                 ShowSettings();
             };
             formatNone.OnClick += (object s, MouseEventArgs e) =>
             {
-                SharedResources.SetAppSetting("number format", "none");
+                SharedResources.SetAppSetting("number format", "None");
                 ShowSettings();
             };
             formatExponent.OnClick += (object s, MouseEventArgs e) =>
             {
-                SharedResources.SetAppSetting("number format", "exponents");
+                SharedResources.SetAppSetting("number format", "Exponents");
                 ShowSettings();
             };
             formatSuffixForFiles.OnClick += (object s, MouseEventArgs e) =>
@@ -304,7 +305,7 @@ namespace JalnoNor.Forms
             if (SharedResources.GetAppSettingString("number format for files", "none").ToLower() == "none") formatNoneForFiles.VisualStates.SetBorderThickness(1);
             if (SharedResources.GetAppSettingString("number format for files", "none").ToLower() == "exponents") formatExponentForFiles.VisualStates.SetBorderThickness(1);
 
-            significantFigures = new DXNumericUpdown("sig figs", SharedResources, new VisualState()
+            DXNumericUpdown significantFigures = new DXNumericUpdown("sig figs", SharedResources, new VisualState()
             {
                 Width = 110,
                 Height = 30,
@@ -327,7 +328,7 @@ namespace JalnoNor.Forms
             // OnValueChanged.
             significantFigures.Value = SharedResources.GetAppSettingInt("significant figures", 2);
 
-            significantFiguresForFiles = new DXNumericUpdown("sig figs", SharedResources, new VisualState()
+            DXNumericUpdown significantFiguresForFiles = new DXNumericUpdown("sig figs", SharedResources, new VisualState()
             {
                 Width = 110,
                 Height = 30,
@@ -356,29 +357,29 @@ namespace JalnoNor.Forms
                 if (SharedResources.GetAppSettingString("number format", "none").ToLower() == "none") significantFigures.Enabled = false;
                 if (SharedResources.GetAppSettingString("number format", "none").ToLower() == "none") significantFiguresForFiles.Enabled = false;
                 formatNone.OnClick += (object s, MouseEventArgs e) => {
-                    AudioDevices.Play(Waves.InputSelected);
+                    SharedResources.PlayAudioAsync(s, "input selected");
                     significantFigures.Enabled = false;
                 };
                 formatSuffix.OnClick += (object s, MouseEventArgs e) => {
-                    AudioDevices.Play(Waves.InputSelected);
+                    SharedResources.PlayAudioAsync(s, "input selected");
                     significantFigures.Enabled = true;
                 };
                 formatExponent.OnClick += (object s, MouseEventArgs e) => {
-                    AudioDevices.Play(Waves.InputSelected);
+                    SharedResources.PlayAudioAsync(s, "input selected");
                     significantFigures.Enabled = true;
                 };
 
                 if (SharedResources.GetAppSettingString("number format for files", "none").ToLower() == "none") significantFiguresForFiles.Enabled = false;
                 formatNoneForFiles.OnClick += (object s, MouseEventArgs e) => {
-                    AudioDevices.Play(Waves.InputSelected);
+                    SharedResources.PlayAudioAsync(s, "input selected");
                     significantFiguresForFiles.Enabled = false;
                 };
                 formatSuffixForFiles.OnClick += (object s, MouseEventArgs e) => {
-                    AudioDevices.Play(Waves.InputSelected);
+                    SharedResources.PlayAudioAsync(s, "input selected");
                     significantFiguresForFiles.Enabled = true;
                 };
                 formatExponentForFiles.OnClick += (object s, MouseEventArgs e) => {
-                    AudioDevices.Play(Waves.InputSelected);
+                    SharedResources.PlayAudioAsync(s, "input selected");
                     significantFiguresForFiles.Enabled = true;
                 };
             }
@@ -389,7 +390,7 @@ namespace JalnoNor.Forms
             numSettingsStacked(numberTab, 240, "number format", formatNone, formatSuffix, formatExponent);
             numSettingsStacked(numberTab, 240, "number format for files", formatNoneForFiles, formatSuffixForFiles, formatExponentForFiles);
 
-            dataLoc = new RectangularPatch("data loc", SharedResources, new VisualState()
+            RectangularPatch dataLoc = new RectangularPatch("data loc", SharedResources, new VisualState()
             {
                 Width = 650,
                 Height = 30,
@@ -404,23 +405,23 @@ namespace JalnoNor.Forms
             dataLoc.VisualStates.SetupMouseClick(VisualPresets.Levitate);
             dataLoc.OnClick += (object s, MouseEventArgs e) =>
             {
-                FolderDialog fad = new FolderDialog();
+                FolderDialog.Bll.FolderDialog fad = new FolderDialog.Bll.FolderDialog();
                 fad.ShowDialog();
                 // An empty Path is taken to mean the dialog was cancelled, and the stored value is
-                // left alone. Any chosen folder is saved with a trailing backslash, e.g. C:\Data
-                // becomes C:\Data\.
-                if (fad.Path != "") SharedResources.SetAppSetting("data location", fad.Path.EndsWith("\\") ? fad.Path : fad.Path + "\\");
+                // left alone. Any chosen folder is saved with a trailing separator, e.g. /home/u/Data
+                // becomes /home/u/Data/.
+                if (fad.Path != "") SharedResources.SetSavedDataLocation(fad.Path.EndsWith(Path.DirectorySeparatorChar) ? fad.Path : fad.Path + Path.DirectorySeparatorChar);
                 // The label is refreshed from the saved data location whether or not a folder was
                 // chosen.
                 dataLoc.VisualStates.SetText(new DXString(SharedResources, SharedResources.GetSavedDataLocation(), 20, false));
             };
             numSettings(generalTab, 220f, "save data at", dataLoc);
 
-            screenShotLoc = new RectangularPatch("screenshot loc", SharedResources, new VisualState()
+            RectangularPatch screenShotLoc = new RectangularPatch("screenshot loc", SharedResources, new VisualState()
             {
                 Width = 650,
                 Height = 30,
-                Text = new DXString(SharedResources, SharedResources.GetSavedDataLocation(), 20, false),
+                Text = new DXString(SharedResources, SharedResources.GetScreenShotsLocation(), 20, false),
                 Radius = -1,
             })
             {
@@ -431,12 +432,12 @@ namespace JalnoNor.Forms
             screenShotLoc.VisualStates.SetupMouseClick(VisualPresets.Levitate);
             screenShotLoc.OnClick += (object s, MouseEventArgs e) =>
             {
-                FolderDialog fad = new FolderDialog();
+                FolderDialog.Bll.FolderDialog fad = new FolderDialog.Bll.FolderDialog();
                 fad.ShowDialog();
-                // The same trailing-backslash rule as the data location applies to the screenshot
+                // The same trailing-separator rule as the data location applies to the screenshot
                 // folder.
-                if (fad.Path != "") SharedResources.SetAppSetting("image saving directory", fad.Path.EndsWith("\\") ? fad.Path : fad.Path + "\\");
-                screenShotLoc.VisualStates.SetText(new DXString(SharedResources, SharedResources.GetAppSettingString("image saving directory", Directory.GetCurrentDirectory()), 20, false));
+                if (fad.Path != "") SharedResources.SetScreenShotsLocation(fad.Path.EndsWith(Path.DirectorySeparatorChar) ? fad.Path : fad.Path + Path.DirectorySeparatorChar);
+                screenShotLoc.VisualStates.SetText(new DXString(SharedResources, SharedResources.GetScreenShotsLocation(), 20, false));
             };
             numSettings(generalTab, 220f, "save screenshots at", screenShotLoc);
 
@@ -463,7 +464,7 @@ namespace JalnoNor.Forms
             OpenConsoleBtn.VisualStates.SetupMouseClick(VisualPresets.EnlargeWithBorder);
             OpenConsoleBtn.OnClick += (object s, MouseEventArgs e) =>
             {
-                PhysLoggerConsole pc = PhysLoggerConsole.OpenConsole(PhysLoggerConsole.Devices, PhysLoggerConsole.ConnectedDevice, PhysLoggerConsole.ConnectedHW);
+                TogglePhysLoggerConsole();
             };
             advanceTab.AddDXControl(OpenConsoleBtn);
 
@@ -482,8 +483,8 @@ namespace JalnoNor.Forms
             };
             noUpdates = true;
             // Clicks are ignored while noUpdates is true; it starts true, is set true again on
-            // entry so a second click during the launch is dropped, and only the failure paths set
-            // it back to false.
+            // entry so a second click during the launch is dropped, and only the failure paths and
+            // Reporter (failed check or newer version out) set it back to false.
             checkForUpdate.OnClick += async (object? s, MouseEventArgs e) => {
                 if (noUpdates) return;
                 noUpdates = true;
@@ -513,9 +514,9 @@ namespace JalnoNor.Forms
                 }
                 catch (Exception ex)
                 {
-                    DXMessageBox m = DXMessageBox.Build(SharedResources, DXMessageBox.Style.Warning);
-                    m.SetText("Something went wrong!");
-                    m.SetIcon(new DXImage(SharedResources, "warning icon") { Width = 64, Height = 64, });
+                    DXMessageBox m = DXMessageBox.Build(SharedResources, DXMessageBox.Style.Warn);
+                    m.SetMessage("Something went wrong!\n" + ex.Message);
+                    m.SetImage(SharedResources.TryGetDXImage("warning icon"));
                     m.AddButton("OK");
                     m.ShowDialog(600);
                     // After a failure the panel shrinks back to the 250x30 button and clicks are
@@ -665,14 +666,13 @@ namespace JalnoNor.Forms
 
                 if (status)
                 {
-                    AnnounceMessage($"PhysLogger template created.");
+                    DXMessageBox.Build(SharedResources, DXMessageBox.Style.Inform, true).SetMessage($"PhysLogger template created.").ShowNotification(600);
                 }
                 else
                 {
-                    DXMessageBox msgBox = DXMessageBox.Build(SharedResources, DXMessageBox.Style.Warning);
+                    DXMessageBox msgBox = DXMessageBox.Build(SharedResources, DXMessageBox.Style.Warn);
                     msgBox.SetTitle("PhysLogger Template Creation - Failed");
-                    msgBox.SetText($"Couldn't create a template project due to errors:\n");
-                    msgBox.AddText($"\n\n{string.Join("\n", errors)}");
+                    msgBox.SetMessage($"Couldn't create a template project due to errors:\n" + $"\n\n{string.Join("\n", errors)}");
                     msgBox.AddButton("Okay");
                     msgBox.ShowDialog(600);
                 }
@@ -683,6 +683,146 @@ namespace JalnoNor.Forms
             m.AddMessageBoxControl(SaveWorkspaceBtn);
             m.AddMessageBoxControl(CreateLayoutBtn);
             m.ShowDialog(800);
+        }
+
+        /// <summary>
+        /// Adds one settings row to a tab: a label div wide, then the controls left to right, each
+        /// step rounded up to the next multiple of 20 above its width. The row goes 10 below the
+        /// lowest row already on the tab (or at 10 on an empty tab).
+        /// </summary>
+        void numSettings(Graphics.DXControl tab, float div, string labelKey, params Graphics.DXControl[] controls)
+        {
+            Graphics.DXControl holder = new Graphics.DXControl(labelKey + " container", SharedResources, new VisualState(0, 0, tab.Width - 20, 40));
+            RectangularPatch label = new RectangularPatch("label", SharedResources, new VisualState() { Text = new DXString(SharedResources, labelKey, 20, false), Width = div, Height = 30 })
+            {
+                ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnLeft
+            };
+            holder.AddDXControl(label);
+
+            float pos = label.Width + 10;
+            foreach (Graphics.DXControl c in controls)
+            {
+                c.VisualStates.SetLeft(pos, true);
+                pos += ((int)c.Width / 20 + 1) * 20;
+                holder.AddDXControl(c);
+            }
+            label.CenterAllignCentersHorizontally(controls);
+
+            placeSettingsRow(tab, holder);
+        }
+
+        /// <summary>
+        /// Like numSettings, but the controls are stacked in one column right of the label, each
+        /// step rounded up to the next multiple of 10 above its height; the row grows to fit them.
+        /// </summary>
+        void numSettingsStacked(Graphics.DXControl tab, float div, string labelKey, params Graphics.DXControl[] controls)
+        {
+            Graphics.DXControl holder = new Graphics.DXControl(labelKey + " container", SharedResources, new VisualState(0, 0, tab.Width - 20, 40));
+            RectangularPatch label = new RectangularPatch("label", SharedResources, new VisualState() { Text = new DXString(SharedResources, labelKey, 20, false), Width = div, Height = 30 })
+            {
+                ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnLeft
+            };
+            holder.AddDXControl(label);
+
+            float x = label.Width + 10, y = 0;
+            foreach (Graphics.DXControl c in controls)
+            {
+                c.VisualStates.SetLeft(x, true);
+                c.VisualStates.SetTop(y, true);
+                y += ((int)c.Height / 10 + 1) * 10;
+                holder.AddDXControl(c);
+                holder.VisualStates.SetHeight(c.Bottom, true);
+            }
+
+            placeSettingsRow(tab, holder);
+        }
+
+        void placeSettingsRow(Graphics.DXControl tab, Graphics.DXControl row)
+        {
+            float top = 10;
+            foreach (Graphics.DXControl c in tab.DXControls)
+                top = Math.Max(top, c.Bottom + 10);
+            row.VisualStates.SetTop(top, true);
+            tab.AddDXControl(row);
+        }
+
+        /// <summary>
+        /// Writes an update-check result into the "check for updates" panel. A summary without a
+        /// title means the check failed (no update server reachable, or no installed summary): the
+        /// panel says so and a click tries the updater. Otherwise it shows the application, the
+        /// installed version and what is new; then a click starts the updater only when a newer
+        /// version is out.
+        /// </summary>
+        void Reporter(CommonFunctions.ProjectSummary summary)
+        {
+            checkForUpdate.VisualStates.SetImage(null);
+            checkForUpdate.ImageAllignment = RectangularPatch.ContentAllignment.HorizontalCenter_Overlap;
+            if (string.IsNullOrEmpty(summary.Title))
+            {
+                checkForUpdate.VisualStates.SetText("PhysLogger could not check for updates: the update server could not be reached.\nClick to check for updates again.");
+                checkForUpdate.VisualStates.SetText(System.Drawing.Color.Black);
+                checkForUpdate.VisualStates.SetupMouseHover(VisualPresets.EnlargeWithBorder);
+                checkForUpdate.Cursor = Cursors.Hand;
+                checkForUpdate.VisualStates.SetupMouseClick(VisualPresets.EnlargeWithBorder);
+                noUpdates = false;
+                return;
+            }
+
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            sb.AppendLine(summary.Title + (string.IsNullOrEmpty(summary.Company) ? "" : " by " + summary.Company));
+            if (summary.CurrentVersion > 0)
+                sb.AppendLine("Installed version: " + summary.CurrentVersion);
+            if (summary.CurrentVersion < summary.LatestVersion)
+            {
+                sb.AppendLine("Updates are available (" + summary.LastUpdated + "), click to update.");
+                sb.AppendLine(summary.WhatsNew);
+                checkForUpdate.VisualStates.SetText(System.Drawing.Color.Black);
+                checkForUpdate.VisualStates.SetupMouseHover(VisualPresets.EnlargeWithBorder);
+                checkForUpdate.Cursor = Cursors.Hand;
+                checkForUpdate.VisualStates.SetupMouseClick(VisualPresets.EnlargeWithBorder);
+                noUpdates = false;
+            }
+            else
+            {
+                sb.AppendLine("The latest version of the application is already installed.");
+                checkForUpdate.VisualStates.SetText(System.Drawing.Color.Gray);
+                noUpdates = true;
+            }
+            checkForUpdate.VisualStates.SetText(sb.ToString());
+        }
+
+        /// <summary>
+        /// Opens a workspace layout (.pll) file and applies it like the workspace open button: on a
+        /// fresh session at once, otherwise after asking whether to clean the workspace first.
+        /// A file that is not a PhysLogger layout is reported.
+        /// </summary>
+        void OpenProject(string fileName)
+        {
+            Wizard.DataSaver ds;
+            try
+            {
+                ds = Project.Listed(fileName).Read();
+            }
+            catch
+            {
+                DXMessageBox.Build(SharedResources, DXMessageBox.Style.Inform, false)
+                    .SetTitle("Something is wrong...", false)
+                    .SetMessage("This is not a valid PhysLogger workspace layout file.", false)
+                    .AddButton("OK", DXMessageBox.ButtonStyle.OK, true)
+                    .ShowDialog(800);
+                return;
+            }
+            string title = Path.GetFileNameWithoutExtension(fileName);
+            if (HW.GetSession().IsFresh)
+                ApplyUserTemplate(title, false, ds);
+            else
+                DXMessageBox.Build(SharedResources, DXMessageBox.Style.Question, false)
+                    .SetTitle("Choose an option", false)
+                    .SetMessage("It looks like you have already populated some of your workspace. Opening a layout may conflict with or change these settings in unexpected way. Continue only if you are sure that there won't be a conflict because this step cannot be undone.", false)
+                    .AddButton("Clean everything and open the file", DXMessageBox.ButtonStyle.OK, new Action(() => ApplyUserTemplate(title, true, ds)), true)
+                    .AddButton("Apply on top of my session", DXMessageBox.ButtonStyle.OK, new Action(() => ApplyUserTemplate(title, false, ds)), true)
+                    .AddButton("Cancel", DXMessageBox.ButtonStyle.Cancel, true)
+                    .ShowDialog(1000);
         }
     }
 }

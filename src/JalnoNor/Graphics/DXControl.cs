@@ -1,7 +1,6 @@
 using JalnoNor.Controls;
 using JalnoNor.Forms;
 using JalnoNor.Help;
-using JalnoNor.Plot.Objects;
 using JalnoNor.Wizard;
 using System;
 using System.Collections.Generic;
@@ -135,6 +134,7 @@ namespace JalnoNor.Graphics
         public float Bottom { get { return CurrentVisualState.Top + CurrentVisualState.Height; } }
         public float Width { get { return CurrentVisualState.Width; } }
         public float Height { get { return CurrentVisualState.Height; } }
+        public float HalfHeight { get { return Height / 2; } }
         public SizeF Size { get { return new SizeF(CurrentVisualState.Width, CurrentVisualState.Height); } }
 
         public DXForm ParentForm { get { return SharedResources.ParentForm; } }
@@ -539,6 +539,33 @@ namespace JalnoNor.Graphics
         public bool IsVisible()
         {
             return CurrentVisualState.Opacity > 0.01;
+        }
+        public bool Visible
+        {
+            get { return IsVisible(); }
+            set { VisualStates.SetOpacity(value ? 1 : 0); NeedsToRedraw = true; }
+        }
+        /// <summary>
+        /// Makes every state of the control opaque; with animate, the shown state fades in from
+        /// where it is.
+        /// </summary>
+        public void Show(bool animate)
+        {
+            float from = CurrentVisualState.Opacity;
+            Visible = true;
+            if (animate)
+            {
+                CurrentVisualState.Opacity = from;
+                FadeIn();
+            }
+        }
+        /// <summary>
+        /// Makes every state of the control transparent; with animate, after fading out.
+        /// </summary>
+        public void Hide(bool animate)
+        {
+            if (animate) FadeOut(300, () => Visible = false);
+            else Visible = false;
         }
         public bool HasFocus()
         {
@@ -987,6 +1014,7 @@ namespace JalnoNor.Graphics
         public event MouseEventHandler OnMouseEnter;
         public event MouseEventHandler OnMouseLeave;
         public event MouseEventHandler OnClick;
+        public event MouseEventHandler OnMouseClick { add { OnClick += value; } remove { OnClick -= value; } }
         public event MouseEventHandler OnMouseWheel;
 
         public event MouseEventHandler OnMouseDown;
@@ -1031,9 +1059,21 @@ namespace JalnoNor.Graphics
         {
             NotifyClick(this, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 1));
         }
+        public event MouseEventHandler OnMouseDoubleClick;
+        DateTime lastClickAt = DateTime.MinValue;
+        /// <summary>
+        /// A click that follows the previous one within 500 ms also raises OnMouseDoubleClick.
+        /// </summary>
         public void NotifyClick(object sender, MouseEventArgs e)
         {
             OnClick?.Invoke(sender, e);
+            var now = DateTime.Now;
+            if ((now - lastClickAt).TotalMilliseconds < 500)
+            {
+                lastClickAt = DateTime.MinValue;
+                OnMouseDoubleClick?.Invoke(sender, new MouseEventArgs(e.Button, 2, e.X, e.Y, e.Delta));
+            }
+            else lastClickAt = now;
         }
         public void NotifyMouseWheel(object sender, MouseEventArgs e)
         {
@@ -1311,6 +1351,31 @@ namespace JalnoNor.Graphics
         {
             if (this.Parent == null) return;
             ZOrder = Parent.DXControls.Max(c => c.ZOrder) + 1;
+        }
+        /// <summary>
+        /// Places this control above all of its siblings, or above all the controls of the form
+        /// when it sits directly on the form.
+        /// </summary>
+        public void BringToFront()
+        {
+            if (Parent == null && ParentForm != null && ParentForm.DXControls.Count > 0)
+                ZOrder = ParentForm.DXControls.Max(c => c.ZOrder) + 1;
+            else BringOnTop();
+            NeedsToRedraw = true;
+        }
+        /// <summary>
+        /// Changes one value of the control by its name: "image" takes the name of the image to
+        /// show in the normal state, "text" the text to show.
+        /// </summary>
+        public void UpdateValue(string key, string value)
+        {
+            if (key == "image")
+            {
+                VisualStates.NormalVisualState.Image = SharedResources.GetDXImage(value);
+                VisualStates.CurrentVisualState.Image = VisualStates.NormalVisualState.Image;
+            }
+            else if (key == "text") VisualStates.SetText(value);
+            NeedsToRedraw = true;
         }
 
         public virtual void WriteDiagnosticData(DataSaver saver)

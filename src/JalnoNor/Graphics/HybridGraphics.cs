@@ -11,9 +11,6 @@ using NativeWindow = GLFW.NativeWindow;
 using SkiaSharp;
 using SkiaSharp.HarfBuzz;
 
-using CSharpMath.Atom;
-using CSharpMath.Rendering.FrontEnd;
-using CSharpMath.Display;
 using CSharpMath.SkiaSharp;
 using System.Runtime.InteropServices;
 
@@ -718,8 +715,8 @@ namespace JalnoNor.Graphics
                     // axis. Centered means half the leftover space: a 60-high child in a 100-high
                     // horizontal collage is moved down 20.
                     this.DrawImage(xt.Collection[i], opacity,
-                       x + I.Left + t + (xt.Orientation == DXImageCollage.OrientationEnum.Horizontal ? 0 : xt.Anchor == DXImageCollage.ImageAnchor.Left ? 0 : (I.Width - xt.Collection[i].Width) / (xt.Anchor == DXImageCollage.ImageAnchor.Center ? 2 : 1)),
-                       y + I.Top + t2 + (xt.Orientation == DXImageCollage.OrientationEnum.Vertical ? 0 : xt.Anchor == DXImageCollage.ImageAnchor.Left ? 0 : (xt.Height - xt.Collection[i].Height) / (xt.Anchor == DXImageCollage.ImageAnchor.Center ? 2 : 1)));
+                       x + I.Left + t + (xt.Orientation == DXImageCollage.OrientationEnum.Horizontal ? 0 : xt.Anchor == DXImageCollage.ImageAnchor.Start ? 0 : (I.Width - xt.Collection[i].Width) / (xt.Anchor == DXImageCollage.ImageAnchor.Center ? 2 : 1)),
+                       y + I.Top + t2 + (xt.Orientation == DXImageCollage.OrientationEnum.Vertical ? 0 : xt.Anchor == DXImageCollage.ImageAnchor.Start ? 0 : (xt.Height - xt.Collection[i].Height) / (xt.Anchor == DXImageCollage.ImageAnchor.Center ? 2 : 1)));
                     // Overlapping collages never advance, so every child is drawn at the same
                     // origin.
                     if (xt.Orientation != DXImageCollage.OrientationEnum.Overlapping)

@@ -109,6 +109,8 @@ namespace JalnoNor.Graphics {
                 isDXReady = false;
             }
         }
+        public ThemedColor BackgroundColor => FaceColor;
+        public PointF Position => new PointF(Left, Top);
         public ThemedColor ShadowColor {
             get => _sc;
             set {
@@ -266,7 +268,7 @@ namespace JalnoNor.Graphics {
             return v;
         }
 
-        public VisualState(float left, float top, float width, float height, float opacity) {
+        public VisualState(float left, float top, float width, float height, float opacity = 1) {
             Left = left;
             Top = top;
             Width = width;

@@ -70,7 +70,7 @@ public class VisualStateCollection {
     /// <summary>
     /// Makes current control change slightly as the mouse is pressed on it.
     /// </summary>
-    public void SetupMouseClick(VisualPresets preset, SharedResources themedResources = null, string soundKey = null) {
+    public VisualStateCollection SetupMouseClick(VisualPresets preset, SharedResources themedResources = null, string soundKey = null) {
         if (preset == VisualPresets.LevitateNoLight || preset == VisualPresets.LevitateWithLight) {
 
             var x = NormalVisualState.Clone();
@@ -91,18 +91,27 @@ public class VisualStateCollection {
             x.BorderThickness = 1;
             SetupMouseClick(x, soundKey);
 
+        } else if (preset == VisualPresets.SetActive) {
+
+            var x = NormalVisualState.Clone();
+            x.BorderColor = Color.DeepSkyBlue;
+            x.BorderThickness = 2;
+            SetupMouseClick(x, soundKey);
+
         }
+        return this;
     }
 
-    public void SetupMouseClick(VisualState state, string soundKey = null) {      
+    public VisualStateCollection SetupMouseClick(VisualState state, string soundKey = null) {      
         MouseDownState = state.Clone();
         MouseDownState.AllowAutoTransition = true;
+        return this;
     }
 
     /// <summary>
     /// Makes current control change slightly as the mouse moves over it.
     /// </summary>
-    public void SetupMouseHover(VisualPresets preset, SharedResources themedResources = null, string audioKey = null) {
+    public VisualStateCollection SetupMouseHover(VisualPresets preset, SharedResources themedResources = null, string audioKey = null) {
 
         if (preset == VisualPresets.LevitateNoLight || preset == VisualPresets.LevitateWithLight) {
             var x = NormalVisualState.Clone();
@@ -132,6 +141,7 @@ public class VisualStateCollection {
             x.BorderColor = Color.DarkGray;
             SetupMouseHover(x, audioKey);
         }
+        return this;
     }
 
 
@@ -148,7 +158,7 @@ public class VisualStateCollection {
         CurrentVisualState.Image?.Dispose();
     }
 
-    public void SetupMouseHover(VisualState state, string audioKey = null) {
+    public VisualStateCollection SetupMouseHover(VisualState state, string audioKey = null) {
         if (audioKey == null) audioKey = "mouse hover 1";
         MouseHoverState = state.Clone();
         MouseHoverState.AllowAutoTransition = true;
@@ -158,6 +168,7 @@ public class VisualStateCollection {
         Link.OnMouseEnter += (s, e) => {
             Link.SharedResources.PlayAudioAsync(this, audioKey);
         };
+        return this;
     }
 
     public void RemoveMouseHover() {
@@ -169,6 +180,19 @@ public class VisualStateCollection {
 
     public void RemoveMouseClick() {
         MouseDownState.AllowAutoTransition = false;
+    }
+
+    /// <summary>
+    /// The control these states belong to, for going on from a chain of calls to the control.
+    /// </summary>
+    public DXControl Core => Link;
+
+    /// <summary>
+    /// Shows the text in a tooltip while the pointer rests over the control.
+    /// </summary>
+    public VisualStateCollection SetToolTipText(string text) {
+        Link.CreateTootlTip().SetMessage(text);
+        return this;
     }
 
     public VisualState NormalVisualState {
@@ -260,18 +284,20 @@ public class VisualStateCollection {
         text.Color = col;
         SetText(text);
     }
-    public void SetText(float newHeight) {
+    public VisualStateCollection SetText(float newHeight) {
         var text = NormalVisualState.Text;
         text.DXFont = text.SharedResources.GetSharedFont((int)newHeight, text.DXFont.FontFamily);
         SetText(text);
+        return this;
     }
-    public void SetText(MultilingualText text) {
+    public VisualStateCollection SetText(MultilingualText text) {
         var str = NormalVisualState.Text;
         if (text is StandardText) str.UniversalText = new StandardText(NormalVisualState.Text.SharedResources, ((StandardText)text).Key);
         else str.UniversalText = new MultilingualText(NormalVisualState.Text.SharedResources, text.String1, text.String2);
         SetText(str);
+        return this;
     }
-    public void SetText(string string_) {
+    public VisualStateCollection SetText(string string_) {
         // null is treated as an empty string.
         if (string_ == null) string_ = "";
         var str = NormalVisualState.Text;
@@ -281,14 +307,16 @@ public class VisualStateCollection {
             str.UniversalText = MultilingualText.Parse(Link.SharedResources, string_);
         } else str.Text = string_;
         SetText(str);
+        return this;
     }
-    public void SetText(DXString string_) {
+    public VisualStateCollection SetText(DXString string_) {
         // Each state gets its own clone, so later edits to one state's text do not leak into the
         // others.
         NormalVisualState.Text = string_.Clone();
         MouseHoverState.Text = string_.Clone();
         MouseDownState.Text = string_.Clone();
         CurrentVisualState.Text = string_.Clone();
+        return this;
     }
     public void SetFaceColor(Color fc) {
         NormalVisualState.FaceColor = fc;
@@ -358,9 +386,10 @@ public class VisualStateCollection {
         // Goes through SetLocation in relative mode, so all states shift together.
         SetLocation(new PointF(NormalVisualState.Left + dx, NormalVisualState.Top + dy));
     }
-    public void SetSize(float w, float h, bool relativeToNormal = true) {
+    public VisualStateCollection SetSize(float w, float h, bool relativeToNormal = true) {
         SetWidth(w, relativeToNormal);
         SetHeight(h, relativeToNormal);
+        return this;
     }
     public void SetWidth(float w, bool relativeToNormal = true) {
         // Converted to a change from the normal width. The animator and the children then see a

@@ -11,6 +11,11 @@ namespace JalnoNor.Graphics
         public string? Filename { get; set; }
         public string? DisplayText { get; set; }
         public bool IsRTL { get; set; } = false;
+        public string Title => DisplayText;
+        /// <summary>
+        /// Picture shown beside the title on the language buttons, when the language has one.
+        /// </summary>
+        public DXImage Image { get; set; }
 
         public override bool Equals(object obj)
         {

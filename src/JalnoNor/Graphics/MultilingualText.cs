@@ -10,6 +10,13 @@ namespace JalnoNor.Graphics
     public class MultilingualText
     {
         public virtual int SupportedLanguages { get; private set; } = 0;
+        /// <summary>
+        /// Values of SupportedLanguages: a text with a second, right-to-left string has two.
+        /// </summary>
+        public static class SupportableLanguages
+        {
+            public const int English_Right2left = 2;
+        }
         public SharedResources SharedResources { get; private set; }
         public string Common
         {

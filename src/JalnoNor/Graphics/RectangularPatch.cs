@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Drawing;
-using JalnoNor.LinearAlgebra;
 using System.Windows.Forms;
 using FolderDialog.Bll;
 using JalnoNor;
@@ -23,7 +22,9 @@ namespace JalnoNor.Graphics
             TopLeft = 1 << 0,
             TopRight = 1 << 1,
             BottomLeft = 1 << 2,
-            BottomRight = 1 << 3
+            BottomRight = 1 << 3,
+            LeftTop = TopLeft,
+            LeftBottom = BottomLeft
         }
 
         public event _2DDimensionChangeHandler       OnSizeIncremented;
@@ -57,7 +58,19 @@ namespace JalnoNor.Graphics
             Center_ImageOnTop = 0x0080,
             Fill_ImageOnTop = 0x0100,
             Fill_ImageOnBottom = 0x0200,
-            Top_Overlap = 0x0400
+            Top_Overlap = 0x0400,
+            // Names that other parts of the program use, each made of the placements above.
+            Center = HorizontalCenter_Overlap,
+            MiddleCenter = HorizontalCenter_Overlap,
+            HorizontalCenter_Overlap_VerticalCenter = HorizontalCenter_Overlap,
+            MiddleLeft = Left_ImageOnLeft,
+            TopLeft = Left_ImageOnLeft | Top_Overlap,
+            BottomLeft = Left_ImageOnLeft | Fill_ImageOnTop,
+            Top_Left_TextOnRight = Left_ImageOnLeft | Top_Overlap,
+            Fill_NoImage_TopJust = Left_ImageOnLeft | Top_Overlap,
+            TopCenter = Top_Overlap,
+            BottomCenter = Fill_ImageOnBottom,
+            Top_Center_Bottom = Center_ImageOnBottom
         }
 
         public RectangularPatch.Corners SuppresCornerRadius { get; set; } = RectangularPatch.Corners.None;
@@ -85,6 +98,13 @@ namespace JalnoNor.Graphics
 
         }
         public RectangularPatch(string name, SharedResources themedResources, float left, float top, float width, float height): this(name, themedResources, new VisualState(left, top, width, height, 1f)) { }
+        /// <summary>
+        /// A 100 by 40 patch with empty text, given the looks of the preset.
+        /// </summary>
+        public RectangularPatch(string name, SharedResources themedResources, VisualPresets preset) : this(name, themedResources, new VisualState(0, 0, 100, 40) { Text = new DXString(themedResources, "", 18) })
+        {
+            preset.Setup(this, true);
+        }
 
         public void CalculateToFitContent() { _CalculateToFitContentFlag = true; }
 

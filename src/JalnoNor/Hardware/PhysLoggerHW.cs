@@ -8,10 +8,8 @@ using System.Resources;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using JalnoNor.Devices;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Widgets;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Wizard;
@@ -249,7 +247,7 @@ namespace JalnoNor.Hardware
 
                 // A stored session file is used only if its recorded session id matches the one
                 // the logger reported. Otherwise the data is discarded.
-                Session.Data = DataSaver.Read(Path.Combine(SharedResources.GetDataLocationRoot(), "Sessions\\SessionID_" + id.ToString() + ".plf"));
+                Session.Data = DataSaver.Read(Path.Combine(SharedResources.GetDataLocationRoot(), "Sessions", "SessionID_" + id.ToString() + ".plf"));
                 if (Session.Data != null)
                 {
                     if (UInt32.Parse(Session.Data.Args["session id"]) != id)
@@ -857,7 +855,7 @@ namespace JalnoNor.Hardware
             };
         }
 
-        public LoggerTerminalQuantity MakeNewQuantity(ClassIDs qn, bool dontAutoConfig)
+        public LoggerTerminalQuantity MakeNewQuantity(ClassIDs qn, bool dontAutoConfig = false)
         {
             EventLogs.LogEvent(EventLogs.LogType.Debug, tag, "Make new quantity: " + qn);
             bool wasFiring = CanFire;
@@ -1274,7 +1272,7 @@ namespace JalnoNor.Hardware
         {
             EventLogs.LogEvent(EventLogs.LogType.Debug, tag, "Clear session");
 
-            string path = Path.Combine(SharedResources.GetDataLocationRoot(), "Sessions\\SessionID_" + SessionID.ToString() + ".plf");
+            string path = Path.Combine(SharedResources.GetDataLocationRoot(), "Sessions", "SessionID_" + SessionID.ToString() + ".plf");
             if (File.Exists(path))
                 File.Delete(path);
 

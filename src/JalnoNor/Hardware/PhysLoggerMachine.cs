@@ -6,13 +6,8 @@ using System.Text;
 using System.Threading;
 using System.IO;
 
-using JalnoNor.HID;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Controls;
-using JalnoNor.RegionFolder;
-using PhysLoggServiceCore;
-using CSharpMath.Rendering.FrontEnd;
-using PhysLoggerMath.UnitParsing;
 
 namespace JalnoNor.Hardware
 {

@@ -1,4 +1,6 @@
+using System;
 using System.IO.Ports;
+using System.Threading;
 using RJCP.IO.Ports;
 
 namespace JalnoNor.Hardware;
@@ -156,6 +158,15 @@ public class SerialPortStream2 : ArduinoStream
 
         var b = Buffer.Take();
         return b;
+    }
+
+    /// <summary>
+    /// Takes the next buffered byte without waiting; -1 when none is buffered.
+    /// </summary>
+    public override int readAByteRaw()
+    {
+        if (available() <= 0) return -1;
+        return Buffer.Take();
     }
 
     public override void write(byte[] buffer, int count)

@@ -1,4 +1,6 @@
+using System;
 using System.IO.Ports;
+using System.Threading;
 
 namespace JalnoNor.Hardware
 {

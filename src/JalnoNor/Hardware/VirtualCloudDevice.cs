@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using JalnoNor.PhysLoggerMath.Quantity;
 
 namespace JalnoNor.Hardware

@@ -1,6 +1,5 @@
 using JalnoNor.PhysLoggerMath;
-using PhysLoggerHW.Profiles;
-using SerialInstrumentFinder;
+using static JalnoNor.SerialInstrumentFinder;
 
 namespace JalnoNor.Hardware
 {

@@ -1,3 +1,4 @@
+using System;
 using JalnoNor.PhysLoggerMath.Quantity;
 
 namespace JalnoNor.Hardware

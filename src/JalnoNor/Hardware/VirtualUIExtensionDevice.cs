@@ -1,3 +1,6 @@
+using System;
+using System.Drawing;
+using System.Threading;
 using JalnoNor.PhysLoggerMath.Quantity;
 
 namespace JalnoNor.Hardware

@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Collections.Generic;
 using System.Linq;
 using JalnoNor.Wizard;
-using JalnoNor.LineMarkers;
 using JalnoNor.Graphics;
 using JalnoNor.Forms;
 using System.Threading;

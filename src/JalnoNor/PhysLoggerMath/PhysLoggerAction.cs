@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Widgets;
 using JalnoNor.Wizard;

@@ -3,17 +3,9 @@ using System.Drawing;
 
 using JalnoNor.Controls;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Models;
 using JalnoNor.Hardware;
-using JalnoNor.Models;
 using JalnoNor.PhysLoggerMath;
-using JalnoNor.PhysLoggerMath.Clocks;
-using JalnoNor.PhysLoggerMath.ExperimentalDesign;
-using JalnoNor.PhysLoggerMath.IO;
-using JalnoNor.PhysLoggerMath.Conversion;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.PhysLoggerMath.Filter;
-using JalnoNor.SettingClasses;
 using JalnoNor.Wizard;
 
 using SkiaSharp;

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Windows.Forms;
 using JalnoNor.PhysLoggerMath;
 using Silk.NET.Core.Contexts;
-using CSharpMath;
 
 namespace JalnoNor.Widgets;
 

@@ -6,7 +6,6 @@ using JalnoNor.Wizard;
 using RJCP.IO.Ports;
 using JalnoNor.PhysLoggerMath;
 using Silk.NET.Core.Contexts;
-using CSharpMath;
 
 namespace JalnoNor.Widgets;
 
@@ -14,7 +13,7 @@ namespace JalnoNor.Widgets;
 /// Base for the horizontal and vertical sliders: holds the limit boxes, the knob and its track, and
 /// the value range that maps knob position to output.
 /// </summary>
-public class UserControlledSlider : UserControlledQuantityDXControl
+public abstract class UserControlledSlider : UserControlledQuantityDXControl
 {
     protected Controls.DXTextBoxWrapper minTB;
     protected Controls.DXTextBoxWrapper maxTB;

@@ -414,7 +414,7 @@ namespace JalnoNor.Widgets
 
         public void AttachToExternalUI(UIExtension uiExtension)
         {
-            throw new NotImplementedException();
+            UIExtension = uiExtension;
         }
 
         public void FeedData(uint dataID)
@@ -441,12 +441,12 @@ namespace JalnoNor.Widgets
 
         public int GetOutputQuantitiesSaveID()
         {
-            throw new NotImplementedException();
+            return UIExtensionOutputQuantityUserIndex;
         }
 
         public int GetSharedUIQStackSaveID()
         {
-            throw new NotImplementedException();
+            return UIExtensionSharedQuantityStackUserIndex;
         }
 
         public bool IsHeightValid(float v)
@@ -554,12 +554,12 @@ namespace JalnoNor.Widgets
 
         public void SaveOutputQuantittiesUserID(int uIExtensionUserIndex)
         {
-            throw new NotImplementedException();
+            UIExtensionOutputQuantityUserIndex = uIExtensionUserIndex;
         }
 
         public void SaveSharedUIQStackUserID(int uIExtensionUserIndex)
         {
-            throw new NotImplementedException();
+            UIExtensionSharedQuantityStackUserIndex = uIExtensionUserIndex;
         }
 
         public void OnDeviceRemovedFromHW(PhysInstrumentDevice d)

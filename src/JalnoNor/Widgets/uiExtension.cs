@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using JalnoNor.Controls;
 using JalnoNor.Hardware;
-using JalnoNor.PhysLoggerMath.Expression;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.Settings;
 using JalnoNor.Wizard;
 
 namespace JalnoNor.Widgets;

@@ -1,5 +1,4 @@
 using JalnoNor.Controls.Quantity;
-using JalnoNor.Controls.Widgets;
 using JalnoNor.Forms;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,19 +1,9 @@
 using JalnoNor.Controls;
-using JalnoNor.Controls.ByteControls;
-using JalnoNor.Controls.Oscilloscope;
 using JalnoNor.Controls.Quantity;
-using JalnoNor.Controls.SensorSetup;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Shapes;
-using JalnoNor.Graphics.Shapes.AutoPlot;
-using JalnoNor.Graphics.Shapes.Settings;
 using JalnoNor.Hardware;
-using JalnoNor.Interface.Audio;
-using JalnoNor.Logger;
-using JalnoNor.Persistence;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.Utill;
 using JalnoNor.Wizard;
 using SkiaSharp;
 using System;
@@ -93,7 +83,7 @@ namespace JalnoNor.Wizard
 
             for (int i = 0; i < rangeOptions.Count; i++)
             {
-                var lb = rangeSelector.AddItem(rangeOptions[i]);
+                var lb = rangeSelector.AddItem(rangeOptions[i], null, false);
                 lb.Name = "range option " + i;
                 // A copy of the loop index is taken so each handler stores its own index.
                 int finalI = i;
@@ -363,7 +353,7 @@ namespace JalnoNor.Wizard
         {
             QuantityToMeasureSelector = new DXSelectionListBox("disp or velcoty", SharedResources, 0, 0, 400, 100, 24, true);
             DXListBoxItem li1 = QuantityToMeasureSelector.AddItem("Angular Displacemnt", null, true);
-            DXListBoxItem li2 = QuantityToMeasureSelector.AddItem("Angular Velocity");
+            DXListBoxItem li2 = QuantityToMeasureSelector.AddItem("Angular Velocity", null, false);
 
             li1.OnSelectedChanged += (s, e) => ValueChanged();
             li2.OnSelectedChanged += (s, e) => ValueChanged();
@@ -414,7 +404,7 @@ namespace JalnoNor.Wizard
         /// Overriding this property makes this step the place where Unit is stored for the whole
         /// encoder chain.
         /// </summary>
-        public override UnitEnum Unit { get; set; } = UnitEnum.None;
+        public override RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum Unit { get; set; } = RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.None;
 
         public RotaryEncoder_Units_ConfigurationStep(SharedResources themedResources, PhysLoggerHW HW, WizardStep sender, WizardStep measureMenu) : base(themedResources, "I prefer top measure angle in", HW, QuantityOptions.RotaryEncoder, sender, measureMenu)
         {
@@ -425,12 +415,12 @@ namespace JalnoNor.Wizard
         {
             unitSelection = new DXSelectionListBox("units", SharedResources, 0, 0, 400, 100, 24, true);
             DXListBoxItem uli1 = unitSelection.AddItem("Degree", null, true);
-            DXListBoxItem uli2 = unitSelection.AddItem("Radian");
-            DXListBoxItem uli3 = unitSelection.AddItem("Revolution");
+            DXListBoxItem uli2 = unitSelection.AddItem("Radian", null, false);
+            DXListBoxItem uli3 = unitSelection.AddItem("Revolution", null, false);
 
             // Set to Degree to match the preselected first item, so the None check only applies if
             // the step was never loaded.
-            Unit = UnitEnum.Degree;
+            Unit = RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Degree;
 
             uli1.OnSelectedChanged += (s, e) => ValueChanged();
             uli2.OnSelectedChanged += (s, e) => ValueChanged();
@@ -439,11 +429,11 @@ namespace JalnoNor.Wizard
             void ValueChanged()
             {
                 if (uli1.Selected)
-                    Unit = UnitEnum.Degree;
+                    Unit = RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Degree;
                 else if (uli2.Selected)
-                    Unit = UnitEnum.Radian;
+                    Unit = RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Radian;
                 else if (uli3.Selected)
-                    Unit = UnitEnum.Revolution;
+                    Unit = RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Revolution;
             }
 
             AddDXControl(unitSelection);
@@ -453,7 +443,7 @@ namespace JalnoNor.Wizard
 
         public override WizardStep GetNextStep()
         {
-            if (Unit == UnitEnum.None)
+            if (Unit == RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.None)
             {
                 Forms.DXMessageBox.Build(SharedResources, Forms.DXMessageBox.Style.Error)
                     .SetTitle("Can't continue")
@@ -569,9 +559,9 @@ namespace JalnoNor.Wizard
                 filter.Symbol = "Θ";
                 string unitString = "°";
 
-                if (Unit == UnitEnum.Radian)
+                if (Unit == RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Radian)
                     unitString = "rad";
-                else if (Unit == UnitEnum.Revolution)
+                else if (Unit == RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Revolution)
                     unitString = "rev";
 
                 filter.Unit = UnitCollection.Create(UnitTypesEnum.θ, unitString);
@@ -585,7 +575,7 @@ namespace JalnoNor.Wizard
             }
 
             // (3.1) Rate of change of angle
-            if (QuantityToMeasure == QuantityToMeasureEnum.Velocity)
+            if (QuantityToMeasure == RotaryEncoder_QuantityToMeasure_ConfigurationStep.QuantityToMeasureEnum.Velocity)
             {
                 if (differntiator == null)
                 {
@@ -594,9 +584,9 @@ namespace JalnoNor.Wizard
 
                     string unitString = "°/s";
 
-                    if (Unit == UnitEnum.Radian)
+                    if (Unit == RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Radian)
                         unitString = "rad/s";
-                    else if (Unit == UnitEnum.Revolution)
+                    else if (Unit == RotaryEncoder_QuantityToMeasure_ConfigurationStep.UnitEnum.Revolution)
                         unitString = "rev/s";
 
                     differntiator.Unit = UnitCollection.Create(UnitTypesEnum.dθ_dt, unitString);
@@ -617,7 +607,7 @@ namespace JalnoNor.Wizard
 
             // Returns the filter for displacement, otherwise the differentiator. The
             // differentiator is only built when Velocity is chosen.
-            return QuantityToMeasure == QuantityToMeasureEnum.Displacement ? filter : differntiator;
+            return QuantityToMeasure == RotaryEncoder_QuantityToMeasure_ConfigurationStep.QuantityToMeasureEnum.Displacement ? filter : differntiator;
         }
 
         /// <summary>

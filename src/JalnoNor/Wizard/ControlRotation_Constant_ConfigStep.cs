@@ -465,9 +465,9 @@ namespace JalnoNor.Wizard
             {
                 sliderType = sliderTypeEnum.Horizontal;
                 horizontal.VisualStates.NormalVisualState.BorderThickness = 1f;
-                horizontal.VisualStates.AnimateInto(horizontal.VisualStates.NormalVisualState);
+                horizontal.VisualStates.AnimateInto(horizontal.VisualStates.NormalVisualState, VisualState.MixType.Linear);
                 vertical.VisualStates.NormalVisualState.BorderThickness = 0f;
-                vertical.VisualStates.AnimateInto(vertical.VisualStates.NormalVisualState);
+                vertical.VisualStates.AnimateInto(vertical.VisualStates.NormalVisualState, VisualState.MixType.Linear);
             };
 
             vertical.VisualStates.SetupMouseHover(VisualPresets.Levitate);
@@ -475,9 +475,9 @@ namespace JalnoNor.Wizard
             {
                 sliderType = sliderTypeEnum.Vertical;
                 vertical.VisualStates.NormalVisualState.BorderThickness = 1f;
-                vertical.VisualStates.AnimateInto(vertical.VisualStates.NormalVisualState);
+                vertical.VisualStates.AnimateInto(vertical.VisualStates.NormalVisualState, VisualState.MixType.Linear);
                 horizontal.VisualStates.NormalVisualState.BorderThickness = 0f;
-                horizontal.VisualStates.AnimateInto(horizontal.VisualStates.NormalVisualState);
+                horizontal.VisualStates.AnimateInto(horizontal.VisualStates.NormalVisualState, VisualState.MixType.Linear);
             };
 
             AddDXControl(horizontal);

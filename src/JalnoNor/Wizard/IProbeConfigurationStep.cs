@@ -4,19 +4,11 @@ using System.Linq;
 using System.Threading;
 using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
-using JalnoNor.Controls.Widgets;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.GUIRenderables;
 using JalnoNor.Hardware;
-using JalnoNor.Hardware.DCADC2;
-using JalnoNor.Hardware.PID.Controller;
-using JalnoNor.LiveData;
-using JalnoNor.Logging.CSV;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.Resources;
-using JalnoNor.Widgets.Graph;
 using static JalnoNor.Wizard.WizardQuantityConfigurationStep;
 
 namespace JalnoNor.Wizard

@@ -1,5 +1,4 @@
 using JalnoNor.Hardware;
-using JalnoNor.Resources;
 using JalnoNor.Widgets;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.BaseElements;
 using JalnoNor.Hardware;
 using System;
 using System.Drawing;
@@ -49,7 +48,7 @@ namespace JalnoNor.Wizard
         {
             var dsSession = HW.GetSession();
 
-            var measurePatch = new RectangularPatch("measure menu button", SharedResources, visualTemplate: new VisualState
+            var measurePatch = new RectangularPatch("measure menu button", SharedResources, state: new VisualState
             {
                 Width = 160,
                 Height = 190,
@@ -92,7 +91,7 @@ namespace JalnoNor.Wizard
             // would not play.
             animatedVisual.Image.OnRedrawRequired += (s, e) => NeedsToRedraw = true;
 
-            var controlPatch = new RectangularPatch("control", SharedResources, visualTemplate: new VisualState
+            var controlPatch = new RectangularPatch("control", SharedResources, state: new VisualState
             {
                 Width = 160,
                 Height = 190,
@@ -133,7 +132,7 @@ namespace JalnoNor.Wizard
             };
 
 
-            var createPatch = new RectangularPatch("create", SharedResources, visualTemplate: new VisualState
+            var createPatch = new RectangularPatch("create", SharedResources, state: new VisualState
             {
                 Width = 160,
                 Height = 190,
@@ -162,7 +161,7 @@ namespace JalnoNor.Wizard
             createPatch.OnClick += (s, e) => StartAMenu(new CreateMenu(SharedResources, HW)); ;
 
 
-            var explorePatch = new RectangularPatch("explore", SharedResources, visualTemplate: new VisualState
+            var explorePatch = new RectangularPatch("explore", SharedResources, state: new VisualState
             {
                 Width = 160,
                 Height = 190,

@@ -1,4 +1,3 @@
-using ArduinoUploader.Hardware;
 using JalnoNor.Graphics;
 using System;
 using System.Data.Common;
@@ -53,7 +52,7 @@ namespace JalnoNor.Wizard
 
                 var list = new Controls.DXScrollingContainer("icons list", SharedResources, 0, 0, 600, 200, Orientation.Horizontal, 20, 0);
 
-                RectangularPatch browseBTN = new RectangularPatch("browse for icon ", SharedResources, visualTemplate: new VisualState
+                RectangularPatch browseBTN = new RectangularPatch("browse for icon ", SharedResources, state: new VisualState
                 {
                     Width = 100,
                     Height = 100,
@@ -106,7 +105,7 @@ namespace JalnoNor.Wizard
                         continue;
                     }
                     if (img == null) continue;
-                    Graphics.RectangularPatch iconBTN = new RectangularPatch("icon " + i.ToString(), SharedResources, visualTemplate: new VisualState
+                    Graphics.RectangularPatch iconBTN = new RectangularPatch("icon " + i.ToString(), SharedResources, state: new VisualState
                     {
                         Width = 100,
                         Height = 100,

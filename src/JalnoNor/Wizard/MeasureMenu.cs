@@ -1,4 +1,3 @@
-using CSharpMath.Atom;
 using JalnoNor.Controls;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
@@ -223,7 +222,7 @@ namespace JalnoNor.Wizard
                 }, true)
                 .AddButton("Make a LivePlot now", DXMessageBox.ButtonStyle.OK, delegate ()
                 {
-                    WizardHost.BeginPhysLogger(HW, new AllPlotsLayoutSelectionStep.LayoutRectangleSetup_Overlapping(addedSteps));
+                    WizardHost.BeginPhysLogger(HW, new AllPlotsLayoutSelectionStep.LayoutRectangleSetup_Overlapping(addedSteps, new DXControl[0]));
                 }, true)
                 .ShowDialog(800);
             }

@@ -12,8 +12,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
-using JalnoNor.Graphics.DataViewer;
-using JalnoNor.Drivers;
 
 namespace JalnoNor.Wizard;
 /// <summary>

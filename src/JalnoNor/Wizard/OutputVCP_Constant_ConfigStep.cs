@@ -9,8 +9,6 @@ using JalnoNor.Forms;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Widgets;
 using JalnoNor.Wizard;
-using JalnoNor.Logging;
-using JalnoNor.Plots;
 
 namespace JalnoNor.Wizard
 {

@@ -1,4 +1,3 @@
-using JalnoNor.Graphics.DataViewer;
 using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
 using System;

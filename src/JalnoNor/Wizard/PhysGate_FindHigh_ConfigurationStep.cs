@@ -34,7 +34,7 @@ namespace JalnoNor.Wizard
         {
             MixedImage = new DXMixedImage(
                 SharedResources.GetDXImage("PhotoGate_Clear"),
-                SharedResources.GetDXImage("PhotoGate_Closed")
+                SharedResources.GetDXImage("PhotoGate_Closed"), 0
                 );
 
             var explain = new RectangularPatch("explain closed", SharedResources, new VisualState
@@ -69,7 +69,7 @@ namespace JalnoNor.Wizard
                 while (valueUpdater != null)
                 {
                     Thread.Sleep(30);
-                    float readV = SelectedChannel.makeValueNTimes(10);
+                    float readV = SelectedChannel.makeValueNTimes(10, 1);
                     float limtV = Math.Max(0, Math.Min(5, readV));
 
                     MixedImage.MixRatio = limtV / 5;
@@ -96,7 +96,7 @@ namespace JalnoNor.Wizard
                 // The maximum of 50 short averages is kept, so a target that blocks the gate only
                 // briefly, like a bubble, still registers.
                 for (int i = 0; i < 50; i++)
-                    values.Add(SelectedChannel.makeValueNTimes(10));
+                    values.Add(SelectedChannel.makeValueNTimes(10, 1));
                 HighLevel = values.Max();
 
                 // Below 0.8 the reading is retried with "sr" set to "1". ConfigureHardware_Core
@@ -106,7 +106,7 @@ namespace JalnoNor.Wizard
                     SelectedChannel.setPropertyValue("sr", "1");
                     values = new List<float>();
                     for (int i = 0; i < 50; i++)
-                        values.Add(SelectedChannel.makeValueNTimes(10));
+                        values.Add(SelectedChannel.makeValueNTimes(10, 1));
                     HighLevel = values.Max();
                 }
                 // "sr" is reset to "0" here, and it is set to "1" again only at configuration time

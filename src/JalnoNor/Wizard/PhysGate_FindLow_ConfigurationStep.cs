@@ -32,7 +32,7 @@ namespace JalnoNor.Wizard
         {
             MixedImage = new DXMixedImage(
                 SharedResources.GetDXImage("PhotoGate_Clear"),
-                SharedResources.GetDXImage("PhotoGate_Closed")
+                SharedResources.GetDXImage("PhotoGate_Closed"), 0
                 );
 
             var explain = new RectangularPatch("explain clear", SharedResources, new VisualState
@@ -73,7 +73,7 @@ namespace JalnoNor.Wizard
                 while(valueUpdater != null)
                 {
                     Thread.Sleep(30);
-                    float readV = SelectedChannel.makeValueNTimes(10);
+                    float readV = SelectedChannel.makeValueNTimes(10, 1);
                     // The reading is clamped to 0–5 before scaling, so MixRatio stays in 0..1. For
                     // example, a reading of 3.2 gives 0.64.
                     float limtV = Math.Max(0, Math.Min(5, readV));
@@ -119,7 +119,7 @@ namespace JalnoNor.Wizard
                     // "sr" is set to "0" before the clear-gate level is sampled, so LowLevel is
                     // taken with that setting.
                     SelectedChannel.setPropertyValue("sr", "0");
-                    LowLevel = SelectedChannel.makeValueNTimes(1000);
+                    LowLevel = SelectedChannel.makeValueNTimes(1000, 1);
 
                     waitingBox.CloseDialog();
 

@@ -19,7 +19,7 @@ namespace JalnoNor.Wizard
         public event EventHandler OnSelectionChanged;
 
         public LoggerTerminalQuantity PhysWattManager { get; private set; }
-        public PhysWattChannelSelector(SharedResources themedResources, PhysLoggerHW HW, LoggerTerminalQuantity physWattManager) : base(themedResources, HW)
+        public PhysWattChannelSelector(SharedResources themedResources, PhysLoggerHW HW, LoggerTerminalQuantity physWattManager) : base("physwatt channel selector", themedResources, new VisualState())
         {
             PhysWattManager = physWattManager;
             // The usage checks match only the first line of each entry, so "PhysWatt A\nanything"
@@ -38,7 +38,7 @@ namespace JalnoNor.Wizard
             channelA.VisualStates.NormalVisualState.BorderThickness = 0f;
             channelA.VisualStates.MouseDownState.BorderThickness = 0f;
             channelA.VisualStates.MouseHoverState.BorderThickness = 1f;
-            channelA.VisualStates.SetRadius(this.radius);
+            channelA.VisualStates.SetRadius(CurrentVisualState.Radius);
             channelA.OnClick += delegate (object s, MouseEventArgs e)
             {
                 // An occupied channel can be clicked but cannot be selected. SelectedQuantity
@@ -73,7 +73,7 @@ namespace JalnoNor.Wizard
             channelB.VisualStates.NormalVisualState.BorderThickness = 0f;
             channelB.VisualStates.MouseDownState.BorderThickness = 0f;
             channelB.VisualStates.MouseHoverState.BorderThickness = 1f;
-            channelB.VisualStates.SetRadius(this.radius);
+            channelB.VisualStates.SetRadius(CurrentVisualState.Radius);
             channelB.OnClick += delegate (object s, MouseEventArgs e)
             {
                 if (item1 != null)
@@ -96,8 +96,11 @@ namespace JalnoNor.Wizard
                 Selection = "PhysWatt B";
             };
 
-            this.Children.Add(channelA);
-            this.Children.Add(channelB);
+            // The selector is sized to hold both tiles side by side before they are added.
+            VisualStates.SetSize(channelA.Width + channelB.Width + 60, Math.Max(channelA.Height, channelB.Height));
+            this.AddDXControl(channelA);
+            this.AddDXControl(channelB);
+            DistributeHorizontally(channelA, channelB);
         }
     }
 

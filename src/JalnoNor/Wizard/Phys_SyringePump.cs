@@ -393,7 +393,7 @@ namespace JalnoNor.Wizard
             float syringeArea_m2 = (float)(Math.PI * SyringeDiaMM * SyringeDiaMM / 4 / 1000.0 / 1000.0);
 
             //Make new quantities for the Physpump quantity.
-            LoggerTerminalQuantity quantity_velocity_in_ms = HW.MakeNewQuantity(ClassIDs.Multiplication, true);
+            LoggerTerminalQuantity quantity_velocity_in_ms = HW.MakeNewQuantity(ClassIDs.Defined.BinaryMultiplier, true);
             quantity_velocity_in_ms.Visual = QuantityVisualGenerator.Null;
             quantity_velocity_in_ms.setDependency(0, Slider.TargetQuantity);
             quantity_velocity_in_ms.setDependency(1, syringeArea_m2);
@@ -401,7 +401,7 @@ namespace JalnoNor.Wizard
             // The drive signal is the slider quantity times the bore area, divided by a fixed
             // constant. Both intermediate quantities have a Null visual so they stay out of the
             // display.
-            LoggerTerminalQuantity quantity_velocity_in_v = HW.MakeNewQuantity(ClassIDs.Division, true);
+            LoggerTerminalQuantity quantity_velocity_in_v = HW.MakeNewQuantity(ClassIDs.Defined.BinaryDivider, true);
             quantity_velocity_in_v.Visual = QuantityVisualGenerator.Null;
             quantity_velocity_in_v.setDependency(0, quantity_velocity_in_ms);
             quantity_velocity_in_v.setDependency(1, 2327.1057f);

@@ -2,7 +2,6 @@ using JalnoNor.Controls.Quantity;
 using JalnoNor.Graphics;
 using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.Resources;
 using System;
 using System.Collections.Generic;
 

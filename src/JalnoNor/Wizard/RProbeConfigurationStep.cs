@@ -1,12 +1,9 @@
-using CSharpMath.Rendering.FrontEnd;
 using JalnoNor.Controls;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
 using JalnoNor.Hardware;
-using JalnoNor.Logging;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.PhysLoggerMath.Quantity.Sensor;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
@@ -174,45 +171,45 @@ namespace JalnoNor.Wizard
             var ch = analogChannelSelector.SelectedQuantity;
 
             //segment 1: r to voltage
-            var c1 = HW.MakeNewQuantity(ClassIDs.Defined, Mapping.L1, Rescale.L2);
-            c1.setDependency(Rescale.refInput, ch);
-            c1.setPropertyValue(Mapping.low, "0");
+            var c1 = HW.MakeNewQuantity(ClassIDs.Defined.Range, true);
+            c1.setDependency(0, ch);
+            c1.setPropertyValue("low", "0");
             // c1 and r_ref_n map the same channel onto 0..1.23999 and 0..1.24 respectively.
-            c1.setPropertyValue(Mapping.up, "1.23999");
+            c1.setPropertyValue("up", "1.23999");
             c1.Visual = QuantityVisualGenerator.Null;
 
 
-            var m_seg = HW.MakeNewQuantity(ClassIDs.Defined, Ohmslaw.L1, Mul.L2);
-            m_seg.setDependency(Mul.m, c1);
+            var m_seg = HW.MakeNewQuantity(ClassIDs.Defined.BinaryMultiplier, true);
+            m_seg.setDependency(0, c1);
             // m_seg is -c1, and ref_seg divides it by 1.24. For example, c1 = 0.62 gives m_seg =
             // -0.62 and ref_seg = 1.24 / -0.62 = -2.
-            m_seg.setDependency(Mul.mcnd, -1f);
+            m_seg.setDependency(1, -1f);
             m_seg.Visual = QuantityVisualGenerator.Null;
 
             //segment 2: probe
-            var ref_seg = HW.MakeNewQuantity(ClassIDs.Defined, Ohmslaw.L1, Div.L2);
-            ref_seg.setDependency(Div.div, m_seg);
-            ref_seg.setDependency(Div.dividened, 1.24f);
+            var ref_seg = HW.MakeNewQuantity(ClassIDs.Defined.BinaryDivider, true);
+            ref_seg.setDependency(1, m_seg);
+            ref_seg.setDependency(0, 1.24f);
             ref_seg.Visual = QuantityVisualGenerator.Null;
 
            
             //segment 3: r ref
-            var r_ref_n = HW.MakeNewQuantity(ClassIDs.Defined, Mapping.L1, Rescale.L2);
-            r_ref_n.setDependency(Rescale.refInput, ch);
-            r_ref_n.setPropertyValue(Mapping.low, "0");
-            r_ref_n.setPropertyValue(Mapping.up, "1.24");
+            var r_ref_n = HW.MakeNewQuantity(ClassIDs.Defined.Range, true);
+            r_ref_n.setDependency(0, ch);
+            r_ref_n.setPropertyValue("low", "0");
+            r_ref_n.setPropertyValue("up", "1.24");
             r_ref_n.Visual = QuantityVisualGenerator.Null;
 
-            var r_ref = HW.MakeNewQuantity(ClassIDs.Defined, Ohmslaw.L1, Mul.L2);
-            r_ref.setDependency(Mul.m, r_ref_n);
+            var r_ref = HW.MakeNewQuantity(ClassIDs.Defined.BinaryMultiplier, true);
+            r_ref.setDependency(0, r_ref_n);
             // The reference is the channel rescaled to 0..1.24, multiplied by 7500.
-            r_ref.setDependency(Mul.mcnd, 7500f);
+            r_ref.setDependency(1, 7500f);
             r_ref.Visual = QuantityVisualGenerator.Null;
 
 
-            var Rx = HW.MakeNewQuantity(ClassIDs.Defined, Ohmslaw.L1, Ohmslaw.L2);
-            Rx.setDependency(Ohmslaw.V, ref_seg);
-            Rx.setDependency(Ohmslaw.R, r_ref);
+            var Rx = HW.MakeNewQuantity(ClassIDs.Defined.BinaryDivider, true);
+            Rx.setDependency(0, ref_seg);
+            Rx.setDependency(1, r_ref);
 
 
             // The sample-rate property of the channel is set to "1", and this setup's name is

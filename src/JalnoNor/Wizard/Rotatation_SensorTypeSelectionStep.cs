@@ -1,11 +1,8 @@
-using CSharpMath.Rendering.FrontEnd;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
 using JalnoNor.Hardware;
-using JalnoNor.Logging;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.PhysLoggerMath.Quantity.Sensor;
 using SkiaSharp;
 using System;
 using System.Threading;

@@ -8,9 +8,6 @@ using JalnoNor.Graphics;
 using JalnoNor.Forms;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using LoggerInstances = LoggerModules.LoggerInstances;
-using ExceptionHelper = LoggerModules.ExceptionHelper;
-using FolderSelect;
 using JalnoNor.Help;
 using JalnoNor.Hardware;
 using JalnoNor.Controls;
@@ -51,7 +48,7 @@ namespace JalnoNor.Wizard
                 return dd;
             } }
 
-        public SelectALoggerWizardStep(SharedResources themedResources): base(themedResources.GetDXText("connect a logger"),themedResources)
+        public SelectALoggerWizardStep(SharedResources themedResources): base(themedResources.GetDXText("connect a logger"),themedResources, null)
         {
             this.OnAdded += SelectALoggerWizardStep_OnAdded;
            
@@ -155,8 +152,8 @@ namespace JalnoNor.Wizard
 
                 SetHW();
 
-                PhysLoggerConsole.ConnectedHW = HW;
-                PhysLoggerConsole.Devices = FinderControlMap.Keys.ToList();
+                JalnoNor.Hardware.PhysLoggerConsole.ConnectedHW = HW;
+                JalnoNor.Hardware.PhysLoggerConsole.Devices = FinderControlMap.Keys.ToList();
                 WizardStep newHW = new MainMenuWizardStep(SharedResources,HW) { DefaultPreviousStep = this };
                 // A preset ToTheMainFormStep replaces the new main menu step, though that step is
                 // still built first.
@@ -314,7 +311,7 @@ namespace JalnoNor.Wizard
                                     // reset, so the console and the main menu use the same
                                     // hardware object.
                                     SetHW(true);
-                                    var console = PhysLoggerConsole.OpenConsole(FinderControlMap.Keys.ToList(),device, HW);
+                                    var console = JalnoNor.Hardware.PhysLoggerConsole.OpenConsole(FinderControlMap.Keys.ToList(),device, HW);
                                     console.OnFlashCompleted += (object s2, EventArgs e2) =>
                                     {
                                     };
@@ -363,7 +360,7 @@ namespace JalnoNor.Wizard
                                 {
                                     // MakeBareHW is used because a rejected device cannot go
                                     // through SetHW's reset and caching.
-                                    var console = PhysLoggerConsole.OpenConsole(FinderControlMap.Keys.ToList(), device, MakeBareHW(SharedResources,device));
+                                    var console = JalnoNor.Hardware.PhysLoggerConsole.OpenConsole(FinderControlMap.Keys.ToList(), device, MakeBareHW(SharedResources,device));
                                     console.OnFlashCompleted += (object s2, EventArgs e2) =>
                                     {
                                         if (device is SerialInstrumentFinder.SerialDevice)

@@ -1,15 +1,10 @@
 using Microsoft.VisualBasic.FileIO;
 using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
-using JalnoNor.Controls.Quantity.PhysThermModel;
-using JalnoNor.Fetch;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
 using JalnoNor.Hardware;
-using JalnoNor.Language;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.PhysLoggerMath.Quantity.AF1000;
-using JalnoNor.Tools.Storage;
 using JalnoNor.Widgets;
 using JalnoNor.Widgets.Cloud;
 using JalnoNor.Widgets.Plotting;
@@ -422,10 +417,10 @@ namespace JalnoNor.Wizard
 
                 LP.AddNewPlotter();
                 // Quantity 0 is used as the X axis here and in the other built-in layouts.
-                LP.SetXSource(mainForm.HW.quantities.Qs[0]);
+                LP.SetXSource(mainForm.HW.quantities.Qs[0], -1);
 
                 foreach (var item in QuantityConfigurationSets)
-                    LP.AddYSource(item.MainQuantity);
+                    LP.AddYSource(item.MainQuantity, 0);
 
                 LP.SplitPlots();
             }
@@ -559,7 +554,7 @@ namespace JalnoNor.Wizard
 
                 // Temperature is computed from V through the AD8495-K type setting and shown in
                 // degrees Celsius.
-                LoggerTerminalQuantity q = HW.MakeNewQuantity(ClassIDs.Defined.PhysTherm, isStatic: true);
+                LoggerTerminalQuantity q = HW.MakeNewQuantity(ClassIDs.Defined.PhysTherm, dontAutoConfig: true);
                 q.Visual = new PhysThermVisualGenerator(sr, q, V);
                 q.Title = MultilingualText.Parse(mainForm.SharedResources, "Temperature");
                 q.Symbol = "T";
@@ -602,7 +597,7 @@ namespace JalnoNor.Wizard
                 // PhysWattManager quantity exists.
                 var cloud = HW.Devices.Find(d => d.TryGetClassID().ID == ClassIDs.Defined.PhysWattManager);
                 LoggerTerminalQuantity cloudManager = cloud.Quantities.Last();
-                LoggerTerminalQuantity rh = HW.MakeNewQuantity(ClassIDs.Defined.RH_Constant, isStatic: false);
+                LoggerTerminalQuantity rh = HW.MakeNewQuantity(ClassIDs.Defined.RH_Constant, dontAutoConfig: false);
 
                 rh.setDependency(0, toggleHeater.TargetQuantity);
                 // The second dependency of the RH constant quantity is a fixed 10 ohm value, per
@@ -647,7 +642,7 @@ namespace JalnoNor.Wizard
                 //Check which quantity is cloud header
                 PhysLoggerMath.Quantity.PhysInstrumentDevice cloud = HW.Devices.Find(d => (ClassIDs.Defined)d.TryGetClassID() == ClassIDs.Defined.CloudHeader);
                 LoggerTerminalQuantity cloudManager = cloud.TryGetManager();
-                CloudWidget cloudWidget = new CloudWidget("cloud widget", mainForm.SharedResources, mainForm.HW, 0, 0, mainForm.SharedResources.WindowSize.Width, mainForm.SharedResources.WindowSize.Height - 60);
+                CloudWidget2 cloudWidget = new CloudWidget2("cloud widget", mainForm.SharedResources, mainForm.HW, 0, 0, mainForm.SharedResources.WindowSize.Width, mainForm.SharedResources.WindowSize.Height - 60);
                 cloudWidget.begin(cloud);
 
                 mainForm.Pages.AddNewPage().AddNonUIWidget(cloudWidget);

@@ -1,8 +1,6 @@
 using JalnoNor.Controls.Quantity;
-using JalnoNor.Controls.Widgets;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.GUIRenderables;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;

@@ -14,7 +14,7 @@ namespace JalnoNor.Wizard
         DXControl title;
         DXControl bottomPane;
 
-        public WizardForm(bool dontInit) : base(dontInit) { }
+        public WizardForm(bool dontInit) : base(dontInit, null) { }
 
         public string Title
         {

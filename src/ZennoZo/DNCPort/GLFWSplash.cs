@@ -37,7 +37,7 @@ namespace ZennoZo.DNCPort
                 Glfw.WindowHint(Hint.TransparentFramebuffer, true);
                 // Window stays null until the thread gets here, so a Close call made sooner uses
                 // that null window.
-                splash.Window = Glfw.CreateWindow(w, h, title, Monitor.None, Window.None);
+                splash.Window = Glfw.CreateWindow(w, h, title, GLFW.Monitor.None, Window.None);
                 Glfw.MakeContextCurrent(splash.Window);
 
                 var c = HybridGraphics.GenerateSkiaContext(splash.Window);

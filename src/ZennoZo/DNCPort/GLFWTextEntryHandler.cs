@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using JalnoNor.Graphics;
 using SkiaSharp;
 using System.Drawing;

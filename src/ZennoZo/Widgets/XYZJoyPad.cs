@@ -3,10 +3,8 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using JalnoNor;
-using JalnoNor.GUI;
 using JalnoNor.Hardware;
 using JalnoNor.Graphics;
-using JalnoNor.Data;
 using SkiaSharp;
 
 namespace ZennoZo.Widgets

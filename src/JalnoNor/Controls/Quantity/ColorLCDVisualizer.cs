@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Wizard;
-using JalnoNor.Graphics.QQPlotter;
 
 namespace JalnoNor.Controls.Quantity
 {

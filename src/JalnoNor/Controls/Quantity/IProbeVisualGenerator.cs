@@ -77,7 +77,7 @@ namespace JalnoNor.Controls.Quantity
                     adcChannel.setPropertyValue("sr", (rangeOptions.ToList().FindIndex((string ro) => ro == selectedRange) + 1).ToString());
                 }
             };
-            var uiSelector = v.AddOptionsListField("Input Current Range", 100, false);
+            var uiSelector = (DXSelectionListBox)v.AddOptionsListField("Input Current Range", 100, false);
             // Only the first two range options are shown, so rangeOptions needs at least two
             // entries.
             for (int i = 0; i < 2; i++)

@@ -1,6 +1,5 @@
 namespace JalnoNor.Controls.Quantity;
 
-using JalnoNor.Alert;
 using JalnoNor.Graphics;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;

@@ -1,5 +1,4 @@
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.SharedImages;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
 

@@ -34,7 +34,7 @@ namespace JalnoNor.Controls.Quantity
             QuantityVisual v = QuantityVisual.BeginEditor(SharedResources, Quantity);
             v.AddDefaultHeader();
             v.AddDependencyEditField(hall, "PhysHall Channel", 0, false, ClassIDs.Defined.VoltageIn);
-            var rangeList = v.AddOptionsListField("Range", 100, false);
+            var rangeList = (DXSelectionListBox)v.AddOptionsListField("Range", 100, false);
             // "sr" is 1-based and must parse as an int. For example, "2" selects the ±0.1T entry.
             int currI = int.Parse(adcChannel.getPropertyValue("sr")) - 1;
             for (int i = 0; i < 2; i++)

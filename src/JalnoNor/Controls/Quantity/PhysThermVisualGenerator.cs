@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using JalnoNor.Controls.Quantity;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Wizard;
-using JalnoNor.PhysLoggerMath.Operation;
 using JalnoNor.Graphics;
 using JalnoNor;
-using JalnoNor.Graphics.ButtonStates;
 
 using SkiaSharp;
-using CSharpMath.Rendering;
 using CSharpMath.SkiaSharp;
-using JalnoNor.Wizard.WizardStates;
 
 namespace JalnoNor.Controls.Quantity
 {
@@ -57,7 +53,7 @@ namespace JalnoNor.Controls.Quantity
                 // Copies the loop variable so each handler stores its own index rather than
                 // sharing one variable.
                 int finalI = i;
-                DXSelectionListButton button = options.AddItem(rangeOptions[i], null, v == i);
+                DXListBoxItem button = options.AddItem(rangeOptions[i], null, v == i);
                 button.OnSelected += (s, e) =>
                 {
                     adcChannel.setPropertyValue("sr", finalI.ToString());

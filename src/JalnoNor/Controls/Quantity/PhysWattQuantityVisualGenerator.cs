@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using JalnoNor.PhysLoggerMath.Quantity;
 using static JalnoNor.Hardware.VirtualPhysVoltDevice;
 using JalnoNor.Hardware;
-using JalnoNor.PhysLoggerMath.Quantity.Exceptions;
 
 namespace JalnoNor.Controls.Quantity
 {
@@ -178,7 +177,7 @@ namespace JalnoNor.Controls.Quantity
             var popup = DXMessageBox.Build(SharedResources, DXMessageBox.Preset.Busy, "", false).ShowDialog(800);
 
             //Check variables
-            var qV = QuantityVisual.BeginEditor(SharedResources, Manager, fw: 1100, fh: 575);
+            var qV = QuantityVisual.BeginEditor(SharedResources, Manager, 1100, 575);
             qV.AddTitle("PhysWatt");
 
             var scope = new DXVerticalTabsControl("PhysWatt sections", SharedResources,
@@ -201,12 +200,12 @@ namespace JalnoNor.Controls.Quantity
                 
                 DXFont = SharedResources.GetSharedFont(25, "Century Gothic"),
                 Color = Color.White
-            }, stclr: Color.FromArgb(213, 180, 180));
+            }, null, Color.FromArgb(213, 180, 180));
             var sourceCDT = scope.AddTab(new DXString(SharedResources, "Channel C and D", 10, false)
             {
                 DXFont = SharedResources.GetSharedFont(25, "Century Gothic"),
                 Color = Color.White
-            }, stclr: Color.FromArgb(160, 140, 200));
+            }, null, Color.FromArgb(160, 140, 200));
             scope.GotoTab("Channel Range");
 
             // The tab control is placed before the tab contents are filled. The later layout calls

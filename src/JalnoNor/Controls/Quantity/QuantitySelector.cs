@@ -23,8 +23,18 @@ public class QuantitySelector : RectangularPatch
 
     DXTextBoxWrapper constEditorTB;
 
+    /// <summary>
+    /// Editor-row form: a selector 30 high for dependency dependencyIndex of Quantity.
+    /// filterEmptyQuantityOut limits the menu to one class id (Unknown lists every quantity).
+    /// </summary>
+    public QuantitySelector(string seed, SharedResources themedResources, float x, float y, float width, LoggerTerminalQuantity Quantity,
+        int dependencyIndex = 0, bool canBeConstant = true, ClassIDs.Defined filterEmptyQuantityOut = ClassIDs.Defined.Unknown)
+        : this(seed, themedResources, Quantity, filterEmptyQuantityOut, dependencyIndex, x, y, width, 30, canBeConstant)
+    {
+    }
+
     public QuantitySelector(string seed, SharedResources themedResources, LoggerTerminalQuantity Quantity, ClassIDs.Defined filterQuantitites, int dependencyIndex,
-        float x, float y, float width, float height) : base(seed, themedResources, new VisualState()
+        float x, float y, float width, float height, bool canBeConstant = true) : base(seed, themedResources, new VisualState()
     {
         Width = width,
         Height = height,
@@ -34,16 +44,15 @@ public class QuantitySelector : RectangularPatch
         VisualStates.SetupMouseHover(VisualPresets.Levitate, themedResources);
         VisualStates.SetupMouseClick(VisualPresets.Levitate, themedResources);
         VisualStates.SetLocation(x, y);
-        Layout = LayoutMode.ManuallyPositioned;
 
         this.Quantity = Quantity;
         QuantityList = [];
         filterClassIDs = filterQuantitites;
         DependencyIndex = dependencyIndex;
 
-        // An index of -1 turns off constants: the type button shows no text and no widget icons
-        // are created.
-        AllowConstants = dependencyIndex != -1;
+        // canBeConstant false, or an index of -1, turns off constants: the type button shows no
+        // text and no widget icons are created.
+        AllowConstants = canBeConstant && dependencyIndex != -1;
 
         DropDownContainer = new RectangularPatch("Dropdown Container", SharedResources, new VisualState()
         {
@@ -64,20 +73,13 @@ public class QuantitySelector : RectangularPatch
         DropDownContainer.AddDXControl(layout1);
 
 
-        var typeB = new FoldableButton("Type Button", SharedResources, new VisualState()
-        {
-            Width = 180,
-            Height = 25,
-            FaceColor = Color.DodgerBlue,
-            HoverFaceColor = Color.DeepSkyBlue,
-            Radius = -1,
-            Text = new DXString(SharedResources, AllowConstants ? "Make Dynamic" : "", 18)
-        });
-        float bw = typeB.Width;
+        // bw is the unfolded width of the type button; folded, it is a square stub that unfolds
+        // to the left, keeping its right edge.
+        float bw = 180;
+        var typeB = new FoldableButton("Type Button", SharedResources, new PointF(0, 0), new SizeF(bw, 25), Color.DodgerBlue,
+            new DXString(SharedResources, AllowConstants ? "Make Dynamic" : "", 18), FoldableButton.FoldingStyle.FoldToRight, -1);
+        typeB.VisualStates.MouseHoverState.FaceColor = Color.DeepSkyBlue;
 
-        typeB.FoldDirection = FoldableButton.FoldableDirection.Left;
-        typeB.FoldingEasing = FoldableButton.FoldableEasing.Elastic;
-        typeB.Align = RectangularPatch.Alignment.BottomLeft;
         // The negative x places the type button to the left of the selector, overlapping its edge.
         typeB.VisualStates.SetLocation(-120, -3);
 
@@ -90,22 +92,20 @@ public class QuantitySelector : RectangularPatch
                     FaceColor = Color.DeepSkyBlue,
                     Radius = -1
                 });
-                visualSelect.Layout = RectangularPatch.LayoutMode.VerticalStacked;
-                visualSelect.VerticalAlign = RectangularPatch.ContentAllignment.Center;
                 layout1.AddDXControl(visualSelect);
 
 
-                var wIcons = new RectangularPatch("layer 0", SharedResources);
+                var wIcons = new RectangularPatch("layer 0", SharedResources, new VisualState()
+                {
+                    Width = visualSelect.Width,
+                    Height = visualSelect.Height
+                });
                 visualSelect.AddDXControl(wIcons);
 
                 {
-                    var wIcons2 = new RectangularPatch("layer 0", SharedResources);
-
-                    wIcons2.Layout = RectangularPatch.LayoutMode.VerticalStacked;
-                    wIcons2.BlankAreasContolRemoval = false;
-                    // Negative spacing pulls the 50-pixel widget icons closer together than their
-                    // own bounds.
-                    wIcons2.VerticalSpacing = -15;
+                    // The widget icons are stacked top to bottom in wIcons2, which is then centred
+                    // in wIcons.
+                    var wIcons2 = new RectangularPatch("layer 0", SharedResources, new VisualState() { Width = 50 });
 
                     {
                         void AddIcon(string iconSeed, Func<UserControlledQuantityDXControl> maker)
@@ -122,6 +122,9 @@ public class QuantitySelector : RectangularPatch
                                 }
                             );
                             wi.Cursor = Cursors.Hand;
+                            // Negative spacing pulls the 50-pixel widget icons closer together
+                            // than their own bounds.
+                            wi.VisualStates.SetTop(wIcons2.DXControls.Count == 0 ? 0 : wIcons2.DXControls.Last().Bottom - 15);
                             wi.VisualStates.SetupMouseHover(VisualPresets.EnlargeWithBorder);
                             wi.VisualStates.SetupMouseClick(VisualPresets.EnlargeWithBorder);
 
@@ -160,28 +163,31 @@ public class QuantitySelector : RectangularPatch
                         }
                     }
 
-                    wIcons.AddDXControl(wIcons2, default, default, default, default, Alignment.Center);
+                    wIcons2.VisualStates.SetHeight(wIcons2.DXControls.Count == 0 ? 0 : wIcons2.DXControls.Last().Bottom);
+                    wIcons.AddDXControl(wIcons2);
+                    wIcons.CenterAllignCentersVertically(wIcons2);
+                    wIcons.CenterAllignCentersHorizontally(wIcons2);
                 }
 
                 {
-                    var _a = new RectangularPatch("layer 1", SharedResources);
-                    _a.VerticalAlign = ContentAllignment.Center;
-                    _a.VisualStates.ListenToParentLayoutChange(VisualStateChilden.All, VisualStateChilden.Size | VisualStateChilden.Location | VisualStateChilden.AssetAllignment);
+                    // The rest of the dropdown, right of the widget icons, holds the quantity
+                    // menu: one entry per row, 5 apart, inset by 5 on every side.
+                    var _a = new RectangularPatch("layer 1", SharedResources, new VisualState()
+                    {
+                        Left = visualSelect.Width,
+                        Width = layout1.Width - visualSelect.Width,
+                        Height = layout1.Height
+                    });
 
                     DropDownMenu = new DXScrollingContainer("Dropdown Menu", SharedResources, new VisualState()
                     {
-                        Width = layout1.Width - visualSelect.Width,
-                        Height = layout1.Height,
+                        Left = 5,
+                        Top = 5,
+                        Width = _a.Width - 10,
+                        Height = _a.Height - 10,
                         FaceColor = Color.White
-                    });
-                    DropDownMenu.Layout = RectangularPatch.LayoutMode.HorizontalStacked;
-                    DropDownMenu.VisualStates.ListenToParentLayoutChange(VisualStateChilden.Size | VisualStateChilden.Location);
-                    DropDownMenu.HorizontalSpacing = 5;
-                    DropDownMenu.VerticalSpacing = 5;
-                    DropDownMenu.HorizontalPadding = 5;
-                    DropDownMenu.VerticalPadding = 5;
-                    DropDownMenu.WrapContent = true;
-                    _a.AddDXControl(DropDownMenu, default, default, default, default, Alignment.Center);
+                    }, Orientation.Vertical, 5);
+                    _a.AddDXControl(DropDownMenu);
 
                     layout1.AddDXControl(_a);
                 }
@@ -194,15 +200,18 @@ public class QuantitySelector : RectangularPatch
                 BorderThickness = 2,
                 Radius = -1,
                 Text = new DXString(SharedResources, "Click to select", 22),
-                ContentAlignment = ContentAllignment.TopCenter,
             })
             {
-                ImageAllignment = ContentAllignment.BottomCenter,
+                ImageAllignment = ContentAllignment.Center_ImageOnBottom,
             };
 
-            constEditorTB = new DXTextBoxWrapper(SharedResources, new VisualState() { Width = bw, Height = 20 });
-            constEditorTB.SetPlacement(3, "0", "constant");
-            constEditorTB.Align = RectangularPatch.Alignment.BottomLeft;
+            constEditorTB = new DXTextBoxWrapper("constant", SharedResources, new VisualState()
+            {
+                Width = bw,
+                Height = 20,
+                FaceColor = Color.White,
+                Text = new DXString(SharedResources, "0", 18)
+            });
             // The constant editor sits to the left of the selector, just as the type button does.
             constEditorTB.VisualStates.SetLocation(-345, dynamicQIcon.HalfHeight / 2, true);
 
@@ -383,7 +392,7 @@ public class QuantitySelector : RectangularPatch
 
                 // A quantity already in the menu is skipped, so repeated visual changes do not add
                 // duplicate entries.
-                if (DropDownMenu.DXControls.FindAll(c => c is QuantityVisual).Select(c => (QuantityVisual)c).ToList().Find(qv => qv.Quantity == q) != null)
+                if (DropDownMenu.Items.ToList().FindAll(c => c is QuantityVisual).Select(c => (QuantityVisual)c).ToList().Find(qv => qv.Quantity == q) != null)
                     return;
 
                 v.OnMouseEnter += delegate (object? s, MouseEventArgs e) { v.BringOnTop(); };
@@ -397,7 +406,7 @@ public class QuantitySelector : RectangularPatch
             }
         }
 
-        Action<LoggerTerminalQuantity> QuantityAdded = (q) =>
+        JalnoNor.Hardware.PhysLoggerHW.QuantityChangeEventHandler QuantityAdded = (q) =>
         {
             // The quantity being configured is never offered as its own input, which would make it
             // depend on itself.
@@ -407,26 +416,29 @@ public class QuantitySelector : RectangularPatch
 
             AddQuantity(q);
         };
-        themedResources.QuantityAnnouncer.OnQuantityCreated += QuantityAdded;
+        // The logger announces the quantities it makes; those it already holds are offered first.
+        foreach (var existing in Quantity.HW.quantities.Qs.ToList())
+            QuantityAdded(existing);
+        Quantity.HW.OnHWQuantityAdded += QuantityAdded;
 
         // Only the menu entry is removed here; QuantityList keeps the quantity.
-        Action<LoggerTerminalQuantity> QuantityRemoved = delegate (LoggerTerminalQuantity q)
+        JalnoNor.Hardware.PhysLoggerHW.QuantityChangeEventHandler QuantityRemoved = delegate (LoggerTerminalQuantity q)
         {
             if (q == this.Quantity) return; //Prevent Infinite Loops
 
-            var qv = DropDownMenu.DXControls.FindAll(c => c is QuantityVisual).Select(c => (QuantityVisual)c).ToList().Find(qv => qv.Quantity == q);
+            var qv = DropDownMenu.Items.ToList().FindAll(c => c is QuantityVisual).Select(c => (QuantityVisual)c).ToList().Find(qv => qv.Quantity == q);
 
             if (qv == null)
                 return;
 
             DropDownMenu.RemoveItem(qv);
         };
-        themedResources.QuantityAnnouncer.OnQuantityRemoved += QuantityRemoved;
+        Quantity.HW.OnHWQuantityRemoved += QuantityRemoved;
 
         // Releasing the selector flips the dependency kind: a constant becomes an empty dynamic
         // input (null), and anything else becomes the constant 0. OnDepChange then rebuilds the
         // display.
-        OnRelease += delegate (object? s, MouseEventArgs e)
+        OnMouseUp += delegate (object? s, MouseEventArgs e)
         {
             if (Quantity.GetDependencyType(DependencyIndex) == LoggerTerminalQuantity.DependencyType.Constant)
                 Quantity.setDependency(dependencyIndex, (LoggerQuantity)null);

@@ -1,7 +1,5 @@
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Effects;
-using JalnoNor.Graphics.Effects.ActivityFollowers;
 using JalnoNor.PhysLoggerMath.Quantity;
 using SkiaSharp;
 using System;
@@ -49,10 +47,10 @@ namespace JalnoNor.Controls.Quantity {
 
 
 		/// <summary>
-		/// Creates an empty editor sized to the given width. Height defaults to 575 until Fit
-		/// recomputes it from the added controls.
+		/// Creates an empty editor sized to the given width (650 by default). Height defaults to 575
+		/// until Fit recomputes it from the added controls.
 		/// </summary>
-		public static QuantityVisual BeginEditor(SharedResources themedResources, PhysLoggerMath.Quantity.LoggerTerminalQuantity quantity, float width, float height = 575f) {
+		public static QuantityVisual BeginEditor(SharedResources themedResources, PhysLoggerMath.Quantity.LoggerTerminalQuantity quantity, float width = 650f, float height = 575f) {
 			return new("editor", themedResources, quantity, new VisualState() { Width = width, Height= height });
 		}
 
@@ -221,7 +219,7 @@ namespace JalnoNor.Controls.Quantity {
 			y += 30;
 		}
 
-		public DXControl AddPropertyEditField(string label, string propName, bool numbersOnly) {
+		public DXControl AddPropertyEditField(string label, string propName, bool numbersOnly = false) {
 			return AddPropertyEditField(Quantity, label, propName, numbersOnly);
 		}
 
@@ -408,7 +406,7 @@ namespace JalnoNor.Controls.Quantity {
 			if (orientation == Orientation.Horizontal)
 				tabbedGroupsControl = new DXHorizontalTabsControl("horizontal group", SharedResources, 33, y, Width - 66, 33 + 50);
 			else
-				tabbedGroupsControl = new DXVerticalTabsControl("horizontal group", SharedResources, 33, y, Width - 66);
+				tabbedGroupsControl = new DXVerticalTabsControl("horizontal group", SharedResources, 33, y, Width - 66, 33 + 50, 300);
 
 			AddDXControl(tabbedGroupsControl);
 
@@ -708,7 +706,7 @@ namespace JalnoNor.Controls.Quantity {
 						
 						item.OnClick += (object s, MouseEventArgs e)
                         => {
-                            DXMessageBox.Build(SharedResources)
+                            DXMessageBox.Build(SharedResources, DXMessageBox.Style.Question)
                                 .SetTitle("kindly confirm")
                                 .SetMessage(unitE.ToString())
                                 .AddButton(SharedResources.GetDXText("ok"), DXMessageBox.ButtonStyle.OK, out DXControl okb)
@@ -815,7 +813,7 @@ namespace JalnoNor.Controls.Quantity {
 
 		}
 
-		public QuantitySelector AddDependencyEditField(string label, int dependencyIndex, bool canBeConstant, ClassIDs.Defined filterQuantitites = ClassIDs.Defined.Unknown) {
+		public QuantitySelector AddDependencyEditField(string label, int dependencyIndex, bool canBeConstant = true, ClassIDs.Defined filterQuantitites = ClassIDs.Defined.Unknown) {
 
 			return AddDependencyEditField(Quantity, label, dependencyIndex, canBeConstant, filterQuantitites);
 

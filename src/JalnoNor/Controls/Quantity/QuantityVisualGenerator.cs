@@ -439,8 +439,7 @@ namespace JalnoNor.Controls.Quantity
                 10,
                 System.Drawing.Color.Red,
                 new DXString(SharedResources, "Remove", 16) { Color = System.Drawing.Color.White },
-                FoldableButton.FoldingStyle.FoldToRight,
-                FoldedNessRatio: -1));
+                FoldableButton.FoldingStyle.FoldToRight));
             btn.OnClick += (s, e) =>
             {
                 indicator.NotifyLegendDeleteRequest();

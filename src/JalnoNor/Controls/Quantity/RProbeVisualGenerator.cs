@@ -1,12 +1,8 @@
-using JalnoNor.Alert;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Charting;
-using JalnoNor.Graphics.SharedImages;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
 
 using System.Diagnostics.CodeAnalysis;
-using JalnoNor.Controls.CircuitBuilder;
 using String = System.String;
 using JalnoNor.Wizard;
 

@@ -1,6 +1,4 @@
-using JalnoNor.Alert;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.SharedImages;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
 

@@ -1,8 +1,5 @@
-using JalnoNor.Alert;
 using JalnoNor.Controls.Quantity;
 using JalnoNor.Graphics;
-using JalnoNor.Graphics.Metering;
-using JalnoNor.Graphics.SharedImages;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
 

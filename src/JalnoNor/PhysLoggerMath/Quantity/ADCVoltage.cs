@@ -15,7 +15,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         public int[] calibC = new int[] { -2048, -2048, -2048};
         public float[] calibM = new float[] { 2048, 20480, 409600 };
 
-        public ADCVoltage(int id, int[] pointerToRawADCValue) : base(ClassIDs.ADC_InputQuantityClass, 0)
+        public ADCVoltage(int id, int[] pointerToRawADCValue) : base((ClassIDs)ClassIDs.Defined.ADCInput, 0)
         {
             this.pointerToRawADCValue = pointerToRawADCValue;
             this.ChannelID = id;

@@ -5,7 +5,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 {
     public class AbsoluteQuantity : LoggerVMQuantity
     {
-        public AbsoluteQuantity() : base(ClassIDs.AbsoluteQuantityClass,1)
+        public AbsoluteQuantity() : base((ClassIDs)ClassIDs.Defined.Absolute,1)
         {
         }
         public override float makeValue()

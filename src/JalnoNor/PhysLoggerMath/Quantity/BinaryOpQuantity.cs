@@ -18,7 +18,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     }
     public class BinaryAdderQuantity : BinaryOpQuantity
     {
-        public BinaryAdderQuantity() : base(ClassIDs.BinaryAddingQuantityClass, 0)
+        public BinaryAdderQuantity() : base((ClassIDs)ClassIDs.Defined.BinaryAdder, 0)
         {
         }
         public override float makeValue()
@@ -29,7 +29,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     }
     public class BinaryMultiplierQuantity : BinaryOpQuantity
     {
-        public BinaryMultiplierQuantity() : base(ClassIDs.BinaryMultiplyingQuantityClass, 0)
+        public BinaryMultiplierQuantity() : base((ClassIDs)ClassIDs.Defined.BinaryMultiplier, 0)
         {
         }
         public override float makeValue()
@@ -39,7 +39,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     }
     public class BinaryDividerQuantity : BinaryOpQuantity
     {
-        public BinaryDividerQuantity() : base(ClassIDs.BinaryDivideQuantityClass, 0)
+        public BinaryDividerQuantity() : base((ClassIDs)ClassIDs.Defined.BinaryDivider, 0)
         {
         }
         public override float makeValue()
@@ -50,7 +50,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     }
     public class ExponentQuantity : BinaryOpQuantity
     {
-        public ExponentQuantity() : base(ClassIDs.ExponetidateQuantityClass, 0)
+        public ExponentQuantity() : base((ClassIDs)ClassIDs.Defined.Exponent, 0)
         {
         }
         public override float makeValue()

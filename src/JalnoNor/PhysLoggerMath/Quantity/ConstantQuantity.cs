@@ -13,7 +13,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
         public float Value { get; set; } = 0;
 
-        public ConstantQuantity(float v) : base(ClassIDs.constant, 1)
+        public ConstantQuantity(float v) : base((ClassIDs)ClassIDs.Defined.Constant, 1)
         {
             Value = v;
         }
@@ -40,14 +40,14 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     }
 
     /// <summary>
-    /// A constant that starts at 0 and is relabelled with the UCLQ class ID, so the value is
+    /// A constant that starts at 0 and is relabelled with the UserControlledQuantity class ID, so the value is
     /// expected to be set from outside.
     /// </summary>
     public class UserControlledLoggerQuantity : ConstantQuantity
     {
         public UserControlledLoggerQuantity() : base(0)
         {
-            ClassID = ClassIDs.UCLQ;
+            ClassID = ClassIDs.Defined.UserControlledQuantity;
         }
     }
 }

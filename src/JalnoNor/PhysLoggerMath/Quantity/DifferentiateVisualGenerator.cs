@@ -16,11 +16,11 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             QuantityVisual visual = QuantityVisual.BeginEditor(this.SharedResources, base.Quantity, 650, 575);
             visual.AddTitle("Differentiate");
-            visual.AddPropertyEditField("Title", "title");
-            visual.AddPropertyEditField("Symbol", "symbol");
+            visual.AddPropertyEditField("Title", "title", false);
+            visual.AddPropertyEditField("Symbol", "symbol", false);
             visual.AddUnitEditField();
             // Dependency slot 0 is the signal that gets differentiated.
-            visual.AddDependencyEditField("Quantity", 0);
+            visual.AddDependencyEditField("Quantity", 0, false);
 
             visual.Fit();
             return visual;

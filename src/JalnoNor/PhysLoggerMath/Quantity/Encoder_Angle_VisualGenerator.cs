@@ -1,10 +1,7 @@
 using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
-using JalnoNor.PhysLogger_PC;
 using CSharpMath.SkiaSharp;
-using CSharpMath.SkiaSharp.Text;
 using SkiaSharp;
-using CSharpMath;
 
 namespace JalnoNor.PhysLoggerMath.Quantity
 {

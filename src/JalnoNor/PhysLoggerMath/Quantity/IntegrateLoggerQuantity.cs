@@ -6,7 +6,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         float sum = 0;
         float lastX = 0;
         
-        public IntegrateLoggerQuantity(LoggerQuantity time) : base(time,(ClassIDs.IntegrationQuantityClass),1)
+        public IntegrateLoggerQuantity(LoggerQuantity time) : base(time,(ClassIDs)ClassIDs.Defined.Integrate,1)
         {
         }
 

@@ -18,10 +18,10 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             QuantityVisual visual = QuantityVisual.BeginEditor(this.SharedResources, base.Quantity, 650, 575);
             visual.AddTitle("Integrate");
-            visual.AddPropertyEditField("Title", "title");
-            visual.AddPropertyEditField("Symbol", "symbol");
+            visual.AddPropertyEditField("Title", "title", false);
+            visual.AddPropertyEditField("Symbol", "symbol", false);
             // Dependency slot 0 is the signal that gets integrated.
-            visual.AddDependencyEditField("Quantity", 0);
+            visual.AddDependencyEditField("Quantity", 0, false);
             // Fit runs after every field is added, so it sizes the panel from the full layout.
             visual.Fit();
             return visual;

@@ -51,7 +51,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             return latchedValue;
         }
         
-        public LatchQuantity() : base(ClassIDs.LatchQuantityClass, 3)
+        public LatchQuantity() : base((ClassIDs)ClassIDs.Defined.Latch, 3)
         {
             
         }

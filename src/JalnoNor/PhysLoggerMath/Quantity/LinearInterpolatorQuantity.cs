@@ -17,7 +17,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
         LinearInterpolatorDataType DataType = LinearInterpolatorDataType.UserDefined;
 
-        public LinearInterpolatorQuantity() : base(ClassIDs.LinearInterpolatorClass, 1)
+        public LinearInterpolatorQuantity() : base((ClassIDs)ClassIDs.Defined.LinearInterpolator, 1)
         {
         }
 

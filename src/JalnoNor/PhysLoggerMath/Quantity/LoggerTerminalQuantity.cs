@@ -80,7 +80,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             if (!Users.Contains(user)) Users.Add(user);
         }
         /// <summary>Unregisters a user of this quantity and deactivates it when none is left</summary>
-        public void DeactivateFor(Object user)
+        public virtual void DeactivateFor(Object user)
         {
             // Deactivation runs whenever the list ends up empty, even when the given user was
             // never registered.
@@ -528,8 +528,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             string answer = comModule.getStringResponse(LoggerCommands.PROP_GET, req, timeout);
             // A missing reply throws, and so does a reply whose "resp" argument is not "yes". The
             // value itself comes from the "answer" argument.
-            if (answer == null) PhysLoggerException.Throw("Logger didn't send a prop value: " + property);
-            if (CommModule.GetArg(answer, "resp") != "yes") PhysLoggerException.Throw("Logger didn't have a prop value: " + property);
+            if (answer == null) PhysLoggerException.Throw("Logger didn't send a prop value: " + property, true);
+            if (CommModule.GetArg(answer, "resp") != "yes") PhysLoggerException.Throw("Logger didn't have a prop value: " + property, true);
             string ans = CommModule.GetArg(answer, "answer");
             inSetOrGet = false;
             return ans;
@@ -572,7 +572,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 (byte)HW.quantities.Qs.ToList().IndexOf((LoggerTerminalQuantity)dQuantity), (byte)depIndex }, 1000);
             if (resp == null)
             {
-                PhysLoggerException.Throw("PhysLogger didn't set dependency");
+                PhysLoggerException.Throw("PhysLogger didn't set dependency", true);
             }
             // The constant at this slot is dropped so that GetDependencyType reports Dynamic.
             if (ConstantDependencyCache.ContainsKey(depIndex))
@@ -629,7 +629,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 // Listeners are told before the throw, so they can re-read the unchanged cached
                 // dependency.
                 NotifyDependencyChange(depIndex);
-                PhysLoggerException.Throw("PhysLogger didn't set dependency");
+                PhysLoggerException.Throw("PhysLogger didn't set dependency", true);
             }
             if (ConstantDependencyCache.ContainsKey(depIndex))
                 ConstantDependencyCache.Remove(depIndex);

@@ -53,9 +53,9 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         }
 
         public delegate bool SetQuantityProportyHandler(object sender, QuantityPropertyEventArgs e);
-        public event SetQuantityProportyHandler OnSetProperty;
+        public SetQuantityProportyHandler OnSetProperty;
         public delegate string GetQuantityProportyHandler(object sender, QuantityPropertyEventArgs e);
-        public event GetQuantityProportyHandler OnGetProperty;
+        public GetQuantityProportyHandler OnGetProperty;
 
         public class QuantityPropertyEventArgs : EventArgs
         {

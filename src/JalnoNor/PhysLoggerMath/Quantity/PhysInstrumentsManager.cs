@@ -3,6 +3,7 @@ using JalnoNor.Wizard;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 namespace JalnoNor.PhysLoggerMath.Quantity
 {
     /// <summary>
@@ -87,6 +88,90 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             LinearStageY =  51,
             TriangularWaveGenerator = 55,
             ManualQuantityValue = 61,
+
+            // Other names the program uses for the values above.
+            BIN_COMP = BinaryComparator,
+            add = BinaryAdder,
+            PROD = BinaryMultiplier,
+            QUOTIENT = BinaryDivider,
+            POWER = Exponent,
+            genSawtooth = SawToothGenerator,
+            SawToothGeneratorQuantity = SawToothGenerator,
+            SawToothWaveGenerator = SawToothGenerator,
+            genSquare = SquarePulseGenerator,
+            SqrPulseGeneratorQuantity = SquarePulseGenerator,
+            SquareWaveGenerator = SquarePulseGenerator,
+            DAC = DACOutput,
+            VoltageIn = ADCInput,
+            PhysThermADC = ADCInput,
+            HWTIME_REGISTER = ClockTime,
+            NonHWLTQ = SoftLoggerTerminalQuantity,
+            UIExtensionDevice = UIExtensionUnit,
+            TerminalQuantity = UserControlledQuantity,
+            ToggleButton = ToggleSwitch,
+            VSlider = VerticalSlider,
+            HSlider = HorizontalSlider,
+            PhysCloudDevice = CloudHeader,
+            EDGE_COUNTER = EdgeCounter,
+            genSin = SineGenerator,
+            SineGeneratorQuantity = SineGenerator,
+            PhysWattPowerSupplyDevice = PhysWattManager,
+            PhysWattRelayControl = PhysWattChannelRelay,
+            LOWPASS_FILTER = LowPassFilter,
+            StepperMotorPositionQuantity = StepperMotorDisplacementQuantity,
+            Location = StepperMotorDisplacementQuantity,
+            Speed = StepperMotorSpeedQuantity,
+            genTri = TriangularWaveGenerator,
+            TriangularGeneratorQuantity = TriangularWaveGenerator,
+            ManuallyChangableQuantity = ManualQuantityValue,
+
+            SUB = 62,
+            BAND = 63,
+            BOR = 64,
+            BXOR = 65,
+            BNOT = 66,
+            EQUALS = 67,
+            CLOG = 68,
+            BOOLSWITCH = 69,
+            ALTERNATOR = 70,
+            SAMPLE_AND_HOLD = 71,
+            ButterworthLowpass = 72,
+            DifferentiatorButterworth = 73,
+            CombineLinear = 74,
+            FrequencyCounter = 75,
+            Generator = 76,
+            FunctionPreviewTime = 77,
+            SliderControl = 78,
+            RunTime = 79,
+            TerminalTime = 80,
+            NonHWQuantity = 81,
+            X = 82,
+            Y = 83,
+            Z = 84,
+            Length = 85,
+            Output = 86,
+            Reference = 87,
+            IP = 88,
+            Velocity = 89,
+            VeloPlus = 90,
+            VeloMinus = 91,
+            Accelero = 92,
+            AcceleroPlus = 93,
+            AcceleroMinus = 94,
+            Temperature = 95,
+            Light = 96,
+            AudioLevel = 97,
+            SoundAmplitude = 98,
+            ArduinoReader = 99,
+            IProbeConvertedQuantity = 100,
+            PhysGate = 101,
+            PhysHall = 102,
+            PhysTherm = 103,
+            TThermocoupleThermistor = 104,
+            RH_Constant = 105,
+            PhysCloudWifiDevice = 106,
+            UIExtensionPage = 107,
+            Power = 108,
         }
 
         public Defined ID { get { return (Defined)_value; } }
@@ -99,7 +184,25 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         public ClassIDs(Defined id)
         {
             _value = (byte)id;
-            _str = id.ToString();
+            _str = NameOf(id);
+        }
+
+        private static Dictionary<byte, string> _names = null;
+        /// <summary>
+        /// The name first declared for the value. Several names of Defined share a value, and
+        /// Enum.ToString may give any of them.
+        /// </summary>
+        public static string NameOf(Defined id)
+        {
+            if (_names == null)
+            {
+                var names = new Dictionary<byte, string>();
+                foreach (var f in typeof(Defined).GetFields(BindingFlags.Public | BindingFlags.Static).OrderBy(f => f.MetadataToken))
+                    if (!names.ContainsKey((byte)(Defined)f.GetValue(null)))
+                        names[(byte)(Defined)f.GetValue(null)] = f.Name;
+                _names = names;
+            }
+            return _names.TryGetValue((byte)id, out string name) ? name : ((byte)id).ToString();
         }
 
         protected string _str = "";

@@ -28,7 +28,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
         public override QuantityVisual MakeMainIcon()
         {
-            return MakeMainIcon(ClassIDs.PushButtonQuantityClass);
+            return MakeMainIcon(ClassIDs.Defined.PushButton);
         }
     }
 }

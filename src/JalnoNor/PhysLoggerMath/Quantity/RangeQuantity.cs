@@ -4,7 +4,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     {
         public float lowerLimit = 0;
         public float upperLimit = 1;
-        public RangeQuantity() : base(ClassIDs.RangeQuantityClass,1)
+        public RangeQuantity() : base((ClassIDs)ClassIDs.Defined.Range,1)
         {
         }
         public override float makeValue()

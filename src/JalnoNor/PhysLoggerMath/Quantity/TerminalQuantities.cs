@@ -1,4 +1,3 @@
-using JalnoNor.Threads;
 using RingByteBuffer;
 using RJCP.IO.Ports;
 using SkiaSharp;
@@ -39,6 +38,13 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         public override void ActivateFor(object user)
         {
             
+        }
+
+        /// <summary>
+        /// Like ActivateFor, does nothing: this quantity has no HW whose fire could be stopped.
+        /// </summary>
+        public override void DeactivateFor(object user)
+        {
         }
     }
 

@@ -27,7 +27,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
         public override QuantityVisual MakeMainIcon()
         {
-            return MakeMainIcon(ClassIDs.ToggleSwitchQuantityClass);
+            return MakeMainIcon(ClassIDs.Defined.ToggleSwitch);
         }
     }
 }

@@ -5,7 +5,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         float[] f = new float[4];
         float[] xHistory = new float[4];
 
-        public _4PointDifferentiationLoggerQuantity(LoggerQuantity t ) : base(t, ClassIDs._4PointDifferentiatorQuantityClass,1)
+        public _4PointDifferentiationLoggerQuantity(LoggerQuantity t ) : base(t, (ClassIDs)ClassIDs.Defined._4PointDifferentiation,1)
         {
 
         }

@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using JalnoNor.Graphics;
 using System.Windows.Forms;
 using System.Drawing;
-using JalnoNor.Devices;
-using JalnoNor.Windows;
 using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
 using JalnoNor.Forms;
-using JalnoNor.Library;
 using JalnoNor.PhysLoggerMath.Quantity;
 namespace JalnoNor.Widgets.Cloud
 {
@@ -72,9 +69,9 @@ namespace JalnoNor.Widgets.Cloud
             DXListBoxItem simpleWifi = wifiModeOptions.AddItem("an SSID and password", null, true);
             DXListBoxItem eduroamWifi = wifiModeOptions.AddItem("a user name, ID and passowrd", null, false);
 
-            editor.AddPropertyEditField("Password", "password");
-            DXControl userid = editor.AddPropertyEditField("User ID", "userid");
-            DXControl username = editor.AddPropertyEditField("Username", "username");
+            editor.AddPropertyEditField("Password", "password", false);
+            DXControl userid = editor.AddPropertyEditField("User ID", "userid", false);
+            DXControl username = editor.AddPropertyEditField("Username", "username", false);
 
             // The user fields start dimmed to match the default "SSID and password" mode.
             userid.VisualStates.SetOpacity(0.3f);
@@ -135,7 +132,7 @@ namespace JalnoNor.Widgets.Cloud
             ssidList.Items.Clear();
             foreach (string ses_ in ssids)
             {
-                DXListBoxItem item = ssidList.AddItem(ses_);
+                DXListBoxItem item = ssidList.AddItem(ses_, null, false);
                 item.OnSelected += (s, e) =>
                 {
                     // The name is trimmed before it is sent to the device, but CurrentSSID keeps

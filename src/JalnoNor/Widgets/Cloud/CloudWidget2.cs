@@ -6,7 +6,6 @@ using JalnoNor.Graphics;
 using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath;
 using JalnoNor.PhysLoggerMath.Quantity;
-using JalnoNor.Plotting.BasicPlotter;
 using JalnoNor.Wizard;
 using System;
 using System.Collections.Generic;
@@ -89,11 +88,11 @@ namespace JalnoNor.Widgets.Cloud
                 {
                     if (DataColumns.Count == 0)
                     {
-                        DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Normal, onTop: false)
+                        DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Normal)
                                         .SetTitle("Something is missing...", false)
                                         .SetMessage("Before you can begin logging, you need to add some quantities to the " +
                                                     "table first.", false)
-                                        .AddButton("OK", DXMessageBox.ButtonStyle.OK).ShowDialog(animTime: 800);
+                                        .AddButton("OK", DXMessageBox.ButtonStyle.OK).ShowDialog(800);
                     }
                     else
                     {
@@ -101,7 +100,7 @@ namespace JalnoNor.Widgets.Cloud
                         // confirms. The other button opens the network settings instead.
                         if (CloudManager.getPropertyValue("wifi status") != "1")
                         {
-                            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform, onTop: false)
+                            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform)
                             .SetTitle("Something is not right...", false)
                             .SetMessage("PhysCloud is currently not connected to any network. If you are sure that the " +
                                         "network settings are correct, you may ignore this warning.", false)
@@ -110,7 +109,7 @@ namespace JalnoNor.Widgets.Cloud
                             () => {
                                 CloudConfigIcon.NotifyClick();
                             })
-                            .ShowDialog(animTime: 800);
+                            .ShowDialog(800);
                             
                         }
                         else ady();
@@ -297,7 +296,7 @@ namespace JalnoNor.Widgets.Cloud
                     createNetworksList();
                 }).Start();
 
-                DXSelectionListBox networkModeListbox = (DXSelectionListBox)cs.AddOptionsListField("This WiFi uses", 100, allowMultiple:false);
+                DXSelectionListBox networkModeListbox = (DXSelectionListBox)cs.AddOptionsListField("This WiFi uses", 100, false);
                 var regularModeListItem = networkModeListbox.AddItem("an SSID and password", null, regularMode);
                 var unameModeListItem = networkModeListbox.AddItem("a user name and passowrd", null, !regularMode);
 
@@ -305,8 +304,8 @@ namespace JalnoNor.Widgets.Cloud
                 DXControl regModeFieldToContain = new DXControl("settings contrainer", this.SharedResources, 0, 0, 400, 300);
 
 
-                var unameTB = cs.AddDeadPropertyEditField("User name", unameStr);
-                var pwdTB = cs.AddDeadPropertyEditField("Password", pwdStr);
+                var unameTB = cs.AddDeadPropertyEditField("User name", unameStr, false);
+                var pwdTB = cs.AddDeadPropertyEditField("Password", pwdStr, false);
 
                 RectangularPatch curtain = new RectangularPatch("curtain", this.SharedResources, new VisualState
                 {
@@ -332,10 +331,10 @@ namespace JalnoNor.Widgets.Cloud
                     // Saving is refused until an SSID has been picked from the list.
                     if (selectedSSID=="")
                     {
-                        DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Error, onTop: false)
+                        DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Error)
                                     .SetTitle("Something is missing...", false)
                                     .SetMessage("Kindly set an SSID first", false)
-                                    .AddButton("OK", DXMessageBox.ButtonStyle.OK).ShowDialog(animTime: 800);
+                                    .AddButton("OK", DXMessageBox.ButtonStyle.OK).ShowDialog(800);
                         return;
                     }
                     var saveWait = DXMessageBox.Build(this.SharedResources, DXMessageBox.Preset.Busy).ShowDialog(true);
@@ -363,7 +362,7 @@ namespace JalnoNor.Widgets.Cloud
                         if (CloudManager.getPropertyValue("wifi status")=="1")
                         {
                             //successfully connected
-                            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform, onTop: false)
+                            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform)
                             .SetTitle("All done!")
                             .SetMessage("Successfully connected to the network")
                             .AddButton("OK", DXMessageBox.ButtonStyle.OK).ShowDialog(800);
@@ -371,7 +370,7 @@ namespace JalnoNor.Widgets.Cloud
                         }
                         else
                         {
-                            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform, onTop: false)
+                            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform)
                             .SetTitle("PhysCloud could not connect to your network")
                             .SetMessage("I want to")
                             .AddButton("modify the settings", DXMessageBox.ButtonStyle.OK, ()=> { saveWait.CloseDialog(); } )
@@ -479,10 +478,10 @@ namespace JalnoNor.Widgets.Cloud
                 if (isLogging) ActiveIcon.NotifyClick();
             }
         }
-        public int UIExtensionSharedQuantityStackUserIndex { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
-        public int UIExtensionOutputQuantityUserIndex { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public int UIExtensionSharedQuantityStackUserIndex { get; set; }
+        public int UIExtensionOutputQuantityUserIndex { get; set; }
 
-        public UIExtension UIExtension { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public UIExtension UIExtension { get; set; }
         public WidgetClass ClassID => WidgetClass.ManualDataTable;
 
         public event EventHandler OnStateChanged;
@@ -518,7 +517,7 @@ namespace JalnoNor.Widgets.Cloud
 
         public void AttachToExternalUI(UIExtension uiExtension)
         {
-            throw new NotImplementedException();
+            UIExtension = uiExtension;
         }
 
         public void FeedData(uint dataID)
@@ -527,12 +526,12 @@ namespace JalnoNor.Widgets.Cloud
 
         public int GetOutputQuantitiesSaveID()
         {
-            throw new NotImplementedException();
+            return UIExtensionOutputQuantityUserIndex;
         }
 
         public int GetSharedUIQStackSaveID()
         {
-            throw new NotImplementedException();
+            return UIExtensionSharedQuantityStackUserIndex;
         }
 
         public bool IsHeightValid(float v)
@@ -548,7 +547,6 @@ namespace JalnoNor.Widgets.Cloud
 
         public void NotifyTimeStopped()
         {
-            throw new NotImplementedException();
         }
 
         public void NotifyUserResized()
@@ -565,12 +563,12 @@ namespace JalnoNor.Widgets.Cloud
 
         public void OnQuantityRemovedFromHW(PhysLoggerMath.Quantity.LoggerTerminalQuantity q)
         {
-            throw new NotImplementedException();
+            foreach (var c in DataColumns.FindAll(c => c.DroppedQuantity == q)) RemoveColumn(c);
         }
 
         public void SaveOutputQuantittiesUserID(int uIExtensionUserIndex)
         {
-            throw new NotImplementedException();
+            UIExtensionOutputQuantityUserIndex = uIExtensionUserIndex;
         }
         public void SaveSession(DataSaver data)
         {
@@ -628,7 +626,7 @@ namespace JalnoNor.Widgets.Cloud
 
         public void SaveSharedUIQStackUserID(int uIExtensionUserIndex)
         {
-            throw new NotImplementedException();
+            UIExtensionSharedQuantityStackUserIndex = uIExtensionUserIndex;
         }
 
         internal void begin(PhysLoggerMath.Quantity.PhysInstrumentDevice device)
@@ -716,7 +714,7 @@ namespace JalnoNor.Widgets.Cloud
         void ady()
         {
             DXNumericUpdownWithUnit nud = new DXNumericUpdownWithUnit("logging period", this.SharedResources, 0, 0, 320, 80, 40,
-                            this.SharedResources.GetSharedFont(24), UnitCollection.Create(UnitCollection.UnitTypesEnum.TimeUS_MS_O_H))
+                            this.SharedResources.GetSharedFont(24, "ARIAL"), UnitCollection.Create(UnitCollection.UnitTypesEnum.TimeUS_MS_O_H))
             {
                 Minimum = 5,
                 Maximum = 3600,
@@ -724,7 +722,7 @@ namespace JalnoNor.Widgets.Cloud
                 Prefix = "I want to log a reading every ",
                 Format = "F0"
             };
-            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Normal, onTop: false)
+            DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Normal)
                                                         .SetTitle("Start Logging")
                                                         .AddMessageBoxControl(nud)
                                                         .AddButton("Start logging", DXMessageBox.ButtonStyle.OK, () =>
@@ -735,7 +733,7 @@ namespace JalnoNor.Widgets.Cloud
                                                             isLogging = true;
                                                         }
                                                         )
-                                                        .AddButton("Cancel", DXMessageBox.ButtonStyle.Cancel).ShowDialog(animTime: 800);
+                                                        .AddButton("Cancel", DXMessageBox.ButtonStyle.Cancel).ShowDialog(800);
         }
     }
 }

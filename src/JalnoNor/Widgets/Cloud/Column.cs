@@ -1,9 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using JalnoNor.Controls;
 using JalnoNor.Graphics;
-using JalnoNor.LocalData;
-using JalnoNor.Network;
-using JalnoNor.Network.Cloud;
 using JalnoNor.PhysLoggerMath.Quantity;
 
 namespace JalnoNor.Widgets.Cloud
@@ -49,7 +49,7 @@ namespace JalnoNor.Widgets.Cloud
             BorderThickness = 1
         })
         {
-            ImageHolder = new RectangularPatch("image holder", SharedResources, new()
+            ImageHolder = new RectangularPatch("image holder", SharedResources, new VisualState()
             {
                 Left = 5,
                 Top = 0,
@@ -224,7 +224,7 @@ namespace JalnoNor.Widgets.Cloud
             BorderThickness = 1
         })
         {
-            Title = new RectangularPatch("title", SharedResources, new()
+            Title = new RectangularPatch("title", SharedResources, new VisualState()
             {
                 Height = 60,
                 Width = Width,
@@ -266,7 +266,7 @@ namespace JalnoNor.Widgets.Cloud
             // Same stacking rule as the quantity column: 2 px below the lowest cell, starting at
             // 0, so serial numbers line up row for row with the readings.
             if (DataPoints.Count > 0) top = DataPoints.Max(tb_ => tb_.Bottom + 2);
-            var rect = new RectangularPatch("dp " + DataPoints.Count, SharedResources, new()
+            var rect = new RectangularPatch("dp " + DataPoints.Count, SharedResources, new VisualState()
             {
                 Left = 4,
                 Top = top,

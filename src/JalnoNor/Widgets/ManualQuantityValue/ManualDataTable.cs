@@ -1,7 +1,5 @@
-using ArduinoUploader_DNC;
 using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
-using JalnoNor.Controls.Unit;
 using JalnoNor.Forms;
 using JalnoNor.Graphics;
 using JalnoNor.Hardware;
@@ -12,6 +10,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 namespace JalnoNor.Widgets.ManualQuantityValue
 {
@@ -51,6 +51,194 @@ namespace JalnoNor.Widgets.ManualQuantityValue
         float appliedScrollPx;
 
         #endregion
+
+        /// <summary>
+        /// An empty table: the serial-number column, a drop zone that turns dropped quantities into
+        /// columns, the scroll bar, and a right panel with the table's buttons.
+        /// </summary>
+        public ManualDataTable(string name, SharedResources themedResources, PhysLoggerHW hw, float left, float top, float width, float height) : base(name, themedResources, new VisualState(left, top, width, height, 1))
+        {
+            PhysLoggerMath.PhysLoggerAction.CreateWidget.Register(SharedResources, ClassID, Left, Top, Width, Height);
+            HW = hw;
+            DataColumns = new List<Column>();
+            padding = 10;
+            rightpanelWidth = 130;
+
+            timedEntryPeriodQ = new SoftLoggerTerminalQuantity(SharedResources, HW);
+            timedEntryPeriodQ.Title = MultilingualText.Parse(SharedResources, "Timed entry");
+            timedEntryPeriodQ.setPropertyValue("period", "1");
+            timedEntryPeriodQ.setPropertyValue("count", "0");
+            timedEntryPeriodQ.setPropertyValue("auto", "0");
+            timedEntryPeriodQ.Visual = new TimedEntryPeriodQuantityVisualGenerator(SharedResources, timedEntryPeriodQ);
+
+            RightPanel = new DXControl("right panel", SharedResources, Width - rightpanelWidth, 0, rightpanelWidth, Height)
+            {
+                Anchor = AnchorStyles.Right | AnchorStyles.Top | AnchorStyles.Bottom
+            };
+            RectangularPatch makeButton(string text, Color faceColor, Color textColor)
+            {
+                float top = RightPanel.DXControls.Count == 0 ? 10 : RightPanel.DXControls.Last().Bottom + 10;
+                var b = new RectangularPatch(text, SharedResources, new VisualState()
+                {
+                    Left = 5,
+                    Top = top,
+                    Width = rightpanelWidth - 10,
+                    Height = 40,
+                    Radius = 6,
+                    FaceColor = faceColor,
+                    BorderColor = Color.LightGray,
+                    BorderThickness = 1,
+                    Text = new DXString(SharedResources, text, 18, false) { Color = textColor }
+                })
+                {
+                    Cursor = Cursors.Hand
+                };
+                b.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+                b.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+                RightPanel.AddDXControl(b);
+                return b;
+            }
+            takeManualEntry = makeButton("Take entry", SharedResources.GetColor("messagebox ok text"), Color.White);
+            takeManualEntry.OnClick += TakeManualEntry_OnClick;
+            addManualEntryColumn = makeButton("Add column", Color.White, Color.Black);
+            addManualEntryColumn.OnClick += AddManualEntryColumn_OnClick;
+            setupTimedEntry = makeButton("Timed entry", Color.White, Color.Black);
+            setupTimedEntry.OnClick += SetupTimedEntry_OnClick;
+            eraseEntryB = makeButton("Clear data", Color.White, Color.Black);
+            eraseEntryB.OnClick += EraseEntryB_OnClick;
+            saveAll = makeButton("Save all", Color.White, Color.Black);
+            saveAll.OnClick += (s, e) => SaveAll();
+            AddDXControl(RightPanel);
+
+            scrollBar = DXScrollBar.Create(SharedResources, Width, Height, Orientation.Vertical);
+            scrollBar.VisualStates.SetLeft(Width - rightpanelWidth - scrollBar.Width - 6);
+            scrollBar.VisualStates.SetTop(0);
+            scrollBar.Anchor = AnchorStyles.Bottom | AnchorStyles.Right | AnchorStyles.Top;
+            scrollBar.OnScrollFactorChanged += ScrollBar_OnScrollFactorChanged;
+            AddDXControl(scrollBar);
+
+            AddSrNoColumn(Height);
+
+            newQDropZone = AddDropZone("add new q", new RectangleF(0, 0, Width - rightpanelWidth, Height), null);
+            newQDropZone.Anchor = AnchorStyles.All;
+            newQDropZone.OnCheckPackageForAdvertisementRequest += (s, e) =>
+            {
+                // Each quantity may fill one column only.
+                if (e.Control is QuantityVisual qv && !DataColumns.Any(c => c.DroppedQuantity == qv.Quantity))
+                    e.Response = DropResult.Accept;
+            };
+            newQDropZone.OnPackageDropped += (s, e) =>
+            {
+                var q = ((QuantityVisual)e.Control).Quantity;
+                var column = AddQuantityColumn(q.Title, Height);
+                column.OnRequestToRemoveRow += (index) =>
+                {
+                    srNoColumn.RemoveEntryAt(index);
+                    foreach (var c in DataColumns)
+                    {
+                        c.RemoveEntryAt(index);
+                    }
+                };
+                column.OnSaveRequest += (s2, e2) => { SaveColumn(column); };
+                DropQuantity(q, column);
+            };
+
+            atLeastOneQLabel = new RectangularPatch("at least one q", SharedResources, new VisualState
+            {
+                Left = srNoColumn.Right + padding,
+                Top = 0,
+                Width = Width - rightpanelWidth - scrollBar.Width - 12 - srNoColumn.Right - padding,
+                Height = Height,
+                Radius = 5,
+                BorderThickness = 1,
+                BorderColor = (ThemedColor)Color.Gray,
+                Text = new DXString(SharedResources, "Drop a quantity on me or add a column to begin", 20)
+                {
+                    Color = (ThemedColor)Color.Gray
+                }
+            });
+            atLeastOneQLabel.CanReceiveMouseClick = false;
+            atLeastOneQLabel.CanReceiveMouseMove = false;
+            atLeastOneQLabel.Anchor = AnchorStyles.All;
+            AddDXControl(atLeastOneQLabel);
+
+            // One background thread eases the scrolling and takes the timed entries; it runs
+            // while the table is on a page.
+            Thread t = null;
+            OnAdded += (s, e) =>
+            {
+                if (t != null) return;
+                t = new Thread(() =>
+                {
+                    DateTime lastEntry = DateTime.Now;
+                    try
+                    {
+                        while (true)
+                        {
+                            Thread.Sleep(30);
+                            smoothScrollLoop();
+                            timedEntryLoop(ref lastEntry);
+                        }
+                    }
+                    catch (ThreadInterruptedException)
+                    {
+                    }
+                });
+                t.IsBackground = true;
+                t.Start();
+            };
+            OnRemoved += (s, e) =>
+            {
+                t?.Interrupt();
+                t = null;
+            };
+        }
+
+        /// <summary>
+        /// With automatic entry on, takes an entry every "period" seconds. A positive "count" is
+        /// counted down with each entry, and automatic entry stops when it reaches 0.
+        /// </summary>
+        void timedEntryLoop(ref DateTime lastEntry)
+        {
+            if (timedEntryPeriodQ.getPropertyValue("auto") != "1")
+            {
+                lastEntry = DateTime.Now;
+                return;
+            }
+            float period;
+            if (!float.TryParse(timedEntryPeriodQ.getPropertyValue("period"), out period) || period <= 0) period = 1;
+            if ((DateTime.Now - lastEntry).TotalSeconds < period) return;
+            lastEntry = DateTime.Now;
+            if (DataColumns.Count == 0) return;
+
+            TakeManualEntry_OnClick(this, null);
+
+            int count;
+            if (int.TryParse(timedEntryPeriodQ.getPropertyValue("count"), out count) && count > 0)
+            {
+                count--;
+                timedEntryPeriodQ.setPropertyValue("count", count.ToString());
+                if (count == 0) timedEntryPeriodQ.setPropertyValue("auto", "0");
+            }
+        }
+
+        /// <summary>
+        /// Saves the whole table to one file: the first column against all the others.
+        /// </summary>
+        void SaveAll()
+        {
+            var targets = GetSaveTargets();
+            if (targets.Count > 0)
+                targets[0].Key.SaveAgainst(SharedResources, SharedResources.GetSavedDataLocation(), targets.Select(t => t.Value).ToArray());
+            else if (DataColumns.Count == 1)
+                SaveColumn(DataColumns[0]);
+            else
+                DXMessageBox.Build(SharedResources, DXMessageBox.Style.Inform)
+                               .SetTitle("Oh oh...")
+                               .SetMessage("You need to add a column and take some entries first.")
+                               .AddButton("OK", DXMessageBox.ButtonStyle.OK, true)
+                               .ShowDialog(800);
+        }
 
         /// <summary>
         /// Writes the column as CSV next to the other saved data, choosing a new file name rather
@@ -253,10 +441,10 @@ namespace JalnoNor.Widgets.ManualQuantityValue
         private void AddManualEntryColumn_OnClick(object sender, MouseEventArgs e)
         {
             
-            var q = HW.MakeNewQuantity(ClassIDs.Acceleration, true);
+            var q = HW.MakeNewQuantity(ClassIDs.Defined.Accelero, true);
             q.Title = MultilingualText.Parse(SharedResources, "User Quantity");
             q.Symbol = "x";
-            q.ClassID = ClassIDs.Velocity;
+            q.ClassID = ClassIDs.Defined.Velocity;
             q.Visual = QuantityVisualGenerator.Create(SharedResources, q);
 
             var column=AddManualQuantityColumn(q.Title, Height);
@@ -563,7 +751,7 @@ namespace JalnoNor.Widgets.ManualQuantityValue
                 var yAxis = new DrawableVerticalAxis(SharedResources);
                 yAxis.UnitOptions = UnitCollection.Create(yQ.Unit.Type);
 
-                var yDS = new DataSeries(yQ, xAxis);
+                var yDS = new DataSeries(yQ, yAxis);
                 
                 
 

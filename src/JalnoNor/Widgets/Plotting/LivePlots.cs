@@ -1,16 +1,12 @@
-using C2D;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using JalnoNor.Hardware;
-using JalnoNor.MathPlot;
 using JalnoNor.Graphics;
 using SkiaSharp;
-using JalnoNor.PhysLoggerMath.PhysLoggerAction;
-using CSharpMath.Rendering;
-using JalnoNor.Hardware.Device;
+using static JalnoNor.PhysLoggerMath.PhysLoggerAction;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Controls;
 using JalnoNor.Forms;
@@ -57,6 +53,16 @@ namespace JalnoNor.Widgets.Plotting
         #region Implementation of IWidget
         public EventHandler AddAfterRequest;
 
+        /// <summary>
+        /// An empty group of plots; AddNewPlotter adds the first plot.
+        /// </summary>
+        public LivePlots(string name, SharedResources themedResources, PhysLoggerHW hw, float left, float top, float width, float height) : base(name, themedResources, new VisualState(left, top, width, height))
+        {
+            CreateWidget.Register(SharedResources, ClassID, Left, Top, Width, Height);
+            HW = hw;
+            xYPlotters = new List<XYPlot>();
+        }
+
 
         public WidgetClass ClassID
         {
@@ -68,10 +74,12 @@ namespace JalnoNor.Widgets.Plotting
 
         public void PausePlayback()
         {
+            isPaused = true;
         }
 
         public void ResumePlayback()
         {
+            isPaused = false;
         }
         #endregion
 
@@ -229,7 +237,7 @@ namespace JalnoNor.Widgets.Plotting
                     };
 
                     FoldableButton b2 = new FoldableButton("indSave", SharedResources, new PointF(b.Right + 8, b.Top - 3),
-                        new SizeF(150, b.Height - 7), Color.White, new DXString(SharedResources, "Save individually", 22, false), FoldableButton.FoldingStyle.FoldToRight, radiusCosmetic: 6);
+                        new SizeF(150, b.Height - 7), Color.White, new DXString(SharedResources, "Save individually", 22, false), FoldableButton.FoldingStyle.FoldToRight, radius: 6);
                     b2.OnClick += (se, ee) =>
                     {
                         string defaultSaveLocation_ = SharedResources.GetSavedDataLocation();
@@ -340,7 +348,7 @@ namespace JalnoNor.Widgets.Plotting
 
             var xyPlot = new XYPlot("xy plot " + (xYPlotters.Count + 1).ToString(), SharedResources, leftPaneWidth, 0, Width - leftPaneWidth, Height)
             {
-                Font = SharedResources.GetSharedFont(26.0f, "ARIAL"),
+                Font = SharedResources.GetSharedFont(26, "ARIAL"),
                 Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top,
             };
             xyPlot.OnStateChanged += (object s, EventArgs e) =>
@@ -385,7 +393,7 @@ namespace JalnoNor.Widgets.Plotting
         /// An index of -1 sets the x source on every plot. Other negative values change no plot but
         /// still raise the state change and record the step.
         /// </summary>
-        public void SetXSource(LoggerTerminalQuantity q, int index)
+        public void SetXSource(LoggerTerminalQuantity q, int index = -1)
         {
             if (index == -1)
             {
@@ -415,7 +423,7 @@ namespace JalnoNor.Widgets.Plotting
         /// A negative index adds the source to no plot, but the change is still raised and
         /// registered.
         /// </summary>
-        public void AddYSource(LoggerTerminalQuantity q, int index)
+        public void AddYSource(LoggerTerminalQuantity q, int index = 0)
         {
             if (index >= 0)
                 xYPlotters[index].AddYSource(q);

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using JalnoNor.Graphics;
 
 namespace JalnoNor.Widgets.Plotting
@@ -48,6 +50,75 @@ namespace JalnoNor.Widgets.Plotting
                 x_pos += Icons[i].Width + 10;
                 ParentForm.AddDXControl(Icons[i]);
             }
+        }
+
+        /// <summary>
+        /// Makes the layouts: one plot filling the panel, two plots one above the other, and four
+        /// plots in a 2×2 grid. Plots are 10 units apart.
+        /// </summary>
+        void InitializeContainers()
+        {
+            ContainerSets = new List<XYPlot[]>();
+            float gap = 10;
+            float halfW = (Width - gap) / 2, halfH = (Height - gap) / 2;
+            ContainerSets.Add(new XYPlot[]
+            {
+                new XYPlot(Name + " 1/1", SharedResources, 0, 0, Width, Height)
+            });
+            ContainerSets.Add(new XYPlot[]
+            {
+                new XYPlot(Name + " 1/2", SharedResources, 0, 0, Width, halfH),
+                new XYPlot(Name + " 2/2", SharedResources, 0, halfH + gap, Width, halfH)
+            });
+            ContainerSets.Add(new XYPlot[]
+            {
+                new XYPlot(Name + " 1/4", SharedResources, 0, 0, halfW, halfH),
+                new XYPlot(Name + " 2/4", SharedResources, halfW + gap, 0, halfW, halfH),
+                new XYPlot(Name + " 3/4", SharedResources, 0, halfH + gap, halfW, halfH),
+                new XYPlot(Name + " 4/4", SharedResources, halfW + gap, halfH + gap, halfW, halfH)
+            });
+            ShowLayout(0);
+        }
+
+        /// <summary>
+        /// One 40×40 icon per layout, labelled with its number of plots; clicking it shows that
+        /// layout.
+        /// </summary>
+        void InitializeIcons()
+        {
+            Icons = new List<DXControl>();
+            for (int i = 0; i < ContainerSets.Count; i++)
+            {
+                int layout = i;
+                var icon = new RectangularPatch("layout " + i, SharedResources, new VisualState()
+                {
+                    Width = 40,
+                    Height = 40,
+                    Radius = 5,
+                    BorderColor = System.Drawing.Color.LightGray,
+                    BorderThickness = 1,
+                    Text = new DXString(SharedResources, ContainerSets[i].Length.ToString(), 20)
+                })
+                {
+                    Cursor = System.Windows.Forms.Cursors.Hand
+                };
+                icon.VisualStates.SetupMouseHover(VisualPresets.Levitate);
+                icon.VisualStates.SetupMouseClick(VisualPresets.Levitate);
+                icon.OnClick += (s, e) => ShowLayout(layout);
+                Icons.Add(icon);
+            }
+        }
+
+        /// <summary>
+        /// Replaces the plots on the panel with those of the given layout.
+        /// </summary>
+        void ShowLayout(int layout)
+        {
+            if (layout == CurrentLayout) return;
+            if (CurrentLayout >= 0)
+                foreach (var plot in ContainerSets[CurrentLayout]) RemoveDXControl(plot);
+            CurrentLayout = layout;
+            foreach (var plot in ContainerSets[layout]) AddDXControl(plot);
         }
         #endregion
     }

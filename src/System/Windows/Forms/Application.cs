@@ -69,13 +69,13 @@ namespace System.Windows.Forms {
 
             f.HyG.Window.KeyPress += (s, e) => {
                 new Thread(() => {
-                    if (e.State == InputState.Press) f.NotifyKeyDown(s, new KeyEventArgs() { KeyCode = e.Key, Modifiers = e.Modifiers });
-                    else if (e.State == InputState.Release) f.NotifyKeyUp(s, new KeyEventArgs() { KeyCode = e.Key, Modifiers = e.Modifiers });
+                    if (e.State == InputState.Press) f.NotifyKeyDown(s, new KeyEventArgs() { KeyCode = (Keys)e.Key, Modifiers = e.Modifiers });
+                    else if (e.State == InputState.Release) f.NotifyKeyUp(s, new KeyEventArgs() { KeyCode = (Keys)e.Key, Modifiers = e.Modifiers });
                 }).Start();
             };
             f.HyG.Window.KeyRelease += (s, e) => {
                 new Thread(() => {
-                    if (e.State == InputState.Release) f.NotifyKeyUp(s, new KeyEventArgs() { KeyCode = e.Key, Modifiers = e.Modifiers });
+                    if (e.State == InputState.Release) f.NotifyKeyUp(s, new KeyEventArgs() { KeyCode = (Keys)e.Key, Modifiers = e.Modifiers });
                 }).Start();
             };
 

@@ -1,5 +1,4 @@
 using JalnoNor.Graphics;
-using JalnoNor.IO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +9,7 @@ namespace System.Windows.Forms {
     {
         Threading.Thread autoHider;
         public ToolStripMenuItemCollection Items { get; private set; }
-        public ContextMenuStrip(string name, JalnoNor.SharedResources sharedResources) : base(name, sharedResources, new JalnoNor.Graphics.VisualState(0, 0, 0, 0) { 
+        public ContextMenuStrip(string name, JalnoNor.SharedResources sharedResources) : base(name, sharedResources, new JalnoNor.Graphics.VisualState(0, 0, 0, 0, 1) { 
             ShadowSpread = 10, ShadowColor = (JalnoNor.ThemedColor)sharedResources.GetColor("shadows"), FaceColor = (JalnoNor.ThemedColor)sharedResources.GetColor("background"),
             BorderColor = (JalnoNor.ThemedColor)sharedResources.GetColor("shadows"), BorderThickness = 1            
         }) {

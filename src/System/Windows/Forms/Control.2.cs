@@ -1,6 +1,6 @@
 using JalnoNor.Graphics;
 using ZennoZo.DNCPort;
-using ZennoZo.DNCPort.GLFWTextEntryHandler;
+using static ZennoZo.DNCPort.GLFWTextEntryHandler;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
@@ -545,8 +545,10 @@ namespace System.Windows.Forms
 
         public void Invoke(MethodInvoker method)
         {
-            method.Action();
+            method();
         }
+        // A lambda or method group fits both overloads; it is taken as an Action.
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         public void Invoke(Action action)
         {
             action();

@@ -20,11 +20,17 @@ namespace System.Windows.Forms {
 
         }
 
-        public KeyEventArgs(GLFW.Keys KeyCode) : this() {
+        public KeyEventArgs(Keys KeyCode) : this() {
             this.KeyCode = KeyCode;
         }
 
-        public GLFW.Keys KeyCode { get; set; }
+        public KeyEventArgs(GLFW.Keys KeyCode) : this((Keys)KeyCode) {
+        }
+
+        /// <summary>
+        /// Holds the GLFW key's code as the System.Windows.Forms.Keys member of the same name.
+        /// </summary>
+        public Keys KeyCode { get; set; }
         public GLFW.ModifierKeys Modifiers { get; set; }
     }
     public class KeyPressEventArgs : KeyEventArgs {
@@ -111,20 +117,10 @@ namespace System.Windows.Forms {
     }
 
     /// <summary>
-    /// Stands in for a delegate type; an Action converts implicitly so lambdas can be passed where
-    /// a MethodInvoker is expected.
+    /// A delegate, so lambdas can be passed or cast where a MethodInvoker is expected, and
+    /// new MethodInvoker(action) wraps an existing Action.
     /// </summary>
-    public class MethodInvoker {
-        public Action Action { get; private set; }
-        public MethodInvoker(Action action) {
-            Action = action;
-        }
-        public void Invoke() {
-            Action.Invoke();
-        }
-        public static implicit operator MethodInvoker(Action ac) =>
-             new MethodInvoker(ac);
-    }
+    public delegate void MethodInvoker();
 
     /// <summary>
     /// Thread-based timer: Tick fires on a background thread, first immediately on enable, then

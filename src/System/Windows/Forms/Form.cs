@@ -2,7 +2,7 @@ using JalnoNor.Graphics;
 
 using ZennoZo.DNCPort;
 
-using ZennoZo.DNCPort.GLFWTextEntryHandler;
+using static ZennoZo.DNCPort.GLFWTextEntryHandler;
 
 using SkiaSharp;
 

@@ -1,0 +1,4 @@
+namespace JalnoNor.Controls
+{
+    public delegate void DropEventHandler(object sender, DropEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace JalnoNor.Controls
+{
+    public delegate void QuantityEventHandler(object sender, QuantityEventArgs e);
+}

@@ -1,0 +1,7 @@
+namespace System.Drawing {
+    [Flags]
+    public enum FontStyle {
+        Regular = 0,
+        Italic = 2
+    }
+}

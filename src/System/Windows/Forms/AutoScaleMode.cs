@@ -1,0 +1,5 @@
+namespace System.Windows.Forms {
+    public enum AutoScaleMode {
+        Font = 1
+    }
+}

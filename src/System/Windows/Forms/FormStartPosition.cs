@@ -1,0 +1,6 @@
+namespace System.Windows.Forms {
+    public enum FormStartPosition {
+        Manual = 0,
+        CenterScreen = 1
+    }
+}

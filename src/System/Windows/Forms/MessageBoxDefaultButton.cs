@@ -1,0 +1,5 @@
+namespace System.Windows.Forms {
+    public enum MessageBoxDefaultButton {
+        Button1 = 0
+    }
+}

@@ -1,0 +1,7 @@
+namespace System.Windows.Forms {
+    public enum MessageBoxIcon {
+        None = 0,
+        Question = 32,
+        Information = 64
+    }
+}

@@ -1,0 +1,3 @@
+namespace System.Windows.Forms {
+    public delegate void MouseEventHandler(object sender, MouseEventArgs e);
+}

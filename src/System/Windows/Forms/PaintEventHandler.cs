@@ -1,0 +1,3 @@
+namespace System.Windows.Forms {
+    public delegate void PaintEventHandler(object sender, PaintEventArgs e);
+}
