@@ -134,7 +134,7 @@ namespace JalnoNor.Forms
                     BottomPaneContainer.AddDXControl(quantitiesHolder);
                     BottomPaneContainer.AddDXControl(scanTheBus);
                     BottomPaneContainer.AddDXControl(cleanSession);
-                    BottomPaneContainer.AddDXControl(qsOpen, qsSave, qsMakeTemplate);
+                    BottomPaneContainer.AddDXControl(qsOpen, qsSave, qsMakeTemplate, qsSettings);
                 }
                 else
                 {
@@ -156,15 +156,15 @@ namespace JalnoNor.Forms
                     // attached to the container.
                     BottomPaneContainer.RemoveDXControl(scanTheBus);
                     BottomPaneContainer.RemoveDXControl(cleanSession);
-                    BottomPaneContainer.RemoveDXControls(qsOpen, qsSave, qsMakeTemplate);
+                    BottomPaneContainer.RemoveDXControls(qsOpen, qsSave, qsMakeTemplate, qsSettings);
                 }
             };
         }
 
-        // The Q page's shortcuts to open a workspace file, save the workspace and make a
-        // template. HandleClickOnQShortcutPage makes them; the q page icon shows them beside the
-        // scan the bus button.
-        RectangularPatch qsOpen, qsSave, qsMakeTemplate;
+        // The Q page's shortcuts to open a workspace file, save the workspace, make a template
+        // and open the settings pages. HandleClickOnQShortcutPage makes them; the q page icon
+        // shows them beside the scan the bus button.
+        RectangularPatch qsOpen, qsSave, qsMakeTemplate, qsSettings;
 
         void HandleClickOnQShortcutPage()
         {
@@ -186,6 +186,8 @@ namespace JalnoNor.Forms
             qsOpen = qsButton("Open a workspace", "workspace open icon", "Opens a PhysLogger workspace file (*.plf).", scanTheBus.Left - 54);
             qsSave = qsButton("Save the workspace", "workspace save icon", "Saves the current workspace as a PhysLogger workspace file (*.plf).", qsOpen.Left - 54);
             qsMakeTemplate = qsButton("Make a template", "workspace to template icon", "Makes a template of the current workspace to share.", qsSave.Left - 54);
+            qsSettings = qsButton("Settings", "settings icon", "Languages, data storage, settings, updates and information about PhysLogger.", qsMakeTemplate.Left - 54);
+            qsSettings.OnClick += (s, e) => HandleClickOnQSPage();
 
             // Both dialogs are created on first use and then reused for every later click.
             OpenFileDialog ofd = null;
@@ -264,8 +266,9 @@ namespace JalnoNor.Forms
                 });
 
                 // STA must be set before Start; once the thread has started the apartment state
-                // can no longer be changed.
-                th.SetApartmentState(System.Threading.ApartmentState.STA);
+                // can no longer be changed. Outside Windows there are no apartments and the call
+                // does nothing.
+                th.TrySetApartmentState(System.Threading.ApartmentState.STA);
                 th.Start();
             };
 
@@ -317,7 +320,7 @@ namespace JalnoNor.Forms
                     }
                 });
 
-                th.SetApartmentState(System.Threading.ApartmentState.STA);
+                th.TrySetApartmentState(System.Threading.ApartmentState.STA);
                 th.Start();
             };
 
@@ -713,25 +716,39 @@ namespace JalnoNor.Forms
                     .SetMessage("about to restore", true)
                     .AddButton(SharedResources.GetDXText("restore defaults"), DXMessageBox.ButtonStyle.OK, new Action(() =>
                     {
-                        // The settings file is deleted first so the relaunched program starts with
-                        // defaults.
-                        File.Delete(SharedResources.SettingsFile);
+                        try
+                        {
+                            // The settings file is deleted first so the relaunched program starts with
+                            // defaults.
+                            File.Delete(SharedResources.SettingsFile);
 
-                        // The batch file is written to the current working directory. It waits 3 s
-                        // so this process can exit, then starts the executable again.
-                        StreamWriter sw = new StreamWriter("restarter.bat");
-                        sw.WriteLine("echo off");
-                        sw.WriteLine("timeout 3");
-                        sw.WriteLine(Application.ExecutablePath);
-                        sw.WriteLine("exit");
-                        sw.Flush();
-                        sw.Close();
-                        sw.Dispose();
-                        Process.Start("cmd.exe", "/c restarter.bat");
+                            // The batch file is written to the current working directory. It waits 3 s
+                            // so this process can exit, then starts the executable again.
+                            StreamWriter sw = new StreamWriter("restarter.bat");
+                            sw.WriteLine("echo off");
+                            sw.WriteLine("timeout 3");
+                            sw.WriteLine(Application.ExecutablePath);
+                            sw.WriteLine("exit");
+                            sw.Flush();
+                            sw.Close();
+                            sw.Dispose();
+                            Process.Start("cmd.exe", "/c restarter.bat");
 
-                        // Exit comes after the relaunch is queued; the 3 s wait covers the time
-                        // this process needs to close.
-                        Exit();
+                            // Exit comes after the relaunch is queued; the 3 s wait covers the time
+                            // this process needs to close.
+                            Exit();
+                        }
+                        catch (Exception ex)
+                        {
+                            // Without cmd.exe (outside Windows) the restart cannot be queued; the
+                            // program keeps running and the deleted settings take effect at its next
+                            // start.
+                            DXMessageBox.Build(SharedResources, DXMessageBox.Style.Inform, false)
+                            .SetTitle("Something is wrong...", false)
+                            .SetMessage("PhysLogger could not restore the defaults and restart by itself (" + ex.Message + "). Close PhysLogger and start it again.", false)
+                            .AddButton("OK", DXMessageBox.ButtonStyle.OK, true)
+                            .ShowDialog(800);
+                        }
                     }), true)
                     .AddButton(SharedResources.GetDXText("cancel"), DXMessageBox.ButtonStyle.Cancel, true)
                     .ShowDialog(800);
@@ -885,9 +902,21 @@ namespace JalnoNor.Forms
                       .SetMessage("To update PhysLogger, you must close this session. Any unsaved data will be lost, however, PhysLogger may still be able to resume your workspace where it is right now.", false)
                       .AddButton("Check for updates", DXMessageBox.ButtonStyle.OK, new Action(() =>
                       {
-                          // Exit runs before the updater is started.
-                          Exit();
-                          Process.Start("Update.exe");
+                          // The updater is started first, since Exit ends this process; if it
+                          // cannot be started the session stays open.
+                          try
+                          {
+                              Process.Start("Update.exe");
+                              Exit();
+                          }
+                          catch (Exception ex)
+                          {
+                              DXMessageBox.Build(SharedResources, DXMessageBox.Style.Inform, false)
+                              .SetTitle("Something is wrong...", false)
+                              .SetMessage("PhysLogger could not start the updater (" + ex.Message + ").", false)
+                              .AddButton("OK", DXMessageBox.ButtonStyle.OK, true)
+                              .ShowDialog(800);
+                          }
                       }), true)
                       .AddButton("Cancel", DXMessageBox.ButtonStyle.Cancel, true)
                       .ShowDialog(800);
@@ -962,6 +991,13 @@ namespace JalnoNor.Forms
                 "\n" +
                 "youtube.com/@examplelab").Core
             });
+
+            // The pages are shown as the tabs of one dialog in the same frame, each tab titled
+            // with its page's name.
+            DXHorizontalTabsControl qsTabs = new DXHorizontalTabsControl("settings pages", SharedResources, 0, 0, Width - 80, Height - 40);
+            foreach (RectangularPatch page in new RectangularPatch[] { splanguages, spdatastorage, spsett, localTab, spupdate, ai })
+                ((DXScrollingContainer)qsTabs.AddTab(new DXString(SharedResources, page.Name, 22), null, Color.FromArgb(166, 195, 137), true)).AddItem(page);
+            qsTabs.ShowDialog(false, false);
         }
     }
 }

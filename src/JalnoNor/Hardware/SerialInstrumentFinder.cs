@@ -33,11 +33,6 @@ namespace JalnoNor
             /// The name to show for the device now: its instrument name once known.
             /// </summary>
             public abstract string CurrentName { get; }
-
-            public override string ToString()
-            {
-                return CurrentName;
-            }
         }
 
         /// <summary>
@@ -51,7 +46,7 @@ namespace JalnoNor
         public class SerialDevice : Device
         {
             public string ComPortName { get; private set; }
-            public int BaudRate { get; private set; }
+            private readonly int baudRate;
             public SerialPortW SerialPort { get; private set; }
 
             /// <summary>
@@ -66,7 +61,7 @@ namespace JalnoNor
             public SerialDevice(string comPortName, int baudRate)
             {
                 ComPortName = comPortName;
-                BaudRate = baudRate;
+                this.baudRate = baudRate;
                 SerialPort = new SerialPortW(comPortName, baudRate);
             }
 
@@ -82,7 +77,7 @@ namespace JalnoNor
                         SerialPort.Close();
                 }
                 catch { }
-                SerialPort = new SerialPortW(ComPortName, BaudRate);
+                SerialPort = new SerialPortW(ComPortName, baudRate);
             }
 
             /// <summary>
@@ -113,17 +108,16 @@ namespace JalnoNor
             }
         }
 
-        public string InstrumentName { get; private set; }
-        public int BaudRate { get; private set; }
-        public int Timeout { get; private set; }
-        public bool KeepPortsOpen { get; private set; }
-        public bool RetryRejected { get; private set; }
-        public bool KeepWatching { get; private set; }
-        public bool IsRunning { get; private set; }
+        private readonly string InstrumentName;
+        private readonly int BaudRate;
+        private readonly int Timeout;
+        private readonly bool KeepPortsOpen;
+        private readonly bool RetryRejected;
+        private readonly bool KeepWatching;
 
-        public List<SerialDevice> Devices { get; } = new List<SerialDevice>();
-        public List<SerialDevice> ReadyDevices { get; } = new List<SerialDevice>();
-        public List<SerialDevice> RejectedDevices { get; } = new List<SerialDevice>();
+        private readonly List<SerialDevice> Devices = new List<SerialDevice>();
+        private readonly List<SerialDevice> ReadyDevices = new List<SerialDevice>();
+        private readonly List<SerialDevice> RejectedDevices = new List<SerialDevice>();
 
         private readonly string[] portNames;
         private readonly string[] excludedPorts;
@@ -241,7 +235,6 @@ namespace JalnoNor
         public static SerialInstrumentFinder BeginGet(string instrumentName, int baudRate, bool keepPortsOpen, int timeout, bool retryRejected = false, string[] portNames = null, string[] excludedPorts = null, bool keepWatching = false)
         {
             var finder = new SerialInstrumentFinder(instrumentName, baudRate, keepPortsOpen, timeout, retryRejected, portNames, excludedPorts, keepWatching);
-            finder.IsRunning = true;
             new Thread(finder.DeliveryLoop) { IsBackground = true, Name = "SerialInstrumentFinder events" }.Start();
             new Thread(finder.Run) { IsBackground = true, Name = "SerialInstrumentFinder" }.Start();
             return finder;
@@ -319,8 +312,6 @@ namespace JalnoNor
                     Thread.Sleep(1000);
             }
             while (!stopRequest);
-
-            IsRunning = false;
         }
 
         /// <summary>
