@@ -198,6 +198,9 @@ namespace JalnoNor
 
             SoundsEnabled = GetAppSettingBool("sounds", true);
 
+            CommunityServer = GetAppSettingString("community server", CommunityServer);
+            UpdateServer.CommonFunctions.Repository = GetAppSettingString("update server", UpdateServer.CommonFunctions.Repository);
+
             audContext = OpenALAudioContext.Create();
 
             ConfirmDirectoryExists(GetDataLocationRoot());
@@ -296,6 +299,10 @@ namespace JalnoNor
             wdThread?.Interrupt();
         }
 
+        /// <summary>
+        /// host:port of the community server; set from the "community server" app setting.
+        /// </summary>
+        public static string CommunityServer = "community.example:8081";
         public static string GetResponseFromCommunityServer(string com, bool silent = false)
         {
             byte[] response;
@@ -351,7 +358,7 @@ namespace JalnoNor
                 Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
                 try
                 {
-                    socket.Connect("community.example", 8081);
+                    socket.Connect(CommunityServer.Split(':')[0], int.Parse(CommunityServer.Split(':')[1]));
                 }
                 catch (SocketException)
                 {

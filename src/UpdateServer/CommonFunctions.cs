@@ -17,9 +17,18 @@ namespace UpdateServer
     public static class CommonFunctions
     {
         /// <summary>
-        /// The update server repository: its projects.txt lists the project roots to look in.
+        /// The update server repository: its projects.txt lists the project roots to look in. Set
+        /// from the "update server" app setting.
         /// </summary>
         public static string Repository = "https://github.com/sampleowner/ZenvoVexUpdateServer";
+        /// <summary>
+        /// A GitHub address is read from raw.githubusercontent.com; any other address is read as it is.
+        /// </summary>
+        public static string RawUrl(string root)
+        {
+            if (!root.Contains("github.com")) return root;
+            return "https://raw.githubusercontent.com" + root.Substring(root.IndexOf("github.com") + "github.com".Length);
+        }
         /// <summary>
         /// Blocks the caller until the asynchronous fetch finishes; exceptions from the task
         /// surface here wrapped in an AggregateException.
@@ -31,15 +40,15 @@ namespace UpdateServer
             return task.Result;
         }
         /// <summary>
-        /// A root whose second character is ':' is treated as a local drive path such as "C:\\...";
-        /// anything else is treated as a GitHub URL. A root shorter than two characters throws.
+        /// A rooted path such as "C:\\..." or "/opt/..." is treated as a local folder; anything else
+        /// is treated as a URL.
         /// </summary>
         internal static async Task<string> getProjectSumamryAsync(string projectRoot)
         {
-            if (projectRoot[1] == ':')
+            if (Path.IsPathRooted(projectRoot))
             {
                 // Local location
-                return File.ReadAllText(Path.Combine(projectRoot, "PackageUpdates\\Summary.txt"));
+                return File.ReadAllText(Path.Combine(projectRoot, "PackageUpdates", "Summary.txt"));
             }
             HttpClientHandler clientHandler = new HttpClientHandler();
 
@@ -69,7 +78,7 @@ namespace UpdateServer
         }
         static string getSummaryFileUri(string projectRoot, bool useCap = true)
         {
-            string summaryUrl = "https://raw.githubusercontent.com" + projectRoot.Substring(projectRoot.IndexOf("github.com") + "github.com".Length) + (useCap ? "/Summary.txt" : "/summary.txt");
+            string summaryUrl = RawUrl(projectRoot) + (useCap ? "/Summary.txt" : "/summary.txt");
             summaryUrl = summaryUrl.Replace("tree/master", "master");
             return summaryUrl;
         }
@@ -89,7 +98,7 @@ namespace UpdateServer
         }
         static string getIconUri(string projectRoot, bool useCap = true)
         {
-            string iconUrl = "https://raw.githubusercontent.com" + projectRoot.Substring(projectRoot.IndexOf("github.com") + "github.com".Length) + (useCap ? "/Icon.png" : "/icon.png");
+            string iconUrl = RawUrl(projectRoot) + (useCap ? "/Icon.png" : "/icon.png");
             iconUrl = iconUrl.Replace("tree/master", "master");
             return iconUrl;
         }
@@ -99,12 +108,12 @@ namespace UpdateServer
         /// </summary>
         internal static SKImage getIcon(string projectRoot)
         {
-            if (projectRoot[1] == ':')
+            if (Path.IsPathRooted(projectRoot))
             {
                 // Local location
                 try
                 {
-                    SKImage img = SKImage.FromBitmap(SKBitmap.Decode(Path.Combine(projectRoot, "PackageUpdates\\Icon.png")));
+                    SKImage img = SKImage.FromBitmap(SKBitmap.Decode(Path.Combine(projectRoot, "PackageUpdates", "Icon.png")));
                     return img;
                 }
                 catch
@@ -151,8 +160,7 @@ namespace UpdateServer
         /// <summary>
         /// Reads the installed summary synchronously and then returns immediately. The lookup of
         /// projects runs on a background thread, and exactly one of the callbacks is invoked from
-        /// there. The exception is a failed project-list download, which returns without calling
-        /// either callback.
+        /// there; a failed project-list download (no server reachable) calls onFailed.
         /// </summary>
         public static void GetApplicationSummary(string installationRoot, Action<ProjectSummary> onCompleted, Action<ProjectSummary> onFailed)
         {
@@ -176,7 +184,7 @@ namespace UpdateServer
             List<ManualResetEvent> mres = new List<ManualResetEvent>();
             List<Thread> threads = new List<Thread>();
             Thread main = new Thread(new ThreadStart(() => {
-                string projectsUrl = "https://raw.githubusercontent.com" + Repository.Substring(Repository.IndexOf("github.com") + "github.com".Length) + "/master/projects.txt";
+                string projectsUrl = RawUrl(Repository) + "/master/projects.txt";
                 using (var webClient = new WebClient())
                 {
                     // Ugly fix to avoid being booted out by Github, may throw random string errors
@@ -192,6 +200,7 @@ namespace UpdateServer
                     catch (WebException e)
                     {
                         // no internet connection
+                        onFailed?.Invoke(projectSummary);
                         return;
                     }
                     string[] projectsArray = projects.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);

@@ -536,18 +536,15 @@ namespace JalnoNor.Forms
                 }
             };
             advanceTab.AddDXControl(checkForUpdate);
-            // GetApplicationSummary fills projectSummary through whichever callback it invokes; if
-            // it throws, the panel collapses to a 250x30 "Check for Updates" button and clicks are
-            // re-enabled.
+            // GetApplicationSummary fills projectSummary and reports it through whichever callback
+            // it invokes, mostly later from its own thread; if it throws, the panel collapses to a
+            // 250x30 "Check for Updates" button and clicks are re-enabled.
             try
             {
                 UpdateServer.CommonFunctions.GetApplicationSummary(Application.StartupPath, 
-                    (ss) => { projectSummary = ss; },
-                    (ss) => { projectSummary = ss; }
+                    (ss) => { projectSummary = ss; Reporter(ss); },
+                    (ss) => { projectSummary = ss; Reporter(ss); }
                 );
-                // projectSummary is a field, so a summary from an earlier opening of this dialog
-                // can still be present here when the callbacks did not run this time.
-                if (projectSummary != null) Reporter(projectSummary);
             } catch
             {
                 checkForUpdate.VisualStates.SetWidth(250f, true);

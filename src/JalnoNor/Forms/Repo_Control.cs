@@ -16,14 +16,15 @@ namespace JalnoNor.Forms
 
             /// <summary>
             /// The project list of the repository, e.g. https://github.com/owner/repo becomes
-            /// https://raw.githubusercontent.com/owner/repo/master/projects.txt.
+            /// https://raw.githubusercontent.com/owner/repo/master/projects.txt, and any other
+            /// address http://host:port becomes http://host:port/master/projects.txt.
             /// </summary>
             public static string ProjectsUrl
             {
                 get
                 {
                     string repo = UpdateServer.CommonFunctions.Repository;
-                    return "https://raw.githubusercontent.com" + repo.Substring(repo.IndexOf("github.com") + "github.com".Length) + "/master/projects.txt";
+                    return UpdateServer.CommonFunctions.RawUrl(repo) + "/master/projects.txt";
                 }
             }
 

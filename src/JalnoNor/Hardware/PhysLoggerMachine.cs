@@ -560,7 +560,14 @@ namespace JalnoNor.Hardware
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.getVendor)
                     {
-                        mSr.AddData(F("type=0,id=0"));
+                        // The session id set by the host is kept in EEPROM from address 73; 0 or erased means fresh.
+                        uint sessionId = (uint)(EEPByte(73) | EEPByte(74) << 8 | EEPByte(75) << 16 | EEPByte(76) << 24);
+                        mSr.AddData(F(sessionId == 0 || sessionId == uint.MaxValue ? "type=0,id=0" : "type=" + (byte)LoggerSession.NewLogger_HostIsInstrument + ",id=" + sessionId));
+                    }
+                    else if (mSc.CommandID == (byte)LoggerCommands.SetSessionId || mSc.CommandID == (byte)LoggerCommands.MarkAsFresh)
+                    {
+                        for (int i = 0; i < 4; i++)
+                            EEPByte(73 + i, mSc.CommandID == (byte)LoggerCommands.SetSessionId ? mSc.Data[i] : (byte)0);
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.setKmachooOperationMode)
                     {

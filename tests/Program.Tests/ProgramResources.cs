@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using JalnoNor;
+using JalnoNor.Forms;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// One SharedResources for the tests, made and cached as DXForm.DXFormInit does. It reads
+    /// languages/, visuals/ and sounds/ from the working directory, so it is made in src/; its
+    /// settings and data go under the documents folder, here Documents in a HOME of the tests'
+    /// own. OpenAL needs ALSOFT_DRIVERS=null where there is no sound card (test.runsettings).
+    /// Afterwards the working directory is that HOME, so the virtual logger's EEPROM file does not
+    /// land in src/.
+    /// </summary>
+    static class ProgramResources
+    {
+        static readonly Lazy<SharedResources> shared = new Lazy<SharedResources>(Make);
+
+        public static SharedResources Shared => shared.Value;
+
+        static string home;
+
+        /// <summary>The HOME of the tests.</summary>
+        public static string Home => shared.Value == null ? null : home;
+
+        static SharedResources Make()
+        {
+            // Under bin/, emptied at the start of each run (the test host is ended, not closed).
+            home = Path.Combine(AppContext.BaseDirectory, "home");
+            if (Directory.Exists(home)) Directory.Delete(home, true);
+            Directory.CreateDirectory(Path.Combine(home, "Documents"));
+            Environment.SetEnvironmentVariable("HOME", home);
+
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "src", "Program.csproj")))
+                dir = dir.Parent ?? throw new DirectoryNotFoundException("src/ not found above " + AppContext.BaseDirectory);
+            Environment.CurrentDirectory = Path.Combine(dir.FullName, "src");
+
+            var resources = new SharedResources((DXForm)null);
+            resources.BuildCache();
+            Environment.CurrentDirectory = home;
+            return resources;
+        }
+    }
+}
