@@ -1,7 +1,10 @@
+using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Reflection;
 using JalnoNor;
 using JalnoNor.Hardware;
+using JalnoNor.Wizard;
 using Xunit;
 
 namespace Program.Tests
@@ -33,6 +36,45 @@ namespace Program.Tests
             Assert.Equal(Enumerable.Range(0, quantities.Count), quantities.Select(q => q.RemoteIndex));
             Assert.Equal(new[] { "Time:s", "Potential:V", "Potential:V", "Potential:V", "Potential:V", "Potential:V", "Potential:V" },
                 quantities.Select(q => q.Unit.ToString()));
+        }
+
+        /// <summary>
+        /// The start's three branches (MainForm.4.cs) rest on the session the logger reports: fresh,
+        /// one whose session file is in the data folder (resume), and one set elsewhere (clean it).
+        /// </summary>
+        [Fact]
+        public void TheSessionIdSetOnTheLoggerDecidesResumeFreshOrConfiguredElsewhere()
+        {
+            var sr = ProgramResources.Shared;
+            PhysLoggerHW Connect()
+            {
+                Thread.Sleep(200); // the virtual EEPROM is written to its file every 30 ms
+                return VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            }
+
+            var first = Connect();
+            Assert.True(first.GetSession().IsFresh);
+            first.SetNewSessionID();
+            // As MainForm.HW_OnStateChanged saves the session.
+            var saved = new DataSaver("session");
+            first.SaveStateData(saved);
+            string file = Path.Combine(sr.GetDataLocationRoot(), "Sessions", "SessionID_" + first.SessionID + ".plf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            saved.Save(file);
+
+            var resumed = Connect().GetSession();
+            Assert.False(resumed.IsFresh);
+            Assert.Equal(first.SessionID, resumed.ID);
+            Assert.NotNull(resumed.Data);
+
+            File.Delete(file);
+            var elsewhere = Connect();
+            var session = elsewhere.GetSession();
+            Assert.False(session.IsFresh);
+            Assert.Null(session.Data);
+
+            elsewhere.MarkLoggerAsFresh();
+            Assert.True(Connect().GetSession().IsFresh);
         }
     }
 }

@@ -193,7 +193,7 @@ namespace JalnoNor.Wizard
         /// </summary>
         private string SaveDataLocally()
         {
-            string curSessionF = Path.Combine(SharedResources.GetDataLocationRoot(), "Sessions\\SessionID_" + HW.SessionID.ToString() + ".plf");
+            string curSessionF = Path.Combine(SharedResources.GetDataLocationRoot(), "Sessions", "SessionID_" + HW.SessionID.ToString() + ".plf");
             string localTRoot = Path.Combine(SharedResources.GetDataLocationRoot(), "LocalTemplates");
 
             if (!Directory.Exists(localTRoot)) Directory.CreateDirectory(localTRoot);
