@@ -15,7 +15,8 @@ namespace Program.Tests
             // and a prefix on metre where the base unit of DISTANCE is mm.
             var mV = Create(UnitTypesEnum.Potential, "mV").Selected;
             var kOhm = Create(UnitTypesEnum.Resistance, "k\u2126").Selected;
-            var uA = Create(UnitTypesEnum.Current, "uA").Selected;
+            var uACollection = Create(UnitTypesEnum.Current, "uA");
+            var uA = uACollection.Selected;
             var nA = Create(UnitTypesEnum.Current, "nA");
             var km = Create(UnitTypesEnum.DISTANCE, "km").Selected;
 
@@ -27,6 +28,7 @@ namespace Program.Tests
             Is("mV", 1500f, mV, 1.5f);
             Is("kΩ", 4.7f, kOhm, 4700f);
             Is("µA", 2000f, uA, 0.002f);
+            Assert.Single(uACollection.Units, u => u.Symbol == "µA");
             Is("nA", 250f, nA.Selected, 250e-9f);
             Assert.Contains(nA.Selected, nA.Units);
             Is("km", 2.5f, km, 2_500_000f);

@@ -109,6 +109,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             var units = StandardUnits(type);
             var unit = ParseUnit(units, selectedSymbol);
+            // "uA" builds µA anew: the listed µA is taken instead, so it is not listed twice.
+            if (unit != null) unit = units.Find(u => u.Symbol == unit.Symbol) ?? unit;
             if (unit != null && !units.Contains(unit)) units.Add(unit);
             return new UnitCollection(type, unit?.Symbol ?? BaseSymbol(type), units.ToArray());
         }
