@@ -2787,7 +2787,7 @@ namespace JalnoNor.Hardware
                 {
                 });
 
-                caller.SetApartmentState(ApartmentState.STA);
+                caller.TrySetApartmentState(ApartmentState.STA);
                 caller.Start();
 
                 // A quadratic fit needs at least 3 points, so the coefficients stay at identity
@@ -2825,7 +2825,7 @@ namespace JalnoNor.Hardware
             {
             });
 
-            caller2.SetApartmentState(ApartmentState.STA);
+            caller2.TrySetApartmentState(ApartmentState.STA);
             caller2.Start();
 
 

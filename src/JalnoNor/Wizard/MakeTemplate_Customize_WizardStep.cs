@@ -86,7 +86,7 @@ namespace JalnoNor.Wizard
                             ((MakeTemplate_Type_WizardStep)DefaultNextStep).SetIcon = image;
                         }
                     });
-                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.TrySetApartmentState(ApartmentState.STA);
                     thread.Start();
                 };
                 list.AddItem(browseBTN);
@@ -205,7 +205,7 @@ namespace JalnoNor.Wizard
                         }
                     }
                 });
-                thread.SetApartmentState(ApartmentState.STA);
+                thread.TrySetApartmentState(ApartmentState.STA);
                 thread.Start();
             };
 
