@@ -195,6 +195,7 @@ namespace JalnoNor
                 Path.Combine(GetDataLocationRoot(), "Screenshots"));
 
             SignificantFiguresAfterDecimal = GetAppSettingInt("significant figures", 3);
+            SignificantFiguresAfterDecimalForFiles = GetAppSettingInt("significant figures for files", 2);
 
             SoundsEnabled = GetAppSettingBool("sounds", true);
 
@@ -219,6 +220,8 @@ namespace JalnoNor
                 GetAppSettingString("number format",
                     SharedResources.NumberFormatting.Suffix.ToString())
                 );
+            NumberFormatForFiles = (SharedResources.NumberFormatting)Enum.Parse(
+                typeof(SharedResources.NumberFormatting), GetAppSettingString("number format for files", "none"), true);
 
             OnAnimatorTick += globalAnimationsTick;
 
@@ -463,7 +466,7 @@ namespace JalnoNor
                             if (dialog.ShowDialog() == DialogResult.OK) path = dialog.SelectedPath;
                             else path = "";
                         });
-                        th.SetApartmentState(ApartmentState.STA);
+                        th.TrySetApartmentState(ApartmentState.STA);
                         th.Start();
                         while (true)
                         {
@@ -504,6 +507,7 @@ namespace JalnoNor
             return str.Trim().Replace(",", "<$comma$>").Replace("=", "<$equal$>").Replace(":", "<$collon$>").Replace("\n", "<$lb$>").Replace("\r", "<$cr$>");
         }
         public void SetAppSetting(string stag, object svalue) => SaveAppSetting(stag, svalue);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] // input events run on threads of their own
         public void SaveAppSetting(string stag, object svalue)
         {
             if (!Directory.Exists(Path.GetDirectoryName(SettingsFile))) Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
@@ -516,6 +520,7 @@ namespace JalnoNor
             settings[stag.ToLower()] = svalue.ToString();
             File.WriteAllLines(SettingsFile, settings.Select((kvp) => encodeSetting(kvp.Key) + "=" + encodeSetting(kvp.Value)));
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] // input events run on threads of their own
         public string GetAppSettingString(string tag, string defaultValue = "")
         {
             if (!Directory.Exists(Path.GetDirectoryName(SettingsFile))) Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
@@ -602,7 +607,7 @@ namespace JalnoNor
                             dirEditorB.VisualStates.SetText(dialog.SelectedPath);
                         }
                     });
-                    th.SetApartmentState(ApartmentState.STA);
+                    th.TrySetApartmentState(ApartmentState.STA);
                     th.Start();
                 };
                 return false;

@@ -104,9 +104,9 @@ namespace GLFW
             get { Glfw.GetWindowSize(window, out int w, out int h); return new Size(w, h); }
         }
 
-        /// <summary>Asks the window to close (IsClosing becomes true); safe from any thread. The
-        /// window itself stays until the process ends.</summary>
-        public void Close() => Glfw.SetWindowShouldClose(window, true);
+        /// <summary>Asks the window to close (IsClosing becomes true) and hides it; the window
+        /// itself stays until the process ends.</summary>
+        public void Close() { Glfw.SetWindowShouldClose(window, true); Glfw.HideWindow(window); }
 
         public void SwapBuffers() => Glfw.SwapBuffers(window);
 

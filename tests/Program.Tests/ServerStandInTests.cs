@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading.Tasks;
 using JalnoNor;
 using JalnoNor.Wizard;
@@ -35,13 +34,9 @@ namespace Program.Tests
             session.Args["template title"] = session.Args["template short title"] = title;
             session.Args["template details"] = "[[NULL]]";
             session.Save(Path.Combine(dir, "session.plf"));
-            while (!File.Exists(Path.Combine(dir, "session.plf")) || File.ReadAllText(Path.Combine(dir, "session.plf")) == "")
-                System.Threading.Thread.Sleep(20); // saved by a writer thread
+            DataSaver.WaitForSaves();
             return dir;
         }
-
-        static void Update(string what) =>
-            typeof(SharedResources).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(resources, null);
 
         static TemplatesWizardStep.UserTemplate Offered(string id) =>
             new TemplatesWizardStep.UserTemplate(resources, Path.Combine(resources.GetDataLocationRoot(), "CommunityTemplates", id));
@@ -55,8 +50,8 @@ namespace Program.Tests
             Directory.CreateDirectory(Path.Combine(folder, "templates"));
             ZipFile.CreateFromDirectory(Template("A1", "Pendulum"), Path.Combine(folder, "templates", "A1.zip"));
 
-            Update("UpdateSplashScreens");
-            Update("UpdateTemplates");
+            resources.UpdateSplashScreens();
+            resources.UpdateTemplates();
 
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(resources.GetDataLocationRoot(), "SplashScreens", "Spring.png")));
             Assert.Equal("Pendulum", Offered("A1").ShortTitle);
@@ -70,7 +65,7 @@ namespace Program.Tests
             ZipFile.CreateFromDirectory(Template("B2", "Cooling"), zip);
 
             Assert.Equal("yes", SharedResources.GetResponseFromCommunityServer("new template B2", out _, File.ReadAllBytes(zip), true));
-            Update("UpdateTemplates");
+            resources.UpdateTemplates();
 
             Assert.Equal("B2", Offered("B2").ID);
         }

@@ -310,7 +310,7 @@ namespace JalnoNor.Controls
                     visualStateCp.Left = visualStateCp.Width + left;
                 visualStateCp.OnAnimationComplete += (s, e) =>
                 {
-                    cp.VisualStates.SetLeft(cp.CurrentVisualState.Left);
+                    cp.VisualStates.SetLeft(cp.CurrentVisualState.Left, false);
                     parentForm.RemoveDXControl(cp);
                 };
                 CurrentPage.VisualStates.AnimateInto(visualStateCp, VisualState.MixType.Linear, 300);
@@ -335,8 +335,8 @@ namespace JalnoNor.Controls
             target.Top = top;
             target.OnAnimationComplete += (s, e) =>
             {
-                page.VisualStates.SetLeft(page.CurrentVisualState.Left);
-                page.VisualStates.SetTop(page.CurrentVisualState.Top);
+                page.VisualStates.SetLeft(page.CurrentVisualState.Left, false);
+                page.VisualStates.SetTop(page.CurrentVisualState.Top, false);
             };
             page.VisualStates.AnimateInto(target, VisualState.MixType.Linear, 300);
             CurrentPage = page;
@@ -420,8 +420,7 @@ namespace JalnoNor.Controls
             DataSaver pages = new DataSaver("pages");
             layout.Nodes.Add(uiext);
             layout.Nodes.Add(pages);
-            // When there is no current page this stores -1, and reading it back into Pages[] would
-            // then fail.
+            // When there is no current page this stores -1, and reading it back goes to no page.
             pages.Args["active page"] = Pages.IndexOf(CurrentPage).ToString();
             foreach (var p in Pages)
             {
@@ -451,7 +450,7 @@ namespace JalnoNor.Controls
                 WidgetHolder page = AddNewPage(DefaultUIExtension, true);
                 page.ResumeState(dsPage, hw, ratioToExpectedWindowWidth, ratioToExpectedWindowHeight);
             }
-            if (pages.Args.ContainsKey("active page"))
+            if (pages.Args.ContainsKey("active page") && int.Parse(pages.Args["active page"]) >= 0)
                 this.GotoPage(Pages[int.Parse(pages.Args["active page"])]);
         }
 

@@ -906,7 +906,7 @@ namespace JalnoNor.Forms
                           // cannot be started the session stays open.
                           try
                           {
-                              Process.Start("Update.exe");
+                              Process.Start(UpdateServer.Nouns.UpdateDotExe_Name);
                               Exit();
                           }
                           catch (Exception ex)

@@ -19,6 +19,7 @@ namespace JalnoNor.Wizard
         public List<DataSaver> Nodes { get; private set; } = new List<DataSaver>();
         private static BlockingCollection<KeyValuePair<String,String>> AsyncSaveData = new BlockingCollection<KeyValuePair<string,string>>();
         private static Thread AsyncSaver = null;
+        private static int pendingSaves = 0;
         /// <summary>
         /// Escape tokens, paired by index with the characters in the next array; the two arrays
         /// must stay the same length and order.
@@ -47,6 +48,7 @@ namespace JalnoNor.Wizard
                         while (AsyncSaveData.Count<=0) Thread.Sleep(100);
                         KeyValuePair<string, string> data = AsyncSaveData.Take();
                         File.WriteAllText(data.Key, data.Value);
+                        Interlocked.Decrement(ref pendingSaves);
                     }
                 }));
                 AsyncSaver.Start();
@@ -54,7 +56,15 @@ namespace JalnoNor.Wizard
             String all = createString("");
             // The text is built now on the caller's thread, so later changes to Args or Nodes do
             // not reach this save; the file is written later by the writer thread.
+            Interlocked.Increment(ref pendingSaves);
             AsyncSaveData.Add(new KeyValuePair<string, string>(fileName, all));
+        }
+        /// <summary>
+        /// Blocks until every save queued so far has been written to its file.
+        /// </summary>
+        public static void WaitForSaves()
+        {
+            while (pendingSaves > 0) Thread.Sleep(10);
         }
         private String createString(String tabs)
         {

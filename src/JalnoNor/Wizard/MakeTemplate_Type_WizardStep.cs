@@ -113,12 +113,15 @@ namespace JalnoNor.Wizard
                     new System.Threading.Thread(delegate ()
                     {
                         string thisTemplateDir = SaveDataLocally();
-                        // The saved session is read back so the author name and email are added
-                        // only to the shared copy's file, then written to the same path.
+                        // The saved session is read back, once written, so the author name and
+                        // email are added only to the shared copy's file, then written to the same
+                        // path before it is zipped.
+                        DataSaver.WaitForSaves();
                         DataSaver thisDS = DataSaver.Read(Path.Combine(thisTemplateDir, "session.plf"));
                         thisDS.Args["template author"] = nameTB.Text;
                         thisDS.Args["template author email"] = emailTB.Text;
                         thisDS.Save(Path.Combine(thisTemplateDir, "session.plf"));
+                        DataSaver.WaitForSaves();
 
                         // This is the random 32-hex-digit id that SaveDataLocally has just
                         // written.

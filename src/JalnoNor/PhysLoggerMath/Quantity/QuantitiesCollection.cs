@@ -197,6 +197,23 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 temp = new LinearInterpolatorQuantity();
             else if (qn == ClassIDs.Defined.LowPassFilter)
                 temp = new LowPassFilterQuantity(timeGenerator);
+
+            // Sensor quantities of the wizards are computed like the quantity of the same inputs,
+            // keeping the class id they were asked for.
+            else if (qn == ClassIDs.Defined.IProbeConvertedQuantity)
+                temp = new BinaryDividerQuantity() { ClassID = qn };
+            else if (qn == ClassIDs.Defined.PhysHall || qn == ClassIDs.Defined.CombineLinear)
+                temp = new BinaryMultiplierQuantity() { ClassID = qn };
+            else if (qn == ClassIDs.Defined.PhysGate)
+                temp = new BinaryComparatorQuantity() { ClassID = qn };
+            else if (qn == ClassIDs.Defined.TThermocoupleThermistor)
+                temp = new LinearInterpolatorQuantity() { ClassID = qn };
+            else if (qn == ClassIDs.Defined.FrequencyCounter)
+                temp = new EdgeCounterQuantity() { ClassID = qn };
+            else if (qn == ClassIDs.Defined.ButterworthLowpass)
+                temp = new LowPassFilterQuantity(timeGenerator) { ClassID = qn };
+            else if (qn == ClassIDs.Defined.DifferentiatorButterworth)
+                temp = new _4PointDifferentiationLoggerQuantity(timeGenerator) { ClassID = qn };
             else
             {
                 // IDs without a computed quantity here, including bus-device classes, return null.
