@@ -55,9 +55,8 @@ public class QuantitiesHolder : DXControl
             }
             return SWQsContainer.AddQuantity(q);
         }
-        // Device quantities are grouped only for these class IDs. UIExtensionUnit is always
-        // rejected, even if a later change lets it into the allowed set.
-        if (((ClassIDs.Defined)q.ClassID != ClassIDs.Defined.CloudHeader && (ClassIDs.Defined)q.ClassID != ClassIDs.Defined.PhysCloudQuantity && (ClassIDs.Defined)q.ClassID != ClassIDs.Defined.UIExtensionComQuantity) || (ClassIDs.Defined)q.ClassID == ClassIDs.Defined.UIExtensionUnit) return null;
+        // Device quantities are grouped, except those of these class IDs.
+        if (((ClassIDs.Defined)q.ClassID == ClassIDs.Defined.CloudHeader || (ClassIDs.Defined)q.ClassID == ClassIDs.Defined.PhysCloudQuantity || (ClassIDs.Defined)q.ClassID == ClassIDs.Defined.UIExtensionComQuantity) || (ClassIDs.Defined)q.ClassID == ClassIDs.Defined.UIExtensionUnit) return null;
         if (!DeviceGroups.ContainsKey(q.ParentDevice))
         {
             QuantitiesGroup g = null;

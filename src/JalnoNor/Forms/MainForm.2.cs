@@ -153,7 +153,7 @@ namespace JalnoNor.Forms
 				mg.AddMessageBoxControl(dataContainerPatch);
 			}
 
-			mg.AddButton("View saved data", DXMessageBox.ButtonStyle.Extra, () => Process.Start("explorer", SharedResources.GetSavedDataLocation()), false);
+			mg.AddButton("View saved data", DXMessageBox.ButtonStyle.Extra, () => { try { Process.Start("explorer", SharedResources.GetSavedDataLocation()); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } }, false);
 
 			mg.ShowDialog();
 			// Runs after ShowDialog returns, so it lays out the icons only once the dialog has

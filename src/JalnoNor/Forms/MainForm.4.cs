@@ -171,8 +171,8 @@ namespace JalnoNor.Forms
                             HW = selectALoggerStep.HW;
                         };
 
-                        W.GoToStep(selectALoggerStep);
                         W.ShowDialog(true);
+                        W.GoToStep(selectALoggerStep);
                     }
                     else
                     {
@@ -390,7 +390,7 @@ namespace JalnoNor.Forms
                                                                 EventLogs.LogEvent(EventLogs.LogType.AppEvent, tag, "Save and open session from file");
                                                             }
                                                         });
-                                                        saveThread.SetApartmentState (ApartmentState.STA);
+                                                        saveThread.TrySetApartmentState (ApartmentState.STA);
                                                         saveThread.Start();
                                                     }, true)
                                                     .AddButton("Cancel", DXMessageBox.ButtonStyle.Cancel, true)
@@ -412,7 +412,7 @@ namespace JalnoNor.Forms
                                     }
                                 }
                             });
-                            td.SetApartmentState (ApartmentState.STA); td.Start();
+                            td.TrySetApartmentState (ApartmentState.STA); td.Start();
 
                         };
 

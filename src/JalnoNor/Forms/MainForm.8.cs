@@ -140,6 +140,8 @@ namespace JalnoNor.Forms
                 {
                     qsListIsShowing = false;
                     qPageIcon.VisualStates.SetImage(SharedResources.GetDXImage("Q Page Icon"));
+                    // A drop from the list hid the current page; it is shown again on collapse.
+                    Pages.CurrentPage?.Show(true);
 
                     VisualState li = BottomPaneContainer.VisualStates.NormalVisualState.Clone();
                     li.Height = 60;

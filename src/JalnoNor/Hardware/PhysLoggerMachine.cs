@@ -631,6 +631,21 @@ namespace JalnoNor.Hardware
                     else if (mSc.CommandID == (byte)LoggerCommands.requestPhysToReset)
                     {
                     }
+                    else if (mSc.CommandID == (byte)LoggerCommands.SetNTimes)
+                    {
+                        // Answers the quantity's value averaged over n readings. The emulated
+                        // clock stands still while a command is served, so the readings are taken
+                        // at once and the delay is not waited.
+                        LoggerQuantity lq = physInstrumentHost.Qs[mSc.Data[0]];
+                        int n = BitConverter.ToUInt16(mSc.Data.ToArray(), 1);
+                        float sum = 0;
+                        for (int i = 0; i < n; i++)
+                        {
+                            lq.invalidate();
+                            sum += lq.getValue();
+                        }
+                        mSr.AddData((sum / n).ToString());
+                    }
 
                     // Every synchronised command gets a reply, even those that add no data, so the
                     // host can match it by sequence token.

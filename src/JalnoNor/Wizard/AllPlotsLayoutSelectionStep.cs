@@ -244,7 +244,7 @@ namespace JalnoNor.Wizard
                     // The left plot starts at 50 and the right at half of the width less 150; both
                     // are that half wide.
                     LivePlots plot = new LivePlots("axis group", mainForm.SharedResources, mainForm.HW, first ? 50 : (mainForm.SharedResources.WindowSize.Width - 150) / 2, 0, (mainForm.SharedResources.WindowSize.Width - 150) / 2, mainForm.SharedResources.WindowSize.Height - 90);
-                    currentPage.MakeSpaceForNewWidget(plot);
+                    currentPage.MakeSpaceForNewWidget(plot, false);
                     currentPage.AddWidget(plot);
                     // Clears the page once it holds two widgets; the next iteration is a left one
                     // and creates a new page.

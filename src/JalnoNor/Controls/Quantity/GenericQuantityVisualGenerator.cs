@@ -39,9 +39,9 @@ namespace JalnoNor.Controls.Quantity
             string classID = Quantity.ParentDevice.TryGetClassID().ToString();
             try
             {
-                // The device name in qdef.plf overrides the class ID. If reading fails, the class
+                // The device name in qDef.plf overrides the class ID. If reading fails, the class
                 // ID is used for the icon file name.
-                var devProp = DataSaver.Read(Path.Combine(QDataRoot, "qdef.plf"));
+                var devProp = DataSaver.Read(Path.Combine(QDataRoot, "qDef.plf"));
                 classID = devProp.Args["device name"];
             }
             catch { }

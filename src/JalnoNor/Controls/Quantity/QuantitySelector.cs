@@ -62,6 +62,7 @@ public class QuantitySelector : RectangularPatch
             Width = 350,
             Height = 350,
             Radius = 5,
+            Opacity = 0,
         });
 
         var layout1 = new RectangularPatch("Layout 1", SharedResources, new VisualState()

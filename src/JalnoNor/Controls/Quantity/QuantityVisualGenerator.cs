@@ -579,7 +579,76 @@ namespace JalnoNor.Controls.Quantity
                     Cursor = Cursors.Hand,
                 };
             }
-
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.SUB)
+            {
+                xx = new RectangularPatch("sub preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "Subtract"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.BAND)
+            {
+                xx = new RectangularPatch("and preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "AND"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.BOR)
+            {
+                xx = new RectangularPatch("or preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "OR"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.BXOR)
+            {
+                xx = new RectangularPatch("xor preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "XOR"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.BNOT)
+            {
+                xx = new RectangularPatch("not preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "NOT"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.EQUALS)
+            {
+                xx = new RectangularPatch("equals preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "Equals"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.CLOG)
+            {
+                xx = new RectangularPatch("clog preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "log"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.BOOLSWITCH)
+            {
+                xx = new RectangularPatch("bool switch preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "Switch"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.ALTERNATOR)
+            {
+                xx = new RectangularPatch("alternator preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "Alternator"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
+            else if (quantity == PhysLoggerMath.Quantity.ClassIDs.Defined.SAMPLE_AND_HOLD)
+            {
+                xx = new RectangularPatch("sample and hold preview", ThemedResources, new VisualState() { Text = new DXString(ThemedResources, "Sample and Hold"), Width = 150, Height = 40, Radius = -1, FaceColor = System.Drawing.Color.White })
+                {
+                    Cursor = Cursors.Hand,
+                };
+            }
             if (xx == null)
                 throw new Exception("You must implement the icon");
             xx.VisualStates.SetupMouseHover(VisualPresets.Levitate);

@@ -120,7 +120,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             LOWPASS_FILTER = LowPassFilter,
             StepperMotorPositionQuantity = StepperMotorDisplacementQuantity,
             Location = StepperMotorDisplacementQuantity,
-            Speed = StepperMotorSpeedQuantity,
+            Speed = StepperMotorManagementQuantity,
             genTri = TriangularWaveGenerator,
             TriangularGeneratorQuantity = TriangularWaveGenerator,
             ManuallyChangableQuantity = ManualQuantityValue,
@@ -141,7 +141,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             FrequencyCounter = 75,
             Generator = 76,
             FunctionPreviewTime = 77,
-            SliderControl = 78,
+            SliderControl = UserControlledQuantity,
             RunTime = 79,
             TerminalTime = 80,
             NonHWQuantity = 81,
@@ -171,7 +171,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             RH_Constant = 105,
             PhysCloudWifiDevice = 106,
             UIExtensionPage = 107,
-            Power = 108,
+            Power = StepperMotorSpeedQuantity,
         }
 
         public Defined ID { get { return (Defined)_value; } }
@@ -277,13 +277,13 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             List<ClassIDs> ids = new List<ClassIDs>();
             String path = System.IO.Path.Combine(themedResources.GetDataLocationRoot(), "quantities");
-            // Each subfolder of "quantities" counts only if it holds qdef.plf with a "quantity"
+            // Each subfolder of "quantities" counts only if it holds qDef.plf with a "quantity"
             // head.
             themedResources.ConfirmDirectoryExists(path);
             var all = System.IO.Directory.GetDirectories(path);
             foreach(var dir in all)
             {
-                var target = System.IO.Path.Combine(dir, "qdef.plf" );
+                var target = System.IO.Path.Combine(dir, "qDef.plf" );
                 if (!System.IO.File.Exists(target))
                     continue;
                 var props = DataSaver.Read(target);

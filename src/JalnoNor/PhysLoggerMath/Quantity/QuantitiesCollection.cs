@@ -214,6 +214,9 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 temp = new LowPassFilterQuantity(timeGenerator) { ClassID = qn };
             else if (qn == ClassIDs.Defined.DifferentiatorButterworth)
                 temp = new _4PointDifferentiationLoggerQuantity(timeGenerator) { ClassID = qn };
+            // The XY joypad's axis targets hold the value the app sets, as a user-controlled quantity does.
+            else if (qn == ClassIDs.Defined.StepperMotorDisplacementQuantity)
+                temp = new UserControlledLoggerQuantity() { ClassID = qn };
             else
             {
                 // IDs without a computed quantity here, including bus-device classes, return null.

@@ -441,10 +441,10 @@ namespace JalnoNor.Widgets.ManualQuantityValue
         private void AddManualEntryColumn_OnClick(object sender, MouseEventArgs e)
         {
             
-            var q = HW.MakeNewQuantity(ClassIDs.Defined.Accelero, true);
+            var q = HW.MakeNewQuantity(ClassIDs.Defined.TerminalQuantity, true);
             q.Title = MultilingualText.Parse(SharedResources, "User Quantity");
             q.Symbol = "x";
-            q.ClassID = ClassIDs.Defined.Velocity;
+            q.ClassID = ClassIDs.Defined.ManuallyChangableQuantity;
             q.Visual = QuantityVisualGenerator.Create(SharedResources, q);
 
             var column=AddManualQuantityColumn(q.Title, Height);
