@@ -9,6 +9,7 @@ using Xunit;
 
 namespace Program.Tests
 {
+    [Collection("virtual logger")]
     public class VirtualLoggerTests
     {
         [Fact]
@@ -54,27 +55,37 @@ namespace Program.Tests
 
             var first = Connect();
             Assert.True(first.GetSession().IsFresh);
+            // As the start does for a fresh logger with no devices: a new id, then marked fresh.
             first.SetNewSessionID();
+            first.MarkLoggerAsFresh();
             // As MainForm.HW_OnStateChanged saves the session.
             var saved = new DataSaver("session");
             first.SaveStateData(saved);
             string file = Path.Combine(sr.GetDataLocationRoot(), "Sessions", "SessionID_" + first.SessionID + ".plf");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             saved.Save(file);
+            DataSaver.WaitForSaves();
 
             var resumed = Connect().GetSession();
-            Assert.False(resumed.IsFresh);
             Assert.Equal(first.SessionID, resumed.ID);
             Assert.NotNull(resumed.Data);
 
             File.Delete(file);
-            var elsewhere = Connect();
-            var session = elsewhere.GetSession();
-            Assert.False(session.IsFresh);
-            Assert.Null(session.Data);
+            var fresh = Connect();
+            Assert.True(fresh.GetSession().IsFresh);
+            Assert.Null(fresh.GetSession().Data);
 
-            elsewhere.MarkLoggerAsFresh();
-            Assert.True(Connect().GetSession().IsFresh);
+            // A logger that holds a session (devices attached, so not marked fresh) whose file is not here.
+            fresh.SetNewSessionID();
+            var elsewhere = Connect().GetSession();
+            Assert.False(elsewhere.IsFresh);
+            Assert.Null(elsewhere.Data);
+
+            // The logger is left without a session, as "clean session" leaves it.
+            var last = Connect();
+            last.GetSession();
+            last.ClearSession();
+            Thread.Sleep(200);
         }
     }
 }

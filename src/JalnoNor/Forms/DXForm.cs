@@ -527,7 +527,7 @@ namespace JalnoNor.Forms
 
 		public Action FindTutorialAciton(string functionKey)
 		{
-			foreach (var control in DXControls.Concat(Dialogs))
+			foreach (var control in DXControls)
 			{
 				var actns = FindTutorialAciton(functionKey, control);
 				if (actns != null) return actns;
@@ -537,8 +537,9 @@ namespace JalnoNor.Forms
 
 		internal DXControl FindTutorialControl(string controlName)
 		{
-			foreach (var control in DXControls.ToArray().Concat(Dialogs.ToArray()))
+			for (var i = 0; i < DXControls.Count; i++)
 			{
+				var control = DXControls[i];
 				var c = FindTutorialControl(controlName, control);
 				if (c != null) return c;
 			}

@@ -171,8 +171,8 @@ namespace JalnoNor.Forms
                             HW = selectALoggerStep.HW;
                         };
 
-                        W.ShowDialog(true);
                         W.GoToStep(selectALoggerStep);
+                        W.ShowDialog(true);
                     }
                     else
                     {

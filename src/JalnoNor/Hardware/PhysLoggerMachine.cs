@@ -560,14 +560,22 @@ namespace JalnoNor.Hardware
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.getVendor)
                     {
-                        // The session id set by the host is kept in EEPROM from address 73; 0 or erased means fresh.
+                        // The session id set by the host is kept in EEPROM from address 73 (0 or erased: none)
+                        // and the session type at 77; a logger marked fresh keeps its id.
                         uint sessionId = (uint)(EEPByte(73) | EEPByte(74) << 8 | EEPByte(75) << 16 | EEPByte(76) << 24);
-                        mSr.AddData(F(sessionId == 0 || sessionId == uint.MaxValue ? "type=0,id=0" : "type=" + (byte)LoggerSession.NewLogger_HostIsInstrument + ",id=" + sessionId));
+                        if (sessionId == uint.MaxValue) sessionId = 0;
+                        byte type = sessionId != 0 && EEPByte(77) == (byte)LoggerSession.NewLogger_HostIsInstrument ? EEPByte(77) : (byte)LoggerSession.Fresh;
+                        mSr.AddData(F("type=" + type + ",id=" + sessionId));
                     }
-                    else if (mSc.CommandID == (byte)LoggerCommands.SetSessionId || mSc.CommandID == (byte)LoggerCommands.MarkAsFresh)
+                    else if (mSc.CommandID == (byte)LoggerCommands.SetSessionId)
                     {
                         for (int i = 0; i < 4; i++)
-                            EEPByte(73 + i, mSc.CommandID == (byte)LoggerCommands.SetSessionId ? mSc.Data[i] : (byte)0);
+                            EEPByte(73 + i, mSc.Data[i]);
+                        EEPByte(77, (byte)LoggerSession.NewLogger_HostIsInstrument);
+                    }
+                    else if (mSc.CommandID == (byte)LoggerCommands.MarkAsFresh)
+                    {
+                        EEPByte(77, (byte)LoggerSession.Fresh);
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.setKmachooOperationMode)
                     {

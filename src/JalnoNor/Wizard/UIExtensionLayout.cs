@@ -18,6 +18,8 @@ namespace JalnoNor.Wizard
 
         public override void Populate(MainForm mainForm)
         {
+            // The extension is made from the PhysUI's UIExtensionUnit quantity that CreateMenu found.
+            UIExtension.ExtendUI(mainForm.HW.quantities.Qs.Find(q => (PhysLoggerMath.Quantity.ClassIDs.Defined)q.ClassID == PhysLoggerMath.Quantity.ClassIDs.Defined.UIExtensionUnit), mainForm.Pages);
             mainForm.Pages.DefaultUIExtension.PageAdded(mainForm.Pages.AddNewPage(mainForm.Pages.DefaultUIExtension, false));
             // Waits on a background thread so the new page can settle before the extensions button
             // is clicked and the Widgets tab is opened.
