@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using JalnoNor;
+using JalnoNor.Hardware;
+using JalnoNor.PhysLoggerMath.Quantity;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>
+    /// The emulation lists are static, and virtual loggers made at once by other tests slow the
+    /// replies past their timeouts, so these tests run alone.
+    /// </summary>
+    [CollectionDefinition("emulation", DisableParallelization = true)]
+    public class EmulationCollection { }
+
+    /// <summary>
+    /// The console's "emulate" queues devices in PhysLoggerMachine; "scan the bus" (MainForm.6.cs
+    /// fastListAction → RescanTheBusWithUIUpdate → UpdateDevicesAfterBusRescan) attaches them.
+    /// </summary>
+    [Collection("emulation")]
+    public class EmulatedDevicesTests
+    {
+        static PhysLoggerHW Connect() =>
+            VirtualPhysLoggerHW.Create(ProgramResources.Shared, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+
+        /// <summary>HW.begin(true) rescans the bus and reads the quantities and devices anew.</summary>
+        static (List<LoggerTerminalQuantity> qs, List<PhysInstrumentDevice> devs) Rescan(PhysLoggerHW hw, params string[] emulate)
+        {
+            PhysLoggerMachine.DevicesToEmulate.AddRange(emulate);
+            Assert.True(hw.begin(true));
+            return (hw.quantities.Qs, hw.Devices);
+        }
+
+        [Fact]
+        public void AnEmulatedPhysWattAttachesOnceWithItsQuantities()
+        {
+            var hw = Connect();
+            var (qs, devs) = Rescan(hw, "PhysWatt");
+            var dev = Assert.Single(devs);
+            Assert.Equal("PhysWatt", dev.ParseName());
+            Assert.Equal(9, dev.Quantities.Count);
+
+            // A repeated rescan attaches nothing more.
+            var (qs2, devs2) = Rescan(hw);
+            Assert.Single(devs2);
+            Assert.Equal(qs.Count, qs2.Count);
+        }
+
+        /// <summary>ControlMenu.cs Current/Power look for a PhysWattManager quantity.</summary>
+        [Fact]
+        public void ControlCurrentAndPowerFindThePhysWattOnlyWhenItIsAttached()
+        {
+            var (qs, _) = Rescan(Connect());
+            Assert.Null(qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager));
+
+            var hw = Connect();
+            (qs, _) = Rescan(hw, "PhysWatt");
+            var manager = qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
+            Assert.NotNull(manager);
+            var current = manager.GetManagedQuantities()[1];
+            Assert.Equal(ClassIDs.Defined.PhysWattChannelCurrent, (ClassIDs.Defined)current.ClassID);
+            // The output is set and read back (the emulated supply adds up to 2 % ripple).
+            current.setValue(0.5f);
+            Assert.InRange(hw.makeValueNTimes(current, 1, 0), 0.48f, 0.52f);
+        }
+
+        /// <summary>ControlMenu.cs Rotation/Flow rate and ControlRotation_Constant_ConfigStep.</summary>
+        [Fact]
+        public void ControlRotationFindsTheEmulatedMotorControllerAndItsManager()
+        {
+            var hw = Connect();
+            var (qs, devs) = Rescan(hw, "SMC");
+            var smc = devs.Find(d => d.TryGetClassID() == ClassIDs.Defined.StepperMotorManagementQuantity);
+            Assert.NotNull(smc);
+            Assert.Single(qs.FindAll(q => q.ClassID == ClassIDs.Defined.StepperMotorManagementQuantity));
+            Assert.Equal(ClassIDs.Defined.StepperMotorManagementQuantity, (ClassIDs.Defined)smc.TryGetManager().ClassID);
+            var speed = smc.Quantities.Find(q => q.ClassID.ID == ClassIDs.Defined.StepperMotorSpeedQuantity);
+            speed.setValue(2);
+            Assert.Equal(2, hw.makeValueNTimes(speed, 1, 0));
+            Assert.NotNull(smc.Quantities.Find(q => q.ClassID.ID == ClassIDs.Defined.StepperMotorPositionQuantity));
+        }
+
+        /// <summary>The PhysCloud widget (MainForm.7.cs) looks for a CloudHeader device. (PhysUI opens a window, so it is left to the GUI run.)</summary>
+        [Fact]
+        public void ThePhysCloudWidgetFindsTheEmulatedPhysCloud()
+        {
+            var hw = Connect();
+            var (_, devs) = Rescan(hw, "PhysCloud");
+            var cloud = devs.Find(d => d.TryGetClassID() == ClassIDs.Defined.CloudHeader);
+            Assert.Equal("PhysCloud", cloud.ParseName());
+            Assert.Equal(9, cloud.Quantities.Count);
+        }
+
+        /// <summary>Console "Emulate Class ID" with the ID of quantities/EmulatedSensor/qDef.plf.</summary>
+        [Fact]
+        public void AnEmulatedClassIdWithAShippedDefinitionBecomesAGenericQuantity()
+        {
+            var sr = ProgramResources.Shared;
+            string link = Path.Combine(Directory.GetCurrentDirectory(), "quantities");
+            if (!Directory.Exists(link))
+                Directory.CreateSymbolicLink(link, Path.Combine(Path.GetDirectoryName(typeof(EmulatedDevicesTests).Assembly.Location), "..", "..", "..", "..", "..", "src", "quantities"));
+            Assert.NotNull(sr.GetQDef(29));
+
+            var hw = Connect();
+            PhysLoggerMachine.CIDsToEmulate.Add(29);
+            var (qs, devs) = Rescan(hw);
+            var q = Assert.Single(Assert.Single(devs).Quantities);
+            q.Visual = JalnoNor.Controls.Quantity.QuantityVisualGenerator.Create(sr, q);
+            Assert.IsType<GenericClassIDs>(q.ClassID);
+            Assert.Equal("EmulatedSensor", q.ClassID.ToString());
+        }
+
+        /// <summary>XYJoyPad.beginQuantities has the logger make two StepperMotorDisplacementQuantity axis targets.</summary>
+        [Fact]
+        public void TheVirtualLoggerMakesTheJoypadsAxisTargets()
+        {
+            var hw = Connect();
+            Rescan(hw);
+            var host = ((VirtualPhysLoggerHW)hw).Machine.physInstrumentHost;
+            var target = host.makeQuantity(ClassIDs.Defined.StepperMotorDisplacementQuantity);
+            target.setValue(3);
+            Assert.Equal(3, target.getValue());
+        }
+    }
+}
