@@ -14,6 +14,7 @@ namespace Program.Tests
     /// <summary>
     /// The program's community and update clients against the stand-ins of stubs/, started here on loopback ports.
     /// </summary>
+    [Collection("server settings")] // SettingsTests makes another SharedResources, which reads the server settings again
     public class ServerStandInTests
     {
         static readonly SharedResources resources = ProgramResources.Shared; // made first: it reads both server settings

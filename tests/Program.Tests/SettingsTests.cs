@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Program.Tests
 {
+    [Collection("server settings")]
     public class SettingsTests
     {
         /// <summary>
