@@ -310,7 +310,7 @@ namespace JalnoNor.Graphics
             if (RTL && str.SupportedLanguages > 0) //just added to support right-to-left text drawing (like arabic and farsi)
             {
                 var skFont = str.DXFont.GetGDIFont(RTL);
-                var skType = SKTypeface.FromFamilyName(skFont.FontFamily.Name);
+                var skType = GetTypeface(skFont.FontFamily.Name);
                 var shaper = new SKShaper(skType);
                 var paint = new SKPaint()
                 {
@@ -337,7 +337,7 @@ namespace JalnoNor.Graphics
             else
             {
                 var skFont = str.DXFont.GetGDIFont(RTL);
-                var skType = SKTypeface.FromFamilyName(skFont.FontFamily.Name);
+                var skType = GetTypeface(skFont.FontFamily.Name);
                 var paint = new SKPaint()
                 {
                     Color = new SKColor(str.Color.R, str.Color.G, str.Color.B, str.Color.A),
@@ -561,11 +561,11 @@ namespace JalnoNor.Graphics
             }
             else
             {
-                var skType = SKTypeface.FromFamilyName(fontFamily);
+                var skType = GetTypeface(fontFamily);
                 var headerPaint = new SKPaint
                 {
                     TextSize = height * 0.9f,
-                    Typeface = SKTypeface.FromFamilyName(fontFamily),
+                    Typeface = GetTypeface(fontFamily),
                     IsAntialias = true,
                 };
                 if (str.Contains('\n'))
@@ -593,7 +593,7 @@ namespace JalnoNor.Graphics
             if (RTL && str.SupportedLanguages > 1)
             {
                 var skFont = str.DXFont.GetGDIFont(RTL);
-                var skType = SKTypeface.FromFamilyName(skFont.FontFamily.Name);
+                var skType = GetTypeface(skFont.FontFamily.Name);
                 var shaper = new SKShaper(skType);
                 var headerPaint = new SKPaint
                 {
@@ -687,6 +687,13 @@ namespace JalnoNor.Graphics
             ApplyCameraBlur(paint);
             Canvas.DrawPath(path, paint);
         }
+
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<string, SKTypeface> typefaces = new System.Collections.Concurrent.ConcurrentDictionary<string, SKTypeface>();
+        /// <summary>
+        /// Looks each font family up once: the system's font match takes milliseconds, and text
+        /// boxes measure their text a character at a time on every frame.
+        /// </summary>
+        internal static SKTypeface GetTypeface(string family) => typefaces.GetOrAdd(family ?? "", f => SKTypeface.FromFamilyName(f));
 
         public void Dispose()
         {

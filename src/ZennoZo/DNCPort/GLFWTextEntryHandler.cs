@@ -449,7 +449,7 @@ namespace ZennoZo.DNCPort {
             Owner.VerticalScrollBar.AvailableDistance = Owner.Height - Owner.Margin.Top - Owner.Margin.Bottom - (Owner.HorizontalScrollBar.Visible ? Owner.HorizontalScrollBar.Height : 0);
             Owner.VerticalScrollBar.Visible = Owner.VerticalScrollBar.AvailableDistance < Owner.VerticalScrollBar.TotalDistance;
 
-            var tf = SKTypeface.FromFamilyName(Owner.Font.FontFamily.Name);
+            var tf = HybridGraphics.GetTypeface(Owner.Font.FontFamily.Name);
 
             var paint = new SKPaint()
             {
