@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Reflection;
 using JalnoNor;
 using JalnoNor.Hardware;
 using JalnoNor.Wizard;
@@ -20,9 +19,7 @@ namespace Program.Tests
             var device = new SerialInstrumentFinder.VirtualDevice { InstrumentName = sr.GetDXText("virtual physllogger") };
             var hw = VirtualPhysLoggerHW.Create(sr, device);
 
-            // GetSession is internal; the program calls it right after creating the logger.
-            var session = (PhysLoggerHW.HWSession)typeof(PhysLoggerHW)
-                .GetMethod("GetSession", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(hw, null);
+            var session = hw.GetSession();
             Assert.True(session.IsFresh);
             Assert.Equal(0u, session.ID);
             Assert.True(session.IsInstrumentHost);
