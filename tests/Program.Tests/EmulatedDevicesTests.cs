@@ -123,5 +123,64 @@ namespace Program.Tests
             target.setValue(3);
             Assert.Equal(3, target.getValue());
         }
+
+        /// <summary>A quantity dropped on the PhysCloud widget (CloudWidget2.DropQuantity) takes a free cloud channel, which is set when the workspace state is saved.</summary>
+        [Fact]
+        public void AQuantityDroppedOnThePhysCloudWidgetHasItsCloudChannelWhenTheStateIsSaved()
+        {
+            var hw = Connect();
+            var (qs, devs) = Rescan(hw, "PhysCloud");
+            var cloud = devs.Find(d => d.TryGetClassID() == ClassIDs.Defined.CloudHeader);
+            var column = new JalnoNor.Widgets.Cloud.QuantityColumn("column", ProgramResources.Shared, 0, 300, 400);
+            var saved = new List<LoggerTerminalQuantity>();
+            hw.OnStateChanged += (s, e) => saved.Add(column.SurrogateCloudQuantity);
+
+            column.SetupQuantityDataChannel(cloud, qs[1], null);
+            Assert.Contains(column.SurrogateCloudQuantity, cloud.Quantities);
+            Assert.NotEmpty(saved);
+            Assert.All(saved, q => Assert.Same(column.SurrogateCloudQuantity, q));
+        }
+
+        /// <summary>Control → Current/Power (OutputVCPConfigurationStep.ConfigurePhysWatt) links a PhysWatt channel to the slider's quantity; the logger keeps it following, and it reads back.</summary>
+        [Fact]
+        public void ControlCurrentAndPowerSetThePhysWattFromTheSliderAndReadItBack()
+        {
+            var hw = Connect();
+            var (qs, _) = Rescan(hw, "PhysWatt");
+            var manager = qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
+            var pw = manager.GetManagedQuantities();
+            hw.OnStateChanged += (s, e) => { };
+            // The logger's two voltage outputs stand in for the sliders' quantities (making one shows a notification).
+            var currentSlider = qs[5];
+            var powerSlider = qs[6];
+            currentSlider.setValue(2.5f);
+            powerSlider.setValue(7);
+
+            JalnoNor.Wizard.OutputVCPConfigurationStep.ConfigurePhysWatt(manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Current, pw[0], currentSlider, 0, 3.5f, "PhysWatt A\nCC");
+            JalnoNor.Wizard.OutputVCPConfigurationStep.ConfigurePhysWatt(manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Power, pw[3], powerSlider, 0, 10, "PhysWatt B\nCP");
+            System.Threading.Thread.Sleep(1500);
+
+            // The emulated supply adds up to 2 % ripple.
+            Assert.InRange(hw.makeValueNTimes(pw[1], 1, 0), 2.45f, 2.55f);
+            Assert.InRange(hw.makeValueNTimes(pw[5], 1, 0), 6.86f, 7.14f);
+        }
+
+        /// <summary>The XY joypad's settings give an axis the emulated SMC (XYJoyPadVisualEditor.XManager): the motor's displacement follows the axis target.</summary>
+        [Fact]
+        public void TheJoypadsAxisMovesTheEmulatedMotor()
+        {
+            var hw = Connect();
+            var (_, devs) = Rescan(hw, "SMC");
+            var smc = Assert.Single(devs);
+            hw.OnStateChanged += (s, e) => { };
+            // Any quantity the logger holds can be the axis target; the motor's speed quantity is one.
+            var x = smc.Quantities.Find(q => q.ClassID.ID == ClassIDs.Defined.StepperMotorSpeedQuantity);
+            new JalnoNor.Widgets.XYJoyPadVisualEditor(ProgramResources.Shared, hw, x, null) { XManager = smc };
+            x.setValue(3);
+            System.Threading.Thread.Sleep(1500);
+
+            var displacement = smc.Quantities.Find(q => q.ClassID == ClassIDs.Defined.StepperMotorDisplacementQuantity);
+            Assert.Equal(3, hw.makeValueNTimes(displacement, 1, 0));
+        }
     }
 }

@@ -14,7 +14,7 @@ namespace JalnoNor.Forms;
 
 public partial class MainForm : DXForm
 {
-    private void ShowChoosePlotsMenu(object s, MouseEventArgs e)
+    internal void ShowChoosePlotsMenu(object s, MouseEventArgs e)
     {
         // Every open dialog is closed before the menu opens, so the menu never stacks over another
         // dialog.

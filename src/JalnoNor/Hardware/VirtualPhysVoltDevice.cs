@@ -75,8 +75,9 @@ namespace JalnoNor.Hardware
 
             public float GetPower()
             {
-                // Power is computed from the rippled readings rather than from P, so the set power
-                // never appears in this reading.
+                // In constant-power mode the supply holds the set power, read with the current's
+                // ripple; otherwise power is computed from the rippled readings.
+                if (Controller == ControlMode.Power) return P * (float)(Math.Cos(DateTime.Now.Millisecond) / 50 + 1);
                 return GetVoltage() * GetCurrent();
             }
 

@@ -95,6 +95,8 @@ namespace JalnoNor.Hardware
                     default: return "";
                 }
             };
+            // The page and widget commands UIExtension sends ("p", "w") are accepted.
+            Q2.OnSetProperty = (s, e) => true;
             for (int i = 0; i < QUICom.SentBytePE.ExtWidgetsMax; i++)
             {
                 VirtualMultiserialClientQuantity Q1 = new(ClassIDs.Defined.UIExtensionPage, 0);

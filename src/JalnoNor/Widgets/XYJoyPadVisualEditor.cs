@@ -102,6 +102,7 @@ namespace JalnoNor.Widgets
             if (displQ == null || source == null) return;
             manager.TryGetManager()?.setPropertyValue("mode", "disp");
             displQ.setDependency(0, source);
+            displQ.IsEnabled = true;
             displQ.ActivateFor(this);
         }
 

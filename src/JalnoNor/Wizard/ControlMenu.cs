@@ -229,7 +229,7 @@ namespace JalnoNor.Wizard
 
                     // Without a motor controller the flow ends at this message and nothing is left
                     // pending.
-                    if(MCqty == null)  DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam Motor Controller device into a digital channel of your PhysLogger to continue.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about digital motor controllers", DXMessageBox.ButtonStyle.Extra, () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/motorcontrollers") { UseShellExecute = true }), true).ShowDialog(800);
+                    if(MCqty == null)  DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam Motor Controller device into a digital channel of your PhysLogger to continue.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about digital motor controllers", DXMessageBox.ButtonStyle.Extra, () => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/motorcontrollers") { UseShellExecute = true }); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "browser", e.Message); } }, true).ShowDialog(800);
                     else
                     {
                         // The next step is opened only when exactly one stepper-motor quantity
@@ -256,7 +256,7 @@ namespace JalnoNor.Wizard
                     waitBox.CloseDialog();
                     var PWqty = HW.quantities.Qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
 
-                    if (PWqty == null) DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam PhysWatt device into a digital channel of your PhysLogger to be able to control electrical current.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about PhysWatt", DXMessageBox.ButtonStyle.Extra, () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/physwatt") { UseShellExecute = true }), true).ShowDialog(800);
+                    if (PWqty == null) DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam PhysWatt device into a digital channel of your PhysLogger to be able to control electrical current.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about PhysWatt", DXMessageBox.ButtonStyle.Extra, () => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/physwatt") { UseShellExecute = true }); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "browser", e.Message); } }, true).ShowDialog(800);
                     else
                     {
                         var physWats = HW.quantities.Qs.FindAll(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
@@ -285,7 +285,7 @@ namespace JalnoNor.Wizard
                     waitBox.CloseDialog();
                     var PWqty = HW.quantities.Qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
 
-                    if (PWqty == null) DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam PhysWatt device into a digital channel of your PhysLogger to be able to control electrical power.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about PhysWatt", DXMessageBox.ButtonStyle.Extra, () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/PhysWatt") { UseShellExecute = true }), true).ShowDialog(800);
+                    if (PWqty == null) DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam PhysWatt device into a digital channel of your PhysLogger to be able to control electrical power.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about PhysWatt", DXMessageBox.ButtonStyle.Extra, () => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/PhysWatt") { UseShellExecute = true }); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "browser", e.Message); } }, true).ShowDialog(800);
                     else
                     {
                         var physWats = HW.quantities.Qs.FindAll(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
@@ -316,7 +316,7 @@ namespace JalnoNor.Wizard
                     // same way as a motor controller.
                     var MCqty = HW.quantities.Qs.Find(q => q.ClassID == ClassIDs.Defined.StepperMotorManagementQuantity);
 
-                    if (MCqty == null) DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam PhysPump into a digital channel of your PhysLogger to continue.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about PhysPump", DXMessageBox.ButtonStyle.Extra, () => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/physpump") { UseShellExecute = true }), true).ShowDialog(800);
+                    if (MCqty == null) DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra).SetTitle("Get more extensions").SetMessage("You need to connect a Fabrikam PhysPump into a digital channel of your PhysLogger to continue.").AddButton("OK", DXMessageBox.ButtonStyle.OK, true).AddButton("Learn more about PhysPump", DXMessageBox.ButtonStyle.Extra, () => { try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("http://fabrikam.example/physpump") { UseShellExecute = true }); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "browser", e.Message); } }, true).ShowDialog(800);
                     else
                     {
                         if (HW.quantities.Qs.FindAll(q => q.ClassID == ClassIDs.Defined.StepperMotorManagementQuantity).Count == 1)

@@ -235,9 +235,7 @@ namespace JalnoNor.Wizard
                     PhysWattManager.Usages.Add(name);
 
                     PhysWattManager.setPropertyValue("range", "ind");
-                    // Channel B in power mode sets modeB to "cvcc", not "cp", while slot 5 is the
-                    // one linked to the source.
-                    PhysWattManager.setPropertyValue("modeB", "cvcc");
+                    PhysWattManager.setPropertyValue("modeB", "cp");
 
                     PhysWattManager.GetManagedQuantities()[3].IsEnabled = false;
                     PhysWattManager.GetManagedQuantities()[3].RemoveGenPurposeDependency();

@@ -187,9 +187,9 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
         { Text = new DXString(this.SharedResources, "", 10) { DXFont = this.SharedResources.GetSharedFont(25, "ARIAL"), Color = Color.Black, Text = SelectedAmplitude.ToString("F2") } })
         { Minimum = 0.1f, Maximum = 20, Value = SelectedAmplitude, Prefix = "A = ", Suffix = " V", Format = "F1" };
 
-        if (QuantityOption == WizardQuantityConfigurationStep.QuantityOptions.Current)
+        if (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Current)
             amplitudeDxc.Suffix = " A";
-        else if (QuantityOption == WizardQuantityConfigurationStep.QuantityOptions.Power)
+        else if (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Power)
             amplitudeDxc.Suffix = " W";
         // Changing amplitude or offset recomputes the limits, because with a signed source on
         // PhysWatt quantity 0 the choice depends on A_0.

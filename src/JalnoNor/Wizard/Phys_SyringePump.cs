@@ -362,6 +362,7 @@ namespace JalnoNor.Wizard
                 Slider = new HorizontalSlider("phys pump controller", SharedResources, HW, 0, 0, 400, 100);
             else
                 Slider = new VerticalSlider("phys pump controller", SharedResources, HW, 0, 0, 100, 400);
+            Slider.begin(null);
             // The slider gets a clone of the collection the wizard has been using before
             // PhysPumpQuantity.Unit is replaced. The two quantities therefore hold separate unit
             // collections, and the next line rebuilds the pump's collection with the user's symbol

@@ -100,10 +100,9 @@ namespace JalnoNor.Wizard
                 Format = "F1",
                 Suffix = " V"
             };
-            // The suffix follows QuantityOption, while the limits above follow PhysWattOutputType.
-            if (QuantityOption == WizardQuantityConfigurationStep.QuantityOptions.Current)
+            if (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Current)
                 minNUD.Suffix = " A";
-            else if (QuantityOption == WizardQuantityConfigurationStep.QuantityOptions.Power)
+            else if (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Power)
                 minNUD.Suffix = " W";
             minNUD.Value = SelectedRangeMin;
 
@@ -332,9 +331,9 @@ namespace JalnoNor.Wizard
                 Format = "F1",
                 Suffix = " V"
             };
-            if (QuantityOption == WizardQuantityConfigurationStep.QuantityOptions.Current)
+            if (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Current)
                 NUD.Suffix = " A";
-            else if (QuantityOption == WizardQuantityConfigurationStep.QuantityOptions.Power)
+            else if (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Power)
                 NUD.Suffix = " W";
             NUD.Value = SelectedDefaultOutput;
             // Saving on every change keeps the shared value current even if the user goes back

@@ -157,7 +157,7 @@ namespace JalnoNor.Wizard
     /// </summary>
     public class PhysPumpConfigStep : WizardQuantityConfigurationStep, IOutputConfigurationInfo
     {
-        protected float maxVinSI, minVinSI;
+        protected static float maxVinSI, minVinSI;
         public override string BackText { get => DefaultPreviousStep.Name; }
         public virtual LoggerTerminalQuantity PhysPumpQuantity
         {

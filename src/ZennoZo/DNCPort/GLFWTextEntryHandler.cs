@@ -522,9 +522,10 @@ namespace ZennoZo.DNCPort {
                         continue;
                     }
                     var size = g.MeasureString(c.ToString(), Owner.Font.FontFamily.Name, Owner.Font.Height);
-                    // Wrapping is only tried once a space or tab has appeared on the current line.
-                    // A single long word therefore never breaks and runs on past the width.
-                    if(WordWarp && spaces > 0) {
+                    // Wrapping is only tried once a space or tab has appeared on the current line,
+                    // and not for a space itself (it has no word of its own to move down). A single
+                    // long word therefore never breaks and runs on past the width.
+                    if(WordWarp && spaces > 0 && c.Char != ' ') {
                         // The usable width is the owner width minus both margins, and minus the
                         // vertical bar when it was visible at the last paint.
                         if(left + size.Width > Owner.Width - Owner.Margin.Left - Owner.Margin.Right - (Owner.VerticalScrollBar.Visible ? Owner.VerticalScrollBar.Width : 0)) {

@@ -226,7 +226,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         }
 
         public int ActiveQuantitiesCount = 0;
-        public int EnabledQuantitiesCount = 0;
+        public int EnabledQuantitiesCount => OutputQIndices.Count;
 
         public void Add(LoggerVMQuantity q)
         {

@@ -482,7 +482,7 @@ namespace JalnoNor.Widgets.Cloud
         public int UIExtensionOutputQuantityUserIndex { get; set; }
 
         public UIExtension UIExtension { get; set; }
-        public WidgetClass ClassID => WidgetClass.ManualDataTable;
+        public WidgetClass ClassID => WidgetClass.CloudSetupWidget;
 
         public event EventHandler OnStateChanged;
         public event EventHandler RequestToRemoveTheWidget;

@@ -125,7 +125,6 @@ namespace JalnoNor.Widgets.Cloud
         public void SetupQuantityDataChannel(PhysInstrumentDevice CloudDevice, LoggerTerminalQuantity source, LoggerTerminalQuantity surrogate)
         {
             DroppedQuantity = source;
-            DroppedQuantity.ActivateFor(this);
 
             SurrogateCloudQuantity = surrogate;
             if (SurrogateCloudQuantity == null)
@@ -141,6 +140,8 @@ namespace JalnoNor.Widgets.Cloud
                 SurrogateCloudQuantity.setPropertyValue("is logging", "1");
                 SurrogateCloudQuantity.setPropertyValue("name", source.TitleWithUnitForUI);
             }
+            // Activating saves the workspace state, which reads both quantities of this column.
+            DroppedQuantity.ActivateFor(this);
 
             // These cancels drop the subscriptions from an earlier binding. Without them, calling
             // this method again would leave the previous source still rewriting this column's
@@ -150,7 +151,7 @@ namespace JalnoNor.Widgets.Cloud
 
             ImageHolder.VisualStates.SetImage(SharedResources.GetDXImage("q_icon_" + source.ClassID?.ToString()));
 
-            Title.VisualStates.SetText(source.Title);
+            ((DXTextBoxWrapper)Title).Text = source.Title;
 
             // Title and unit changes on the source are copied to the surrogate's name. This keeps
             // the cloud label in step with the source's TitleWithUnitForUI.
