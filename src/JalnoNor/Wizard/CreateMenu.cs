@@ -120,7 +120,7 @@ namespace JalnoNor.Wizard
                         DXMessageBox.Build(SharedResources, DXMessageBox.Style.Extra)
                        .SetTitle("Get more extensions")
                        .SetMessage("You need to connect a PhysUI device into a digital channel of your PhysLogger to continue.")
-                       .AddButton("Learn more about PhysUI", DXMessageBox.ButtonStyle.Extra,()=>Process.Start(new ProcessStartInfo("http://physui.example/") { UseShellExecute = true }))
+                       .AddButton("Learn more about PhysUI", DXMessageBox.ButtonStyle.Extra,()=>{ try { Process.Start(new ProcessStartInfo("http://physui.example/") { UseShellExecute = true }); } catch (System.Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "browser", e.Message); } })
                        .ShowDialog();
                     }
                     else
