@@ -543,7 +543,8 @@ namespace JalnoNor.Forms
 				var c = FindTutorialControl(controlName, control);
 				if (c != null) return c;
 			}
-			return null;
+			// The help button is kept outside DXControls, as in the help menu's GetTutorials.
+			return FindTutorialControl(controlName, HelpButton);
 		}
 
 		/// <summary>
