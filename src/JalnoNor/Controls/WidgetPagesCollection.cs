@@ -211,7 +211,7 @@ namespace JalnoNor.Controls
                     addNewPageTargetI.Left -= (preview.Width + 10);
                     addNewPageTargetI.OnAnimationComplete += (s2, e2) =>
                     {
-                        prevI.VisualStates.SetLeft(prevI.CurrentVisualState.Left);
+                        prevI.VisualStates.SetLeft(prevI.CurrentVisualState.Left, false);
                     };
                     prevI.VisualStates.AnimateInto(addNewPageTargetI, VisualState.MixType.EaseInEaseOut, 300);
                 }

@@ -21,6 +21,9 @@ namespace JalnoNor.Forms
         // HoverShowPages, which the constructor calls (a field initialiser cannot reach
         // SharedResources).
         RectangularPatch PagesPane, PagesLabel;
+        // The bottom pane's "make preview" button, set by the constructor; the navigation pane
+        // opens above it. HoverShowPages' own preview patch shadows it there.
+        RectangularPatch pagesPreview;
 
         void HoverShowPages()
         {
@@ -77,22 +80,22 @@ namespace JalnoNor.Forms
 
                 // A click toggles the navigation pane: if it is already attached to the preview it
                 // is removed, otherwise it is positioned and attached.
-                if (pagesPreview.DXControls.Contains(Pages.NavigationPane))
-                    pagesPreview.RemoveDXControl(Pages.NavigationPane);
+                if (this.pagesPreview.DXControls.Contains(Pages.NavigationPane))
+                    this.pagesPreview.RemoveDXControl(Pages.NavigationPane);
                 else
                 {
                     DXControl np = Pages.NavigationPane;
 
-                    // Centres the navigation pane horizontally over the preview patch and places
-                    // it 10 px above it. For example, a 300 px pane over the 160 px preview gets
-                    // left = -150 + 80 = -70.
-                    np.VisualStates.SetLocation(-np.Width / 2 + pagesPreview.Width / 2, -np.Height - 10, true);
+                    // Centres the navigation pane horizontally over the make-preview button and
+                    // places it 10 px above it. For example, a 300 px pane over the 64 px button
+                    // gets left = -150 + 32 = -118.
+                    np.VisualStates.SetLocation(-np.Width / 2 + this.pagesPreview.Width / 2, -np.Height - 10, true);
+                    this.pagesPreview.AddDXControl(np);
                     // Keeps the pane's right edge at least 50 px inside the window by shifting it
-                    // left by the overflow.
+                    // left by the overflow (the pane is attached first, so its bounds are on the
+                    // window).
                     if (np.BoundsOnTopParent.Right > Width - 50)
                         np.VisualStates.IncrementLeft(Width - np.BoundsOnTopParent.Right - 50);
-
-                    pagesPreview.AddDXControl(np);
 
                     // A background thread checks the mouse once a second and detaches the pane
                     // only when the pointer is outside both the pane and the preview. The loop has
@@ -101,9 +104,9 @@ namespace JalnoNor.Forms
                     new Thread(() =>
                     {
                         while (true)
-                            if (!np.BoundsOnTopParent.Contains(MousePosition) && !pagesPreview.BoundsOnTopParent.Contains(MousePosition))
+                            if (!np.BoundsOnTopParent.Contains(MousePosition) && !this.pagesPreview.BoundsOnTopParent.Contains(MousePosition))
                             {
-                                pagesPreview.RemoveDXControl(np);
+                                this.pagesPreview.RemoveDXControl(np);
                                 return;
                             }
                             else Thread.Sleep(1000);

@@ -168,7 +168,7 @@ namespace JalnoNor.Forms
             });
             thisCanvas.Cursor = Cursors.Hand;
             thisCanvas.ZOrder = 49;
-            RectangularPatch pagesPreview = thisCanvas;
+            RectangularPatch pagesPreview = this.pagesPreview = thisCanvas;
             pagesPreview.VisualStates.SetupMouseHover(VisualPresets.Levitate);
             pagesPreview.VisualStates.SetupMouseClick(VisualPresets.Levitate);
             // The pages' navigation pane is toggled by the bottom pane's click handler, which
