@@ -77,11 +77,13 @@ namespace JalnoNor.Forms
                 // Raises the bottom container above every other DX control so the pane opened from
                 // it is not hidden.
                 BottomPaneContainer.ZOrder = DXControls.Max(dxc => dxc.ZOrder) + 1;
+                // The pane opens above the bottom pane's "make preview" button, not the patch above.
+                RectangularPatch pagesPreview = this.pagesPreview;
 
                 // A click toggles the navigation pane: if it is already attached to the preview it
                 // is removed, otherwise it is positioned and attached.
-                if (this.pagesPreview.DXControls.Contains(Pages.NavigationPane))
-                    this.pagesPreview.RemoveDXControl(Pages.NavigationPane);
+                if (pagesPreview.DXControls.Contains(Pages.NavigationPane))
+                    pagesPreview.RemoveDXControl(Pages.NavigationPane);
                 else
                 {
                     DXControl np = Pages.NavigationPane;
@@ -89,8 +91,8 @@ namespace JalnoNor.Forms
                     // Centres the navigation pane horizontally over the make-preview button and
                     // places it 10 px above it. For example, a 300 px pane over the 64 px button
                     // gets left = -150 + 32 = -118.
-                    np.VisualStates.SetLocation(-np.Width / 2 + this.pagesPreview.Width / 2, -np.Height - 10, true);
-                    this.pagesPreview.AddDXControl(np);
+                    np.VisualStates.SetLocation(-np.Width / 2 + pagesPreview.Width / 2, -np.Height - 10, true);
+                    pagesPreview.AddDXControl(np);
                     // Keeps the pane's right edge at least 50 px inside the window by shifting it
                     // left by the overflow (the pane is attached first, so its bounds are on the
                     // window).
@@ -104,9 +106,9 @@ namespace JalnoNor.Forms
                     new Thread(() =>
                     {
                         while (true)
-                            if (!np.BoundsOnTopParent.Contains(MousePosition) && !this.pagesPreview.BoundsOnTopParent.Contains(MousePosition))
+                            if (!np.BoundsOnTopParent.Contains(MousePosition) && !pagesPreview.BoundsOnTopParent.Contains(MousePosition))
                             {
-                                this.pagesPreview.RemoveDXControl(np);
+                                pagesPreview.RemoveDXControl(np);
                                 return;
                             }
                             else Thread.Sleep(1000);
