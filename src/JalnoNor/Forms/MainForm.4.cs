@@ -513,11 +513,13 @@ namespace JalnoNor.Forms
                             HW.begin();
                             HW.SetNewSessionID();
                             // The logger is marked fresh only when no devices are attached.
-                            // Otherwise each attached device is announced instead.
+                            // Otherwise the session file is written and each attached device is
+                            // announced.
                             if(HW.Devices.Count == 0)
                             HW.MarkLoggerAsFresh();
                             else
                             {
+                                HW.NotifyUIStateChanged();
                                 foreach (var d in HW.Devices)
                                 {
                                     DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform, true)
@@ -590,6 +592,7 @@ namespace JalnoNor.Forms
                             HW.SetNewSessionID();
                             if(HW.Devices.Count == 0)
                             HW.MarkLoggerAsFresh();
+                            else HW.NotifyUIStateChanged();
 
                             foreach (var q in HW.quantities.Qs)
                             {
@@ -646,6 +649,7 @@ namespace JalnoNor.Forms
                                     HW.SetNewSessionID();
                                     if(HW.Devices.Count == 0)
                                     HW.MarkLoggerAsFresh();
+                                    else HW.NotifyUIStateChanged();
 
                                     foreach (var q in HW.quantities.Qs)
                                     {

@@ -331,8 +331,9 @@ public partial class MainForm : DXForm
 
                                HW.begin(true);
                                HW.SetNewSessionID();
-                               // With no devices found after restart, the logger is marked fresh.
-                               if (HW.Devices.Count == 0) HW.MarkLoggerAsFresh();
+                               // With no devices found after restart, the logger is marked fresh;
+                               // with devices, the session file is written for the next start.
+                               if (HW.Devices.Count == 0) HW.MarkLoggerAsFresh(); else HW.NotifyUIStateChanged();
 
 
                                // Only device-less hardware quantities with a real visual and index
