@@ -1303,7 +1303,7 @@ namespace JalnoNor.Hardware
             }
 
             Devices.Add(device);
-
+            NotifyUIStateChanged();
         }
 
         internal bool begin(bool forceSync = false)
