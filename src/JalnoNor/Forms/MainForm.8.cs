@@ -62,6 +62,8 @@ namespace JalnoNor.Forms
 
             cleanSession = new RectangularPatch("Clean session",
                SharedResources, VisualPresets.TripleVisualState);
+            // Next in the chain of the quick buttons, left of the settings button.
+            cleanSession.VisualStates.SetSize(44, 44).SetLocation(qsSettings.Left - 54, scanTheBus.Top);
 
             cleanSession.VisualStates.SetImage(SharedResources.GetDXImage("Shred Session Dark"));
             cleanSession.VisualStates.SetBorderColor(cleanSession.CurrentVisualState.BackgroundColor);
