@@ -778,7 +778,7 @@ namespace JalnoNor.Forms
                                                                               mainQuestion?.CloseDialog();
                                                                           
                                                                       }, false)
-                                                                      .AddButton("Continue without PhysLogger", DXMessageBox.ButtonStyle.Extra,()=> { }, false)
+                                                                      .AddButton("Continue without PhysLogger", DXMessageBox.ButtonStyle.Extra,()=> { }, true)
                                                                       .ShowDialog(true);
             }
             else
