@@ -509,8 +509,9 @@ namespace JalnoNor.Forms
 			script.TutorialFinished -= Script_TutorialFinished;
 			script.TutorialFinished += Script_TutorialFinished;
 			if (CurrentTutorial != null) return;
+			// Only message boxes close; a wizard the tutorial walks through stays.
 			foreach (var dialog in Dialogs)
-				dialog.CloseDialog();
+				if (dialog is DXMessageBox) dialog.CloseDialog();
 			CurrentTutorial = script;
 			script.Proceed("begin");
 		}
@@ -532,6 +533,12 @@ namespace JalnoNor.Forms
 				var actns = FindTutorialAciton(functionKey, control);
 				if (actns != null) return actns;
 			}
+			// A wizard's steps are kept in a dialog, outside DXControls.
+			foreach (var dialog in Dialogs.ToList())
+			{
+				var actns = FindTutorialAciton(functionKey, dialog);
+				if (actns != null) return actns;
+			}
 			return null;
 		}
 
@@ -541,6 +548,12 @@ namespace JalnoNor.Forms
 			{
 				var control = DXControls[i];
 				var c = FindTutorialControl(controlName, control);
+				if (c != null) return c;
+			}
+			// A wizard's controls are kept in a dialog, outside DXControls.
+			foreach (var dialog in Dialogs.ToList())
+			{
+				var c = FindTutorialControl(controlName, dialog);
 				if (c != null) return c;
 			}
 			// The help button is kept outside DXControls, as in the help menu's GetTutorials.
@@ -986,7 +999,7 @@ namespace JalnoNor.Forms
 			// The blur behind dialogs scales with the fade, 0 to 20. The dark veil uses alpha 220
 			// × opacity, so it reaches 220 when fully faded in.
 			hyg.CameraBlur = 20 * brightBackgroundOpacity;
-			if (darkBackgroundOpacity > 0)
+			if (darkBackgroundOpacity > 0 && Dialogs.Count <= 1)
 				hyg.FillRectangle(Color.FromArgb((int)(220 * darkBackgroundOpacity), Color.Black), 0, 0,
 				SharedResources.WindowSize.Width,
 				SharedResources.WindowSize.Height
@@ -1000,6 +1013,9 @@ namespace JalnoNor.Forms
 					// camera blur. The saved value is restored after each dialog.
 					if (i == Dialogs.Count - 1)
 						hyg.CameraBlur = 0;
+					// Over lower dialogs (a wizard a tutorial describes) the veil goes under the top one.
+					if (i == Dialogs.Count - 1 && i > 0 && darkBackgroundOpacity > 0)
+						hyg.FillRectangle(Color.FromArgb((int)(220 * darkBackgroundOpacity), Color.Black), 0, 0, SharedResources.WindowSize.Width, SharedResources.WindowSize.Height);
 					var dxc = Dialogs[i].AsDXControl();
 					var x = dxc.Left;
 					var y = dxc.Top;
@@ -1300,6 +1316,8 @@ namespace JalnoNor.Forms
 					foreach (DXMessageBox n in Notifications.ToList())
 						n.ProcessMouseClick(sender, e, currentControlUnderMouse);
 					var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
+					// A highlighted control may sit in a wizard below the top dialog; those dialogs come first.
+					if (HighlightedControls.Count > 0) orderedControls.AddRange(Dialogs.Take(Dialogs.Count - 1));
 					for (int i = orderedControls.Count - 1; i >= 0; i--)
 						orderedControls[i].ProcessMouseClick(sender, e, currentControlUnderMouse);
 				}
@@ -1330,6 +1348,7 @@ namespace JalnoNor.Forms
 					if (currentControlUnderMouse != null) { return; }
 				}
 				var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
+				if (HighlightedControls.Count > 0) orderedControls.AddRange(Dialogs.Take(Dialogs.Count - 1));
 				for (int i = orderedControls.Count - 1; i >= 0; i--)
 				{
 					currentControlUnderMouse = orderedControls[i].ProcessMouseDown(sender, e);

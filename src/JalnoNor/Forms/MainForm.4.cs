@@ -171,8 +171,9 @@ namespace JalnoNor.Forms
                             HW = selectALoggerStep.HW;
                         };
 
-                        W.GoToStep(selectALoggerStep);
+                        // Shown first, so that a startup tutorial the step begins opens above it.
                         W.ShowDialog(true);
+                        W.GoToStep(selectALoggerStep);
                     }
                     else
                     {

@@ -150,10 +150,10 @@ namespace JalnoNor.Help
                         Proceed();
                     }
                 };
-                // Any open dialogs are closed before the new message appears, so only this step's
-                // box is on screen.
+                // Any open message boxes are closed before the new message appears, so only this
+                // step's box is on screen; a wizard the tutorial walks through stays.
                 foreach (RectangularPatch p in ThemedResources.ParentForm.Dialogs)
-                    p.CloseDialog();
+                    if (p is DXMessageBox) p.CloseDialog();
 
                 if (step is DescribeAControl)
                 {
@@ -317,7 +317,7 @@ namespace JalnoNor.Help
             else if (CurrentStep is CloseDialogsMessageStep)
             {
                 foreach (RectangularPatch p in ThemedResources.ParentForm.Dialogs)
-                    p.CloseDialog();
+                    if (p is DXMessageBox) p.CloseDialog();
                 // This step does no waiting; it acts and advances immediately.
                 Proceed();
             }

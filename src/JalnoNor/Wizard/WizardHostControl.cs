@@ -45,7 +45,7 @@ namespace JalnoNor.Wizard
             { Anchor = System.Windows.Forms.AnchorStyles.None });
 
 
-            nextB = new RectangularPatch("next", base.SharedResources, new VisualState
+            nextB = new RectangularPatch("wizard next button", base.SharedResources, new VisualState
             {
                 Left = Width - 300,
                 Top = Height - 50,
