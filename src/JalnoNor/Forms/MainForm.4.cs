@@ -36,9 +36,8 @@ namespace JalnoNor.Forms
             new System.Threading.Thread(//do in async
                     () =>
                     {
-                        // The callbacks below run on the worker thread, so the result is stored on
-                        // the form through this reference and read back once GetApplicationSummary
-                        // returns.
+                        // The callbacks below run on the worker thread of GetApplicationSummary,
+                        // so the result is stored on the form through this reference.
                         MainForm s = this;
                         string x = "AppUpdate";
                         EventLogs.LogEvent(EventLogs.LogType.AppEvent, x, "App update thread started");
@@ -48,26 +47,24 @@ namespace JalnoNor.Forms
                                     ,
                                     (projectSummary) =>
                                     {
-                                        EventLogs.LogEvent(EventLogs.LogType.AppEvent, x, "Up to date");
+                                        //the check completed: there may be an update
+                                        EventLogs.LogEvent(EventLogs.LogType.AppEvent, x, projectSummary.CurrentVersion < projectSummary.LatestVersion ? "New update detected" : "Up to date");
+                                        // AsyncUpdateCheck announces only a summary newer than the
+                                        // installed version.
+                                        s.projectSummary = projectSummary;
+                                        Invoke(new Action(() => { }));
+                                        AsyncUpdateCheck(projectSummary);
+                                    },
+                                    (projectSummary) =>
+                                    {
+                                        EventLogs.LogEvent(EventLogs.LogType.AppEvent, x, "Update check failed");
                                         // Invoke with an empty action only returns after the UI
                                         // thread has processed it, so this call ties the callback
                                         // to the UI message loop.
                                         Invoke(new Action(() => { }));
-                                    },
-                                    (projectSummary) =>
-                                    {
-                                        //there is an update
-                                        EventLogs.LogEvent(EventLogs.LogType.AppEvent, x, "New update detected");
-                                        // The field stays null when the app is up to date, so the
-                                        // check after the call only starts the update for a newer
-                                        // summary.
-                                        s.projectSummary = projectSummary;
-                                        Invoke(new Action(() => { }));
                                     });
                             // Any failure while checking for updates is ignored, so startup goes
                             // on without the update step.
-                            if(projectSummary != null)
-                                AsyncUpdateCheck(projectSummary);
                         }
                         catch
                         {
