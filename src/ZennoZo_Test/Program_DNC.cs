@@ -298,6 +298,9 @@ namespace ZennoZo_Test
 
                 EventLogs.GenerateControlMap(RunningForms);
                 EventLogs.GenerateDiagnostics(RunningForms);
+                // DataSaver writes the map and the diagnostics on its own thread; they are waited
+                // for (at most 5 s, in case the fault is on that thread) before the process ends.
+                System.Threading.Tasks.Task.Run(DataSaver.WaitForSaves).Wait(5000);
 
                 EventLogs.LogEvent(EventLogs.LogType.Debug, tag, "Fatal Exception");
                 // Unsubscribing stops a second fatal report if an exception is thrown while this
