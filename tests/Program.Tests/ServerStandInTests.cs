@@ -85,9 +85,8 @@ namespace Program.Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            string installed = Directory.CreateTempSubdirectory("installed-").FullName, folder = Directory.CreateTempSubdirectory("updates-").FullName;
-            Directory.CreateDirectory(Path.Combine(installed, "PackageUpdates"));
-            File.WriteAllText(Path.Combine(installed, "PackageUpdates", "Summary.txt"), "Application Title = PhysLogger\nApp ID = PL2\nCurrent Version = 5\n");
+            // The installed summary the program ships beside itself (src/PackageUpdates/Summary.txt: PhysLogger, version 1).
+            string installed = System.Windows.Forms.Application.StartupPath, folder = Directory.CreateTempSubdirectory("updates-").FullName;
             Directory.CreateDirectory(Path.Combine(folder, "master"));
             File.WriteAllText(Path.Combine(folder, "master", "projects.txt"), $"http://127.0.0.1:{port}/JalnoNor\n");
             Directory.CreateDirectory(Path.Combine(folder, "JalnoNor"));
@@ -99,13 +98,13 @@ namespace Program.Tests
             Assert.Null(s.Title); // no server: the settings page says the update server could not be reached
 
             HttpListener server = UpdateServerStandIn.Program.Start(port, folder);
-            File.WriteAllText(summary, "Application Title = PhysLogger\nApp ID = PL2\nCurrent Version = 5\n");
+            File.WriteAllText(summary, "Application Title = PhysLogger\nApp ID = PhysLogger\nCurrent Version = 1\n");
             (found, s) = await CheckForUpdates(installed);
-            Assert.True(found && s.LatestVersion == 5 && s.CurrentVersion == 5);
+            Assert.True(found && s.LatestVersion == 1 && s.CurrentVersion == 1);
 
-            File.WriteAllText(summary, "Application Title = PhysLogger\nApp ID = PL2\nCurrent Version = 6\nWhats New = faster plots\n");
+            File.WriteAllText(summary, "Application Title = PhysLogger\nApp ID = PhysLogger\nCurrent Version = 2\nWhats New = faster plots\n");
             (found, s) = await CheckForUpdates(installed);
-            Assert.True(found && s.LatestVersion == 6 && s.CurrentVersion == 5);
+            Assert.True(found && s.LatestVersion == 2 && s.CurrentVersion == 1);
             Assert.Equal("faster plots", s.WhatsNew);
             server.Stop();
         }
