@@ -1317,7 +1317,7 @@ namespace JalnoNor.Forms
 						n.ProcessMouseClick(sender, e, currentControlUnderMouse);
 					var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
 					// A highlighted control may sit in a wizard below the top dialog; those dialogs come first.
-					if (HighlightedControls.Count > 0) orderedControls.AddRange(Dialogs.Take(Dialogs.Count - 1));
+					if (HighlightedControls.Count > 0) orderedControls.AddRange(Dialogs.ToList().SkipLast(1));
 					for (int i = orderedControls.Count - 1; i >= 0; i--)
 						orderedControls[i].ProcessMouseClick(sender, e, currentControlUnderMouse);
 				}
@@ -1348,7 +1348,7 @@ namespace JalnoNor.Forms
 					if (currentControlUnderMouse != null) { return; }
 				}
 				var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
-				if (HighlightedControls.Count > 0) orderedControls.AddRange(Dialogs.Take(Dialogs.Count - 1));
+				if (HighlightedControls.Count > 0) orderedControls.AddRange(Dialogs.ToList().SkipLast(1));
 				for (int i = orderedControls.Count - 1; i >= 0; i--)
 				{
 					currentControlUnderMouse = orderedControls[i].ProcessMouseDown(sender, e);
