@@ -150,10 +150,10 @@ namespace JalnoNor.Help
                         Proceed();
                     }
                 };
-                // Any open dialogs are closed before the new message appears, so only this step's
-                // box is on screen.
+                // Any open message boxes are closed before the new message appears, so only this
+                // step's box is on screen; a wizard the tutorial walks through stays.
                 foreach (RectangularPatch p in ThemedResources.ParentForm.Dialogs)
-                    p.CloseDialog();
+                    if (p is DXMessageBox) p.CloseDialog();
 
                 if (step is DescribeAControl)
                 {
@@ -317,7 +317,7 @@ namespace JalnoNor.Help
             else if (CurrentStep is CloseDialogsMessageStep)
             {
                 foreach (RectangularPatch p in ThemedResources.ParentForm.Dialogs)
-                    p.CloseDialog();
+                    if (p is DXMessageBox) p.CloseDialog();
                 // This step does no waiting; it acts and advances immediately.
                 Proceed();
             }
@@ -841,7 +841,8 @@ namespace JalnoNor.Help
             script.Steps.Add(new CloseDialogsMessageStep(themedResources));
             script.Steps.Add(new RemoveHighlights(themedResources));
 
-
+            // The quantities container joins the form with the Q page, which this action opens.
+            script.Steps.Add(new PerformActionStep(themedResources, "go to canvas root") { NextStepID = "next" });
             script.Steps.Add(new WaitForControl(themedResources, "quantities container"));
             script.Steps.Add(new ShowMessageStep(themedResources, "The Canvas<:>فز لافر ڈیسک ٹاپ میں خوش آمدید۔۔۔")
             {
