@@ -55,13 +55,13 @@ namespace JalnoNor.Controls
             tb.ImageToTextPadding = ImageToTextPadding;
 
             this.AddDXControl(tb);
-            tb.NotifyClick();
-            // The edited text is committed when it changes and the editor is removed. float.Parse
-            // throws on non-numeric input.
+            tb.Focus();
+            // The edited text is committed when it changes and the editor is removed. Text that
+            // is no number keeps the old value.
             tb.OnTextChanged += (s2, e2) =>
             {
                 this.RemoveDXControl(tb);
-                Value = float.Parse(tb.Text);
+                if (float.TryParse(tb.Text, out float typed) && !float.IsNaN(typed)) Value = typed;
             };
         }
 
