@@ -27,10 +27,11 @@ public class ManualTextEntryWidget : UserControlledQuantityDXControl
         ValueTB.OnTextChanged += (s, e) =>
         {
             // Text that does not parse is replaced by the last accepted value, so the box always
-            // holds a valid number.
+            // holds a valid number. ParseNumber gives 0 for such text, so a 0 must also be a plain
+            // number.
             try
             {
-                SharedResources.ParseNumber(ValueTB.Text);
+                if (SharedResources.ParseNumber(ValueTB.Text) == 0) float.Parse(ValueTB.Text);
             }
             catch
             {
