@@ -219,6 +219,7 @@ namespace JalnoNor.Forms
 			else
 			{
 				var console = Hardware.PhysLoggerConsole.OpenOverlayConsole(Hardware.PhysLoggerConsole.Devices, Hardware.PhysLoggerConsole.ConnectedDevice, Hardware.PhysLoggerConsole.ConnectedHW, this);
+				if (console == null) return;
 				console.VisualStates.SetWidth(800, true);
 				console.VisualStates.SetHeight(Height, true);
 				console.entryTB.Focus();

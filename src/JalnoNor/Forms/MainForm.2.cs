@@ -346,6 +346,7 @@ namespace JalnoNor.Forms
 			void runWidgetGenerator()
 			{
 				var gwdg = maker();
+				if (gwdg == null) return;
 
 				// The "editor" seed always goes to the COMPILE tab, whatever display style the
 				// widget reports.
