@@ -950,7 +950,8 @@ namespace JalnoNor.Forms
 				{
 					DXControl nxtControl;
 					nxtControl = orderedControls[i];
-					if (nxtControl == null)
+					// The console is drawn after the dialogs below, so it shows above them.
+					if (nxtControl == null || nxtControl is PhysLoggerConsole)
 						continue;
 					float nxtx = nxtControl.Left;
 					float nxty = nxtControl.Top;
@@ -1009,6 +1010,16 @@ namespace JalnoNor.Forms
 					hyg.TranslateTransform(-x, -y);
 					hyg.CameraBlur = _bb;
 				}
+			}
+
+			foreach (var console in orderedControls.OfType<PhysLoggerConsole>())
+			{
+				var _bb = hyg.CameraBlur;
+				hyg.CameraBlur = 0;
+				hyg.TranslateTransform(console.Left, console.Top);
+				console.BasePaint(hyg, debugData);
+				hyg.TranslateTransform(-console.Left, -console.Top);
+				hyg.CameraBlur = _bb;
 			}
 
 			// Notifications, and the help button below, are always drawn with blur off. They are
@@ -1482,7 +1493,8 @@ namespace JalnoNor.Forms
 			{ // enter key
 				if (Dialogs.Count > 0 || CaretFocus != null)
 				{
-					if (Dialogs.Count > 0)
+					// While the console is open, Enter is its own and never presses a dialog's OK.
+					if (Dialogs.Count > 0 && Hardware.PhysLoggerConsole.ActiveConsole == null)
 					{
 						if (Dialogs.Last() is DXMessageBox)
 						{
