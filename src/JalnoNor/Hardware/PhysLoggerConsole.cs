@@ -3602,7 +3602,9 @@ namespace JalnoNor.Hardware
                     {
                         sb.AppendLine($"q{c}=" + (ConnectedHW.quantities.Qs[c].getValue().ToString()));
                     }
-                    client.Send(new UTF8Encoding().GetBytes(sb.ToString()));
+                    // A client that has gone away is dropped; the others are served on.
+                    try { client.Send(new UTF8Encoding().GetBytes(sb.ToString())); }
+                    catch (SocketException) { client.Close(); return; }
                 }
             }).Start();
         }
