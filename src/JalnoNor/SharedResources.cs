@@ -731,8 +731,9 @@ namespace JalnoNor
             else if (multiplier > 50) multiplier = 50;
             AverageScreenRefreshDuration = (AverageScreenRefreshDuration * 90 + multiplier * 10) / 100;
 
-            lastAnimatorTick = DateTime.Now; for (int i = 0; i < AnimationsToAdd.Count; i++) Animations.Add(AnimationsToAdd[i]); AnimationsToAdd.Clear();
-            foreach (var item in AnimationsToRemove) Animations.Remove(item); AnimationsToRemove.Clear();
+            // Other threads copy the list under its lock while the tick changes it here.
+            lastAnimatorTick = DateTime.Now; lock (Animations) { for (int i = 0; i < AnimationsToAdd.Count; i++) Animations.Add(AnimationsToAdd[i]); AnimationsToAdd.Clear();
+            foreach (var item in AnimationsToRemove) Animations.Remove(item); AnimationsToRemove.Clear(); }
             foreach (var ani in Animations)
             {
                 if (ani is null) continue;
@@ -784,7 +785,7 @@ namespace JalnoNor
         /// <param name="relativeToNormal">If true, The change will be applied relative to the Normal VisualState instead of overwriting</param>
         public void UnderAnimationSetLocation(DXControl control, PointF newDefaultLocation, bool relativeToNormal)
         {
-            List<Animation> animsClone = Animations.ToList();
+            List<Animation> animsClone; lock (Animations) animsClone = Animations.ToList();
             for (int i = 0; i < animsClone.Count; i++)
             {
                 if (!(i < animsClone.Count)) return;
@@ -843,7 +844,7 @@ namespace JalnoNor
         /// <param name="relativeToNormal">If true, The change will be applied relative to the Normal VisualState instead of overwriting</param>
         public void UnderAnimationSetSize(DXControl control, SizeF newDefaultSize, bool relativeToNormal)
         {
-            List<Animation> animsClone = Animations.ToList();
+            List<Animation> animsClone; lock (Animations) animsClone = Animations.ToList();
             for (int i = 0; i < animsClone.Count; i++)
             {
                 if (!(i < animsClone.Count)) return;
@@ -913,7 +914,8 @@ namespace JalnoNor
         {
             if (Animations.Find((anim) => anim != null && anim.Link == collection.Link) != null)
             {
-                var anim = Animations.ToList().FindAll(a => a != null).Find((anim) => anim.Link == collection.Link);
+                List<Animation> animsClone; lock (Animations) animsClone = Animations.ToList();
+                var anim = animsClone.FindAll(a => a != null).Find((anim) => anim.Link == collection.Link);
                 if (anim != null) anim.CurrentStep = anim.Steps;
             }
             AnimationsToAdd.Add(new Animation()

@@ -197,7 +197,8 @@ namespace JalnoNor.Controls
                 g.RotateTransform(writeAt.Rotation);
                 g.TranslateTransform(-writeAt.Width / 2, -writeAt.Height / 2);
 
-                this.textEntryHandler.OnPaint(g, false);
+                // Typing changes the handler's char list from input threads; it is walked under its lock.
+                lock (textEntryHandler) this.textEntryHandler.OnPaint(g, false);
 
                 g.TranslateTransform(writeAt.Width / 2, writeAt.Height / 2);
                 g.RotateTransform(-writeAt.Rotation);

@@ -720,7 +720,7 @@ namespace JalnoNor.Forms
 		public virtual DXControl AddDXControl(DXControl control, DXForm parentDXForm)
 		{
 			if (DXControls.Contains(control)) return control;
-			DXControls.Add(control);
+			lock (DXControls) DXControls.Add(control);
 			
 			control.AddedToParent(parentDXForm, null);
 			return control;
@@ -757,7 +757,7 @@ namespace JalnoNor.Forms
 		public void RemoveDXControl(DXControl control)
 		{
 			if (!DXControls.Contains(control)) return;
-			DXControls.Remove(control);
+			lock (DXControls) DXControls.Remove(control);
 			control.NotifyOnRemoved();
 			control.MarkImagesForDisposal();
 		}

@@ -316,7 +316,7 @@ namespace JalnoNor.Graphics
         {
             if (!DXControls.Contains(control))
                 return;
-            DXControls.Remove(control);
+            lock (DXControls) DXControls.Remove(control);
            control.NotifyOnRemoved();
             control.MarkImagesForDisposal();
 
@@ -400,8 +400,8 @@ namespace JalnoNor.Graphics
         {
             if (ReferenceEquals(dxc, this)) throw new Exception("Cyclic reference");
              var control = AddDXControl(dxc);
-            DXControls.Remove(control);
-            DXControls.Insert(location, control);
+            lock (DXControls) DXControls.Remove(control);
+            lock (DXControls) DXControls.Insert(location, control);
             return control;
             
         }
@@ -418,7 +418,7 @@ namespace JalnoNor.Graphics
             if (ReferenceEquals(dxc, this)) throw new Exception("Cyclic reference");
             if (DXControls.Contains(dxc)) return dxc;
             dxc.NeedsToRedraw = true;
-            DXControls.Add(dxc);
+            lock (DXControls) DXControls.Add(dxc);
             dxc.AddedToParent(ParentForm, this);
             for (int i = 0; i < DXControls.Count; i++)
             {
@@ -1134,7 +1134,9 @@ namespace JalnoNor.Graphics
         public static List<DXControl> GetDXControlsZOrdered(List<DXControl> DXControls)
         {
             List<DXControl> zList = new List<DXControl>();
-            zList.AddRange(DXControls);
+            // The copy is taken under the list's lock, as input threads add and remove controls
+            // while the paint walks them.
+            lock (DXControls) zList.AddRange(DXControls);
             zList.Sort((c1, c2) =>
            {
                if (c1 == null || c2 == null) return 0;else

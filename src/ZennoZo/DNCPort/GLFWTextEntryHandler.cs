@@ -76,7 +76,7 @@ namespace ZennoZo.DNCPort {
         /// character. Text leaves it out, and setting Text rebuilds the list with it and puts the
         /// caret at the end. For example, "ab" gives three entries and a caret at 2.
         /// </summary>
-        public string Text { get { return string.Join(null, TextChars.Take(TextChars.Count - 1).Select(tc => tc.Char)); } set { TextChars = value.ToCharArray().Select(c => new TextChar() { Char = c }).ToList(); TextChars.Add(new TextChar() { Char = '\0' }); NotifyTextBoundsExpired(); selectionStart = TextChars.Count - 1; selectionEnd = TextChars.Count - 1; } }
+        public string Text { get { lock (this) return string.Join(null, TextChars.Take(TextChars.Count - 1).Select(tc => tc.Char)); } set { lock (this) { TextChars = value.ToCharArray().Select(c => new TextChar() { Char = c }).ToList(); TextChars.Add(new TextChar() { Char = '\0' }); NotifyTextBoundsExpired(); selectionStart = TextChars.Count - 1; selectionEnd = TextChars.Count - 1; } } }
         public string SelectedText {
             get {
                 return string.Join(null, TextChars.Take(selectionStart..selectionEnd).Select(tc => tc.Char));
@@ -272,7 +272,7 @@ namespace ZennoZo.DNCPort {
                 } else { 
                     // Delete never removes the sentinel, which sits at Count - 1.
                     if (selectionEnd < TextChars.Count - 1) {
-                        TextChars.RemoveAt(selectionEnd);
+                        lock (this) TextChars.RemoveAt(selectionEnd);
                     }
                 }
                 NotifyTextBoundsExpired();
@@ -282,7 +282,7 @@ namespace ZennoZo.DNCPort {
                     RemoveSelection();
                 } else {
                     if (selectionEnd > 0) {
-                        TextChars.RemoveAt(selectionEnd - 1);
+                        lock (this) TextChars.RemoveAt(selectionEnd - 1);
                         selectionEnd--;
                         selectionStart = selectionEnd;
                     }
@@ -294,9 +294,9 @@ namespace ZennoZo.DNCPort {
                 // '\r' then '\n'.
                 if (Multiline ^ e.Modifiers.HasFlag(GLFW.ModifierKeys.Shift)) {
                     if (selectionStart != selectionEnd) { RemoveSelection(); }
-                    TextChars.Insert(selectionEnd, new TextChar() { Char = '\r' });
+                    lock (this) TextChars.Insert(selectionEnd, new TextChar() { Char = '\r' });
                     selectionEnd++;
-                    TextChars.Insert(selectionEnd, new TextChar() { Char = '\n' });
+                    lock (this) TextChars.Insert(selectionEnd, new TextChar() { Char = '\n' });
                     selectionEnd++;
                     selectionStart = selectionEnd;
                     NotifyTextBoundsExpired();
@@ -374,7 +374,7 @@ namespace ZennoZo.DNCPort {
                     // Typing over a selection replaces it, and the caret ends just after the new
                     // char.
                     if (selectionStart != selectionEnd) { RemoveSelection(); }
-                    TextChars.Insert(selectionEnd, new TextChar() { Char = actual });
+                    lock (this) TextChars.Insert(selectionEnd, new TextChar() { Char = actual });
                     selectionEnd++;
                     selectionStart = selectionEnd;
                     NotifyTextBoundsExpired();
@@ -413,7 +413,7 @@ namespace ZennoZo.DNCPort {
             // the scroll offset, so they can be compared with the stored Bounds.
             PointF offsetLoc = new PointF(position.X - Owner.Margin.Left + Owner.HorizontalScrollBar.SeekDistance, 
                 position.Y - Owner.Margin.Top + Owner.VerticalScrollBar.SeekDistance);
-            int index = TextChars.ToList().FindIndex(c => c.Bounds.Contains(offsetLoc));
+            int index; lock (this) index = TextChars.ToList().FindIndex(c => c.Bounds.Contains(offsetLoc));
             // If the pointer is over no char, the last hit is kept.
             if (index >= 0) { lastCharWithCursor = index;  if (mouseIsDown) selectionEnd = lastCharWithCursor; }
         }
@@ -649,10 +649,10 @@ namespace ZennoZo.DNCPort {
         /// </summary>
         private void RemoveSelection() {
             if(selectionEnd > selectionStart) {
-                TextChars.RemoveRange(selectionStart, (selectionEnd - selectionStart));
+                lock (this) TextChars.RemoveRange(selectionStart, (selectionEnd - selectionStart));
                 selectionEnd = selectionStart;
             } else {
-                TextChars.RemoveRange(selectionEnd, (selectionStart - selectionEnd));
+                lock (this) TextChars.RemoveRange(selectionEnd, (selectionStart - selectionEnd));
                 selectionStart = selectionEnd;
             }
         }
