@@ -219,6 +219,7 @@ namespace JalnoNor.Forms
 			else
 			{
 				var console = Hardware.PhysLoggerConsole.OpenOverlayConsole(Hardware.PhysLoggerConsole.Devices, Hardware.PhysLoggerConsole.ConnectedDevice, Hardware.PhysLoggerConsole.ConnectedHW, this);
+				if (console == null) return;
 				console.VisualStates.SetWidth(800, true);
 				console.VisualStates.SetHeight(Height, true);
 				console.entryTB.Focus();
@@ -732,7 +733,7 @@ namespace JalnoNor.Forms
 		public virtual DXControl AddDXControl(DXControl control, DXForm parentDXForm)
 		{
 			if (DXControls.Contains(control)) return control;
-			DXControls.Add(control);
+			lock (DXControls) DXControls.Add(control);
 			
 			control.AddedToParent(parentDXForm, null);
 			return control;
@@ -769,7 +770,7 @@ namespace JalnoNor.Forms
 		public void RemoveDXControl(DXControl control)
 		{
 			if (!DXControls.Contains(control)) return;
-			DXControls.Remove(control);
+			lock (DXControls) DXControls.Remove(control);
 			control.NotifyOnRemoved();
 			control.MarkImagesForDisposal();
 		}
@@ -962,7 +963,8 @@ namespace JalnoNor.Forms
 				{
 					DXControl nxtControl;
 					nxtControl = orderedControls[i];
-					if (nxtControl == null)
+					// The console is drawn after the dialogs below, so it shows above them.
+					if (nxtControl == null || nxtControl is PhysLoggerConsole)
 						continue;
 					float nxtx = nxtControl.Left;
 					float nxty = nxtControl.Top;
@@ -1024,6 +1026,16 @@ namespace JalnoNor.Forms
 					hyg.TranslateTransform(-x, -y);
 					hyg.CameraBlur = _bb;
 				}
+			}
+
+			foreach (var console in orderedControls.OfType<PhysLoggerConsole>())
+			{
+				var _bb = hyg.CameraBlur;
+				hyg.CameraBlur = 0;
+				hyg.TranslateTransform(console.Left, console.Top);
+				console.BasePaint(hyg, debugData);
+				hyg.TranslateTransform(-console.Left, -console.Top);
+				hyg.CameraBlur = _bb;
 			}
 
 			// Notifications, and the help button below, are always drawn with blur off. They are
@@ -1500,7 +1512,8 @@ namespace JalnoNor.Forms
 			{ // enter key
 				if (Dialogs.Count > 0 || CaretFocus != null)
 				{
-					if (Dialogs.Count > 0)
+					// While the console is open, Enter is its own and never presses a dialog's OK.
+					if (Dialogs.Count > 0 && Hardware.PhysLoggerConsole.ActiveConsole == null)
 					{
 						if (Dialogs.Last() is DXMessageBox)
 						{
