@@ -37,6 +37,29 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// Opening a saved workspace (MainForm.3.cs ApplyUserTemplate) writes every cached property
+        /// back to the logger, the read-only ones the Measure wizard reads included.
+        /// </summary>
+        [Fact]
+        public void ASavedWorkspaceOpensAgainOnTheVirtualLogger()
+        {
+            var hw = VirtualPhysLoggerHW.Create(ProgramResources.Shared, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            // As the start (MainForm.4.cs) reads the session and saves it on each state change.
+            hw.GetSession();
+            hw.OnStateChanged += (s, e) => { };
+            Assert.True(hw.begin(true));
+            // As AnalogWizardSensors.cs reads channel A's ranges and sets one.
+            foreach (var p in new[] { "spr", "rs0", "rs1", "rs2", "rs3" })
+                hw.quantities.Qs[1].getPropertyValue(p);
+            hw.quantities.Qs[1].setPropertyValue("sr", "1");
+            var saved = new DataSaver("session");
+            hw.SaveStateData(saved);
+
+            Assert.True(hw.ApplyUserTemplate(saved));
+            Assert.Equal("1", hw.quantities.Qs[1].getPropertyValue("sr"));
+        }
+
+        /// <summary>
         /// The start's three branches (MainForm.4.cs) rest on the session the logger reports: fresh,
         /// one whose session file is in the data folder (resume), and one set elsewhere (clean it).
         /// </summary>

@@ -66,7 +66,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
         public virtual bool setPropertyValue(string property, string value)
         {
-            throw new Exception("This must be implemented now with a logger command");
+            return false;
         }
 
         public virtual string getPropertyValue(string property)
