@@ -382,7 +382,7 @@ namespace JalnoNor.Hardware
                         // + strLen1 exceeds 255.
                         string strArg2 = mSc.MakeString((byte)(5 + strLen1), strLen2);
 
-                        var q = physInstrumentHost.Qs[qIndex];
+                        var q = physInstrumentHost.Qs.ElementAtOrDefault(qIndex);
                         if (q == null)
                         {
                             mSr.AddData(F("no"));
@@ -412,7 +412,7 @@ namespace JalnoNor.Hardware
                         ushort subIndex = BitConverter.ToUInt16(mSc.Data.ToArray(), 2);
 
                         string strArg1 = mSc.MakeString(4, strLen1);
-                        var q = physInstrumentHost.Qs[qIndex];
+                        var q = physInstrumentHost.Qs.ElementAtOrDefault(qIndex);
                         if (q == null)//if we dont get one here
                         {
                             mSr.AddData(F("resp=no"));
@@ -436,6 +436,8 @@ namespace JalnoNor.Hardware
                     else if (mSc.CommandID == (byte)LoggerCommands.addQToFiring)
                     {
                         int index = mSc.Data[0];
+                        // A quantity it doesn't hold is refused with no reply.
+                        if (index >= physInstrumentHost.Qs.Count) return;
                         // Duplicate indices are ignored so a quantity is never sent twice in one
                         // packet.
                         if (!physInstrumentHost.FiringQIndices.Contains(index))
@@ -455,6 +457,7 @@ namespace JalnoNor.Hardware
                     else if (mSc.CommandID == (byte)LoggerCommands.addQToPanel)
                     {
                         int index = mSc.Data[0];
+                        if (index >= physInstrumentHost.Qs.Count) return;
                         if (!physInstrumentHost.OutputQIndices.Contains(index))
                         {
                             physInstrumentHost.OutputQIndices.Add(index);
@@ -478,7 +481,10 @@ namespace JalnoNor.Hardware
                         // duplicates.
                         if (physInstrumentHost.Qs.Count() < satisfiedCount)
                         {
-                            physInstrumentHost.Qs.Add(physInstrumentHost.makeQuantity((ClassIDs)did));
+                            var nq = physInstrumentHost.makeQuantity((ClassIDs)did);
+                            // A class it can't make is refused with no reply, as a logger without it gives.
+                            if (nq == null) return;
+                            physInstrumentHost.Qs.Add(nq);
                         }
                     }
                     else if ((byte)mSc.CommandID == (byte)LoggerCommands.getDeviceCount)
@@ -539,7 +545,8 @@ namespace JalnoNor.Hardware
                         int depIndex = mSc.Data[1];
                         float depValue = BitConverter.ToSingle(mSc.Data.ToArray(), 2);
 
-                        LoggerQuantity lq = physInstrumentHost.Qs[qIndex];
+                        LoggerQuantity lq = physInstrumentHost.Qs.ElementAtOrDefault(qIndex);
+                        if (lq == null) return;
                         lq.setDependency(depIndex, depValue);
 
                     }
@@ -553,8 +560,8 @@ namespace JalnoNor.Hardware
                         int qIndex = mSc.Data[0];
                         float depValue = BitConverter.ToSingle(mSc.Data.ToArray(), 1);
 
-                        LoggerQuantity lq = physInstrumentHost.Qs[qIndex];
-
+                        LoggerQuantity lq = physInstrumentHost.Qs.ElementAtOrDefault(qIndex);
+                        if (lq == null) return;
                         lq.setValue(depValue);
 
                     }
@@ -655,8 +662,8 @@ namespace JalnoNor.Hardware
                         mSr.AddData((sum / n).ToString());
                     }
 
-                    // Every synchronised command gets a reply, even those that add no data, so the
-                    // host can match it by sequence token.
+                    // Every synchronised command but a refused quantity gets a reply, even those that
+                    // add no data, so the host can match it by sequence token.
                     Serial.write((byte)OperationCommand.singleSyncCommand);
 
                     mSr.Send(Serial);
