@@ -35,6 +35,10 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 return "4";
             else if (property=="sr")
                 return selectedGain.ToString();
+            else if (property.StartsWith("cpm"))
+                return calibM[property[3] - '0'].ToString();
+            else if (property.StartsWith("cpc"))
+                return calibC[property[3] - '0'].ToString();
             else
             {
                 if (property.StartsWith("rs"))
