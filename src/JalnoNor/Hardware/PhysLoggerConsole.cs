@@ -663,7 +663,7 @@ namespace JalnoNor.Hardware
             }
             else if (com.ToLower() == "reset")
             {
-                return ConnectedHW.HWReset(true);
+                return ConnectedHW.HWReset(true) && ConnectedHW.begin(true);
             }
             else if (com.ToLower().StartsWith("emulate"))
             {
@@ -813,6 +813,7 @@ namespace JalnoNor.Hardware
             {
                 ConnectedHW.ClearSession();
                 ConnectedHW.HWReset(true);
+                ConnectedHW.begin(true);
             }
             else if (com.StartsWith("select q"))
             {
