@@ -362,6 +362,11 @@ namespace JalnoNor.Forms
                                                         //just open the file
                                                         EventLogs.LogEvent(EventLogs.LogType.AppEvent, tag, "Just open session from file");
                                                         ApplyUserTemplate(Path.GetFileNameWithoutExtension(ofd.FileName), true, openDS);
+                                                        HW.OnNotificationReceived += HW_OnNotificationReceived;
+                                                        HW.OnHWQuantityAdded += HW_OnHWQuantityAdded;
+                                                        HW.OnHWQuantityRemoved += HW_OnHWQuantityRemoved;
+                                                        HW.OnHWDeviceRemoved += HW_OnHWDeviceRemoved;
+                                                        HW.OnHWDisconnected += HW_OnHWDisconnected;
                                                     }, true)
                                                     .AddButton("Save existing and open the workspace", DXMessageBox.ButtonStyle.Extra, () =>
                                                     {
@@ -388,6 +393,11 @@ namespace JalnoNor.Forms
 
                                                                 ApplyUserTemplate(Path.GetFileNameWithoutExtension(ofd.FileName), true, openDS);
                                                                 EventLogs.LogEvent(EventLogs.LogType.AppEvent, tag, "Save and open session from file");
+                                                                HW.OnNotificationReceived += HW_OnNotificationReceived;
+                                                                HW.OnHWQuantityAdded += HW_OnHWQuantityAdded;
+                                                                HW.OnHWQuantityRemoved += HW_OnHWQuantityRemoved;
+                                                                HW.OnHWDeviceRemoved += HW_OnHWDeviceRemoved;
+                                                                HW.OnHWDisconnected += HW_OnHWDisconnected;
                                                             }
                                                         });
                                                         saveThread.TrySetApartmentState (ApartmentState.STA);
