@@ -92,6 +92,7 @@ namespace JalnoNor.Wizard
             {
                 nextStep = new RawADCInputConfigurationStep(SharedResources, "Analog Voltage Input", HW);
                 nextStep.DefaultPreviousStep = this;
+                nextStep.DefaultNextStep = new CreatePIDControllerConfigStep(SharedResources, "PID Controller", HW, WizardQuantityConfigurationStep.QuantityOptions.ConstantValue, nextStep, this);
             }
             else if (type == CreateOptions.TransferFunction)
             {
