@@ -181,13 +181,13 @@ namespace JalnoNor.Wizard
 
             var m_seg = HW.MakeNewQuantity(ClassIDs.Defined.BinaryMultiplier, true);
             m_seg.setDependency(0, c1);
-            // m_seg is -c1, and ref_seg divides it by 1.24. For example, c1 = 0.62 gives m_seg =
-            // -0.62 and ref_seg = 1.24 / -0.62 = -2.
+            // m_seg is -c1, and ref_seg adds it to 1.24. For example, c1 = 0.62 gives m_seg =
+            // -0.62 and ref_seg = 1.24 - 0.62 = 0.62.
             m_seg.setDependency(1, -1f);
             m_seg.Visual = QuantityVisualGenerator.Null;
 
             //segment 2: probe
-            var ref_seg = HW.MakeNewQuantity(ClassIDs.Defined.BinaryDivider, true);
+            var ref_seg = HW.MakeNewQuantity(ClassIDs.Defined.BinaryAdder, true);
             ref_seg.setDependency(1, m_seg);
             ref_seg.setDependency(0, 1.24f);
             ref_seg.Visual = QuantityVisualGenerator.Null;
@@ -208,8 +208,8 @@ namespace JalnoNor.Wizard
 
 
             var Rx = HW.MakeNewQuantity(ClassIDs.Defined.BinaryDivider, true);
-            Rx.setDependency(0, ref_seg);
-            Rx.setDependency(1, r_ref);
+            Rx.setDependency(0, r_ref);
+            Rx.setDependency(1, ref_seg);
 
 
             // The sample-rate property of the channel is set to "1", and this setup's name is
