@@ -31,5 +31,5 @@ public class PhysGateConfigurationStep : Rotation_SensorConfigurationStep
     /// Completion is held by the next step. Setting it here changes that step's value.
     /// </summary>
     public override bool UserSetupComplete { get { return ((PhysGateConfigurationStep)DefaultNextStep).UserSetupComplete; } set { ((PhysGateConfigurationStep)DefaultNextStep).UserSetupComplete = value; } }
-    public override Type CommonStepsGroupType => typeof(Rotation_EncoderConfigurationStep);
+    public override Type CommonStepsGroupType => typeof(PhysGateConfigurationStep);
 }

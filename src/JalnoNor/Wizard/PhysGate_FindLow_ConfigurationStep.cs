@@ -92,22 +92,8 @@ namespace JalnoNor.Wizard
 
         public override WizardStep GetNextStep()
         {
-            // Unlike the channel step, this check uses the inherited SelectedChannel and shows the
-            // same conflict dialog again.
-            if(SelectedChannel.Usages.Count > 0)
-            {
-                DXMessageBox.Build(SharedResources, DXMessageBox.Style.Error)
-                    .SetTitle("Can't continue")
-                    .SetMessage("This input channel is being used some where else. It might conflict with the previous settings:\n" + String.Join("\n", SelectedChannel.Usages.Select(u => " > " + u.Replace("\n", " "))))
-                    .AddButton("Select another channel", DXMessageBox.ButtonStyle.OK)
-                    .AddButton("Use at both places", DXMessageBox.ButtonStyle.Cancel, () =>
-                    {
-                        WizardHost.GoToStep(DefaultNextStep);
-                    })
-                    .ShowDialog();
-                return null;
-            }
-            else
+            // The channel step has already checked the channel's usages, so the low level is
+            // always measured here.
             {
                 // The 1000 averaged reads run off the UI thread behind a busy box. Navigation
                 // happens from this thread once they finish, which is why the method returns null.
