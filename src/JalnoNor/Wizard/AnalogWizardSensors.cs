@@ -591,7 +591,7 @@ namespace JalnoNor.Wizard
 
                     differntiator.Unit = UnitCollection.Create(UnitTypesEnum.dθ_dt, unitString);
                     differntiator.Title = MultilingualText.Parse(SharedResources, "Angular Velocity");
-                    countToRotation.Symbol = "dΘ/dt";
+                    differntiator.Symbol = "dΘ/dt";
 
                     // Only the differentiator keeps a visual in velocity mode. The filtered angle
                     // stays in the chain but is not drawn on its own.
