@@ -363,12 +363,11 @@ namespace JalnoNor.Wizard
             else
                 Slider = new VerticalSlider("phys pump controller", SharedResources, HW, 0, 0, 100, 400);
             Slider.begin(null);
-            // The slider gets a clone of the collection the wizard has been using before
-            // PhysPumpQuantity.Unit is replaced. The two quantities therefore hold separate unit
-            // collections, and the next line rebuilds the pump's collection with the user's symbol
-            // selected.
-            Slider.TargetQuantity.Unit = PhysPumpQuantity.Unit.Clone();
+            // The pump's collection is rebuilt with the user's symbol selected, and the slider
+            // gets a clone of it. The two quantities therefore hold separate unit collections, and
+            // the slider's value goes to the logger in m³/s through the user's unit.
             PhysPumpQuantity.Unit = UnitCollection.Create(UnitCollection.UnitTypesEnum.FlowRate, SelectedUnit.Symbol);
+            Slider.TargetQuantity.Unit = PhysPumpQuantity.Unit.Clone();
 
             // The slider's title is mirrored into the pump's "message" property. This replaces the
             // "under config..." text that the range step set.
@@ -394,15 +393,15 @@ namespace JalnoNor.Wizard
             float syringeArea_m2 = (float)(Math.PI * SyringeDiaMM * SyringeDiaMM / 4 / 1000.0 / 1000.0);
 
             //Make new quantities for the Physpump quantity.
-            LoggerTerminalQuantity quantity_velocity_in_ms = HW.MakeNewQuantity(ClassIDs.Defined.BinaryMultiplier, true);
+            LoggerTerminalQuantity quantity_velocity_in_ms = HW.MakeNewQuantity(ClassIDs.Defined.BinaryDivider, true);
             quantity_velocity_in_ms.Visual = QuantityVisualGenerator.Null;
             quantity_velocity_in_ms.setDependency(0, Slider.TargetQuantity);
             quantity_velocity_in_ms.setDependency(1, syringeArea_m2);
 
-            // The drive signal is the slider quantity times the bore area, divided by a fixed
-            // constant. Both intermediate quantities have a Null visual so they stay out of the
-            // display.
-            LoggerTerminalQuantity quantity_velocity_in_v = HW.MakeNewQuantity(ClassIDs.Defined.BinaryDivider, true);
+            // The drive signal is the slider quantity divided by the bore area (the plunger's m/s),
+            // times 2π × 1000 / 2.7 (the motor's rad/s, the inverse of MotorControllerAngVToLinV).
+            // Both intermediate quantities have a Null visual so they stay out of the display.
+            LoggerTerminalQuantity quantity_velocity_in_v = HW.MakeNewQuantity(ClassIDs.Defined.BinaryMultiplier, true);
             quantity_velocity_in_v.Visual = QuantityVisualGenerator.Null;
             quantity_velocity_in_v.setDependency(0, quantity_velocity_in_ms);
             quantity_velocity_in_v.setDependency(1, 2327.1057f);
