@@ -483,7 +483,6 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
         frequencySlider.TargetQuantity.Title = MultilingualText.Parse(this.SharedResources, "Frequency");
         frequencySlider.TargetQuantity.Visual = QuantityVisualGenerator.Null;
         frequencySlider.SetOutputValue(SelectedFrequency);
-        Sliders.Add(frequencySlider);
 
         HorizontalSlider AmplitudeSlider = new HorizontalSlider($"{SelectedOutputChannel.Title} controller", this.SharedResources, HW, 0, 0, 400, 100);
         AmplitudeSlider.begin(null);
@@ -491,7 +490,6 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
         AmplitudeSlider.TargetQuantity.Title = MultilingualText.Parse(this.SharedResources, "Amplitude");
         AmplitudeSlider.TargetQuantity.Visual = QuantityVisualGenerator.Null;
         AmplitudeSlider.SetOutputValue(SelectedAmplitude);
-        Sliders.Add(AmplitudeSlider);
 
         HorizontalSlider OffsetSlider = new HorizontalSlider($"{SelectedOutputChannel.Title} controller", this.SharedResources, HW, 0, 0, 400, 100);
         OffsetSlider.begin(null);
@@ -499,9 +497,8 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
         OffsetSlider.TargetQuantity.Title = MultilingualText.Parse(this.SharedResources, "Offset");
         OffsetSlider.TargetQuantity.Visual = QuantityVisualGenerator.Null;
         OffsetSlider.SetOutputValue(SelectedOffset);
-        Sliders.Add(OffsetSlider);
 
-        // The sliders were already added above, so each branch adds them to Sliders a second time.
+        // Each branch adds the sliders to Sliders, in the generator's dependency order.
         if (SelectedFunction == FunctionTypeEnum.Sinusoid)
         {
             quantity_F = HW.MakeNewQuantity(ClassIDs.Defined.SineGenerator);
