@@ -474,9 +474,12 @@ namespace JalnoNor.Wizard
 
         public override LoggerTerminalQuantity ConfigureHardware_Core()
         {
+            // The slider is titled after the quantity it sets: on a PhysWatt, the channel's current
+            // (the slot after its voltage) or its power (two slots after), as ConfigurePhysWatt links them.
+            var setQuantity = PhysWattManager == null ? SelectedOutputChannel : PhysWattManager.GetManagedQuantities()[Array.IndexOf(PhysWattManager.GetManagedQuantities(), SelectedOutputChannel) + (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Current ? 1 : PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Power ? 2 : 0)];
             if (sliderType == sliderTypeEnum.Horizontal)
             {
-                var sldr = new HorizontalSlider(SelectedOutputChannel.Title + " controller", SharedResources, HW, 0, 0, 400, 100);
+                var sldr = new HorizontalSlider(setQuantity.Title + " controller", SharedResources, HW, 0, 0, 400, 100);
                 var sqnt = HW.MakeNewQuantity(ClassIDs.Defined.SliderControl);
 
                 sldr.begin(sqnt);
@@ -489,7 +492,7 @@ namespace JalnoNor.Wizard
             }
             else if (sliderType == sliderTypeEnum.Vertical)
             {
-                var sldr = new VerticalSlider(SelectedOutputChannel.Title + " controller", SharedResources, HW, 0, 0, 100, 400);
+                var sldr = new VerticalSlider(setQuantity.Title + " controller", SharedResources, HW, 0, 0, 100, 400);
                 var sqnt = HW.MakeNewQuantity(ClassIDs.Defined.SliderControl);
 
                 sldr.begin(sqnt);
@@ -504,7 +507,7 @@ namespace JalnoNor.Wizard
             // The target quantity is set directly, so the output starts at the default value
             // before the slider is moved.
             Slider.TargetQuantity.setValue(SelectedDefaultOutput);
-            Slider.TargetQuantity.Title = SelectedOutputChannel.Title;
+            Slider.TargetQuantity.Title = setQuantity.Title;
 
             // Without a manager, the channel is wired to the slider here. With a manager, the work
             // is passed on together with the range.
