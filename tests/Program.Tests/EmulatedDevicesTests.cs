@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using JalnoNor;
 using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
@@ -181,6 +182,53 @@ namespace Program.Tests
 
             var displacement = smc.Quantities.Find(q => q.ClassID == ClassIDs.Defined.StepperMotorDisplacementQuantity);
             Assert.Equal(3, hw.makeValueNTimes(displacement, 1, 0));
+        }
+
+        /// <summary>Measure → Resistance: RProbeConfigurationStep's chain gives Rx = 7500·Vx / (1.24 − Vx) on the logger.</summary>
+        [Fact]
+        public void TheResistanceProbeGivesRxFromTheChannelVoltage()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            var (qs, _) = Rescan(hw, "SMC");
+            hw.OnStateChanged += (s, e) => { };
+            // The emulated SMC's speed quantity keeps the value it is set to and takes the step's
+            // "sr" property, so it stands in for the probe's channel, at Vx = 0.31 V.
+            var vx = qs.Find(q => q.ClassID == ClassIDs.Defined.StepperMotorManagementQuantity);
+            vx.setValue(0.31f);
+            // The channel and range the user picks on the step's page.
+            var step = new JalnoNor.Wizard.RProbeConfigurationStep(sr, "R Probe", hw);
+            var selector = new JalnoNor.Wizard.AnalogInputChannelSelector(sr, 0, 0, hw);
+            selector.GetType().GetProperty("SelectedQuantity").SetValue(selector, vx);
+            step.GetType().GetField("analogChannelSelector", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(step, selector);
+            step.GetType().GetField("selectedRange", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(step, 0);
+
+            var rx = step.ConfigureHardware_Core();
+            Assert.Equal(2500f, hw.makeValueNTimes(rx, 1, 0), 1f);
+        }
+
+        /// <summary>Control → Flow rate (Phys_SyringePump.cs): the pump's last step turns the slider's flow into the SMC's speed.</summary>
+        [Fact]
+        public void TheSyringePumpDrivesTheEmulatedMotorAtTheSlidersFlow()
+        {
+            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            var (qs, _) = Rescan(hw, "SMC");
+            hw.OnStateChanged += (s, e) => { };
+            var manager = qs.Find(q => q.ClassID == ClassIDs.Defined.StepperMotorManagementQuantity);
+            // As ControlMenu starts the pump's steps; the last one builds the quantities.
+            JalnoNor.Wizard.WizardStep step = new JalnoNor.Wizard.PhysPump_Setup_ConfigStep(ProgramResources.WithForm, hw, null, null, manager);
+            while (step.DefaultNextStep != null) step = step.DefaultNextStep;
+            var pump = (JalnoNor.Wizard.PhysPumpConfigStep)step;
+            pump.SelectedUnit = UnitCollection.Create(UnitCollection.UnitTypesEnum.FlowRate, "ml/min").Selected;
+            // 5.5347 ml/min through the default 3 mm syringe moves the plunger 13.05 mm/s, 2.7 mm a
+            // turn: the motor's max v, 30.37 rad/s.
+            pump.SelectedRangeMin = -5.5347f;
+            pump.SelectedRangeMax = 5.5347f;
+            pump.SelectedDefaultOutput = 5.5347f;
+            pump.ConfigureHardware_Core();
+            System.Threading.Thread.Sleep(1500);
+
+            Assert.InRange(hw.makeValueNTimes(manager, 1, 0), 30.2f, 30.5f);
         }
     }
 }

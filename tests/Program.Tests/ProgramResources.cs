@@ -24,6 +24,24 @@ namespace Program.Tests
         /// <summary>The HOME of the tests.</summary>
         public static string Home => shared.Value == null ? null : home;
 
+        static readonly Lazy<SharedResources> withForm = new Lazy<SharedResources>(MakeWithForm);
+
+        /// <summary>
+        /// Resources of a second start, owned by a form that is never shown, with graphics that only
+        /// measure text: HW.MakeNewQuantity's notification measures its text and stacks on the form.
+        /// </summary>
+        public static SharedResources WithForm => withForm.Value;
+
+        static SharedResources MakeWithForm()
+        {
+            // Made in HOME, where Make links the install folders.
+            _ = Shared;
+            var resources = new SharedResources((DXForm)null);
+            new DXForm(true, resources);
+            resources.Graphics = new JalnoNor.Graphics.HybridGraphics();
+            return resources;
+        }
+
         static SharedResources Make()
         {
             // Under bin/, emptied at the start of each run (the test host is ended, not closed).
@@ -36,6 +54,8 @@ namespace Program.Tests
             while (!File.Exists(Path.Combine(dir.FullName, "src", "Program.csproj")))
                 dir = dir.Parent ?? throw new DirectoryNotFoundException("src/ not found above " + AppContext.BaseDirectory);
             Environment.CurrentDirectory = Path.Combine(dir.FullName, "src");
+            foreach (var d in new[] { "languages", "visuals", "sounds" })
+                Directory.CreateSymbolicLink(Path.Combine(home, d), Path.Combine(dir.FullName, "src", d));
 
             var resources = new SharedResources((DXForm)null);
             resources.BuildCache();
