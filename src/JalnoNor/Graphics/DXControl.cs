@@ -517,7 +517,7 @@ namespace JalnoNor.Graphics
         {
             try
             {
-                foreach (var dxc in DXControls)
+                foreach (var dxc in DXControls.ToList())
                     dxc.EndDropZones();
             }
             catch { }

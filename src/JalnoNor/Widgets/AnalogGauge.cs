@@ -115,13 +115,14 @@ namespace JalnoNor.Widgets
             {
                 if (e.Control is Controls.Quantity.QuantityVisual) e.Response = DropResult.Accept;
             };
-            // Hovering assigns the candidate quantity as a preview. Cancelling leaves the gauge
-            // empty rather than restoring an earlier quantity.
-            qDropZone.OnDropPreviewRequested += (s, e) => { Quantity = ((Controls.Quantity.QuantityVisual)e.Control).Quantity; };
-            qDropZone.OnDropPreviewCancel += (s, e) => { Quantity = null; };
+            // Hovering assigns the candidate quantity as a preview. Cancelling restores the
+            // quantity shown before.
+            LoggerTerminalQuantity beforePreview = null;
+            qDropZone.OnDropPreviewRequested += (s, e) => { beforePreview = Quantity; Quantity = ((Controls.Quantity.QuantityVisual)e.Control).Quantity; };
+            qDropZone.OnDropPreviewCancel += (s, e) => { Quantity = beforePreview; };
             qDropZone.OnPackageDropped += (s, e) =>
             {
-                Quantity = ((Controls.Quantity.QuantityVisual)e.Control).Quantity;
+                Quantity = beforePreview = ((Controls.Quantity.QuantityVisual)e.Control).Quantity;
             };
 
             MinNUD = new DXNumericUpdown("min NUD", SharedResources, new VisualState() { Text = new DXString(SharedResources, min.ToString(), 16) })

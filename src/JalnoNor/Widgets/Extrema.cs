@@ -157,18 +157,20 @@ namespace JalnoNor.Widgets
                 if (e.Control is Controls.Quantity.QuantityVisual) e.Response = DropResult.Accept;
             };
             // A drag hovering over the zone already attaches the quantity as a preview. A
-            // cancelled drag detaches it again, and a completed drop sets it for good.
+            // cancelled drag puts back the earlier quantity, and a completed drop sets it for good.
+            LoggerTerminalQuantity beforePreview = null;
             qDropZone.OnDropPreviewRequested += (s, e) =>
             {
+                beforePreview = this.Quantity;
                 this.Quantity = ( (Controls.Quantity.QuantityVisual) e.Control).Quantity;
             };
             qDropZone.OnDropPreviewCancel += (s, e) =>
             {
-                this.Quantity = null;
+                this.Quantity = beforePreview;
             };
             qDropZone.OnPackageDropped += (s, e) =>
             {
-                this.Quantity = ((Controls.Quantity.QuantityVisual)e.Control).Quantity;
+                this.Quantity = beforePreview = ((Controls.Quantity.QuantityVisual)e.Control).Quantity;
             };
 
             NotifyUserResized();
