@@ -391,8 +391,8 @@ namespace JalnoNor.Controls.Quantity
             legendText.OnTextChanged += (stb, etb) => Quantity.Title = MultilingualText.Parse(SharedResources, legendText.Text);
             indicator.AddDXControl(legendLine);
             indicator.AddDXControl(legendText);
-            Quantity.OnPropertyChanged.Subscribe(null, "unit", (a) => legendText.VisualStates.SetText(Quantity.TitleWithUnit)).RequestInvoke();
-            Quantity.OnPropertyChanged.Subscribe(null, "title", (a) => legendText.VisualStates.SetText(Quantity.TitleWithUnit)).RequestInvoke();
+            Quantity.OnPropertyChanged.Subscribe(null, "unit", (a) => legendText.Text = Quantity.TitleWithUnit).RequestInvoke();
+            Quantity.OnPropertyChanged.Subscribe(null, "title", (a) => legendText.Text = Quantity.TitleWithUnit).RequestInvoke();
             Quantity.OnPropertyChanged.Subscribe(null, "color", (a) =>
             {
                 // The line image is 50 wide inside a 70-wide patch, leaving 20 pixels of padding,
