@@ -269,7 +269,7 @@ namespace UpdateServer
                                     foreach (var _thread in threads)
                                     {
                                         if (Thread.CurrentThread.ManagedThreadId == _thread.ManagedThreadId) continue; // we need tht thread to live for completion
-                                        _thread.Abort();
+                                        _thread.Interrupt();
                                     }
                                     foreach (var _mre in mres)
                                     {

@@ -153,7 +153,7 @@ namespace JalnoNor.Forms
 				mg.AddMessageBoxControl(dataContainerPatch);
 			}
 
-			mg.AddButton("View saved data", DXMessageBox.ButtonStyle.Extra, () => { try { Process.Start("explorer", SharedResources.GetSavedDataLocation()); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } }, false);
+			mg.AddButton("View saved data", DXMessageBox.ButtonStyle.Extra, () => { try { SharedResources.OpenSavedData(); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } }, false);
 
 			mg.ShowDialog();
 			// Runs after ShowDialog returns, so it lays out the icons only once the dialog has
@@ -313,9 +313,9 @@ namespace JalnoNor.Forms
 			SaveData();
 			try
 			{
-				// Errors from stopping the thread are swallowed, and recordThread is left
-				// unchanged if Abort throws.
-				recordThread.Abort();
+				// Wakes the timer thread from its sleep, so it ends without ending the recording
+				// again.
+				recordThread.Interrupt();
 				recordThread = null;
 			}
 			catch { }

@@ -424,7 +424,7 @@ namespace JalnoNor.Forms
 								// The value is in seconds, limited to 3 to 300, so the sleep runs
 								// from 3000 to 300000 ms and fits in an int. The default of 30 s
 								// sleeps 30000 ms.
-								Thread.Sleep((int)(recordTime.Value * 1000));
+								try { Thread.Sleep((int)(recordTime.Value * 1000)); } catch (ThreadInterruptedException) { return; }
 								EndRecording();
 							}));
 							recordThread.Start();

@@ -190,12 +190,12 @@ namespace JalnoNor.Widgets.Cloud
             Thread t = null;
             OnAdded += (s, e) =>
             {
-                // The scroll thread is started only once per add. The removal handler aborts it
-                // and clears it, so the next add starts a fresh one.
+                // The scroll thread is started only once per add. The removal handler clears it,
+                // which ends its loop, so the next add starts a fresh one.
                 if (t != null) return;
                 t = new Thread(() =>
                 {
-                    while (true)
+                    while (t == Thread.CurrentThread)
                     {
                         // Runs at about 33 ticks per second, which sets the pace of the
                         // smooth-scroll easing.
@@ -207,7 +207,6 @@ namespace JalnoNor.Widgets.Cloud
             };
             OnRemoved += (s, e) =>
             {
-                if (t != null) t.Abort();
                 t = null;
             };
         }
