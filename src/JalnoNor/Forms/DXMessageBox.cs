@@ -117,23 +117,23 @@ namespace JalnoNor.Forms {
                 DXMessageBox mb = Build(SharedResources, Style.Normal, true)
                     .SetTitle("Data Saved")
                     .SetMessage("The data file has been saved as \"" + Path.GetFileNameWithoutExtension(message) + "\"")
-                    .AddButton("Open", ButtonStyle.OK, () => { try { Process.Start("explorer", message); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } })
-                    .AddButton("Show in explorer", ButtonStyle.Extra, () => { try { Process.Start("explorer", "/select, \"" + message + "\""); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } });
+                    .AddButton("Open", ButtonStyle.OK, () => { try { Process.Start(new ProcessStartInfo(message) { UseShellExecute = true }); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } })
+                    .AddButton("Show in explorer", ButtonStyle.Extra, () => { try { Process.Start(new ProcessStartInfo(Path.GetDirectoryName(message)) { UseShellExecute = true }); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } });
                 return mb;
             }
             else if (preset == Preset.ScreenShotSaved) {
                 DXMessageBox mb = Build(SharedResources, Style.Normal, true)
                     .SetTitle("Screen Shot Taken")
                     .SetMessage("A screen shot has been saved in the file \"" + Path.GetFileNameWithoutExtension(message) + "\"")
-                    .AddButton("Open", ButtonStyle.OK, () => { try { Process.Start("explorer", message); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } })
-                    .AddButton("Show in explorer", ButtonStyle.Extra, () => { try { Process.Start("explorer", "/select, \"" + message + "\""); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } });
+                    .AddButton("Open", ButtonStyle.OK, () => { try { Process.Start(new ProcessStartInfo(message) { UseShellExecute = true }); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } })
+                    .AddButton("Show in explorer", ButtonStyle.Extra, () => { try { Process.Start(new ProcessStartInfo(Path.GetDirectoryName(message)) { UseShellExecute = true }); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } });
                 return mb;
             }
             else if (preset == Preset.WorkspaceSaved) {
                 DXMessageBox mb = Build(SharedResources, Style.Normal, true)
                     .SetTitle("Workspace Saved")
                     .SetMessage("The workspace was saved in \"" + Path.GetFileNameWithoutExtension(message) + "\"")
-                    .AddButton("Show in explorer", ButtonStyle.Extra, () => { try { Process.Start("explorer", "/select, \"" + message + "\""); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } });
+                    .AddButton("Show in explorer", ButtonStyle.Extra, () => { try { Process.Start(new ProcessStartInfo(Path.GetDirectoryName(message)) { UseShellExecute = true }); } catch (Exception e) { JalnoNor.SharedResources.EventLogs.LogEvent(JalnoNor.SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } });
                 return mb;
             }
             else
