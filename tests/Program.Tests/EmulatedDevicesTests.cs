@@ -93,6 +93,19 @@ namespace Program.Tests
             Assert.Equal(9, cloud.Quantities.Count);
         }
 
+        /// <summary>The PhysCloud configure dialog (CloudWidget2) asks the header quantity; it answers from the Wi-Fi settings.</summary>
+        [Fact]
+        public void ThePhysCloudHeaderAnswersFromTheWiFiSettings()
+        {
+            var hw = Connect();
+            var (_, devs) = Rescan(hw, "PhysCloud");
+            var header = devs.Find(d => d.TryGetClassID() == ClassIDs.Defined.CloudHeader).TryGetManager();
+            hw.OnStateChanged += (s, e) => { };
+            Assert.True(header.setPropertyValue("user name", "lab", 3000));
+            Assert.Equal("lab", header.getPropertyValue("user name", 3000));
+            Assert.Equal("Virtual WiFi 1", header.getPropertyValue("ssid0", 3000));
+        }
+
         /// <summary>Console "Emulate Class ID" with the ID of quantities/EmulatedSensor/qDef.plf.</summary>
         [Fact]
         public void AnEmulatedClassIdWithAShippedDefinitionBecomesAGenericQuantity()

@@ -351,8 +351,8 @@ public partial class MainForm : DXForm
                         DXMessageBox box = DXMessageBox.Build(SharedResources, DXMessageBox.Preset.Busy, "", false).ShowDialog(800);
                         CloudWidget2 widget =
                             new CloudWidget2( "PhysCloud", SharedResources, HW, 0, 0,
-                                                 WidgetHolder.MaximumWidgetWidth( SharedResources ),
-                                                 WidgetHolder.MaximumWidgetHeight( SharedResources ) );
+                                                 SharedResources.WindowSize.Width - 25,
+                                                 SharedResources.WindowSize.Height - 90 );
                         // begin is given the device found above, so the widget is tied to that
                         // specific cloud header.
                         widget.begin( cloud );

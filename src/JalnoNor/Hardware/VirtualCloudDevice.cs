@@ -33,11 +33,11 @@ namespace JalnoNor.Hardware
             //QClient Quantity Interface
             VirtualMultiserialClientQuantity q = new(ClassIDs.Defined.PhysCloudDevice, 0);
             q.OnSetProperty = (s, e) => {
-                return true;
+                return ((VirtualMultiserialClientQuantity)Qs[0]).OnSetProperty(s, e);
             };
 
             q.OnGetProperty = (s, e) => {
-                return "15";
+                return ((VirtualMultiserialClientQuantity)Qs[0]).OnGetProperty(s, e);
             };
 
             Qs[^1] = q;
