@@ -2,7 +2,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using JalnoNor;
+using JalnoNor.Controls;
 using JalnoNor.Hardware;
+using JalnoNor.Widgets.Plotting;
 using JalnoNor.Wizard;
 using Xunit;
 
@@ -38,23 +40,38 @@ namespace Program.Tests
 
         /// <summary>
         /// Opening a saved workspace (MainForm.3.cs ApplyUserTemplate) writes every cached property
-        /// back to the logger, the read-only ones the Measure wizard reads included.
+        /// back to the logger, the read-only ones the Measure wizard reads included. The workspace
+        /// saved is the session saved on the last state change, so it holds the wizard's LivePlot
+        /// at the size and on the page it grows into.
         /// </summary>
         [Fact]
         public void ASavedWorkspaceOpensAgainOnTheVirtualLogger()
         {
-            var hw = VirtualPhysLoggerHW.Create(ProgramResources.Shared, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            // As the start (MainForm.4.cs) reads the session and saves it on each state change.
+            var sr = ProgramResources.WithForm;
+            var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            // As the start (MainForm.4.cs) reads the session and saves it on each state change
+            // (MainForm.HW_OnStateChanged), the pages' changes included (MainForm.cs).
             hw.GetSession();
-            hw.OnStateChanged += (s, e) => { };
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            DataSaver saved = null;
+            hw.OnStateChanged += (s, e) => { saved = new DataSaver("session"); hw.SaveStateData(saved); pages.SaveLayoutData(saved); };
+            pages.OnStateChanged += (s, e) => hw.NotifyUIStateChanged();
             Assert.True(hw.begin(true));
             // As AnalogWizardSensors.cs reads channel A's ranges and sets one.
             foreach (var p in new[] { "spr", "rs0", "rs1", "rs2", "rs3" })
                 hw.quantities.Qs[1].getPropertyValue(p);
             hw.quantities.Qs[1].setPropertyValue("sr", "1");
-            var saved = new DataSaver("session");
-            hw.SaveStateData(saved);
+            // As the LivePlot layout (AllPlotsLayoutSelectionStep.LayoutRectangleSetup_Overlapping)
+            // adds its page and plot on a 1366×768 window; the animator then grows both into place.
+            var page = pages.AddNewPage();
+            var plot = new LivePlots("axis group", sr, hw, 0, 0, 1366 - 20, 768 - 90);
+            page.MakeSpaceForNewWidget(plot);
+            page.AddWidget(plot);
+            for (int i = 0; i < 30; i++) { sr.NotifyAnimatorTick(); Thread.Sleep(30); }
 
+            Assert.True(plot.Width > 0);
+            Assert.Equal(plot.Width.ToString(), saved.FindNode("widget").Args["width"]);
+            Assert.Equal("0", saved.FindNode("pages").Args["active page"]);
             Assert.True(hw.ApplyUserTemplate(saved));
             Assert.Equal("1", hw.quantities.Qs[1].getPropertyValue("sr"));
         }

@@ -320,7 +320,7 @@ namespace JalnoNor.Controls
                                     vs.Width = nW;
                                     vs.Height = nH;
                                     vs.OnAnimationStep += (s, e) => newW.NotifyUserResized();
-                                    vs.OnAnimationComplete += (s, e) => { UIExtension?.NotifyDimensionsChanged(newW, this); newW.NotifyUserResized(); };
+                                    vs.OnAnimationComplete += (s, e) => { UIExtension?.NotifyDimensionsChanged(newW, this); newW.NotifyUserResized(); OnRequestToSaveState?.Invoke(this, EventArgs.Empty); };
                                     newW.AsDXControl().VisualStates.AnimateInto(vs, VisualState.MixType.EaseInEaseOut, 300);
                                 }
                                 else
@@ -466,7 +466,7 @@ namespace JalnoNor.Controls
                         animStartValues.Width = proposal.Position.Width;
                         animStartValues.Height = proposal.Position.Height;
                         animStartValues.OnAnimationStep += (s, e) => { proposal.Widget.NotifyUserResized(); };
-                        animStartValues.OnAnimationComplete += (s, e) => { UIExtension?.NotifyDimensionsChanged(proposal.Widget, this); };
+                        animStartValues.OnAnimationComplete += (s, e) => { UIExtension?.NotifyDimensionsChanged(proposal.Widget, this); OnRequestToSaveState?.Invoke(this, EventArgs.Empty); };
                         proposal.Widget.AsDXControl().VisualStates.AnimateInto(animStartValues, VisualState.MixType.EaseInEaseOut, 300);
                     }
                     return true;
@@ -654,7 +654,7 @@ namespace JalnoNor.Controls
                         animStartValues.Width = proposal.Position.Width;
                         animStartValues.Height = proposal.Position.Height;
                         animStartValues.OnAnimationStep += (s, e) => { proposal.Widget.NotifyUserResized(); };
-                        animStartValues.OnAnimationComplete += (s, e) => { UIExtension?.NotifyDimensionsChanged(proposal.Widget, this); };
+                        animStartValues.OnAnimationComplete += (s, e) => { UIExtension?.NotifyDimensionsChanged(proposal.Widget, this); OnRequestToSaveState?.Invoke(this, EventArgs.Empty); };
                         proposal.Widget.AsDXControl().VisualStates.AnimateInto(animStartValues, VisualState.MixType.EaseInEaseOut, 300);
                     }
                     return true;

@@ -276,6 +276,7 @@ namespace JalnoNor.Controls
                     NavigationPane.VisualStates.SetSize(NavigationPane.CurrentVisualState.Width, NavigationPane.CurrentVisualState.Height, relativeToNormal: false);
                     NavigationPane.AddDXControl(preview);
                     GotoPage(page);
+                    OnStateChanged.Invoke(this, new EventArgs());
                 };
                 NavigationPane.VisualStates.AnimateInto(addNewPageTarget, VisualState.MixType.EaseInEaseOut, 300);
             }
