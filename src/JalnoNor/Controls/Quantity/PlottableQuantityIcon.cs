@@ -22,12 +22,13 @@ namespace JalnoNor.Controls.Quantity
 			base.AfterPaint(g,debugS);
 			LoggerTerminalQuantity q = this.Quantity;
 			// An alternate output quantity, when set, decides the bar colour instead of the icon's
-			// own quantity.
+			// own quantity. The icon's own quantity paints the enabled flag its "en" subscription
+			// keeps, so a paint never asks the logger while a reset rebuilds its quantities.
 			if (AlternateOutputQuantity != null) q = AlternateOutputQuantity;
 
 			if (q.IsOutput)
 			{
-				g.DrawLine(new Pen(new SolidBrush(q.IsEnabled ? Color.Green : Color.Red), 6), Width / 2f - 3, Height - 7, Width / 2f + 3, Height - 7);
+				g.DrawLine(new Pen(new SolidBrush((q == Quantity ? _isEnabled : q.IsEnabled) ? Color.Green : Color.Red), 6), Width / 2f - 3, Height - 7, Width / 2f + 3, Height - 7);
 			}
 			else
 			{
