@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows.Forms;
 using JalnoNor.Controls;
 using JalnoNor.Forms;
@@ -18,11 +17,7 @@ namespace Program.Tests
         public void ANumberFieldTakesKeysAfterOneClickAndKeepsItsValueForText()
         {
             // A form of its own, its resources a second start in the tests' HOME (as in SettingsTests).
-            var src = new DirectoryInfo(System.AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(src.FullName, "src", "Program.csproj"))) src = src.Parent;
-            foreach (var d in new[] { "languages", "visuals", "sounds" })
-                if (!Directory.Exists(Path.Combine(ProgramResources.Home, d)))
-                    Directory.CreateSymbolicLink(Path.Combine(ProgramResources.Home, d), Path.Combine(src.FullName, "src", d));
+            _ = ProgramResources.Home;
             var form = new DXForm();
             var field = new DXNumericUpdown("range", form.SharedResources, new VisualState { Text = new DXString(form.SharedResources, "", 16) }) { Maximum = 100, Value = 7 };
             form.AddDXControl(field);
