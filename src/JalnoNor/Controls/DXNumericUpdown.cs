@@ -61,7 +61,7 @@ namespace JalnoNor.Controls
             tb.OnTextChanged += (s2, e2) =>
             {
                 this.RemoveDXControl(tb);
-                if (float.TryParse(tb.Text, out float typed) && !float.IsNaN(typed)) Value = typed;
+                if (float.TryParse(tb.Text, out float typed)) Value = typed;
             };
         }
 

@@ -36,8 +36,9 @@ namespace JalnoNor.Forms
             new System.Threading.Thread(//do in async
                     () =>
                     {
-                        // The callbacks below run on the worker thread of GetApplicationSummary,
-                        // so the result is stored on the form through this reference.
+                        // The callbacks below run on this thread (onFailed, when the installed
+                        // summary can't be read) or on GetApplicationSummary's worker thread, so
+                        // the result is stored on the form through this reference.
                         MainForm s = this;
                         string x = "AppUpdate";
                         EventLogs.LogEvent(EventLogs.LogType.AppEvent, x, "App update thread started");

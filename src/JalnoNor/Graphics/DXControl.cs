@@ -400,8 +400,11 @@ namespace JalnoNor.Graphics
         {
             if (ReferenceEquals(dxc, this)) throw new Exception("Cyclic reference");
              var control = AddDXControl(dxc);
-            lock (DXControls) DXControls.Remove(control);
-            lock (DXControls) DXControls.Insert(location, control);
+            lock (DXControls)
+            {
+                DXControls.Remove(control);
+                DXControls.Insert(location, control);
+            }
             return control;
             
         }

@@ -94,25 +94,23 @@ namespace JalnoNor.Wizard
         {
             // The channel step has already checked the channel's usages, so the low level is
             // always measured here.
+            // The 1000 averaged reads run off the UI thread behind a busy box. Navigation
+            // happens from this thread once they finish, which is why the method returns null.
+            new Thread(()=>
             {
-                // The 1000 averaged reads run off the UI thread behind a busy box. Navigation
-                // happens from this thread once they finish, which is why the method returns null.
-                new Thread(()=>
-                {
-                    var waitingBox = DXMessageBox.Build(SharedResources, DXMessageBox.Preset.Busy, "PhysLogger is analyzing the environment...")
-                        .ShowDialog();
+                var waitingBox = DXMessageBox.Build(SharedResources, DXMessageBox.Preset.Busy, "PhysLogger is analyzing the environment...")
+                    .ShowDialog();
 
-                    // "sr" is set to "0" before the clear-gate level is sampled, so LowLevel is
-                    // taken with that setting.
-                    SelectedChannel.setPropertyValue("sr", "0");
-                    LowLevel = SelectedChannel.makeValueNTimes(1000, 1);
+                // "sr" is set to "0" before the clear-gate level is sampled, so LowLevel is
+                // taken with that setting.
+                SelectedChannel.setPropertyValue("sr", "0");
+                LowLevel = SelectedChannel.makeValueNTimes(1000, 1);
 
-                    waitingBox.CloseDialog();
+                waitingBox.CloseDialog();
 
-                    WizardHost.GoToStep(DefaultNextStep);
-                }).Start();
-                return null;
-            }
+                WizardHost.GoToStep(DefaultNextStep);
+            }).Start();
+            return null;
         }
     }
 }

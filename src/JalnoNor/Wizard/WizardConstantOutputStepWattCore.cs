@@ -476,7 +476,11 @@ namespace JalnoNor.Wizard
         {
             // The slider is titled after the quantity it sets: on a PhysWatt, the channel's current
             // (the slot after its voltage) or its power (two slots after), as ConfigurePhysWatt links them.
-            var setQuantity = PhysWattManager == null ? SelectedOutputChannel : PhysWattManager.GetManagedQuantities()[Array.IndexOf(PhysWattManager.GetManagedQuantities(), SelectedOutputChannel) + (PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Current ? 1 : PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Power ? 2 : 0)];
+            var setQuantity = SelectedOutputChannel;
+            if (PhysWattManager != null && PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Current)
+                setQuantity = PhysWattManager.GetManagedQuantities()[Array.IndexOf(PhysWattManager.GetManagedQuantities(), SelectedOutputChannel) + 1];
+            else if (PhysWattManager != null && PhysWattOutputType == WizardQuantityConfigurationStep.QuantityOptions.Power)
+                setQuantity = PhysWattManager.GetManagedQuantities()[Array.IndexOf(PhysWattManager.GetManagedQuantities(), SelectedOutputChannel) + 2];
             if (sliderType == sliderTypeEnum.Horizontal)
             {
                 var sldr = new HorizontalSlider(setQuantity.Title + " controller", SharedResources, HW, 0, 0, 400, 100);

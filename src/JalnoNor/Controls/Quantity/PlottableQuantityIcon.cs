@@ -23,7 +23,7 @@ namespace JalnoNor.Controls.Quantity
 			LoggerTerminalQuantity q = this.Quantity;
 			// An alternate output quantity, when set, decides the bar colour instead of the icon's
 			// own quantity. The icon's own quantity paints the enabled flag its "en" subscription
-			// keeps, so a paint never asks the logger while a reset rebuilds its quantities.
+			// keeps; an alternate output quantity is asked for its own flag.
 			if (AlternateOutputQuantity != null) q = AlternateOutputQuantity;
 
 			if (q.IsOutput)
