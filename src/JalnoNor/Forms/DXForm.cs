@@ -1001,7 +1001,7 @@ namespace JalnoNor.Forms
 			// The blur behind dialogs scales with the fade, 0 to 20. The dark veil uses alpha 220
 			// × opacity, so it reaches 220 when fully faded in.
 			hyg.CameraBlur = 20 * brightBackgroundOpacity;
-			if (darkBackgroundOpacity > 0 && Dialogs.Count <= 1)
+			if (darkBackgroundOpacity > 0 && (Dialogs.Count <= 1 || HighlightedControls.Count == 0))
 				hyg.FillRectangle(Color.FromArgb((int)(220 * darkBackgroundOpacity), Color.Black), 0, 0,
 				SharedResources.WindowSize.Width,
 				SharedResources.WindowSize.Height
@@ -1016,7 +1016,7 @@ namespace JalnoNor.Forms
 					if (i == Dialogs.Count - 1)
 						hyg.CameraBlur = 0;
 					// Over lower dialogs (a wizard a tutorial describes) the veil goes under the top one.
-					if (i == Dialogs.Count - 1 && i > 0 && darkBackgroundOpacity > 0)
+					if (i == Dialogs.Count - 1 && i > 0 && darkBackgroundOpacity > 0 && HighlightedControls.Count > 0)
 						hyg.FillRectangle(Color.FromArgb((int)(220 * darkBackgroundOpacity), Color.Black), 0, 0, SharedResources.WindowSize.Width, SharedResources.WindowSize.Height);
 					var dxc = Dialogs[i].AsDXControl();
 					var x = dxc.Left;
