@@ -1080,9 +1080,11 @@ namespace JalnoNor.Forms
 			}
 			if (HighlightedControls.Count > 0)
 			{
-				// Highlighted controls are redrawn above the dim and the dialogs. Each gets a 4 px
-				// outline 5 px outside its bounds over a background patch. For example, a control
-				// at 100,50 sized 80×30 gets an outline at 95,45 sized 90×40.
+				// Highlighted controls are redrawn above the dim and the dialogs, with blur off. Each
+				// gets a 4 px outline 5 px outside its bounds over a background patch. For example,
+				// a control at 100,50 sized 80×30 gets an outline at 95,45 sized 90×40.
+				var _bb = hyg.CameraBlur;
+				hyg.CameraBlur = 0;
 				var highlighted = DXControl.GetDXControlsZOrdered(HighlightedControls);
 				for (var i = 0; i < highlighted.Count; i++)
 				{
@@ -1106,6 +1108,7 @@ namespace JalnoNor.Forms
 					control.BasePaint(hyg, debugData);
 					hyg.TranslateTransform(-control.BoundsOnTopParent.X, -control.BoundsOnTopParent.Y);
 				}
+				hyg.CameraBlur = _bb;
 			}
 
 			//overlay

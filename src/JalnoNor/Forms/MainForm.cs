@@ -124,10 +124,10 @@ namespace JalnoNor.Forms
             // Pages is still null here and is only assigned near the end of the constructor. This
             // lambda, like every click handler below, reads Pages when it runs, not when it is
             // attached, so none of them may fire before construction finishes. The canvas root is
-            // the first page; with no page yet the workspace shows its no-pages prompt. The
-            // quantities container the tutorial then waits for joins the form with the Q page,
-            // opened as its button does.
-            AddNewExtensionsButton.TutorialActions.Add("go to canvas root", () => { if (Pages.Count > 0) Pages.GotoPage(Pages.Pages[0]); if (!qsListIsShowing) this.qPageIcon.NotifyClick(); });
+            // the first page; with no page yet the workspace shows its no-pages prompt. An open Q
+            // page closes, and the quantities container the tutorial then waits for joins the
+            // bottom pane as a closed Q page leaves it, on the bottom edge below the pane's buttons.
+            AddNewExtensionsButton.TutorialActions.Add("go to canvas root", () => { if (Pages.Count > 0) Pages.GotoPage(Pages.Pages[0]); if (qsListIsShowing) this.qPageIcon.NotifyClick(); BottomPaneContainer.AddDXControl(quantitiesHolder); });
             AddNewExtensionsButton.CreateTootlTip(1000, 3000).SetTitle("Extensions Menu").SetMessage("Extends the workspace using guided tours and by adding quantities and widgets."); ;
             AddNewExtensionsButton.VisualStates.SetupMouseHover(VisualPresets.Levitate);
             AddNewExtensionsButton.VisualStates.SetupMouseClick(VisualPresets.Levitate);

@@ -841,7 +841,7 @@ namespace JalnoNor.Help
             script.Steps.Add(new CloseDialogsMessageStep(themedResources));
             script.Steps.Add(new RemoveHighlights(themedResources));
 
-            // The quantities container joins the form with the Q page, which this action opens.
+            // This action shows the canvas and joins the quantities container to the bottom pane.
             script.Steps.Add(new PerformActionStep(themedResources, "go to canvas root") { NextStepID = "next" });
             script.Steps.Add(new WaitForControl(themedResources, "quantities container"));
             script.Steps.Add(new ShowMessageStep(themedResources, "The Canvas<:>فز لافر ڈیسک ٹاپ میں خوش آمدید۔۔۔")
