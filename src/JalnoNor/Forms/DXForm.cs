@@ -1291,6 +1291,10 @@ namespace JalnoNor.Forms
 			if (SharedResources.SelectedLanguage.IsRTL)
 				e = new MouseEventArgs(e.Button, e.Clicks, Width - e.X, e.Y, e.Delta);
 			PaintEventThread.WaitOne();
+			// The console is drawn above the dialogs (the help button above it), so a click on it is
+			// its own and its entry line keeps the caret.
+			var console = DXControls.OfType<PhysLoggerConsole>().FirstOrDefault(c => c.BoundsOnTopParent.Contains(e.Location) && HelpButton?.BoundsOnTopParent.Contains(e.Location) != true);
+			if (console != null) { console.ProcessMouseClick(sender, e, currentControlUnderMouse); return; }
 
 			if (CaretFocus!=null)
 			{
@@ -1351,6 +1355,8 @@ namespace JalnoNor.Forms
 			if (currentControlUnderMouse != null) mouseHown = true;
 			if (!mouseHown)
 			{
+				var console = DXControls.OfType<PhysLoggerConsole>().FirstOrDefault(c => c.BoundsOnTopParent.Contains(e.Location));
+				if (console != null) { currentControlUnderMouse = console.ProcessMouseDown(sender, e); return; }
 				if (Dialogs.Count > 0)
 				{
 					currentControlUnderMouse = Dialogs.Last().AsDXControl().ProcessMouseDown(sender, e);
