@@ -1001,7 +1001,7 @@ namespace JalnoNor.Forms
 			// The blur behind dialogs scales with the fade, 0 to 20. The dark veil uses alpha 220
 			// × opacity, so it reaches 220 when fully faded in.
 			hyg.CameraBlur = 20 * brightBackgroundOpacity;
-			if (darkBackgroundOpacity > 0 && Dialogs.Count <= 1)
+			if (darkBackgroundOpacity > 0 && (Dialogs.Count <= 1 || HighlightedControls.Count == 0))
 				hyg.FillRectangle(Color.FromArgb((int)(220 * darkBackgroundOpacity), Color.Black), 0, 0,
 				SharedResources.WindowSize.Width,
 				SharedResources.WindowSize.Height
@@ -1016,7 +1016,7 @@ namespace JalnoNor.Forms
 					if (i == Dialogs.Count - 1)
 						hyg.CameraBlur = 0;
 					// Over lower dialogs (a wizard a tutorial describes) the veil goes under the top one.
-					if (i == Dialogs.Count - 1 && i > 0 && darkBackgroundOpacity > 0)
+					if (i == Dialogs.Count - 1 && i > 0 && darkBackgroundOpacity > 0 && HighlightedControls.Count > 0)
 						hyg.FillRectangle(Color.FromArgb((int)(220 * darkBackgroundOpacity), Color.Black), 0, 0, SharedResources.WindowSize.Width, SharedResources.WindowSize.Height);
 					var dxc = Dialogs[i].AsDXControl();
 					var x = dxc.Left;
@@ -1080,9 +1080,11 @@ namespace JalnoNor.Forms
 			}
 			if (HighlightedControls.Count > 0)
 			{
-				// Highlighted controls are redrawn above the dim and the dialogs. Each gets a 4 px
-				// outline 5 px outside its bounds over a background patch. For example, a control
-				// at 100,50 sized 80×30 gets an outline at 95,45 sized 90×40.
+				// Highlighted controls are redrawn above the dim and the dialogs, with blur off. Each
+				// gets a 4 px outline 5 px outside its bounds over a background patch. For example,
+				// a control at 100,50 sized 80×30 gets an outline at 95,45 sized 90×40.
+				var _bb = hyg.CameraBlur;
+				hyg.CameraBlur = 0;
 				var highlighted = DXControl.GetDXControlsZOrdered(HighlightedControls);
 				for (var i = 0; i < highlighted.Count; i++)
 				{
@@ -1106,6 +1108,7 @@ namespace JalnoNor.Forms
 					control.BasePaint(hyg, debugData);
 					hyg.TranslateTransform(-control.BoundsOnTopParent.X, -control.BoundsOnTopParent.Y);
 				}
+				hyg.CameraBlur = _bb;
 			}
 
 			//overlay
@@ -1288,6 +1291,10 @@ namespace JalnoNor.Forms
 			if (SharedResources.SelectedLanguage.IsRTL)
 				e = new MouseEventArgs(e.Button, e.Clicks, Width - e.X, e.Y, e.Delta);
 			PaintEventThread.WaitOne();
+			// The console is drawn above the dialogs (the help button above it), so a click on it is
+			// its own and its entry line keeps the caret.
+			var console = DXControls.OfType<PhysLoggerConsole>().FirstOrDefault(c => c.BoundsOnTopParent.Contains(e.Location) && HelpButton?.BoundsOnTopParent.Contains(e.Location) != true);
+			if (console != null) { console.ProcessMouseClick(sender, e, currentControlUnderMouse); return; }
 
 			if (CaretFocus!=null)
 			{
@@ -1348,6 +1355,8 @@ namespace JalnoNor.Forms
 			if (currentControlUnderMouse != null) mouseHown = true;
 			if (!mouseHown)
 			{
+				var console = DXControls.OfType<PhysLoggerConsole>().FirstOrDefault(c => c.BoundsOnTopParent.Contains(e.Location));
+				if (console != null) { currentControlUnderMouse = console.ProcessMouseDown(sender, e); return; }
 				if (Dialogs.Count > 0)
 				{
 					currentControlUnderMouse = Dialogs.Last().AsDXControl().ProcessMouseDown(sender, e);
