@@ -4,6 +4,7 @@ using System.Threading;
 using JalnoNor;
 using JalnoNor.Controls;
 using JalnoNor.Hardware;
+using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Widgets.Plotting;
 using JalnoNor.Wizard;
 using Xunit;
@@ -74,6 +75,48 @@ namespace Program.Tests
             Assert.Equal("0", saved.FindNode("pages").Args["active page"]);
             Assert.True(hw.ApplyUserTemplate(saved));
             Assert.Equal("1", hw.quantities.Qs[1].getPropertyValue("sr"));
+        }
+
+        /// <summary>
+        /// A layout opened on a logger whose quantities stand at other indices than the file's
+        /// (MainForm.3.cs ApplyUserTemplate): the plot shows the quantity it showed when saved.
+        /// </summary>
+        [Fact]
+        public void AnOpenedLayoutsPlotShowsTheQuantityItWasSavedWith()
+        {
+            var sr = ProgramResources.WithForm;
+            PhysLoggerHW Start()
+            {
+                var h = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+                h.GetSession();
+                h.OnStateChanged += (s, e) => { };
+                h.begin(true);
+                return h;
+            }
+            WidgetPagesCollection Pages()
+            {
+                var p = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+                p.OnStateChanged += (s, e) => { };
+                return p;
+            }
+            var hw = Start();
+            var pages = Pages();
+            var plot = new LivePlots("axis group", sr, hw, 0, 0, 600, 400);
+            pages.AddNewPage().AddWidget(plot);
+            plot.AddNewPlotter();
+            // As Extensions → Binary Adder (MainForm.7.cs), put on the plot.
+            plot.AddYSource(hw.MakeNewQuantity(ClassIDs.Defined.add));
+            var saved = new DataSaver("session");
+            hw.SaveStateData(saved);
+            pages.SaveLayoutData(saved);
+
+            var next = Start();
+            next.MakeNewQuantity(ClassIDs.Defined.PROD);
+            Assert.True(next.ApplyUserTemplate(saved));
+            var opened = Pages();
+            opened.ApplyUserTemplate(saved, next);
+            var y = ((LivePlots)opened.Pages[0].Widgets[0]).xYPlotters[0].YAxis.DataSeries[0].BindingQuantity;
+            Assert.Equal(ClassIDs.Defined.add, y.ClassID.ID);
         }
 
         /// <summary>

@@ -1928,15 +1928,16 @@ namespace JalnoNor.Hardware
 
             return true;
 
-            // Every arg ending in "q index" or "d index" is read as a position in the template and
-            // replaced by the local index, or by -1 when the target has no local counterpart.
+            // Every arg ending in "q index", "q N index" (a plot's y sources), "surrogate index" or
+            // "d index" is read as a position in the template and replaced by the local index, or
+            // by -1 when the target has no local counterpart.
             // Negative quantity indices are left unchanged. Args are copied with ToList because
             // they are rewritten during the loop.
             void RemapIndices(DataSaver node)
             {
                 foreach (KeyValuePair<string, string> arg in node.Args.ToList())
                 {
-                    if (arg.Key.ToLower().EndsWith("q index"))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(arg.Key.ToLower(), "(q( \\d+)?|surrogate) index$"))
                     {
                         int qInd = int.Parse(arg.Value);
                         if (qInd >= 0)
