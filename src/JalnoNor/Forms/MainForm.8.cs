@@ -570,19 +570,6 @@ namespace JalnoNor.Forms
                 SharedResources.SaveAppSetting("sounds", SharedResources.SoundsEnabled = false);
             };
 
-            spsett.AddButton(startRegularSess);
-            spsett.AddButton(startLastSess);
-            spsett.AddButton(startShowTut);
-            spsett.AddButton(startHideTut);
-
-            // The sound buttons go on the settings page only when sounds are loaded; their row is
-            // still laid out below.
-            if (SharedResources.Sounds != null)
-            {
-                spsett.AddButton(soundsOn);
-                spsett.AddButton(soundsOff);
-            }
-
             startShowTut.OnMouseClick += (s, e) =>
             {
                 SharedResources.SaveAppSetting("startup tutorial", "true");
@@ -605,7 +592,7 @@ namespace JalnoNor.Forms
                   new VisualState(0, 0, w - 100, 40));
 
                 RectangularPatch label = new RectangularPatch("label", SharedResources,
-                        new VisualState() { Text = new DXString(SharedResources, labelKey), Width = div, Height = 30 }
+                        new VisualState() { Text = new DXString(SharedResources, labelKey, 10, true), Width = div, Height = 30 }
                       )
                 {
                     ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnLeft
@@ -644,7 +631,7 @@ namespace JalnoNor.Forms
                   new VisualState(0, 0, w - 100, 40));
 
                 RectangularPatch label = new RectangularPatch("label", SharedResources,
-                        new VisualState() { Text = new DXString(SharedResources, labelKey), Width = div, Height = 30 }
+                        new VisualState() { Text = new DXString(SharedResources, labelKey, 10, true), Width = div, Height = 30 }
                       )
                 {
                     ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnLeft
@@ -1002,10 +989,10 @@ namespace JalnoNor.Forms
             });
 
             // The pages are shown as the tabs of one dialog in the same frame, each tab titled
-            // with its page's name.
+            // with the text of its page's name, a key of languages/default.plf.
             DXHorizontalTabsControl qsTabs = new DXHorizontalTabsControl("settings pages", SharedResources, 0, 0, Width - 80, Height - 40);
             foreach (RectangularPatch page in new RectangularPatch[] { splanguages, spdatastorage, spsett, localTab, spupdate, ai })
-                ((DXScrollingContainer)qsTabs.AddTab(new DXString(SharedResources, page.Name, 22), null, Color.FromArgb(166, 195, 137), true)).AddItem(page);
+                ((DXScrollingContainer)qsTabs.AddTab(new DXString(SharedResources, page.Name, 22, true), null, Color.FromArgb(166, 195, 137), true)).AddItem(page);
             qsTabs.ShowDialog(false, false);
         }
     }
