@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using JalnoNor;
 using JalnoNor.Controls;
+using JalnoNor.Graphics;
 using JalnoNor.Hardware;
 using JalnoNor.Widgets.Plotting;
 using JalnoNor.Wizard;
@@ -74,6 +75,28 @@ namespace Program.Tests
             Assert.Equal("0", saved.FindNode("pages").Args["active page"]);
             Assert.True(hw.ApplyUserTemplate(saved));
             Assert.Equal("1", hw.quantities.Qs[1].getPropertyValue("sr"));
+        }
+
+        /// <summary>
+        /// A LivePlot's legend (XYPlot asks the quantity's visual for it) shows the renamed title
+        /// with its unit; a click into its text and out again (the form's caret focus comes and
+        /// goes) leaves the title as it was.
+        /// </summary>
+        [Fact]
+        public void AClickIntoALegendTextAndOutLeavesTheTitle()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            Assert.True(hw.begin(true));
+            var q = hw.quantities.Qs[1];
+            q.Title = MultilingualText.Parse(sr, "Sensor A");
+            var text = q.Visual.MakePlottingLegend(new DataSeries(q, new DrawableVerticalAxis(sr))).DXControls.OfType<DXTextBoxWrapper>().Single();
+            Assert.Equal("Sensor A (V)", text.Text);
+
+            sr.ParentForm.CaretFocus = text;
+            sr.ParentForm.CaretFocus = null;
+
+            Assert.Equal("Sensor A", q.TitleForUI);
         }
 
         /// <summary>

@@ -386,9 +386,10 @@ namespace JalnoNor.Controls.Quantity
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 6,
             };
-            // Editing the legend text writes straight back to the quantity title, which in turn
-            // fires the "title" subscription below and resets the text to TitleWithUnit.
-            legendText.OnTextChanged += (stb, etb) => Quantity.Title = MultilingualText.Parse(SharedResources, legendText.Text);
+            // Editing the legend text writes back to the quantity title without the unit the text
+            // shows, which in turn fires the "title" subscription below and resets the text to
+            // TitleWithUnit.
+            legendText.OnTextChanged += (stb, etb) => Quantity.Title = MultilingualText.Parse(SharedResources, legendText.Text.Replace(" (" + Quantity.Unit.Selected.Symbol + ")", ""));
             indicator.AddDXControl(legendLine);
             indicator.AddDXControl(legendText);
             Quantity.OnPropertyChanged.Subscribe(null, "unit", (a) => legendText.Text = Quantity.TitleWithUnit).RequestInvoke();
