@@ -150,16 +150,12 @@ namespace JalnoNor.Wizard
                         {
                             qoc.FadeOut(300, new MethodInvoker(delegate ()
                             {
-                                RemoveDXControl(qoc);
+                                AddedStepsIconHolder.RemoveDXControl(qoc);
                                 addedSteps.Remove(step);
                                 step.NotifyStepRemoved();
 
                                 DXControl[] addedQs = addedSteps.Select(st => st.GetListIcon()).ToArray();
-                                DistributeHorizontally(addedQs);
-
-                                float y = (Height-50);
-                                addedQs = addedSteps.Select(st => st.GetListIcon()).ToArray();
-                                AllignCentersHorizontally(y, addedQs);
+                                AddedStepsIconHolder.DistributeHorizontally(addedQs);
 
                                 if(addedSteps.Count == 0)
                                     AddedStepsIconHolder.AddDXControl(noOptionsSelectedL);
