@@ -77,6 +77,24 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// Control → Voltage → Function value and the extensions menu's generators set their
+        /// amplitude and offset as dependencies 1 and 2 (the live editor's ConfigureHardware_Core,
+        /// SineVisualGenerator.SetDefaults); the virtual logger's generator takes them from there.
+        /// </summary>
+        [Fact]
+        public void TheVirtualSineTakesItsAmplitudeAndOffsetFromItsDependencies()
+        {
+            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            hw.OnStateChanged += (s, e) => { };
+            Assert.True(hw.begin(true));
+            var sine = hw.MakeNewQuantity(JalnoNor.PhysLoggerMath.Quantity.ClassIDs.Defined.SineGenerator);
+            sine.setPropertyValue("phi", "1.5708"); // at frequency 0, sin = 1
+            sine.setDependency(1, 4.6f);
+            sine.setDependency(2, 0.2f);
+            Assert.Equal(4.8f, hw.makeValueNTimes(sine, 1, 0), 3);
+        }
+
+        /// <summary>
         /// The start's three branches (MainForm.4.cs) rest on the session the logger reports: fresh,
         /// one whose session file is in the data folder (resume), and one set elsewhere (clean it).
         /// </summary>

@@ -20,13 +20,13 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     }
 
     /// <summary>
-    /// The base gets 3 plus the extra count as its dependency count. Amplitude defaults to 5 and
-    /// Offset to 0.
+    /// The base gets 3 plus the extra count as its dependency count. Amplitude and Offset are
+    /// dependencies 1 and 2.
     /// </summary>
     public class GenericSignalQuantity : TimeBasedQuantity
     {
-        public LoggerQuantity Amplitude = new ConstantQuantity(5);
-        public LoggerQuantity Offset = new ConstantQuantity(0);
+        public LoggerQuantity Amplitude { get { return Dependencies[1]; } }
+        public LoggerQuantity Offset { get { return Dependencies[2]; } }
 
         public bool inverted = false;
 
@@ -184,8 +184,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         }
 
         /// <summary>
-        /// Uses absolute time, so this wave needs no phase origin. It reads Amplitude and Offset
-        /// directly instead of through SafeGetQuantityValue.
+        /// Uses absolute time, so this wave needs no phase origin.
         /// </summary>
         public override float makeValue()
         {
@@ -193,7 +192,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
             float f = SafeGetQuantityValue(Dependencies[0]);
 
-            return Offset.getValue() + Amplitude.getValue() * (float)Math.Sin(2 * Math.PI * f * t + Phi);
+            return SafeGetQuantityValue(Offset) + SafeGetQuantityValue(Amplitude) * (float)Math.Sin(2 * Math.PI * f * t + Phi);
         }
 
         /// <summary>
