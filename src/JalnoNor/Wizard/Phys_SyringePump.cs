@@ -178,13 +178,16 @@ namespace JalnoNor.Wizard
         public override float SelectedDefaultOutput { get => ((PhysPump_DefaultValue_ConfigStep)DefaultNextStep).SelectedDefaultOutput; set => ((PhysPump_DefaultValue_ConfigStep)DefaultNextStep).SelectedDefaultOutput = value; }
 
         DXNumericUpdown minNUD, maxNUD;
+        RectangularPatch to;
         public PhysPump_RangeSelection_ConfigStep(SharedResources themedResources, PhysLoggerHW HW, WizardStep sender, WizardStep controlMenu) : base(themedResources, "Ouput flow Range", HW, sender, controlMenu)
         {
             DefaultNextStep = new PhysPump_DefaultValue_ConfigStep(this.SharedResources, HW, this, controlMenu);
         }
 
-        protected override void StepLoaded()
+        public override void StepReloaded()
         {
+            // Rebuilt on each visit, in the unit picked last.
+            RemoveDXControls(to, minNUD, maxNUD);
             // While the range is being picked, the pump quantity displays this placeholder
             // message.
             PhysPumpQuantity.setPropertyValue("message", "under config...");
@@ -199,7 +202,7 @@ namespace JalnoNor.Wizard
             SelectedRangeMax = maxvin;
             SelectedRangeMin = minvin;
 
-            RectangularPatch to = new RectangularPatch("to", SharedResources, new VisualState { Width = 50, Text = new DXString(SharedResources, "", 10) { DXFont = SharedResources.GetSharedFont(60), Color = System.Drawing.Color.Black, Text = "to" } });
+            to = new RectangularPatch("to", SharedResources, new VisualState { Width = 50, Text = new DXString(SharedResources, "", 10) { DXFont = SharedResources.GetSharedFont(60), Color = System.Drawing.Color.Black, Text = "to" } });
             minNUD = new DXNumericUpdown("min", SharedResources, new VisualState { Width = 200, Height = 100, Text = new DXString(SharedResources, "", 10) { DXFont = SharedResources.GetSharedFont(60), Color = System.Drawing.Color.Black, Text = SelectedRangeMin.ToString("F2") } });
             minNUD.Minimum = SelectedRangeMin;
             minNUD.Maximum = SelectedRangeMax;
