@@ -246,9 +246,7 @@ namespace JalnoNor.Widgets.Cloud
                     List<string> ssids = new List<string>();
                     for (int i = 0; i < refScans; i++)
                     {
-                        // The loop index is also incremented inside the property name, so each
-                        // pass advances the index by two.
-                        string ssid = CloudManager.getPropertyValue("ssid" + (i++), 4000);
+                        string ssid = CloudManager.getPropertyValue("ssid" + i, 4000);
                         ssids.Add(ssid);
                     }
                     selectedSSID = CloudManager.getPropertyValue("ssid");
