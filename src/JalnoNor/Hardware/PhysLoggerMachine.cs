@@ -246,6 +246,10 @@ namespace JalnoNor.Hardware
                 DacChannels[i] = new DACOutputQuantity(i + 1);
                 physInstrumentHost.Qs.Add(DacChannels[i]);
             }
+
+            if (SessionId() != 0 && EEPByte(78) != 255)
+                for (int pass = 0; pass < 2; pass++)
+                    for (int i = 0, address = 79; i < EEPByte(78); i++) address += resumeQuantity(i, address);
         }
 
         int SerialReadBytes(byte[] buffer, int len, int timeout = 100)
@@ -461,6 +465,7 @@ namespace JalnoNor.Hardware
                         if (!physInstrumentHost.OutputQIndices.Contains(index))
                         {
                             physInstrumentHost.OutputQIndices.Add(index);
+                            saveQuantities();
                         }
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.disableDac)
@@ -485,6 +490,7 @@ namespace JalnoNor.Hardware
                             // A class it can't make is refused with no reply, as a logger without it gives.
                             if (nq == null) return;
                             physInstrumentHost.Qs.Add(nq);
+                            saveQuantities();
                         }
                     }
                     else if ((byte)mSc.CommandID == (byte)LoggerCommands.getDeviceCount)
@@ -537,6 +543,7 @@ namespace JalnoNor.Hardware
                         if (lq != null)
                         {
                             lq.setDependency(depIndex, dq);
+                            saveQuantities();
                         }
                     }
                     else if ((byte)mSc.CommandID == (byte)LoggerCommands.setConstDependency)
@@ -548,6 +555,7 @@ namespace JalnoNor.Hardware
                         LoggerQuantity lq = physInstrumentHost.Qs.ElementAtOrDefault(qIndex);
                         if (lq == null) return;
                         lq.setDependency(depIndex, depValue);
+                        saveQuantities();
 
                     }
                     else if ((byte)mSc.CommandID == (byte)LoggerCommands.makeHWTimeOffsetUs)
@@ -563,14 +571,14 @@ namespace JalnoNor.Hardware
                         LoggerQuantity lq = physInstrumentHost.Qs.ElementAtOrDefault(qIndex);
                         if (lq == null) return;
                         lq.setValue(depValue);
+                        saveQuantities();
 
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.getVendor)
                     {
                         // The session id set by the host is kept in EEPROM from address 73 (0 or erased: none)
                         // and the session type at 77; a logger marked fresh keeps its id.
-                        uint sessionId = (uint)(EEPByte(73) | EEPByte(74) << 8 | EEPByte(75) << 16 | EEPByte(76) << 24);
-                        if (sessionId == uint.MaxValue) sessionId = 0;
+                        uint sessionId = SessionId();
                         byte type = sessionId != 0 && EEPByte(77) == (byte)LoggerSession.NewLogger_HostIsInstrument ? EEPByte(77) : (byte)LoggerSession.Fresh;
                         mSr.AddData(F("type=" + type + ",id=" + sessionId));
                     }
@@ -579,6 +587,16 @@ namespace JalnoNor.Hardware
                         for (int i = 0; i < 4; i++)
                             EEPByte(73 + i, mSc.Data[i]);
                         EEPByte(77, (byte)LoggerSession.NewLogger_HostIsInstrument);
+                        // Id 0 leaves no session: the added quantities and what they drive go, and nothing is kept.
+                        if (SessionId() == 0)
+                        {
+                            physInstrumentHost.Qs = physInstrumentHost.Qs.Where((q, i) => i < 7 || q.IsMultiSerial).ToList();
+                            physInstrumentHost.FiringQIndices.RemoveAll(i => i >= physInstrumentHost.Count);
+                            physInstrumentHost.OutputQIndices.RemoveAll(i => i >= physInstrumentHost.Count);
+                            foreach (var dac in DacChannels) dac.setDependency(0, null);
+                            EEPByte(78, (byte)0);
+                        }
+                        saveQuantities();
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.MarkAsFresh)
                     {
@@ -671,10 +689,42 @@ namespace JalnoNor.Hardware
             }
         }
 
+        /// <summary>
+        /// Writes the quantity's class ID, its dependencies (a types byte for every four), whether
+        /// it drives its output, and the value a user-controlled quantity holds.
+        /// </summary>
         private int saveQuantity(int index, int address)
         {
             int qW = 0;
+            LoggerVMQuantity q = physInstrumentHost.Qs[index];
+            EEPByte(address + qW, (byte)q.ClassID); qW++;
+            for (int d = 0; d < q.Dependencies.Length; d += 4)
+                qW += saveDependencies(address + qW, q.Dependencies.Skip(d).ToArray(), Math.Min(4, q.Dependencies.Length - d));
+            EEPByte(address + qW, physInstrumentHost.OutputQIndices.Contains(index)); qW++;
+            if (q is ConstantQuantity)
+            {
+                EEPFloat(address + qW, q.getValue());
+                qW += 4;
+            }
             return qW;
+        }
+
+        /// <summary>
+        /// While a session is held, its quantities up to the first of a bus device are kept from
+        /// address 79, as many as the 512 words hold, and their count at 78.
+        /// </summary>
+        private void saveQuantities()
+        {
+            if (SessionId() == 0) return;
+            int address = 79, count = 0;
+            while (count < physInstrumentHost.Count && !physInstrumentHost.Qs[count].IsMultiSerial && (address += saveQuantity(count, address)) <= 512) count++;
+            EEPByte(78, (byte)count);
+        }
+
+        uint SessionId()
+        {
+            uint sessionId = (uint)(EEPByte(73) | EEPByte(74) << 8 | EEPByte(75) << 16 | EEPByte(76) << 24);
+            return sessionId == uint.MaxValue ? 0 : sessionId;
         }
 
         private int saveDependencies(int address, LoggerQuantity[] deps, int depCount)
@@ -720,9 +770,32 @@ namespace JalnoNor.Hardware
             return qW;
         }
 
+        /// <summary>
+        /// Reads back what saveQuantity wrote; a quantity not yet held is made first. Run twice over
+        /// the list, as a dependency on a later quantity is found only the second time.
+        /// </summary>
         private int resumeQuantity(int qIndex, int eepromAddress)
         {
             int qRd = 0;
+            if (qIndex == physInstrumentHost.Count)
+                physInstrumentHost.Qs.Add(physInstrumentHost.makeQuantity((ClassIDs)(ClassIDs.Defined)EEPByte(eepromAddress)));
+            qRd++;
+            LoggerVMQuantity q = physInstrumentHost.Qs[qIndex];
+            int types = 0;
+            for (int d = 0; d < q.Dependencies.Length; d++)
+            {
+                // Each types byte is shifted to where resumeDependency looks for the 2 bits of dependency d.
+                if (d % 4 == 0) types = EEPByte(eepromAddress + qRd++) << (d * 2);
+                qRd += resumeDependency(qIndex, eepromAddress + qRd, types, d);
+            }
+            if (EEPByte(eepromAddress + qRd) == 1 && !physInstrumentHost.OutputQIndices.Contains(qIndex))
+                physInstrumentHost.OutputQIndices.Add(qIndex);
+            qRd++;
+            if (q is ConstantQuantity)
+            {
+                q.setValue(EEPFloat(eepromAddress + qRd));
+                qRd += 4;
+            }
             return qRd;
         }
 
@@ -739,7 +812,7 @@ namespace JalnoNor.Hardware
             }
             else if (typ == 2)
             {
-                if (EEPByte(eepromAddress) != 255)
+                if (EEPByte(eepromAddress) < physInstrumentHost.Count)
                     physInstrumentHost.Qs[qIndex].setDependency(depIndex, (LoggerQuantity)physInstrumentHost.Qs[EEPByte(eepromAddress)]);
                 return 1;
             }
@@ -902,6 +975,7 @@ namespace JalnoNor.Hardware
         }
         public bool write(ushort address, ushort data)
         {
+            if (address >= Shadow.Length) return false;
             Shadow[address] = data;
             changesToBeSaved = true;
             return true;

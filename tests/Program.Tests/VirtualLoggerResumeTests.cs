@@ -1,0 +1,46 @@
+using System.Threading;
+using JalnoNor;
+using JalnoNor.Hardware;
+using JalnoNor.PhysLoggerMath.Quantity;
+using Xunit;
+
+namespace Program.Tests
+{
+    [Collection("virtual logger")]
+    public class VirtualLoggerResumeTests
+    {
+        /// <summary>
+        /// The program resumes a session trusting the logger to hold its quantities (PhysLoggerHW.begin(DataSaver)
+        /// sends it none); the virtual logger keeps them in its EEPROM file, as a logger does.
+        /// </summary>
+        [Fact]
+        public void ANewVirtualLoggerOnTheSameEEPROMHoldsTheSessionsQuantities()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            hw.OnStateChanged += (s, e) => { };
+            hw.GetSession();
+            Assert.True(hw.begin(true));
+            // As Extensions → Binary Adder with A = a sine (amplitude 3) and B = Time.
+            var adder = hw.MakeNewQuantity(ClassIDs.Defined.add);
+            var sine = hw.MakeNewQuantity(ClassIDs.Defined.SineGenerator);
+            sine.setDependency(1, 3f);
+            adder.setDependency(0, sine);
+            adder.setDependency(1, hw.quantities.Qs[0]);
+            hw.SetNewSessionID();
+            Thread.Sleep(200); // the virtual EEPROM is written to its file every 30 ms
+
+            var next = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            next.GetSession();
+            var qs = next.Machine.physInstrumentHost.Qs;
+            Assert.Equal(9, qs.Count);
+            Assert.Same(qs[8], qs[7].Dependencies[0]);
+            Assert.Same(qs[0], qs[7].Dependencies[1]);
+            Assert.Equal(3f, qs[8].Dependencies[1].getValue());
+
+            // The logger is left without a session, as "clean session" leaves it.
+            next.ClearSession();
+            Thread.Sleep(200);
+        }
+    }
+}
