@@ -591,9 +591,9 @@ namespace JalnoNor.Hardware
                         if (SessionId() == 0)
                         {
                             physInstrumentHost.Qs = physInstrumentHost.Qs.Where((q, i) => i < 7 || q.IsMultiSerial).ToList();
-                            physInstrumentHost.FiringQIndices.RemoveAll(i => i >= physInstrumentHost.Count);
-                            physInstrumentHost.OutputQIndices.RemoveAll(i => i >= physInstrumentHost.Count);
-                            foreach (var dac in DacChannels) dac.setDependency(0, null);
+                            physInstrumentHost.FiringQIndices.Clear();
+                            physInstrumentHost.OutputQIndices.Clear();
+                            foreach (var dac in DacChannels) { dac.setDependency(0, null); dac.setValue(0); }
                             EEPByte(78, (byte)0);
                         }
                         saveQuantities();
