@@ -48,6 +48,16 @@ namespace JalnoNor.Controls.Quantity
                 case PhysLoggerMath.Quantity.ClassIDs.Defined.BinaryMultiplier:
                 case PhysLoggerMath.Quantity.ClassIDs.Defined.BinaryDivider:
                 case PhysLoggerMath.Quantity.ClassIDs.Defined.Exponent:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.SUB:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.BAND:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.BOR:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.BXOR:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.BNOT:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.EQUALS:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.CLOG:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.BOOLSWITCH:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.ALTERNATOR:
+                case PhysLoggerMath.Quantity.ClassIDs.Defined.SAMPLE_AND_HOLD:
                     return new PhysLoggerMath.Quantity.BinaryOpVisualGenerator(themedResources, quantity);
                 case PhysLoggerMath.Quantity.ClassIDs.Defined.BinaryComparator:
                     return new BinaryComparatorVisualGenerator(themedResources, quantity);

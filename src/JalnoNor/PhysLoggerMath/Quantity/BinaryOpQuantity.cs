@@ -60,5 +60,36 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             return (float)Math.Pow(Dependencies[0].getValue(), Dependencies[1].getValue());
         }
     }
+    // Reads A and B: SUB A - B; AND, OR, XOR, NOT (of A) 1 or 0, nonzero true; EQUALS 1 when A = B; CLOG log10 A; BOOLSWITCH A while B != 0, else 0; ALTERNATOR flips 0/1 each time A rises above 0; SAMPLE_AND_HOLD follows A while B != 0, else holds.
+    public class ExtensionBlockQuantity : BinaryOpQuantity
+    {
+        bool aHigh = false;
+        float held = 0;
+        public ExtensionBlockQuantity(ClassIDs classID) : base(classID, 0)
+        {
+        }
+        public override float makeValue()
+        {
+            float a = SafeGetQuantityValue(Dependencies[0]), b = SafeGetQuantityValue(Dependencies[1]);
+            switch (ClassID.ID)
+            {
+                case ClassIDs.Defined.SUB: return a - b;
+                case ClassIDs.Defined.BAND: return (a != 0 && b != 0) ? 1 : 0;
+                case ClassIDs.Defined.BOR: return (a != 0 || b != 0) ? 1 : 0;
+                case ClassIDs.Defined.BXOR: return ((a != 0) != (b != 0)) ? 1 : 0;
+                case ClassIDs.Defined.BNOT: return (a == 0) ? 1 : 0;
+                case ClassIDs.Defined.EQUALS: return (a == b) ? 1 : 0;
+                case ClassIDs.Defined.CLOG: return (float)Math.Log10(a);
+                case ClassIDs.Defined.BOOLSWITCH: return (b != 0) ? a : 0;
+                case ClassIDs.Defined.ALTERNATOR:
+                    if (a > 0 && !aHigh) held = 1 - held;
+                    aHigh = a > 0;
+                    return held;
+                default: // SAMPLE_AND_HOLD
+                    if (b != 0) held = a;
+                    return held;
+            }
+        }
+    }
 
 }

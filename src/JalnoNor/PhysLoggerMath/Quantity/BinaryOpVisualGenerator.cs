@@ -19,8 +19,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             QuantityVisual editor=QuantityVisual.BeginEditor(SharedResources,Quantity, 650 ,575 );
             
-            // The heading is the quantity's own title, so one editor serves sum, product, quotient
-            // and power.
+            // The heading is the quantity's own title, so one editor serves sum, product, quotient,
+            // power and the extension blocks SUB to SAMPLE_AND_HOLD.
             editor.AddTitle((string)Quantity.Title);
             editor.AddPropertyEditField("Title", "title", false);
             editor.AddPropertyEditField("Symbol", "symbol", false);

@@ -733,6 +733,46 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                     Title = MultilingualText.Parse(SharedResources, "Exponent");
                     Symbol = "A ^ B";
                     break;
+                case ClassIDs.Defined.SUB:
+                    Title = MultilingualText.Parse(SharedResources, "Subtract");
+                    Symbol = "A - B";
+                    break;
+                case ClassIDs.Defined.BAND:
+                    Title = MultilingualText.Parse(SharedResources, "AND");
+                    Symbol = "A AND B";
+                    break;
+                case ClassIDs.Defined.BOR:
+                    Title = MultilingualText.Parse(SharedResources, "OR");
+                    Symbol = "A OR B";
+                    break;
+                case ClassIDs.Defined.BXOR:
+                    Title = MultilingualText.Parse(SharedResources, "XOR");
+                    Symbol = "A XOR B";
+                    break;
+                case ClassIDs.Defined.BNOT:
+                    Title = MultilingualText.Parse(SharedResources, "NOT");
+                    Symbol = "NOT A";
+                    break;
+                case ClassIDs.Defined.EQUALS:
+                    Title = MultilingualText.Parse(SharedResources, "Equals");
+                    Symbol = "A = B";
+                    break;
+                case ClassIDs.Defined.CLOG:
+                    Title = MultilingualText.Parse(SharedResources, "log");
+                    Symbol = "log A";
+                    break;
+                case ClassIDs.Defined.BOOLSWITCH:
+                    Title = MultilingualText.Parse(SharedResources, "Switch");
+                    Symbol = "sw";
+                    break;
+                case ClassIDs.Defined.ALTERNATOR:
+                    Title = MultilingualText.Parse(SharedResources, "Alternator");
+                    Symbol = "alt";
+                    break;
+                case ClassIDs.Defined.SAMPLE_AND_HOLD:
+                    Title = MultilingualText.Parse(SharedResources, "Sample and Hold");
+                    Symbol = "s&h";
+                    break;
                 case ClassIDs.Defined.PID:
                     Title = MultilingualText.Parse(SharedResources, "PID Controller");
                     Symbol = "pid";

@@ -197,6 +197,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 temp = new LinearInterpolatorQuantity();
             else if (qn == ClassIDs.Defined.LowPassFilter)
                 temp = new LowPassFilterQuantity(timeGenerator);
+            else if (qn.ID >= ClassIDs.Defined.SUB && qn.ID <= ClassIDs.Defined.SAMPLE_AND_HOLD)
+                temp = new ExtensionBlockQuantity(qn);
 
             // Sensor quantities of the wizards are computed like the quantity of the same inputs,
             // keeping the class id they were asked for.
