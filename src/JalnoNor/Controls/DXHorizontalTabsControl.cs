@@ -76,7 +76,7 @@ namespace JalnoNor.Controls
             {
                 Left = yLocButtonTarget,
                 Top = 0,
-                Width = HybridGraphics.DummyGraphics().MeasureString(text).Width,
+                Width = HybridGraphics.DummyGraphics().MeasureString(text).Width + defaultButtonPaddingX,
                 Height = commonButtonHeight,
                 FaceColor = colorTheme,
                 Text = text,

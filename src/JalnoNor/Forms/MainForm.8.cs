@@ -432,6 +432,7 @@ namespace JalnoNor.Forms
                   ", 1234567.12 = " + SharedResources.FormatNumber(1234567.1f, SharedResources.SignificantFiguresAfterDecimalForFiles, SharedResources.NumberFormatting.None) +
                   ", 0.00123 = " + SharedResources.FormatNumber(0.00123f, SharedResources.SignificantFiguresAfterDecimalForFiles, SharedResources.NumberFormatting.None));
             }
+            rfn();
             formatSuffix.OnMouseClick += (s, e) =>
             {
                 SharedResources.NumberFormat = SharedResources.NumberFormatting.Suffix;
@@ -470,9 +471,11 @@ namespace JalnoNor.Forms
                 rfn();
             };
 
-            // Both spinners allow 0 to 14 digits and start at 0.
+            // Both spinners allow 0 to 14 digits and start at the current digit counts.
             DXNumericUpdown significantFigures = new DXNumericUpdown("significant figures", SharedResources, new VisualState() { Width = 100, Height = 30, FaceColor = Color.White, Text = new DXString(SharedResources, "0", 22) }) { Minimum = 0, Maximum = 14, Value = 0, Format = "F0" },
                 significantFiguresForFiles = new DXNumericUpdown("significant figures for files", SharedResources, new VisualState() { Width = 100, Height = 30, FaceColor = Color.White, Text = new DXString(SharedResources, "0", 22) }) { Minimum = 0, Maximum = 14, Value = 0, Format = "F0" };
+            significantFigures.Value = SharedResources.SignificantFiguresAfterDecimal;
+            significantFiguresForFiles.Value = SharedResources.SignificantFiguresAfterDecimalForFiles;
 
             significantFigures.OnValueChanged += (s, e) =>
             {
@@ -569,6 +572,19 @@ namespace JalnoNor.Forms
             {
                 SharedResources.SaveAppSetting("sounds", SharedResources.SoundsEnabled = false);
             };
+
+            spsett.AddButton(startRegularSess);
+            spsett.AddButton(startLastSess);
+            spsett.AddButton(startShowTut);
+            spsett.AddButton(startHideTut);
+
+            // The sound buttons go on the settings page only when sounds are loaded; their row is
+            // still laid out below.
+            if (SharedResources.Sounds != null)
+            {
+                spsett.AddButton(soundsOn);
+                spsett.AddButton(soundsOff);
+            }
 
             startShowTut.OnMouseClick += (s, e) =>
             {

@@ -4,7 +4,8 @@ namespace JalnoNor.Forms
 {
     /// <summary>
     /// A settings page. AddButton lays the buttons out left to right with a 10 px gap, starting
-    /// a new line below when the next one would pass the right edge.
+    /// a new line below when the next one would pass the right edge. A button joins the page when
+    /// the page is placed, unless a row has taken it by then, so it is drawn once.
     /// </summary>
     public class SettingsPageOuter : RectangularPatch
     {
@@ -22,7 +23,7 @@ namespace JalnoNor.Forms
                 nextTop = lineBottom + 10;
             }
             button.VisualStates.SetLocation(nextLeft, nextTop, true);
-            AddDXControl(button);
+            OnAdded += (s, e) => { if (button.Parent == null) AddDXControl(button); };
             nextLeft += button.Width + 10;
             if (nextTop + button.Height > lineBottom) lineBottom = nextTop + button.Height;
         }
