@@ -213,8 +213,9 @@ public class QuantitySelector : RectangularPatch
                 FaceColor = Color.White,
                 Text = new DXString(SharedResources, "0", 18)
             });
-            // The constant editor sits to the left of the selector, just as the type button does.
-            constEditorTB.VisualStates.SetLocation(-345, dynamicQIcon.HalfHeight / 2, true);
+            // The constant editor sits at the left of the selector, where "Click to select" goes,
+            // centred in its height.
+            constEditorTB.VisualStates.SetLocation(0, HalfHeight - constEditorTB.HalfHeight, true);
 
             // Rebuilds the selector for the three dependency states: constant, dynamic, or unset.
             // Changes to other dependency indices are ignored.

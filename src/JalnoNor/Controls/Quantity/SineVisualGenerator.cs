@@ -95,14 +95,14 @@ namespace JalnoNor.Controls.Quantity
         }
 
         /// <summary>
-        /// A duty cycle of 0.5 gives equal high and low halves.
+        /// A duty cycle of 50 gives equal high and low halves.
         /// </summary>
         internal override void SetDefaults()
         {
             Quantity.setDependency(0, 2f);
             Quantity.setDependency(1, 5f);
             Quantity.setDependency(2, 0f);
-            Quantity.setDependency(3, 0.5f);
+            Quantity.setDependency(3, 50f);
         }
     }
 

@@ -120,12 +120,12 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     }
 
     /// <summary>
-    /// The extra dependency on top of the base count is presumably for Duty, which is a percentage
-    /// of the period.
+    /// The extra dependency on top of the base count is Duty, dependency 3, a percentage of the
+    /// period.
     /// </summary>
     public class SquarePulseGeneratorQuantity : GenericSignalQuantity
     {
-        public LoggerQuantity Duty = new ConstantQuantity(50);
+        public LoggerQuantity Duty { get { return Dependencies[3]; } }
 
         private float to = 0;
 

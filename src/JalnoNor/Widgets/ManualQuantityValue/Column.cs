@@ -45,7 +45,7 @@ namespace JalnoNor.Widgets.ManualQuantityValue
                 titleChangeSubscription?.Cancel();
 
                 (Title as DXTextBoxWrapper).OnTextChanged += (s, e) =>
-                    { _q.Title = MultilingualText.Parse(SharedResources, (Title as DXTextBoxWrapper).Text); };
+                    { _q.Title = MultilingualText.Parse(SharedResources, (Title as DXTextBoxWrapper).Text.Replace(" (" + _q.Unit.Selected.Symbol + ")", "")); };
 
                 // Passing the previous subscription lets Subscribe replace it, so the title
                 // follows the quantity's "title" property without stacking handlers.

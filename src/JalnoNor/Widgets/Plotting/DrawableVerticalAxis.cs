@@ -55,7 +55,7 @@ namespace JalnoNor.Widgets.Plotting
                 g.DrawString(label, OnRight ? axisX + 8 : axisX - 8 - size.Width, y - size.Height / 2);
             }
 
-            string title = (DataSeries.Count == 0 ? "Drop quantities on the plot" : string.Join(", ", DataSeries.Select(ds => ds.BindingQuantity.Symbol))) + UnitSuffix;
+            string title = (DataSeries.Count == 0 ? "Drop quantities on the plot" : string.Join(", ", DataSeries.Select(ds => MultilingualText.Parse(SharedResources, ds.BindingQuantity.Symbol).ActiveString))) + UnitSuffix;
             DXString titleS = MakeText(title, font, axisColor);
             RectangleF tsz = g.MeasureString(titleS);
             float centerY = plotArea.Top + plotArea.Height / 2;
