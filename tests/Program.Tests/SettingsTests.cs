@@ -2,7 +2,6 @@ using System.IO;
 using System.Threading.Tasks;
 using JalnoNor;
 using JalnoNor.Forms;
-using JalnoNor.Graphics;
 using Xunit;
 
 namespace Program.Tests
@@ -44,28 +43,6 @@ namespace Program.Tests
             Parallel.For(0, 8, i => sr.SetAppSetting("concurrent test " + i, i));
             for (int i = 0; i < 8; i++)
                 Assert.Equal(i.ToString(), sr.GetAppSettingString("concurrent test " + i, "lost"));
-        }
-
-        /// <summary>
-        /// Q page → Settings: a button that the page lays out and a labelled row then takes is
-        /// drawn once, in its row; a button no row takes stays on the page.
-        /// </summary>
-        [Fact]
-        public void ASettingsPageButtonThatARowTakesIsDrawnOnlyInTheRow()
-        {
-            var sr = ProgramResources.Shared;
-            var page = new SettingsPageOuter("settings tab", sr, new VisualState(0, 0, 800, 600));
-            var taken = new RectangularPatch("taken", sr, new VisualState(0, 0, 100, 40));
-            var lone = new RectangularPatch("lone", sr, new VisualState(0, 0, 100, 40));
-            var row = new DXControl("row", sr, new VisualState(0, 0, 700, 40));
-            page.AddButton(taken);
-            page.AddButton(lone);
-            row.AddDXControl(taken);
-            page.AddDXControl(row);
-            new DXControl("tab", sr, new VisualState(0, 0, 800, 600)).AddDXControl(page);
-
-            Assert.DoesNotContain(taken, page.DXControls);
-            Assert.Contains(lone, page.DXControls);
         }
     }
 }

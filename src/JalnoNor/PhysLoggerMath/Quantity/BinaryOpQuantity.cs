@@ -60,7 +60,11 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             return (float)Math.Pow(Dependencies[0].getValue(), Dependencies[1].getValue());
         }
     }
-    // Reads A and B: SUB A - B; AND, OR, XOR, NOT (of A) 1 or 0, nonzero true; EQUALS 1 when A = B; CLOG log10 A; BOOLSWITCH A while B != 0, else 0; ALTERNATOR flips 0/1 each time A rises above 0; SAMPLE_AND_HOLD follows A while B != 0, else holds.
+    /// <summary>
+    /// The extension blocks, reading A and B: SUB A - B; AND, OR, XOR, NOT (of A) 1 or 0, nonzero
+    /// true; EQUALS 1 when A = B; CLOG log10 A; BOOLSWITCH A while B != 0, else 0; ALTERNATOR
+    /// flips 0/1 each time A rises above 0; SAMPLE_AND_HOLD follows A while B != 0, else holds.
+    /// </summary>
     public class ExtensionBlockQuantity : BinaryOpQuantity
     {
         bool aHigh = false;
