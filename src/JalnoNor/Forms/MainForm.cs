@@ -126,8 +126,11 @@ namespace JalnoNor.Forms
             // attached, so none of them may fire before construction finishes. The canvas root is
             // the first page; with no page yet the workspace shows its no-pages prompt. An open Q
             // page closes, and the quantities container the tutorial then waits for joins the
-            // bottom pane as a closed Q page leaves it, on the bottom edge below the pane's buttons.
-            AddNewExtensionsButton.TutorialActions.Add("go to canvas root", () => { if (Pages.Count > 0) Pages.GotoPage(Pages.Pages[0]); if (qsListIsShowing) this.qPageIcon.NotifyClick(); BottomPaneContainer.AddDXControl(quantitiesHolder); });
+            // bottom pane as a closed Q page leaves it, 65 px below the pane's top. The pane rises
+            // to the middle of the window, so the list shows below the box that describes it, and
+            // "lower the bottom pane" closes it again.
+            AddNewExtensionsButton.TutorialActions.Add("go to canvas root", () => { if (Pages.Count > 0) Pages.GotoPage(Pages.Pages[0]); if (qsListIsShowing) this.qPageIcon.NotifyClick(); BottomPaneContainer.AddDXControl(quantitiesHolder); VisualState li = BottomPaneContainer.VisualStates.NormalVisualState.Clone(); li.Height += li.Top / 2; li.Top /= 2; BottomPaneContainer.VisualStates.AnimateInto(li, VisualState.MixType.EaseInEaseOut, 500); });
+            AddNewExtensionsButton.TutorialActions.Add("lower the bottom pane", () => BottomPaneContainer.VisualStates.AnimateInto(BottomPaneContainer.VisualStates.NormalVisualState.Clone(), VisualState.MixType.EaseInEaseOut, 500));
             AddNewExtensionsButton.CreateTootlTip(1000, 3000).SetTitle("Extensions Menu").SetMessage("Extends the workspace using guided tours and by adding quantities and widgets."); ;
             AddNewExtensionsButton.VisualStates.SetupMouseHover(VisualPresets.Levitate);
             AddNewExtensionsButton.VisualStates.SetupMouseClick(VisualPresets.Levitate);

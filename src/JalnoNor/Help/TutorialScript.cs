@@ -841,7 +841,8 @@ namespace JalnoNor.Help
             script.Steps.Add(new CloseDialogsMessageStep(themedResources));
             script.Steps.Add(new RemoveHighlights(themedResources));
 
-            // This action shows the canvas and joins the quantities container to the bottom pane.
+            // This action shows the canvas and joins the quantities container to the bottom pane,
+            // raised to show it until the list has been described.
             script.Steps.Add(new PerformActionStep(themedResources, "go to canvas root") { NextStepID = "next" });
             script.Steps.Add(new WaitForControl(themedResources, "quantities container"));
             script.Steps.Add(new ShowMessageStep(themedResources, "The Canvas<:>فز لافر ڈیسک ٹاپ میں خوش آمدید۔۔۔")
@@ -865,7 +866,7 @@ namespace JalnoNor.Help
                 Message = "The quantitites list contains all the quantities the PhysLogger can offer automatically and those you add later." +
                 "<:>جب تمام مقداریں تشکیل پا جائیں تو اگلے مرحلے کے لیے اس بٹن کو دبائیں۔",
                 CannotClickOnControl = false,
-                ContentAllignment = DescribeAControlAllignment.ControlOnBottom,
+                ContentAllignment = DescribeAControlAllignment.ControlOnBottomEdge,
                 AutoProceed = false,
                 Buttons = new ShowMessageStep.MessageButton[]
                 {
@@ -877,6 +878,7 @@ namespace JalnoNor.Help
                     },
                 }.ToList()
             });
+            script.Steps.Add(new PerformActionStep(themedResources, "lower the bottom pane") { NextStepID = "next" });
             script.Steps.Add(new DescribeAControl(themedResources, "add new quantity")
             {
                 Message = "To add more feartures, like widgets and quantitites, you can use this extensions menu icon." +
@@ -992,6 +994,7 @@ namespace JalnoNor.Help
                     },
                 }.ToList()
             });
+            script.Steps.Add(new PerformActionStep(themedResources, "lower the bottom pane") { NextStepID = "next" });
             script.Steps.Add(new DescribeAControl(themedResources, "add new quantity")
             {
                 Message = "To add more feartures, like widgets and quantitites, you can use this menu" +
