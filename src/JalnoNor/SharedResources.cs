@@ -918,7 +918,8 @@ namespace JalnoNor
                 var anim = animsClone.FindAll(a => a != null).Find((anim) => anim.Link == collection.Link);
                 if (anim != null) anim.CurrentStep = anim.Steps;
             }
-            // Under the lock the tick takes to move the added animations, so none is lost between its copy and its clear.
+            // Under the lock the tick takes to move the added animations, so none is lost between its
+            // copy and its clear.
             lock (Animations) AnimationsToAdd.Add(new Animation()
             {
                 Link = collection.Link,

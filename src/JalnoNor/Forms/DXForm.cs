@@ -1259,8 +1259,8 @@ namespace JalnoNor.Forms
 			}
 			if (HelpButton != null)
 				if (HelpButton.ProcessMouseMove(this, e, currentControlUnderMouse)) return;
-			// While dialogs are open, only the top one receives input. Lower layers get it only
-			// when highlighted controls exist and may interact.
+			// While dialogs are open, only the top one and the console drawn above it receive input.
+			// Lower layers get it only when highlighted controls exist and may interact.
 			if (Dialogs.Count > 0)
 			{
 				if(GhostControl!=null)
@@ -1268,6 +1268,7 @@ namespace JalnoNor.Forms
 					Dialogs.Last().ProcessMouseMove_DropZoneOnly(this, e);
 					return;
 				}
+				foreach (var console in DXControls.OfType<PhysLoggerConsole>()) console.ProcessMouseMove(this, e, currentControlUnderMouse);
 				Dialogs.Last().AsDXControl().ProcessMouseMove(this, e, currentControlUnderMouse);
 				if (HighlightedControls.Count == 0 || !HighlightedControlsCanInteract) return;
 			}
@@ -1433,10 +1434,11 @@ namespace JalnoNor.Forms
 			}
 			else
 			{
-				// The top dialog takes the release. Lower layers see it only while highlighted
-				// controls exist.
+				// The console and the top dialog take the release. Lower layers see it only while
+				// highlighted controls exist.
 				if (Dialogs.Count > 0)
 				{
+					foreach (var console in DXControls.OfType<PhysLoggerConsole>()) console.ProcessMouseUp(sender, e, currentControlUnderMouse);
 					Dialogs.Last().AsDXControl().ProcessMouseUp(sender, e, currentControlUnderMouse);
 					currentControlUnderMouse = null;
 					if (HighlightedControls.Count == 0) return;

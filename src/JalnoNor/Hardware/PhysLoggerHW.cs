@@ -1791,6 +1791,7 @@ namespace JalnoNor.Hardware
 
             // Each self-mapped entry is replaced by a newly made quantity with the template's
             // class, look and visual. The map is updated in place, and its key order is unchanged.
+            Dictionary<LoggerTerminalQuantity, DataSaver> visualStates = new Dictionary<LoggerTerminalQuantity, DataSaver>();
             for (int i = 0; i < newToExistingQMap.Count; i++)
                 if (newToExistingQMap.Keys.ToList()[i] == newToExistingQMap.Values.ToList()[i])
                 {
@@ -1830,7 +1831,7 @@ namespace JalnoNor.Hardware
                             {
 
                                 ourQ.Visual = (JalnoNor.Controls.Quantity.QuantityVisualGenerator)Activator.CreateInstance(t, this.SharedResources, ourQ);
-                                ((JalnoNor.Controls.Quantity.ICompoundQuantityVisualGenerator)ourQ.Visual).ResumeState(qvis);
+                                visualStates[ourQ] = qvis;
                             }
                             catch (Exception ex)
                             {
@@ -1922,22 +1923,25 @@ namespace JalnoNor.Hardware
             // This rewrites index references inside the template itself, so ds is changed by this
             // call.
             RemapIndices(ds);
+            // The visuals' quantities are read once every quantity exists and their indices are local.
+            foreach (KeyValuePair<LoggerTerminalQuantity, DataSaver> vs in visualStates)
+                try { ((JalnoNor.Controls.Quantity.ICompoundQuantityVisualGenerator)vs.Key.Visual).ResumeState(vs.Value); } catch { }
 
 
             EventLogs.LogEvent(EventLogs.LogType.Debug, tag, "HW apply user tempalte finished");
 
             return true;
 
-            // Every arg ending in "q index", "q N index" (a plot's y sources), "surrogate index" or
-            // "d index" is read as a position in the template and replaced by the local index, or
-            // by -1 when the target has no local counterpart.
+            // Every arg ending in "q index", "q N index" (a plot's y sources), "surrogate index", a
+            // compound visual's quantity index or "d index" is read as a position in the template and
+            // replaced by the local index, or by -1 when the target has no local counterpart.
             // Negative quantity indices are left unchanged. Args are copied with ToList because
             // they are rewritten during the loop.
             void RemapIndices(DataSaver node)
             {
                 foreach (KeyValuePair<string, string> arg in node.Args.ToList())
                 {
-                    if (System.Text.RegularExpressions.Regex.IsMatch(arg.Key.ToLower(), "(q( \\d+)?|surrogate) index$"))
+                    if (System.Text.RegularExpressions.Regex.IsMatch(arg.Key.ToLower(), "(q( \\d+)?|surrogate|quantity|angvinsi|linvinsi_flowrateinsibyareainsi|interpolator|adc channel) index$"))
                     {
                         int qInd = int.Parse(arg.Value);
                         if (qInd >= 0)

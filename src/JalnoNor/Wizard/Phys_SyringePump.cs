@@ -179,6 +179,8 @@ namespace JalnoNor.Wizard
 
         DXNumericUpdown minNUD, maxNUD;
         RectangularPatch to;
+        UnitCollection.IUnit builtUnit;
+        float builtDiaMM;
         public PhysPump_RangeSelection_ConfigStep(SharedResources themedResources, PhysLoggerHW HW, WizardStep sender, WizardStep controlMenu) : base(themedResources, "Ouput flow Range", HW, sender, controlMenu)
         {
             DefaultNextStep = new PhysPump_DefaultValue_ConfigStep(this.SharedResources, HW, this, controlMenu);
@@ -186,11 +188,14 @@ namespace JalnoNor.Wizard
 
         public override void StepReloaded()
         {
-            // Rebuilt on each visit, in the unit picked last.
-            RemoveDXControls(to, minNUD, maxNUD);
             // While the range is being picked, the pump quantity displays this placeholder
             // message.
             PhysPumpQuantity.setPropertyValue("message", "under config...");
+            // Rebuilt only when the unit or diameter changed since it was built; a range set stays.
+            if (minNUD != null && builtUnit == SelectedUnit && builtDiaMM == SyringeDiaMM) return;
+            builtUnit = SelectedUnit;
+            builtDiaMM = SyringeDiaMM;
+            RemoveDXControls(to, minNUD, maxNUD);
             // The syringe bore area is pi * d^2 / 4 in mm^2, and dividing by 1,000,000 turns it
             // into m^2. For d = 3 mm that is about 7.07 mm^2, or 7.07e-6 m^2. Multiplying by the
             // SI limit gives the flow at that limit, which SelectedUnit.TF then converts into the
