@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using JalnoNor;
-using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
 using Xunit;
 
@@ -17,9 +15,7 @@ namespace Program.Tests
         [Fact]
         public void TheVirtualLoggerComputesTheExtensionBlocks()
         {
-            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            hw.OnStateChanged += (s, e) => { };
-            Assert.True(hw.begin(true));
+            var hw = ProgramResources.StartVirtualLogger();
             var inputs = new (float a, float b)[] { (3, 1), (0, 1), (2, 0), (0, 0), (2, 2), (100, 0) };
             double[] Run(ClassIDs.Defined id)
             {

@@ -21,15 +21,7 @@ namespace Program.Tests
         public void AnOpenedFlowRateSetupKeepsItsOwnPump()
         {
             var sr = ProgramResources.WithForm;
-            PhysLoggerHW Start()
-            {
-                var h = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-                h.GetSession();
-                h.OnStateChanged += (s, e) => { };
-                h.begin(true);
-                return h;
-            }
-            var hw = Start();
+            var hw = ProgramResources.StartVirtualLogger();
             var slider = new HorizontalSlider("phys pump controller", sr, hw, 0, 0, 400, 100);
             slider.begin(null);
             var pump = hw.MakeNewQuantity(ClassIDs.Defined.add);
@@ -39,7 +31,7 @@ namespace Program.Tests
             var saved = new DataSaver("session");
             hw.SaveStateData(saved);
 
-            var next = Start();
+            var next = ProgramResources.StartVirtualLogger();
             next.MakeNewQuantity(ClassIDs.Defined.PROD);
             Assert.True(next.ApplyUserTemplate(saved));
             var visual = next.quantities.Qs.Select(q => q.Visual).OfType<PhysPumpVisualGenerator>().Single();

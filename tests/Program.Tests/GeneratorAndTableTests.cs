@@ -1,7 +1,6 @@
 using System.Linq;
 using JalnoNor;
 using JalnoNor.Controls;
-using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Widgets.ManualQuantityValue;
 using JalnoNor.Wizard;
@@ -19,9 +18,7 @@ namespace Program.Tests
         [Fact]
         public void TheVirtualPulseTakesItsDutyCycleFromDependency3()
         {
-            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            hw.OnStateChanged += (s, e) => { };
-            Assert.True(hw.begin(true));
+            var hw = ProgramResources.StartVirtualLogger();
             var pulse = hw.MakeNewQuantity(ClassIDs.Defined.SquarePulseGenerator);
             pulse.setDependency(0, 0f); // the longest period, 1000 s, so now is early in the first one
             pulse.setDependency(1, 5f);
@@ -40,9 +37,7 @@ namespace Program.Tests
         public void AClickIntoADataTableColumnTitleAndOutLeavesTheTitle()
         {
             var sr = ProgramResources.WithForm;
-            var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            hw.OnStateChanged += (s, e) => { };
-            Assert.True(hw.begin(true));
+            var hw = ProgramResources.StartVirtualLogger();
             var q = hw.quantities.Qs[2];
             string title = q.TitleForUI;
             var table = new ManualDataTable("table", sr, hw, 0, 0, 500, 600);

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using JalnoNor;
 using JalnoNor.Forms;
+using JalnoNor.Hardware;
+using Xunit;
 
 namespace Program.Tests
 {
@@ -31,6 +33,19 @@ namespace Program.Tests
         /// measure text: HW.MakeNewQuantity's notification measures its text and stacks on the form.
         /// </summary>
         public static SharedResources WithForm => withForm.Value;
+
+        /// <summary>
+        /// The virtual logger as the start attaches it when V is held (MainForm.4.cs): its session
+        /// read, the state-change handler subscribed, then begun.
+        /// </summary>
+        public static VirtualPhysLoggerHW StartVirtualLogger()
+        {
+            var hw = VirtualPhysLoggerHW.Create(WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            hw.GetSession();
+            hw.OnStateChanged += (s, e) => { };
+            Assert.True(hw.begin(true));
+            return hw;
+        }
 
         static SharedResources MakeWithForm()
         {

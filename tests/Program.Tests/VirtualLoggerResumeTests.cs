@@ -17,10 +17,7 @@ namespace Program.Tests
         public void ANewVirtualLoggerOnTheSameEEPROMHoldsTheSessionsQuantities()
         {
             var sr = ProgramResources.WithForm;
-            var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            hw.OnStateChanged += (s, e) => { };
-            hw.GetSession();
-            Assert.True(hw.begin(true));
+            var hw = ProgramResources.StartVirtualLogger();
             // As Extensions → Binary Adder with A = a sine (amplitude 3) and B = Time.
             var adder = hw.MakeNewQuantity(ClassIDs.Defined.add);
             var sine = hw.MakeNewQuantity(ClassIDs.Defined.SineGenerator);

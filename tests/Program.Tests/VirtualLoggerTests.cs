@@ -86,21 +86,13 @@ namespace Program.Tests
         public void AnOpenedLayoutsPlotShowsTheQuantityItWasSavedWith()
         {
             var sr = ProgramResources.WithForm;
-            PhysLoggerHW Start()
-            {
-                var h = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-                h.GetSession();
-                h.OnStateChanged += (s, e) => { };
-                h.begin(true);
-                return h;
-            }
             WidgetPagesCollection Pages()
             {
                 var p = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
                 p.OnStateChanged += (s, e) => { };
                 return p;
             }
-            var hw = Start();
+            var hw = ProgramResources.StartVirtualLogger();
             var pages = Pages();
             var plot = new LivePlots("axis group", sr, hw, 0, 0, 600, 400);
             pages.AddNewPage().AddWidget(plot);
@@ -111,7 +103,7 @@ namespace Program.Tests
             hw.SaveStateData(saved);
             pages.SaveLayoutData(saved);
 
-            var next = Start();
+            var next = ProgramResources.StartVirtualLogger();
             next.MakeNewQuantity(ClassIDs.Defined.PROD);
             Assert.True(next.ApplyUserTemplate(saved));
             var opened = Pages();
@@ -150,9 +142,7 @@ namespace Program.Tests
         [Fact]
         public void TheVirtualSineTakesItsAmplitudeAndOffsetFromItsDependencies()
         {
-            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            hw.OnStateChanged += (s, e) => { };
-            Assert.True(hw.begin(true));
+            var hw = ProgramResources.StartVirtualLogger();
             var sine = hw.MakeNewQuantity(ClassIDs.Defined.SineGenerator);
             sine.setPropertyValue("phi", "1.5708"); // at frequency 0, sin = 1
             sine.setDependency(1, 4.6f);
