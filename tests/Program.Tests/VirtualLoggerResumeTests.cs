@@ -24,6 +24,8 @@ namespace Program.Tests
             sine.setDependency(1, 3f);
             adder.setDependency(0, sine);
             adder.setDependency(1, hw.quantities.Qs[0]);
+            // As the Measure wizard sets Vin B's range to +-1V.
+            hw.quantities.Qs[2].setPropertyValue("sr", "1");
             hw.SetNewSessionID();
             Thread.Sleep(200); // the virtual EEPROM is written to its file every 30 ms
 
@@ -34,6 +36,7 @@ namespace Program.Tests
             Assert.Same(qs[8], qs[7].Dependencies[0]);
             Assert.Same(qs[0], qs[7].Dependencies[1]);
             Assert.Equal(3f, qs[8].Dependencies[1].getValue());
+            Assert.Equal(1, ((ADCVoltage)qs[2]).selectedGain);
 
             // The logger is left without a session, as "clean session" leaves it.
             next.ClearSession();

@@ -151,6 +151,26 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// Edit Layout → a widget's deleter removes its quantity (PhysLoggerHW.RemoveQuantity); the
+        /// logger's list follows, so a later quantity and one made afterwards read their own values.
+        /// </summary>
+        [Fact]
+        public void AfterRemovingAQuantityNotTheLastEachReadsItsOwnValue()
+        {
+            var hw = ProgramResources.StartVirtualLogger();
+            var entry = hw.MakeNewQuantity(ClassIDs.Defined.UserControlledQuantity);
+            entry.setValue(4.2f);
+            var sine = hw.MakeNewQuantity(ClassIDs.Defined.SineGenerator);
+            sine.setPropertyValue("phi", "1.5708"); // at frequency 0, sin = 1
+            sine.setDependency(1, 5f);
+            hw.RemoveQuantity(entry);
+            var made = hw.MakeNewQuantity(ClassIDs.Defined.UserControlledQuantity);
+            made.setValue(7f);
+            Assert.Equal(5f, hw.makeValueNTimes(sine, 1, 0), 3);
+            Assert.Equal(7f, hw.makeValueNTimes(made, 1, 0), 3);
+        }
+
+        /// <summary>
         /// The start's three branches (MainForm.4.cs) rest on the session the logger reports: fresh,
         /// one whose session file is in the data folder (resume), and one set elsewhere (clean it).
         /// </summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.IO;
@@ -401,7 +402,12 @@ namespace JalnoNor.Hardware
                             }
                             else
                             {
-                                if (q.setPropertyValue(strArg1, strArg2)) mSr.AddData(F("yes"));
+                                if (q.setPropertyValue(strArg1, strArg2))
+                                {
+                                    setProperties.GetOrCreateValue(q)[strArg1] = strArg2;
+                                    saveQuantities();
+                                    mSr.AddData(F("yes"));
+                                }
                                 else mSr.AddData(F("no"));
                             }
                         }
@@ -457,6 +463,26 @@ namespace JalnoNor.Hardware
                         {
                             physInstrumentHost.FiringQIndices.Remove(index);
                         }
+                    }
+                    else if (mSc.CommandID == (byte)LoggerCommands.nDasOff)
+                    {
+                        int index = mSc.Data[0];
+
+                        if (physInstrumentHost.OutputQIndices.Contains(index))
+                        {
+                            physInstrumentHost.OutputQIndices.Remove(index);
+                            saveQuantities();
+                        }
+                    }
+                    else if (mSc.CommandID == (byte)LoggerCommands.SwapQuantities)
+                    {
+                        // Removes the quantity at the first index as the program does: the later
+                        // ones, and the firing and output indices above it, move down by one.
+                        int index = mSc.Data[0];
+                        physInstrumentHost.Qs.RemoveAt(index);
+                        physInstrumentHost.FiringQIndices = physInstrumentHost.FiringQIndices.Where(i => i != index).Select(i => i > index ? i - 1 : i).ToList();
+                        physInstrumentHost.OutputQIndices = physInstrumentHost.OutputQIndices.Where(i => i != index).Select(i => i > index ? i - 1 : i).ToList();
+                        saveQuantities();
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.addQToPanel)
                     {
@@ -587,7 +613,8 @@ namespace JalnoNor.Hardware
                         for (int i = 0; i < 4; i++)
                             EEPByte(73 + i, mSc.Data[i]);
                         EEPByte(77, (byte)LoggerSession.NewLogger_HostIsInstrument);
-                        // Id 0 leaves no session: the added quantities and what they drive go, and nothing is kept.
+                        // Id 0 leaves no session: the added quantities and what they drive go,
+                        // and nothing is kept.
                         if (SessionId() == 0)
                         {
                             physInstrumentHost.Qs = physInstrumentHost.Qs.Where((q, i) => i < 7 || q.IsMultiSerial).ToList();
@@ -691,7 +718,8 @@ namespace JalnoNor.Hardware
 
         /// <summary>
         /// Writes the quantity's class ID, its dependencies (a types byte for every four), whether
-        /// it drives its output, and the value a user-controlled quantity holds.
+        /// it drives its output, the value a user-controlled quantity holds, and the properties it
+        /// accepted by name (their count, then each name and value).
         /// </summary>
         private int saveQuantity(int index, int address)
         {
@@ -706,6 +734,10 @@ namespace JalnoNor.Hardware
                 EEPFloat(address + qW, q.getValue());
                 qW += 4;
             }
+            var props = setProperties.GetOrCreateValue(q);
+            EEPByte(address + qW, (byte)props.Count); qW++;
+            foreach (var p in props)
+                qW += EEPString(address + qW, p.Key) + EEPString(address + qW + p.Key.Length + 1, p.Value);
             return qW;
         }
 
@@ -784,7 +816,8 @@ namespace JalnoNor.Hardware
             int types = 0;
             for (int d = 0; d < q.Dependencies.Length; d++)
             {
-                // Each types byte is shifted to where resumeDependency looks for the 2 bits of dependency d.
+                // Each types byte is shifted to where resumeDependency looks for the 2 bits of
+                // dependency d.
                 if (d % 4 == 0) types = EEPByte(eepromAddress + qRd++) << (d * 2);
                 qRd += resumeDependency(qIndex, eepromAddress + qRd, types, d);
             }
@@ -795,6 +828,13 @@ namespace JalnoNor.Hardware
             {
                 q.setValue(EEPFloat(eepromAddress + qRd));
                 qRd += 4;
+            }
+            for (int p = 0, count = EEPByte(eepromAddress + qRd++); p < count; p++)
+            {
+                string name = EEPString(eepromAddress + qRd), value = EEPString(eepromAddress + qRd + name.Length + 1);
+                qRd += name.Length + value.Length + 2;
+                q.setPropertyValue(name, value);
+                setProperties.GetOrCreateValue(q)[name] = value;
             }
             return qRd;
         }
@@ -835,6 +875,24 @@ namespace JalnoNor.Hardware
             // Bytes are read in the order EEPFloat wrote them, so the round trip holds on any
             // host.
             return BitConverter.ToSingle(value);
+        }
+
+        /// <summary>
+        /// A string is kept as its length, then a byte for each character.
+        /// </summary>
+        private int EEPString(int address, string s)
+        {
+            EEPByte(address, (byte)s.Length);
+            for (int i = 0; i < s.Length; i++)
+                EEPByte(address + 1 + i, (byte)s[i]);
+            return s.Length + 1;
+        }
+        private string EEPString(int address)
+        {
+            char[] s = new char[EEPByte(address)];
+            for (int i = 0; i < s.Length; i++)
+                s[i] = (char)EEPByte(address + 1 + i);
+            return new string(s);
         }
 
         short EEPInt16(int address)
@@ -925,6 +983,12 @@ namespace JalnoNor.Hardware
         private byte[] strBuf1;
 
         public STM32EEPROM EEPROM { get; private set; } = new STM32EEPROM("VirtualSTM32_EEPROM");
+
+        /// <summary>
+        /// The properties each quantity accepted by name, in the order first set; saveQuantity
+        /// keeps them with the quantity.
+        /// </summary>
+        ConditionalWeakTable<LoggerQuantity, Dictionary<string, string>> setProperties = new ConditionalWeakTable<LoggerQuantity, Dictionary<string, string>>();
 
         bool canFireBeforePause;
     }
