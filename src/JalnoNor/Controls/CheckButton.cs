@@ -12,9 +12,9 @@ namespace JalnoNor.Controls
         public CheckButton(SharedResources themedResources)
             : base("check button", themedResources, new VisualState()
             {
-                Width = 450,
+                Width = 310,
                 Height = 40,
-                Text = new DXString(themedResources, "", 16)
+                Text = new DXString(themedResources, "", 11)
             })
         {
             Cursor = Cursors.Hand;

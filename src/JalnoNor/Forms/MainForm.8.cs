@@ -504,6 +504,7 @@ namespace JalnoNor.Forms
                 SharedResources.GetSavedDataLocation())
               .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
               .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core;
+            dataLoc.CalculateToFitContent();
 
             dataLoc.OnMouseClick += (s, e) =>
             {
@@ -512,6 +513,7 @@ namespace JalnoNor.Forms
                 string loc = SharedResources.GetLocation(SharedResources.GetSavedDataLocation());
                 SharedResources.SetSavedDataLocation(loc);
                 dataLoc.VisualStates.SetText(SharedResources.GetSavedDataLocation());
+                dataLoc.CalculateToFitContent();
             };
 
             RectangularPatch screenShotLoc = (RectangularPatch)new RectangularPatch("ScreenShot", SharedResources,
@@ -519,12 +521,14 @@ namespace JalnoNor.Forms
                 SharedResources.GetScreenShotsLocation())
               .SetupMouseHover(VisualPresets.EnlargeWithBorder, SharedResources)
               .SetupMouseClick(VisualPresets.EnlargeWithBorder, SharedResources).Core;
+            screenShotLoc.CalculateToFitContent();
 
             screenShotLoc.OnMouseClick += (s, e) =>
             {
                 string loc = SharedResources.GetLocation(SharedResources.GetScreenShotsLocation());
                 SharedResources.SetScreenShotsLocation(loc);
                 screenShotLoc.VisualStates.SetText(SharedResources.GetScreenShotsLocation());
+                screenShotLoc.CalculateToFitContent();
             };
 
             SettingsPageOuter spsett = new SettingsPageOuter("settings tab",

@@ -690,7 +690,7 @@ namespace JalnoNor.Forms
         void numSettings(Graphics.DXControl tab, float div, string labelKey, params Graphics.DXControl[] controls)
         {
             Graphics.DXControl holder = new Graphics.DXControl(labelKey + " container", SharedResources, new VisualState(0, 0, tab.Width - 20, 40));
-            RectangularPatch label = new RectangularPatch("label", SharedResources, new VisualState() { Text = new DXString(SharedResources, labelKey, 20, false), Width = div, Height = 30 })
+            RectangularPatch label = new RectangularPatch("label", SharedResources, new VisualState() { Text = new DXString(SharedResources, labelKey, 20, true), Width = div, Height = 30 })
             {
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnLeft
             };
@@ -715,7 +715,7 @@ namespace JalnoNor.Forms
         void numSettingsStacked(Graphics.DXControl tab, float div, string labelKey, params Graphics.DXControl[] controls)
         {
             Graphics.DXControl holder = new Graphics.DXControl(labelKey + " container", SharedResources, new VisualState(0, 0, tab.Width - 20, 40));
-            RectangularPatch label = new RectangularPatch("label", SharedResources, new VisualState() { Text = new DXString(SharedResources, labelKey, 20, false), Width = div, Height = 30 })
+            RectangularPatch label = new RectangularPatch("label", SharedResources, new VisualState() { Text = new DXString(SharedResources, labelKey, 20, true), Width = div, Height = 30 })
             {
                 ImageAllignment = RectangularPatch.ContentAllignment.Fill_ImageOnLeft
             };
