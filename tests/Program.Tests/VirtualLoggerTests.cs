@@ -113,6 +113,30 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// A Measure → Resistance setup (RProbeConfigurationStep.cs) opened on top of a session
+        /// with more quantities: its visual links the opened setup's own quantities.
+        /// </summary>
+        [Fact]
+        public void AnOpenedResistanceSetupKeepsItsOwnQuantities()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = ProgramResources.StartVirtualLogger();
+            var q = new[] { ClassIDs.Defined.Range, ClassIDs.Defined.BinaryMultiplier, ClassIDs.Defined.BinaryAdder, ClassIDs.Defined.Range, ClassIDs.Defined.BinaryMultiplier, ClassIDs.Defined.BinaryDivider }
+                .Select(c => hw.MakeNewQuantity(c, true)).ToArray();
+            q[5].Visual = new JalnoNor.Controls.Quantity.RProbeVisualGenerator(sr, q[5], hw.quantities.Qs[3], "50 kΩ", q[0], q[1], q[2], q[3], q[4]);
+            var saved = new DataSaver("session");
+            hw.SaveStateData(saved);
+
+            var next = ProgramResources.StartVirtualLogger();
+            next.MakeNewQuantity(ClassIDs.Defined.PROD);
+            Assert.True(next.ApplyUserTemplate(saved));
+            var reopened = new DataSaver("session");
+            next.SaveStateData(reopened);
+            var probe = reopened.FindNode("quantity 13").FindNode("quantity visual generator");
+            Assert.Equal(new[] { "8", "9", "10", "11", "12", "3" }, new[] { "q1", "q2", "q3", "q4", "q5", "adc" }.Select(k => probe.Args[k]));
+        }
+
+        /// <summary>
         /// A LivePlot's legend (XYPlot asks the quantity's visual for it) shows the renamed title
         /// with its unit; a click into its text and out again (the form's caret focus comes and
         /// goes) leaves the title as it was.

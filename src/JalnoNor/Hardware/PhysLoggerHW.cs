@@ -1923,7 +1923,8 @@ namespace JalnoNor.Hardware
             // This rewrites index references inside the template itself, so ds is changed by this
             // call.
             RemapIndices(ds);
-            // The visuals' quantities are read once every quantity exists and their indices are local.
+            // The visuals' quantities are read once every quantity exists and their indices are
+            // local.
             foreach (KeyValuePair<LoggerTerminalQuantity, DataSaver> vs in visualStates)
                 try { ((JalnoNor.Controls.Quantity.ICompoundQuantityVisualGenerator)vs.Key.Visual).ResumeState(vs.Value); } catch { }
 
@@ -1933,15 +1934,16 @@ namespace JalnoNor.Hardware
             return true;
 
             // Every arg ending in "q index", "q N index" (a plot's y sources), "surrogate index", a
-            // compound visual's quantity index or "d index" is read as a position in the template and
-            // replaced by the local index, or by -1 when the target has no local counterpart.
+            // compound visual's quantity index or "d index", and a compound visual's "q1" to "q5"
+            // and "adc", is read as a position in the template and replaced by the local index, or
+            // by -1 when the target has no local counterpart.
             // Negative quantity indices are left unchanged. Args are copied with ToList because
             // they are rewritten during the loop.
             void RemapIndices(DataSaver node)
             {
                 foreach (KeyValuePair<string, string> arg in node.Args.ToList())
                 {
-                    if (System.Text.RegularExpressions.Regex.IsMatch(arg.Key.ToLower(), "(q( \\d+)?|surrogate|quantity|angvinsi|linvinsi_flowrateinsibyareainsi|interpolator|adc channel) index$"))
+                    if (System.Text.RegularExpressions.Regex.IsMatch((node.TagHead + "/" + arg.Key).ToLower(), "(q( \\d+)?|surrogate|quantity|angvinsi|linvinsi_flowrateinsibyareainsi|interpolator|adc channel) index$|^quantity visual generator/(q[1-5]|adc)$"))
                     {
                         int qInd = int.Parse(arg.Value);
                         if (qInd >= 0)

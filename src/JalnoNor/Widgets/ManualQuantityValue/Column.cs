@@ -50,7 +50,7 @@ namespace JalnoNor.Widgets.ManualQuantityValue
                 // Passing the previous subscription lets Subscribe replace it, so the title
                 // follows the quantity's "title" property without stacking handlers.
                 titleChangeSubscription = _q.OnPropertyChanged.Subscribe(titleChangeSubscription, "title",delegate (PropertyChangeAction pe)
-               { (Title as DXTextBoxWrapper).Text = DroppedQuantity.Title; });
+               { (Title as DXTextBoxWrapper).Text = DroppedQuantity.TitleWithUnit; });
 
             }
         }
