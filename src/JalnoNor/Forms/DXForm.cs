@@ -151,9 +151,11 @@ namespace JalnoNor.Forms
 		{
 			get
 			{
-				if (DXControls.ToList().Any((c) => c.NeedsToRedraw)) return true;
+				List<DXControl> controls; lock (DXControls) controls = DXControls.ToList();
+				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+				if (controls.Any((c) => c.NeedsToRedraw)) return true;
 				if (Dialogs.ToList().Any((d) => d.NeedsToRedraw)) return true;
-				if (Notifications.ToList().Any((n) => n.NeedsToRedraw)) return true;
+				if (notifications.Any((n) => n.NeedsToRedraw)) return true;
 				if (GhostControl != null)
 					if (GhostControl.NeedsToRedraw)
 						return true;
@@ -165,11 +167,13 @@ namespace JalnoNor.Forms
 			set
 			{
 				_needsToRedraw = value;
-				foreach (DXControl c in DXControls.ToList())
+				List<DXControl> controls; lock (DXControls) controls = DXControls.ToList();
+				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+				foreach (DXControl c in controls)
 					c.NeedsToRedraw = false;
 				foreach (RectangularPatch d in Dialogs.ToList())
 					d.NeedsToRedraw = false;
-				foreach (DXMessageBox n in Notifications.ToList())
+				foreach (DXMessageBox n in notifications)
 					n.NeedsToRedraw = false;
 				if (GhostControl != null)
 					GhostControl.NeedsToRedraw = false;
@@ -1044,9 +1048,10 @@ namespace JalnoNor.Forms
 			{
 				var _bb = hyg.CameraBlur;
 				hyg.CameraBlur = 0;
-				for (int i = 0; i < Notifications.Count; i++)
+				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+				for (int i = 0; i < notifications.Count; i++)
 				{
-					var dxc = Notifications[i].AsDXControl();
+					var dxc = notifications[i].AsDXControl();
 					var x = dxc.Left;
 					var y = dxc.Top;
 					hyg.TranslateTransform(x, y);
@@ -1272,8 +1277,9 @@ namespace JalnoNor.Forms
 				Dialogs.Last().AsDXControl().ProcessMouseMove(this, e, currentControlUnderMouse);
 				if (HighlightedControls.Count == 0 || !HighlightedControlsCanInteract) return;
 			}
+			List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
 			if (Dialogs.Count == 0 || HighlightedControlsCanInteract)
-				foreach (DXMessageBox n in Notifications.ToList())
+				foreach (DXMessageBox n in notifications)
 					if (n.ProcessMouseMove(this, e, currentControlUnderMouse)) break;
 			var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
 			// Controls are checked from the highest ZOrder down, mirroring the draw order, so the
@@ -1333,7 +1339,8 @@ namespace JalnoNor.Forms
 				}
 				if (GhostControl == null)
 				{
-					foreach (DXMessageBox n in Notifications.ToList())
+					List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+					foreach (DXMessageBox n in notifications)
 						n.ProcessMouseClick(sender, e, currentControlUnderMouse);
 					var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
 					// A highlighted control may sit in a wizard below the top dialog; those dialogs come first.
@@ -1364,7 +1371,8 @@ namespace JalnoNor.Forms
 					if (currentControlUnderMouse != null) { return; }
 				}
 				if (Dialogs.Count > 0 && HighlightedControls.Count == 0 && !HighlightedControlsCanInteract && currentControlUnderMouse == null) return;
-				foreach (DXMessageBox n in Notifications.ToList())
+				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+				foreach (DXMessageBox n in notifications)
 				{
 					currentControlUnderMouse = n.ProcessMouseDown(sender, e);
 					if (currentControlUnderMouse != null) { return; }
@@ -1397,7 +1405,8 @@ namespace JalnoNor.Forms
 			else
 			if (GhostControl == null)
 			{
-				foreach (DXMessageBox n in Notifications.ToList())
+				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+				foreach (DXMessageBox n in notifications)
 				{
 					if (n.ProcessMouseWheel(this, e, currentControlUnderMouse))
 					{ break; }
@@ -1443,7 +1452,8 @@ namespace JalnoNor.Forms
 					currentControlUnderMouse = null;
 					if (HighlightedControls.Count == 0) return;
 				}
-				foreach (DXMessageBox n in Notifications.ToList())
+				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+				foreach (DXMessageBox n in notifications)
 					n.ProcessMouseUp(sender, e, currentControlUnderMouse);
 				for (int i = DXControls.Count - 1; i >= 0; i--)
 					DXControls[i].ProcessMouseUp(sender, e, currentControlUnderMouse);

@@ -334,7 +334,7 @@ namespace JalnoNor.Forms {
             // A notification lives in ParentForm.Notifications rather than Dialogs, so it is
             // removed from that list before the base class closes it.
             if (IsNotification)
-                ParentForm.Notifications.Remove(this);
+                lock (ParentForm.Notifications) ParentForm.Notifications.Remove(this);
             base.CloseDialog();
             IsOpen = false;
         }
@@ -809,8 +809,9 @@ namespace JalnoNor.Forms {
 
             // New notifications stack below the lowest open one with a 20-unit gap. The first one
             // sits 40 units from the top. Each is 20 units from the right edge.
-            if (ParentForm.Notifications.Count > 0)
-                VisualStates.SetTop(ParentForm.Notifications.Max(n => n.VisualStates.NormalVisualState.Top + n.VisualStates.NormalVisualState.Height) + 20);
+            List<DXMessageBox> notifications; lock (ParentForm.Notifications) notifications = ParentForm.Notifications.ToList();
+            if (notifications.Count > 0)
+                VisualStates.SetTop(notifications.Max(n => n.VisualStates.NormalVisualState.Top + n.VisualStates.NormalVisualState.Height) + 20);
             else
                 VisualStates.SetTop(40);
             if (!IsOpen) {
@@ -825,7 +826,7 @@ namespace JalnoNor.Forms {
                 nextState.Top -= 5;
                 VisualStates.AnimateInto(nextState, VisualState.MixType.EaseOut, 400);
                 ParentForm.forceMouseUp();
-                ParentForm.Notifications.Add(this);
+                lock (ParentForm.Notifications) ParentForm.Notifications.Add(this);
                 NotifyOnDialogAdded();
                 // A negative timeout keeps the notification open until closed. Zero means 3000 ms
                 // plus 10 ms per character of message and title; for example, a 50-character
@@ -845,7 +846,7 @@ namespace JalnoNor.Forms {
                         if (IsOpen) {
                             IsOpen = false;
                             FadeOut(500, () => {
-                                ParentForm.Notifications.Remove(this);
+                                lock (ParentForm.Notifications) ParentForm.Notifications.Remove(this);
                             });
                         }
                     }).Start();

@@ -362,7 +362,8 @@ namespace JalnoNor.Graphics
             get
             {
                 if (_needsToRedraw) return true;
-                else if (DXControls.ToList().Any(c => c.NeedsToRedraw))
+                List<DXControl> children; lock (DXControls) children = DXControls.ToList();
+                if (children.Any(c => c.NeedsToRedraw))
                     return true;
                 else
                     return false;
@@ -370,9 +371,10 @@ namespace JalnoNor.Graphics
             set
             {
                 _needsToRedraw = value;
-                // Iterates over a copy, so children added or removed during the loop do not break
-                // enumeration.
-                foreach (var c in DXControls.ToList())
+                // Iterates over a copy taken under the list's lock, as input threads add and remove
+                // children.
+                List<DXControl> children; lock (DXControls) children = DXControls.ToList();
+                foreach (var c in children)
                    c.NeedsToRedraw = false;
             }
         }
@@ -520,7 +522,8 @@ namespace JalnoNor.Graphics
         {
             try
             {
-                foreach (var dxc in DXControls.ToList())
+                List<DXControl> children; lock (DXControls) children = DXControls.ToList();
+                foreach (var dxc in children)
                     dxc.EndDropZones();
             }
             catch { }
@@ -745,9 +748,10 @@ namespace JalnoNor.Graphics
         bool ContainsAChild(DXControl con)
         {
 
-            foreach (var dxc in DXControls.ToList())
+            List<DXControl> children; lock (DXControls) children = DXControls.ToList();
+            foreach (var dxc in children)
                 if (dxc == con) return true;
-            foreach (var dxc in DXControls.ToList().FindAll(c => c != null))
+            foreach (var dxc in children.FindAll(c => c != null))
                 if (dxc.ContainsAChild(con)) return true;
             return false;
 

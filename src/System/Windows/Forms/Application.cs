@@ -79,11 +79,16 @@ namespace System.Windows.Forms {
                 }).Start();
             };
 
+            Cursors shownCursor = Cursors.Default;
             while (!f.HyG.Window.IsClosing) {
                 // Idle frames wait up to 30 ms for input; a pending redraw polls instead so
                 // painting is not delayed.
                 if (!f.NeedsToRedraw) Glfw.WaitEventsTimeout(0.03);
                 else Glfw.PollEvents();
+
+                // Input threads only store the form's cursor; GLFW takes the change on this thread.
+                Cursors cursor = f.Cursor;
+                if (cursor != shownCursor) try { Glfw.SetCursor(f.HyG.Window, Glfw.CreateStandardCursor(Form.toGLFWCursor(shownCursor = cursor))); } catch { }
 
                 // The matrix is reset each frame so the scale below is applied once rather than
                 // compounding.

@@ -149,16 +149,6 @@ namespace System.Windows.Forms
             }
         }
 
-        [Obsolete]
-        public override Cursor Cursor { get => base.Cursor; set { 
-            base.Cursor = value;
-                // Any failure here, such as HyG not being set yet, is swallowed, so the cursor
-                // property is stored even when the window cursor cannot change.
-                try {
-                    var c = Glfw.CreateStandardCursor(toGLFWCursor((Cursors)value));
-                    Glfw.SetCursor(this.HyG.Window, c);
-                } catch { }
-        } }
         /// <summary>
         /// Cursors with no direct mapping, including SizeAll, become Hand.
         /// </summary>
