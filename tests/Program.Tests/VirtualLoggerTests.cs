@@ -176,7 +176,8 @@ namespace Program.Tests
 
         /// <summary>
         /// Edit Layout → a widget's deleter removes its quantity (PhysLoggerHW.RemoveQuantity); the
-        /// logger's list follows, so a later quantity and one made afterwards read their own values.
+        /// logger's list follows, so a later quantity and one made afterwards read their own values,
+        /// and a property set on the later one after the removal goes to it.
         /// </summary>
         [Fact]
         public void AfterRemovingAQuantityNotTheLastEachReadsItsOwnValue()
@@ -192,6 +193,8 @@ namespace Program.Tests
             made.setValue(7f);
             Assert.Equal(5f, hw.makeValueNTimes(sine, 1, 0), 3);
             Assert.Equal(7f, hw.makeValueNTimes(made, 1, 0), 3);
+            sine.setPropertyValue("phi", "0"); // goes to the sine at its new index
+            Assert.Equal(0f, hw.makeValueNTimes(sine, 1, 0), 3);
         }
 
         /// <summary>

@@ -72,8 +72,9 @@ public class QuantitiesGroup : RectangularPatch
     {
         if (!Tiles.ContainsKey(q)) return;
         // Every tile after the removed one moves up to the top of the tile before it, closing the
-        // gap. This depends on the dictionary's enumeration order matching insertion order.
-        for (int i = Tiles.Keys.ToList().IndexOf(q) + 1; i < Tiles.Keys.Count; i++) Tiles.Values.ToList()[i].VisualStates.SetTop(Tiles.Values.ToList()[i - 1].Top, true);
+        // gap, last first so each takes the top its neighbour had. This depends on the
+        // dictionary's enumeration order matching insertion order.
+        for (int i = Tiles.Keys.Count - 1; i > Tiles.Keys.ToList().IndexOf(q); i--) Tiles.Values.ToList()[i].VisualStates.SetTop(Tiles.Values.ToList()[i - 1].Top, true);
         RemoveDXControl(Tiles[q]);
         Tiles.Remove(q);
         // The group shrinks to the bottom of its last child. When no tiles remain, that child is

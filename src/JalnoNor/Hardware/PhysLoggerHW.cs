@@ -966,6 +966,9 @@ namespace JalnoNor.Hardware
 
             // Indices above the removed slot move down by one to match List.Remove. For example,
             // removing index 3 turns a firing index 5 into 4.
+            for (int i = i1; i < quantities.Qs.Count; i++)
+                quantities.Qs[i].RemoteIndex--;
+
             for (int i = 0; i < quantities.FiringQIndices.Count; i++)
                 if (quantities.FiringQIndices[i] > i1)
                     quantities.FiringQIndices[i]--;

@@ -163,7 +163,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         /// <summary>
         /// Index of the quantity in remote device.
         /// </summary>
-        public int RemoteIndex { get; protected set; } = -1;
+        public int RemoteIndex { get; internal set; } = -1;
         /// <summary>
         /// The quantities that are using (at least one output) of this quantity.
         /// Should use this to minimize hardware access as the same physical quantity might be used in multiple UI form.
