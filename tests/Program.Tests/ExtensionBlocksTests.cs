@@ -24,6 +24,7 @@ namespace Program.Tests
                 return inputs.Select(p => { q.setDependency(0, p.a); q.setDependency(1, p.b); return Math.Round(hw.makeValueNTimes(q, 1, 0), 3); }).ToArray();
             }
             double inf = double.NegativeInfinity;
+            Assert.Equal(0, hw.Machine.physInstrumentHost.Qs[hw.MakeNewQuantity(ClassIDs.Defined.BinaryAdder).RemoteIndex].getValue());
             Assert.Equal(new double[] { 2, -1, 2, 0, 0, 100 }, Run(ClassIDs.Defined.SUB));
             Assert.Equal(new double[] { 1, 0, 0, 0, 1, 0 }, Run(ClassIDs.Defined.BAND));
             Assert.Equal(new double[] { 1, 1, 1, 0, 1, 1 }, Run(ClassIDs.Defined.BOR));

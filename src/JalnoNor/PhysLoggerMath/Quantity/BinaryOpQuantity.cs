@@ -23,8 +23,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         }
         public override float makeValue()
         {
-            // The operands are read directly, without SafeGetQuantityValue, unlike the multiplier.
-            return (Dependencies[0].getValue() + Dependencies[1].getValue());
+            return (SafeGetQuantityValue(Dependencies[0]) + SafeGetQuantityValue(Dependencies[1]));
         }
     }
     public class BinaryMultiplierQuantity : BinaryOpQuantity
