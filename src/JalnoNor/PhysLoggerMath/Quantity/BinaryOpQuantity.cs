@@ -44,7 +44,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         public override float makeValue()
         {
             // Float division: a zero divisor gives infinity or NaN rather than an exception.
-            return (Dependencies[0].getValue() / Dependencies[1].getValue());
+            return (SafeGetQuantityValue(Dependencies[0]) / SafeGetQuantityValue(Dependencies[1]));
        }
     }
     public class ExponentQuantity : BinaryOpQuantity
@@ -56,7 +56,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             // Computed in double and narrowed to float. A negative base with a fractional exponent
             // gives NaN.
-            return (float)Math.Pow(Dependencies[0].getValue(), Dependencies[1].getValue());
+            return (float)Math.Pow(SafeGetQuantityValue(Dependencies[0]), SafeGetQuantityValue(Dependencies[1]));
         }
     }
     /// <summary>
