@@ -214,9 +214,9 @@ namespace JalnoNor.Forms
                     {
                         return false;
                     }
-                    // An option matches by a leading number or by its first letter. Options are
-                    // tested in list order, so the earliest match wins.
-                    if (answer.StartsWith(i.ToString()) || answer[0] == options[i - 1].Key.ToLower()[0])
+                    // An option matches by its number or by its first letter. Options are tested
+                    // in list order, so the earliest match wins.
+                    if (answer == i.ToString() || answer[0] == options[i - 1].Key.ToLower()[0])
                     {
                         options[i - 1].Value();
                         return true;

@@ -698,8 +698,15 @@ namespace JalnoNor.Hardware
                 {
                     // Tokens are split on spaces and '='. For example, "set id 5" and "set id=5"
                     // both give "5" at index 2.
-                    ConnectedHW.quantities.Qs[0].setPropertyValue("id", int.Parse(com.Split(new char[] { ' ', '=' }, StringSplitOptions.RemoveEmptyEntries)[2]) + "");
-                    Console.WriteLine("set ID = " + ConnectedHW.quantities.Qs[0].getPropertyValue("id"));
+                    try
+                    {
+                        ConnectedHW.quantities.Qs[0].setPropertyValue("id", int.Parse(com.Split(new char[] { ' ', '=' }, StringSplitOptions.RemoveEmptyEntries)[2]) + "");
+                        Console.WriteLine("set ID = " + ConnectedHW.quantities.Qs[0].getPropertyValue("id"));
+                    }
+                    catch (Exception ex) when (ex is IndexOutOfRangeException || ex is FormatException)
+                    {
+                        Console.WriteLine("Kindly enter a valid ID");
+                    }
                 }
                 else Console.WriteLine("ID = " + ConnectedHW.quantities.Qs[0].getPropertyValue("id"));
             }
