@@ -79,6 +79,31 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// A workspace applied on top of the session (MainForm.3.cs ApplyUserTemplate) adds its
+        /// page, shows it, and at once shows again the page it was saved on: that page stays shown.
+        /// </summary>
+        [Fact]
+        public void ThePageShownAgainWhenAWorkspaceIsAppliedOnTopStaysOnTheForm()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = ProgramResources.StartVirtualLogger();
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            pages.OnStateChanged += (s, e) => { };
+            void Animate() { for (int i = 0; i < 30; i++) { sr.NotifyAnimatorTick(); Thread.Sleep(30); } }
+            var first = pages.AddNewPage();
+            Animate();
+            var saved = new DataSaver("session");
+            pages.SaveLayoutData(saved);
+
+            pages.ApplyUserTemplate(saved, hw);
+            Animate();
+
+            Assert.Same(first, pages.CurrentPage);
+            Assert.Contains(first, sr.ParentForm.DXControls);
+            Assert.Equal(0, first.CurrentVisualState.Left);
+        }
+
+        /// <summary>
         /// A layout opened on a logger whose quantities stand at other indices than the file's
         /// (MainForm.3.cs ApplyUserTemplate): the plot shows the quantity it showed when saved.
         /// </summary>

@@ -311,6 +311,8 @@ namespace JalnoNor.Controls
                     visualStateCp.Left = visualStateCp.Width + left;
                 visualStateCp.OnAnimationComplete += (s, e) =>
                 {
+                    // A page shown again before its slide ended stays on the form.
+                    if (CurrentPage == cp) return;
                     cp.VisualStates.SetLeft(cp.CurrentVisualState.Left, false);
                     parentForm.RemoveDXControl(cp);
                 };
