@@ -18,6 +18,7 @@ namespace Program.Tests
     public class ServerStandInTests
     {
         static readonly SharedResources resources = ProgramResources.Shared; // made first: it reads both server settings
+        static readonly SharedResources withForm = ProgramResources.WithForm; // the virtual logger tests' one too, before a test points them at a stand-in
 
         static string StartCommunityServer()
         {

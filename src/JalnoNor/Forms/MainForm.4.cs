@@ -196,7 +196,8 @@ namespace JalnoNor.Forms
                     while (this.SharedResources.IsFirstTimeUsage())
                     {
                         // The message box does not block, so the OK button sets this flag and the
-                        // thread polls it every 30 ms before it opens the folder picker.
+                        // thread polls it every 30 ms before it opens the folder picker. A click
+                        // outside the box leaves it open, as only OK goes on.
                         bool done = false;
                         DXMessageBox.Build(this.SharedResources, DXMessageBox.Style.Inform, false)
                             .SetTitle("setup data location title", true)
@@ -212,7 +213,7 @@ namespace JalnoNor.Forms
                             {
                                 done = true;
                             }, true)
-                            .ShowDialog(800);
+                            .ShowDialog(true);
                         while (!done)
                             Thread.Sleep(30);
 
