@@ -88,6 +88,18 @@ namespace JalnoNor.Help
                 // DescribeAControl derives from ShowMessageStep, so this cast holds for both
                 // branches of the test above.
                 ShowMessageStep step = (ShowMessageStep)CurrentStep;
+                // A control the user has already left (a click during the delay before this step)
+                // is polled for every 100 ms, and the step is shown once it is back.
+                if (step is DescribeAControl && ((DescribeAControl)step).ControlNames.Any(name => ThemedResources.ParentForm.FindTutorialControl(name) == null))
+                {
+                    new System.Threading.Thread(() =>
+                    {
+                        System.Threading.Thread.Sleep(100);
+                        CurrentStep = Steps[Steps.IndexOf(step) - 1];
+                        Proceed();
+                    }).Start();
+                    return;
+                }
                 bool buttonWasPressed = false;
                 DXMessageBox msg = DXMessageBox.Build(ThemedResources, DXMessageBox.Style.Normal, false)
                 .SetTitle(step.Title)
