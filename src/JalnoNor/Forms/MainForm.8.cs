@@ -682,6 +682,13 @@ namespace JalnoNor.Forms
                 tab.AddDXControl(holder);
             }
 
+            localTabSetup(localTab, div, "number format", new DXControl[]
+            {
+              (formatSuffix),
+              (formatExponent),
+              (formatNone)
+            });
+
             localTabSetup(localTab, div, "choose significant figures", new DXControl[]
             {
               (significantFigures),
