@@ -451,7 +451,8 @@ public class QuantitySelector : RectangularPatch
 
     /// <summary>
     /// Toggles the dropdown. When it opens, it is moved to the end of the parent's controls so it
-    /// draws on top, and placed under this selector's bottom-left corner.
+    /// draws on top, and placed under this selector's bottom-left corner, or above its top-left
+    /// corner when below it would run past the form's bottom edge.
     /// </summary>
     private void DynamicQIcon_OnClick(object sender, System.Windows.Forms.MouseEventArgs e)
     {
@@ -465,7 +466,7 @@ public class QuantitySelector : RectangularPatch
                 Parent.RemoveDXControl(DropDownContainer);
 
             Parent.AddDXControl(DropDownContainer);
-            DropDownContainer.VisualStates.SetLocation(Left, Bottom);
+            DropDownContainer.VisualStates.SetLocation(Left, BoundsOnTopParent.Bottom + DropDownContainer.Height > ParentForm.Height ? Top - DropDownContainer.Height : Bottom);
             DropDownContainer.FadeIn(500);
 
             // The cursor is moved just inside the top edge of the opened dropdown. In
