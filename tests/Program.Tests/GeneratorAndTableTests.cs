@@ -30,6 +30,27 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// After a plot's Clear resets the time, the Pulse starts its cycle again at t = 0.
+        /// </summary>
+        [Fact]
+        public void TheVirtualPulseStartsItsCycleAgainAfterTheTimeIsReset()
+        {
+            var hw = ProgramResources.StartVirtualLogger();
+            var pulse = hw.MakeNewQuantity(ClassIDs.Defined.SquarePulseGenerator);
+            pulse.setDependency(0, 100f);
+            pulse.setDependency(1, 5f);
+            pulse.setDependency(2, 0f);
+            pulse.setDependency(3, 0f); // duty 0: low from the cycle's start
+            System.Threading.Thread.Sleep(1000);
+            hw.makeValueNTimes(pulse, 1000, 0); // the cycle follows the clock to about 1 s
+            hw.ActivateQuantityFire(pulse);
+            hw.beginFire();
+            hw.ResetTime();
+            while (hw.makeValueNTimes(hw.quantities.Qs[0], 1, 0) > 0.5f) System.Threading.Thread.Sleep(50);
+            Assert.Equal(0f, hw.makeValueNTimes(pulse, 1, 0));
+        }
+
+        /// <summary>
         /// A data table column shows its quantity's title with the unit; a click into it and out
         /// leaves the title as it was.
         /// </summary>

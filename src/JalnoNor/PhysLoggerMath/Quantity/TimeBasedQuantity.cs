@@ -147,6 +147,9 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             float Period = 1 / f;
 
             float t = Time();
+            // A time reset (the plot's Clear) starts the cycle again at t = 0.
+            if (t < to)
+                to = 0;
             if (t - to > Period)
                 to += Period;
 
