@@ -76,7 +76,10 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 Period = 1 / F;
 
             // Moves the phase origin by at most one period per call. Large jumps in time therefore
-            // catch up over several samples, and the ramp can go above 1 until they do.
+            // catch up over several samples, and the ramp can go above 1 until they do. A time
+            // reset (the plot's Clear) starts the cycle again at t = 0.
+            if (t < to)
+                to = 0;
             if (t - to > Period)
                 to += Period;
 
@@ -110,6 +113,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             if (F > 0)
                 Period = 1 / F;
 
+            if (t < to)
+                to = 0;
             if (t - to > Period)
                 to += Period;
 
