@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,7 +16,7 @@ namespace Program.Tests
         /// number typed runs that command, "set id" without its value and the tenth one included.
         /// </summary>
         [Fact]
-        public void HelpRunsThePresetCommandChosenByItsNumber()
+        public async Task HelpRunsThePresetCommandChosenByItsNumber()
         {
             var hw = ProgramResources.StartVirtualLogger();
             // As OpenOverlayConsole and TogglePhysLoggerConsole open it.
@@ -45,7 +46,7 @@ namespace Program.Tests
             Type("8", "8");
             Type("exit", "exit");
 
-            loop.Wait(10000);
+            await loop.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Contains("10\r\nCurrently emulating:", con.consoleTBTextCopy);
         }
     }

@@ -351,11 +351,10 @@ namespace JalnoNor.Forms
             // touches the old controls.
             void setupSignificantFigures()
             {
-                // Both up-downs start disabled when the display format is "none", even if the file
-                // format uses suffixes or exponents; the file up-down is then checked again
-                // against its own setting below.
+                // Each up-down starts disabled when its own format is "none": the display one by
+                // "number format", the file one by "number format for files".
                 if (SharedResources.GetAppSettingString("number format", "none").ToLower() == "none") significantFigures.Enabled = false;
-                if (SharedResources.GetAppSettingString("number format", "none").ToLower() == "none") significantFiguresForFiles.Enabled = false;
+                if (SharedResources.GetAppSettingString("number format for files", "none").ToLower() == "none") significantFiguresForFiles.Enabled = false;
                 formatNone.OnClick += (object s, MouseEventArgs e) => {
                     SharedResources.PlayAudioAsync(s, "input selected");
                     significantFigures.Enabled = false;

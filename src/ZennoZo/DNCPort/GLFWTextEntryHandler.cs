@@ -397,8 +397,8 @@ namespace ZennoZo.DNCPort {
                 if (dist < 1) {
                     if (!HasCaretFocus) { OnCaretFocusRequired?.Invoke(this, EventArgs.Empty); }
                     if (!HasCaretFocus) { return; }
-                    selectionStart = lastCharWithCursor;
-                    selectionEnd = lastCharWithCursor;
+                    SelectionStart = lastCharWithCursor;
+                    SelectionEnd = lastCharWithCursor;
                 }
             }
             mouseIsDown = false;
@@ -414,7 +414,8 @@ namespace ZennoZo.DNCPort {
             PointF offsetLoc = new PointF(position.X - Owner.Margin.Left + Owner.HorizontalScrollBar.SeekDistance, 
                 position.Y - Owner.Margin.Top + Owner.VerticalScrollBar.SeekDistance);
             int index; lock (this) index = TextChars.ToList().FindIndex(c => c.Bounds.Contains(offsetLoc));
-            // If the pointer is over no char, the last hit is kept.
+            // If the pointer is over no char, the last hit is kept; a click limits it to the
+            // text's length, as the text may have got shorter since.
             if (index >= 0) { lastCharWithCursor = index;  if (mouseIsDown) selectionEnd = lastCharWithCursor; }
         }
         public void OnPaint(HybridGraphics g) { OnPaint(g, true); }

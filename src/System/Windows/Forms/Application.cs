@@ -88,7 +88,12 @@ namespace System.Windows.Forms {
 
                 // Input threads only store the form's cursor; GLFW takes the change on this thread.
                 Cursors cursor = f.Cursor;
-                if (cursor != shownCursor) try { Glfw.SetCursor(f.HyG.Window, Glfw.CreateStandardCursor(Form.toGLFWCursor(shownCursor = cursor))); } catch { }
+                if (cursor != shownCursor) {
+                    shownCursor = cursor;
+                    try {
+                        Glfw.SetCursor(f.HyG.Window, Glfw.CreateStandardCursor(Form.toGLFWCursor(cursor)));
+                    } catch { }
+                }
 
                 // The matrix is reset each frame so the scale below is applied once rather than
                 // compounding.
