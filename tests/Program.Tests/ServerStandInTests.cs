@@ -12,6 +12,13 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>
+    /// Each SharedResources made reads the server settings again (forms made without resources make
+    /// one), so the tests that point them at a stand-in run alone.
+    /// </summary>
+    [CollectionDefinition("server settings", DisableParallelization = true)]
+    public class ServerSettingsCollection { }
+
+    /// <summary>
     /// The program's community and update clients against the stand-ins of stubs/, started here on loopback ports.
     /// </summary>
     [Collection("server settings")] // SettingsTests makes another SharedResources, which reads the server settings again
@@ -19,6 +26,7 @@ namespace Program.Tests
     {
         static readonly SharedResources resources = ProgramResources.Shared; // made first: it reads both server settings
         static readonly SharedResources withForm = ProgramResources.WithForm; // the virtual logger tests' one too, before a test points them at a stand-in
+        static ServerStandInTests() { } // so both are made before the first test, not at the first read of a field
 
         static string StartCommunityServer()
         {
