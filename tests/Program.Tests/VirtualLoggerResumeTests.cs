@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading;
 using JalnoNor;
 using JalnoNor.Hardware;
@@ -26,17 +27,22 @@ namespace Program.Tests
             adder.setDependency(1, hw.quantities.Qs[0]);
             // As the Measure wizard sets Vin B's range to +-1V.
             hw.quantities.Qs[2].setPropertyValue("sr", "1");
+            // As the console sets a Linear Interpolator's table to 3 points, then to 2 and its x1.
+            var table = hw.MakeNewQuantity(ClassIDs.Defined.LinearInterpolator);
+            foreach (var (name, value) in new[] { ("type", "3"), ("x0", "1"), ("x1", "2"), ("x2", "3"), ("type", "2"), ("x1", "5") })
+                Assert.True(table.setPropertyValue(name, value));
             hw.SetNewSessionID();
             Thread.Sleep(200); // the virtual EEPROM is written to its file every 30 ms
 
             var next = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
             next.GetSession();
             var qs = next.Machine.physInstrumentHost.Qs;
-            Assert.Equal(9, qs.Count);
+            Assert.Equal(10, qs.Count);
             Assert.Same(qs[8], qs[7].Dependencies[0]);
             Assert.Same(qs[0], qs[7].Dependencies[1]);
             Assert.Equal(3f, qs[8].Dependencies[1].getValue());
             Assert.Equal(1, ((ADCVoltage)qs[2]).selectedGain);
+            Assert.Equal(new[] { "2", "0", "5" }, new[] { "type", "x0", "x1" }.Select(qs[9].getPropertyValue));
 
             // The logger is left without a session, as "clean session" leaves it.
             next.ClearSession();

@@ -404,7 +404,10 @@ namespace JalnoNor.Hardware
                             {
                                 if (q.setPropertyValue(strArg1, strArg2))
                                 {
-                                    setProperties.GetOrCreateValue(q)[strArg1] = strArg2;
+                                    var props = setProperties.GetOrCreateValue(q);
+                                    // A table's type rebuilds it, so the points kept before it go.
+                                    if (q is LinearInterpolatorQuantity && strArg1 == F("type")) props.Clear();
+                                    props[strArg1] = strArg2;
                                     saveQuantities();
                                     mSr.AddData(F("yes"));
                                 }
@@ -735,6 +738,9 @@ namespace JalnoNor.Hardware
                 qW += 4;
             }
             var props = setProperties.GetOrCreateValue(q);
+            // Properties that would run past the 512 bytes are left out, so the quantity and those
+            // after it are still kept.
+            if (address + qW + 1 + props.Sum(p => p.Key.Length + p.Value.Length + 2) > 512) props = new Dictionary<string, string>();
             EEPByte(address + qW, (byte)props.Count); qW++;
             foreach (var p in props)
                 qW += EEPString(address + qW, p.Key) + EEPString(address + qW + p.Key.Length + 1, p.Value);
@@ -985,8 +991,8 @@ namespace JalnoNor.Hardware
         public STM32EEPROM EEPROM { get; private set; } = new STM32EEPROM("VirtualSTM32_EEPROM");
 
         /// <summary>
-        /// The properties each quantity accepted by name, in the order first set; saveQuantity
-        /// keeps them with the quantity.
+        /// The properties each quantity accepted by name, in the order first set (a table's type
+        /// drops those set before it); saveQuantity keeps them with the quantity.
         /// </summary>
         ConditionalWeakTable<LoggerQuantity, Dictionary<string, string>> setProperties = new ConditionalWeakTable<LoggerQuantity, Dictionary<string, string>>();
 
