@@ -80,7 +80,8 @@ namespace Program.Tests
 
         /// <summary>
         /// A workspace applied on top of the session (MainForm.3.cs ApplyUserTemplate) adds its
-        /// page, shows it, and at once shows again the page it was saved on: that page stays shown.
+        /// pages, shows each, and at once shows again its own page it was saved on: that page
+        /// stays shown.
         /// </summary>
         [Fact]
         public void ThePageShownAgainWhenAWorkspaceIsAppliedOnTopStaysOnTheForm()
@@ -92,15 +93,43 @@ namespace Program.Tests
             void Animate() { for (int i = 0; i < 30; i++) { sr.NotifyAnimatorTick(); Thread.Sleep(30); } }
             var first = pages.AddNewPage();
             Animate();
+            pages.AddNewPage();
+            Animate();
+            pages.GotoPage(first);
+            Animate();
             var saved = new DataSaver("session");
             pages.SaveLayoutData(saved);
 
             pages.ApplyUserTemplate(saved, hw);
             Animate();
 
-            Assert.Same(first, pages.CurrentPage);
-            Assert.Contains(first, sr.ParentForm.DXControls);
-            Assert.Equal(0, first.CurrentVisualState.Left);
+            var shown = pages.Pages[2];
+            Assert.Same(shown, pages.CurrentPage);
+            Assert.Contains(shown, sr.ParentForm.DXControls);
+            Assert.Equal(0, shown.CurrentVisualState.Left);
+        }
+
+        /// <summary>
+        /// A page shown again while its slide-in, cut short by a later page, is not yet finished
+        /// (as "Apply on top" goes to pages 1, 2 and 1): it slides in and stays.
+        /// </summary>
+        [Fact]
+        public void APageShownAgainBeforeItsCutShortSlideInEndedSlidesIn()
+        {
+            var sr = ProgramResources.WithForm;
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            pages.OnStateChanged += (s, e) => { };
+            void Animate(int ticks) { for (int i = 0; i < ticks; i++) { Thread.Sleep(30); sr.NotifyAnimatorTick(); } }
+            pages.AddNewPage(dontAnimate: true);
+            Animate(30);
+            var second = pages.AddNewPage(dontAnimate: true);
+            Animate(2);
+            pages.AddNewPage(dontAnimate: true);
+            pages.GotoPage(second);
+            Animate(30);
+
+            Assert.Same(second, pages.CurrentPage);
+            Assert.Equal(0, second.CurrentVisualState.Left);
         }
 
         /// <summary>

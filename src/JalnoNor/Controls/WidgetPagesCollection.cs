@@ -338,6 +338,9 @@ namespace JalnoNor.Controls
             target.Top = top;
             target.OnAnimationComplete += (s, e) =>
             {
+                // A slide cut short by a later GotoPage of this page, which moved its target off
+                // left, leaves the page to that later slide.
+                if (target.Left != left) return;
                 page.VisualStates.SetLeft(page.CurrentVisualState.Left, false);
                 page.VisualStates.SetTop(page.CurrentVisualState.Top, false);
             };
@@ -448,13 +451,14 @@ namespace JalnoNor.Controls
             float ratioToExpectedWindowWidth = SharedResources.WindowSize.Width / savedWindowWidth;
             float ratioToExpectedWindowHeight = SharedResources.WindowSize.Height / savedWindowHeight;
 
+            int firstAdded = Pages.Count;
             foreach (DataSaver dsPage in pages.Nodes)
             {
                 WidgetHolder page = AddNewPage(DefaultUIExtension, true);
                 page.ResumeState(dsPage, hw, ratioToExpectedWindowWidth, ratioToExpectedWindowHeight);
             }
             if (pages.Args.ContainsKey("active page") && int.Parse(pages.Args["active page"]) >= 0)
-                this.GotoPage(Pages[int.Parse(pages.Args["active page"])]);
+                this.GotoPage(Pages[firstAdded + int.Parse(pages.Args["active page"])]);
         }
 
         /// <summary>
