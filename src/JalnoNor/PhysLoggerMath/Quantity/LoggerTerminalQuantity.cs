@@ -1086,13 +1086,16 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             if (property == "max")
             {
-                // float.Parse uses the current culture and throws on text it can't read.
-                _max = float.Parse(value);
+                // float.TryParse uses the current culture; text it can't read is refused and the
+                // limit is kept.
+                if (!float.TryParse(value, out float max)) return false;
+                _max = max;
                 return true;
             }
             else if (property == "min")
             {
-                _min = float.Parse(value);
+                if (!float.TryParse(value, out float min)) return false;
+                _min = min;
                 return true;
             }
             else return base.setPropertyValue(property, value);

@@ -64,23 +64,24 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         }
 
         /// <summary>
-        /// Throws if no handler is subscribed, because the event is invoked without a null check.
+        /// With no handler subscribed, every property answers as an unknown one: false here and
+        /// an empty string from getPropertyValue.
         /// </summary>
         public override bool setPropertyValue(string property, string value)
         {
-            return OnSetProperty.Invoke(this, new QuantityPropertyEventArgs()
+            return OnSetProperty?.Invoke(this, new QuantityPropertyEventArgs()
             {
                 Property = property,
                 Value = value
-            });
+            }) ?? false;
         }
 
         public override string getPropertyValue(string property)
         {
-            return OnGetProperty.Invoke(this, new QuantityPropertyEventArgs()
+            return OnGetProperty?.Invoke(this, new QuantityPropertyEventArgs()
             {
                 Property = property,
-            });
+            }) ?? "";
         }
 
         private float v = 0;

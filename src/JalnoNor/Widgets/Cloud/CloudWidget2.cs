@@ -658,10 +658,12 @@ namespace JalnoNor.Widgets.Cloud
                 CloudManager.setPropertyValue("cloud title", text, 3000);
                 CloudTitle.Text = CloudManager.getPropertyValue("cloud title", 3000);
             };
-            int period = int.Parse(CloudManager.getPropertyValue("period"));
+            // A device that doesn't answer (unplugged since the session was saved) reads "" here;
+            // the period is then the longest there is, so no reading is taken until it answers.
+            if (!int.TryParse(CloudManager.getPropertyValue("period"), out int period)) period = int.MaxValue;
             CloudManager.OnPropertyChanged.Subscribe(null, "period", (PropertyChangeAction pe) =>
             {
-                period = int.Parse(CloudManager.getPropertyValue("period"));
+                if (!int.TryParse(CloudManager.getPropertyValue("period"), out period)) period = int.MaxValue;
             });
             new Thread(() => 
             {
@@ -710,12 +712,13 @@ namespace JalnoNor.Widgets.Cloud
 
         void ady()
         {
+            int.TryParse(CloudManager.getPropertyValue("period"), out int period);
             DXNumericUpdownWithUnit nud = new DXNumericUpdownWithUnit("logging period", this.SharedResources, 0, 0, 320, 80, 40,
                             this.SharedResources.GetSharedFont(24, "ARIAL"), UnitCollection.Create(UnitCollection.UnitTypesEnum.TimeUS_MS_O_H))
             {
                 Minimum = 5,
                 Maximum = 3600,
-                Value = int.Parse(CloudManager.getPropertyValue("period")) / 1000,
+                Value = period / 1000,
                 Prefix = "I want to log a reading every ",
                 Format = "F0"
             };
