@@ -480,9 +480,10 @@ namespace JalnoNor.Hardware
                     else if (mSc.CommandID == (byte)LoggerCommands.SwapQuantities)
                     {
                         // Removes the quantity at the first index as the program does: the later
-                        // ones, and the firing and output indices above it, move down by one.
+                        // ones, and the firing and output indices above it, move down by one. A quantity
+                        // it doesn't hold (a bus device's, not resumed) leaves nothing to remove.
                         int index = mSc.Data[0];
-                        physInstrumentHost.Qs.RemoveAt(index);
+                        if (index < physInstrumentHost.Qs.Count) physInstrumentHost.Qs.RemoveAt(index);
                         physInstrumentHost.FiringQIndices = physInstrumentHost.FiringQIndices.Where(i => i != index).Select(i => i > index ? i - 1 : i).ToList();
                         physInstrumentHost.OutputQIndices = physInstrumentHost.OutputQIndices.Where(i => i != index).Select(i => i > index ? i - 1 : i).ToList();
                         saveQuantities();
