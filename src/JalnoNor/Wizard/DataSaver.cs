@@ -154,7 +154,7 @@ namespace JalnoNor.Wizard
                 String[] tmp = curCommand.Split(new char[] { '=' }, 2);
                 // Splits on the first '=' only; a duplicate key in one block throws from
                 // Dictionary.Add.
-                saver.Args.Add(tmp[0].Trim(), tmp[1] != "[[NULL]]" ? tmp[1].Trim().Replace("{$rtl$}", "<:>") : null);
+                saver.Args.Add(tmp[0].Trim(), tmp[1] != "[[NULL]]" ? tmp[1].Replace("{$rtl$}", "<:>") : null);
                 inner = inner.Substring(inner.IndexOf(curCommand) + curCommand.Length + 1);
             }
             while (hasMoreTags(inner))
