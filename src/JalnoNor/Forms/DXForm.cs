@@ -151,11 +151,9 @@ namespace JalnoNor.Forms
 		{
 			get
 			{
-				List<DXControl> controls; lock (DXControls) controls = DXControls.ToList();
-				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
-				if (controls.Any((c) => c.NeedsToRedraw)) return true;
+				if (DXControl.CopyLocked(DXControls).Any((c) => c.NeedsToRedraw)) return true;
 				if (Dialogs.ToList().Any((d) => d.NeedsToRedraw)) return true;
-				if (notifications.Any((n) => n.NeedsToRedraw)) return true;
+				if (DXControl.CopyLocked(Notifications).Any((n) => n.NeedsToRedraw)) return true;
 				if (GhostControl != null)
 					if (GhostControl.NeedsToRedraw)
 						return true;
@@ -167,13 +165,11 @@ namespace JalnoNor.Forms
 			set
 			{
 				_needsToRedraw = value;
-				List<DXControl> controls; lock (DXControls) controls = DXControls.ToList();
-				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
-				foreach (DXControl c in controls)
+				foreach (DXControl c in DXControl.CopyLocked(DXControls))
 					c.NeedsToRedraw = false;
 				foreach (RectangularPatch d in Dialogs.ToList())
 					d.NeedsToRedraw = false;
-				foreach (DXMessageBox n in notifications)
+				foreach (DXMessageBox n in DXControl.CopyLocked(Notifications))
 					n.NeedsToRedraw = false;
 				if (GhostControl != null)
 					GhostControl.NeedsToRedraw = false;
@@ -1048,7 +1044,7 @@ namespace JalnoNor.Forms
 			{
 				var _bb = hyg.CameraBlur;
 				hyg.CameraBlur = 0;
-				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
+				List<DXMessageBox> notifications = DXControl.CopyLocked(Notifications);
 				for (int i = 0; i < notifications.Count; i++)
 				{
 					var dxc = notifications[i].AsDXControl();
@@ -1277,9 +1273,8 @@ namespace JalnoNor.Forms
 				Dialogs.Last().AsDXControl().ProcessMouseMove(this, e, currentControlUnderMouse);
 				if (HighlightedControls.Count == 0 || !HighlightedControlsCanInteract) return;
 			}
-			List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
 			if (Dialogs.Count == 0 || HighlightedControlsCanInteract)
-				foreach (DXMessageBox n in notifications)
+				foreach (DXMessageBox n in DXControl.CopyLocked(Notifications))
 					if (n.ProcessMouseMove(this, e, currentControlUnderMouse)) break;
 			var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
 			// Controls are checked from the highest ZOrder down, mirroring the draw order, so the
@@ -1339,8 +1334,7 @@ namespace JalnoNor.Forms
 				}
 				if (GhostControl == null)
 				{
-					List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
-					foreach (DXMessageBox n in notifications)
+					foreach (DXMessageBox n in DXControl.CopyLocked(Notifications))
 						n.ProcessMouseClick(sender, e, currentControlUnderMouse);
 					var orderedControls = DXControl.GetDXControlsZOrdered(DXControls);
 					// A highlighted control may sit in a wizard below the top dialog; those dialogs come first.
@@ -1371,8 +1365,7 @@ namespace JalnoNor.Forms
 					if (currentControlUnderMouse != null) { return; }
 				}
 				if (Dialogs.Count > 0 && HighlightedControls.Count == 0 && !HighlightedControlsCanInteract && currentControlUnderMouse == null) return;
-				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
-				foreach (DXMessageBox n in notifications)
+				foreach (DXMessageBox n in DXControl.CopyLocked(Notifications))
 				{
 					currentControlUnderMouse = n.ProcessMouseDown(sender, e);
 					if (currentControlUnderMouse != null) { return; }
@@ -1405,8 +1398,7 @@ namespace JalnoNor.Forms
 			else
 			if (GhostControl == null)
 			{
-				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
-				foreach (DXMessageBox n in notifications)
+				foreach (DXMessageBox n in DXControl.CopyLocked(Notifications))
 				{
 					if (n.ProcessMouseWheel(this, e, currentControlUnderMouse))
 					{ break; }
@@ -1452,8 +1444,7 @@ namespace JalnoNor.Forms
 					currentControlUnderMouse = null;
 					if (HighlightedControls.Count == 0) return;
 				}
-				List<DXMessageBox> notifications; lock (Notifications) notifications = Notifications.ToList();
-				foreach (DXMessageBox n in notifications)
+				foreach (DXMessageBox n in DXControl.CopyLocked(Notifications))
 					n.ProcessMouseUp(sender, e, currentControlUnderMouse);
 				for (int i = DXControls.Count - 1; i >= 0; i--)
 					DXControls[i].ProcessMouseUp(sender, e, currentControlUnderMouse);

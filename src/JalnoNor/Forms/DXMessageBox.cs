@@ -809,7 +809,7 @@ namespace JalnoNor.Forms {
 
             // New notifications stack below the lowest open one with a 20-unit gap. The first one
             // sits 40 units from the top. Each is 20 units from the right edge.
-            List<DXMessageBox> notifications; lock (ParentForm.Notifications) notifications = ParentForm.Notifications.ToList();
+            List<DXMessageBox> notifications = DXControl.CopyLocked(ParentForm.Notifications);
             if (notifications.Count > 0)
                 VisualStates.SetTop(notifications.Max(n => n.VisualStates.NormalVisualState.Top + n.VisualStates.NormalVisualState.Height) + 20);
             else

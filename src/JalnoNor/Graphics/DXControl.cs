@@ -362,8 +362,7 @@ namespace JalnoNor.Graphics
             get
             {
                 if (_needsToRedraw) return true;
-                List<DXControl> children; lock (DXControls) children = DXControls.ToList();
-                if (children.Any(c => c.NeedsToRedraw))
+                else if (CopyLocked(DXControls).Any(c => c.NeedsToRedraw))
                     return true;
                 else
                     return false;
@@ -371,10 +370,9 @@ namespace JalnoNor.Graphics
             set
             {
                 _needsToRedraw = value;
-                // Iterates over a copy taken under the list's lock, as input threads add and remove
-                // children.
-                List<DXControl> children; lock (DXControls) children = DXControls.ToList();
-                foreach (var c in children)
+                // Iterates over a copy, so children added or removed during the loop do not break
+                // enumeration.
+                foreach (var c in CopyLocked(DXControls))
                    c.NeedsToRedraw = false;
             }
         }
@@ -522,8 +520,7 @@ namespace JalnoNor.Graphics
         {
             try
             {
-                List<DXControl> children; lock (DXControls) children = DXControls.ToList();
-                foreach (var dxc in children)
+                foreach (var dxc in CopyLocked(DXControls))
                     dxc.EndDropZones();
             }
             catch { }
@@ -748,10 +745,9 @@ namespace JalnoNor.Graphics
         bool ContainsAChild(DXControl con)
         {
 
-            List<DXControl> children; lock (DXControls) children = DXControls.ToList();
-            foreach (var dxc in children)
+            foreach (var dxc in CopyLocked(DXControls))
                 if (dxc == con) return true;
-            foreach (var dxc in children.FindAll(c => c != null))
+            foreach (var dxc in CopyLocked(DXControls).FindAll(c => c != null))
                 if (dxc.ContainsAChild(con)) return true;
             return false;
 
@@ -1134,6 +1130,10 @@ namespace JalnoNor.Graphics
         {
             return GetDXControlsZOrdered(this.DXControls);
         }
+        /// <summary>
+        /// A copy of the list taken under its lock, as input threads add and remove its items.
+        /// </summary>
+        public static List<T> CopyLocked<T>(List<T> list) { lock (list) return list.ToList(); }
         /// <summary>
         /// Returns a sorted copy in ascending ZOrder, so callers walk backwards to visit the
         /// topmost control first. A null entry compares equal to everything.
