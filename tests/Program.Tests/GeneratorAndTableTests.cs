@@ -46,7 +46,8 @@ namespace Program.Tests
             hw.ActivateQuantityFire(pulse);
             hw.beginFire();
             hw.ResetTime();
-            while (hw.makeValueNTimes(hw.quantities.Qs[0], 1, 0) > 0.5f) System.Threading.Thread.Sleep(50);
+            var waited = System.Diagnostics.Stopwatch.StartNew(); // a clock read late past 0.5 s ends the wait
+            while (hw.makeValueNTimes(hw.quantities.Qs[0], 1, 0) > 0.5f && waited.ElapsedMilliseconds < 10000) System.Threading.Thread.Sleep(50);
             Assert.Equal(0f, hw.makeValueNTimes(pulse, 1, 0));
         }
 
