@@ -137,7 +137,9 @@ namespace JalnoNor.Widgets.Cloud
             };
             // This one column is shared by the preview, cancel and drop handlers. The preview
             // creates it, a cancel removes it, and a completed drop only forgets it, so the column
-            // stays in the table.
+            // stays in the table. A drag may come with no preview (after a drop the pointer still
+            // counts as inside the hidden zone, so no enter comes): its leave removes nothing and
+            // its drop adds the column.
             QuantityColumn column = null;
             newQDropZone.OnDropPreviewRequested += (s, e) =>
             {
@@ -149,11 +151,17 @@ namespace JalnoNor.Widgets.Cloud
 
             newQDropZone.OnDropPreviewCancel += (s, e) =>
             {
+                if (column == null) return;
                 RemoveColumn(column);
                 column = null;
             };
             newQDropZone.OnPackageDropped += (s, e) =>
             {
+                if (column == null)
+                {
+                    var quantity = ((QuantityVisual)e.Control).Quantity;
+                    DropQuantity(quantity, null, AddQuantityColumn(quantity.Title, Height));
+                }
                 column = null;
             };
             TopPanel.AddDXControl(CloudConfigIcon, CloudTitle, ActiveIcon);

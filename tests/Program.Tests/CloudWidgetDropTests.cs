@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.Reflection;
+using JalnoNor;
+using JalnoNor.Controls;
+using JalnoNor.Controls.Quantity;
+using JalnoNor.Graphics;
+using JalnoNor.Hardware;
+using JalnoNor.PhysLoggerMath.Quantity;
+using JalnoNor.Widgets.Cloud;
+using Xunit;
+
+namespace Program.Tests
+{
+    [Collection("emulation")]
+    public class CloudWidgetDropTests
+    {
+        /// <summary>
+        /// After a drop the PhysCloud widget's zone fades out with the pointer still counted inside
+        /// it, so the next drag gets no enter (no preview column): its drop adds the column, and a
+        /// leave before the enter removes nothing.
+        /// </summary>
+        [Fact]
+        public void EachQuantityDroppedOnThePhysCloudWidgetAddsAColumn()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
+            hw.OnStateChanged += (s, e) => { };
+            Assert.True(hw.begin(true));
+            var widget = new CloudWidget2("PhysCloud", sr, hw, 0, 0, 1300, 600);
+            sr.ParentForm.AddDXControl(widget);
+            widget.begin(hw.Devices.Find(d => d.TryGetClassID() == ClassIDs.Defined.CloudHeader));
+
+            var zone = (DropZone)typeof(CloudWidget2).GetField("newQDropZone", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(widget);
+            var columns = (List<QuantityColumn>)typeof(CloudWidget2).GetField("DataColumns", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(widget);
+            void drag(int q, params string[] handlers)
+            {
+                widget.AdvertizeDropZones(new QuantityVisual("q", sr, hw.quantities.Qs[q], new VisualState()));
+                foreach (var h in handlers)
+                    typeof(DropZone).GetMethod("DropZone_OnMouse" + h, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(zone, new object[] { zone, null });
+            }
+
+            drag(1, "Enter", "Up");
+            drag(2, "Up");
+            Assert.Equal(hw.quantities.Qs.GetRange(1, 2), columns.ConvertAll(c => c.DroppedQuantity));
+            drag(3, "Leave", "Enter", "Up");
+            Assert.Equal(hw.quantities.Qs.GetRange(1, 3), columns.ConvertAll(c => c.DroppedQuantity));
+        }
+    }
+}
