@@ -49,6 +49,10 @@ namespace Program.Tests
             Assert.Equal(ClassIDs.Defined.PID, (ClassIDs.Defined)pid.ClassID);
             Assert.Same(hw.quantities.Qs[1], pid.DynamicDependencyCache[0]);
             Assert.Same(((JalnoNor.Widgets.HorizontalSlider)Assert.Single(step.GetWidgets())).TargetQuantity, pid.DynamicDependencyCache[1]);
+
+            // The wizard gave the logger a session; it is left without one, as "clean session" leaves it.
+            hw.ClearSession();
+            Thread.Sleep(200);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Threading;
 using JalnoNor;
 using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
+using JalnoNor.Wizard;
 using Xunit;
 
 namespace Program.Tests
@@ -45,6 +46,43 @@ namespace Program.Tests
             Assert.Equal(new[] { "2", "0", "5" }, new[] { "type", "x0", "x1" }.Select(qs[9].getPropertyValue));
 
             // The logger is left without a session, as "clean session" leaves it.
+            next.ClearSession();
+            Thread.Sleep(200);
+        }
+
+        /// <summary>
+        /// Emulated devices last one run: at Resume the logger keeps a device's quantities in their
+        /// places, with no device behind them, so a quantity made after the device keeps its index,
+        /// and the program's removal of the gone device's quantities (MainForm.2.cs
+        /// UpdateDevicesAfterBusRescan) goes in step with the logger.
+        /// </summary>
+        [Fact]
+        public void AQuantityMadeAfterABusDeviceIsResumedAtItsIndexAndStaysInStepWhenTheDeviceGoes()
+        {
+            var sr = ProgramResources.WithForm;
+            // As the console's "emulate" PhysCloud and a bus scan, then a slider's quantity set to 2.5.
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
+            var hw = ProgramResources.StartVirtualLogger();
+            var slider = hw.MakeNewQuantity(ClassIDs.Defined.UserControlledQuantity);
+            slider.setValue(2.5f);
+            hw.SetNewSessionID();
+            var saved = new DataSaver("session");
+            hw.SaveStateData(saved);
+            Thread.Sleep(200);
+
+            // "Resume where left" (MainForm.4.cs) on the next start.
+            var next = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            next.GetSession();
+            next.OnStateChanged += (s, e) => { };
+            next.begin(saved);
+            var resumed = next.quantities.Qs[hw.quantities.Qs.IndexOf(slider)];
+            Assert.Equal(2.5f, next.makeValueNTimes(resumed, 1, 0));
+
+            var device = Assert.Single(next.Devices);
+            next.RemoveDevice(device);
+            Assert.Equal(next.quantities.Qs.Count, next.Machine.physInstrumentHost.Count);
+            Assert.Equal(2.5f, next.makeValueNTimes(resumed, 1, 0));
+
             next.ClearSession();
             Thread.Sleep(200);
         }

@@ -299,5 +299,20 @@ namespace Program.Tests
             last.ClearSession();
             Thread.Sleep(200);
         }
+
+        /// <summary>
+        /// The console's "set" on a Linear Interpolator: a value its table can't take is refused
+        /// ("Set property failed") and the table stays as it was.
+        /// </summary>
+        [Fact]
+        public void ATableRefusesAPointPastItsLengthAndAnUnreadableType()
+        {
+            var hw = ProgramResources.StartVirtualLogger();
+            var table = hw.MakeNewQuantity(ClassIDs.Defined.LinearInterpolator);
+            Assert.True(table.setPropertyValue("type", "2"));
+            Assert.False(table.setPropertyValue("x5", "1"));
+            Assert.False(table.setPropertyValue("type", "abc"));
+            Assert.Equal("2", table.getPropertyValue("type"));
+        }
     }
 }

@@ -248,7 +248,8 @@ namespace JalnoNor.Hardware
                 physInstrumentHost.Qs.Add(DacChannels[i]);
             }
 
-            if (SessionId() != 0 && EEPByte(78) != 255)
+            // A session is resumed only while the logger isn't marked fresh, as getVendor tells it.
+            if (SessionId() != 0 && EEPByte(77) == (byte)LoggerSession.NewLogger_HostIsInstrument && EEPByte(78) != 255)
                 for (int pass = 0; pass < 2; pass++)
                     for (int i = 0, address = 79; i < EEPByte(78); i++) address += resumeQuantity(i, address);
         }
@@ -481,7 +482,7 @@ namespace JalnoNor.Hardware
                     {
                         // Removes the quantity at the first index as the program does: the later
                         // ones, and the firing and output indices above it, move down by one. A quantity
-                        // it doesn't hold (a bus device's, not resumed) leaves nothing to remove.
+                        // it doesn't hold (one past what its 512 bytes kept) leaves nothing to remove.
                         int index = mSc.Data[0];
                         if (index < physInstrumentHost.Qs.Count) physInstrumentHost.Qs.RemoveAt(index);
                         physInstrumentHost.FiringQIndices = physInstrumentHost.FiringQIndices.Where(i => i != index).Select(i => i > index ? i - 1 : i).ToList();
@@ -617,11 +618,11 @@ namespace JalnoNor.Hardware
                         for (int i = 0; i < 4; i++)
                             EEPByte(73 + i, mSc.Data[i]);
                         EEPByte(77, (byte)LoggerSession.NewLogger_HostIsInstrument);
-                        // Id 0 leaves no session: the added quantities and what they drive go,
-                        // and nothing is kept.
+                        // Id 0 leaves no session: the added quantities, those of devices no longer
+                        // attached, and what they drive go, and nothing is kept.
                         if (SessionId() == 0)
                         {
-                            physInstrumentHost.Qs = physInstrumentHost.Qs.Where((q, i) => i < 7 || q.IsMultiSerial).ToList();
+                            physInstrumentHost.Qs = physInstrumentHost.Qs.Where((q, i) => i < 7 || q.IsMultiSerial && physInstrumentHost.Devices.Contains(((MultiSerialQuantity)q).Parent)).ToList();
                             physInstrumentHost.FiringQIndices.Clear();
                             physInstrumentHost.OutputQIndices.Clear();
                             foreach (var dac in DacChannels) { dac.setDependency(0, null); dac.setValue(0); }
@@ -700,15 +701,15 @@ namespace JalnoNor.Hardware
                         // Answers the quantity's value averaged over n readings. The emulated
                         // clock stands still while a command is served, so the readings are taken
                         // at once and the delay is not waited.
-                        LoggerQuantity lq = physInstrumentHost.Qs[mSc.Data[0]];
+                        LoggerQuantity lq = physInstrumentHost.Qs.ElementAtOrDefault(mSc.Data[0]);
                         int n = BitConverter.ToUInt16(mSc.Data.ToArray(), 1);
                         float sum = 0;
-                        for (int i = 0; i < n; i++)
+                        for (int i = 0; lq != null && i < n; i++)
                         {
                             lq.invalidate();
                             sum += lq.getValue();
                         }
-                        mSr.AddData((sum / n).ToString());
+                        mSr.AddData(lq == null ? F("nan") : (sum / n).ToString());
                     }
 
                     // Every synchronised command but a refused quantity gets a reply, even those that
@@ -723,12 +724,19 @@ namespace JalnoNor.Hardware
         /// <summary>
         /// Writes the quantity's class ID, its dependencies (a types byte for every four), whether
         /// it drives its output, the value a user-controlled quantity holds, and the properties it
-        /// accepted by name (their count, then each name and value).
+        /// accepted by name (their count, then each name and value). A bus device's quantity keeps
+        /// its place as class 0 followed by its own class.
         /// </summary>
-        private int saveQuantity(int index, int address)
+        private int saveQuantity(int index, int address, int reserve)
         {
             int qW = 0;
             LoggerVMQuantity q = physInstrumentHost.Qs[index];
+            if (q.IsMultiSerial)
+            {
+                EEPByte(address, (byte)ClassIDs.Defined.Unknown);
+                EEPByte(address + 1, (byte)q.ClassID);
+                return 2;
+            }
             EEPByte(address + qW, (byte)q.ClassID); qW++;
             for (int d = 0; d < q.Dependencies.Length; d += 4)
                 qW += saveDependencies(address + qW, q.Dependencies.Skip(d).ToArray(), Math.Min(4, q.Dependencies.Length - d));
@@ -739,9 +747,9 @@ namespace JalnoNor.Hardware
                 qW += 4;
             }
             var props = setProperties.GetOrCreateValue(q);
-            // Properties that would run past the 512 bytes are left out, so the quantity and those
-            // after it are still kept.
-            if (address + qW + 1 + props.Sum(p => p.Key.Length + p.Value.Length + 2) > 512) props = new Dictionary<string, string>();
+            // Properties that would leave no room in the 512 bytes for the reserved bare records
+            // after it are left out, so the quantity and those after it are still kept.
+            if (address + qW + 1 + props.Sum(p => p.Key.Length + p.Value.Length + 2) + reserve > 512) props = new Dictionary<string, string>();
             EEPByte(address + qW, (byte)props.Count); qW++;
             foreach (var p in props)
                 qW += EEPString(address + qW, p.Key) + EEPString(address + qW + p.Key.Length + 1, p.Value);
@@ -749,14 +757,17 @@ namespace JalnoNor.Hardware
         }
 
         /// <summary>
-        /// While a session is held, its quantities up to the first of a bus device are kept from
-        /// address 79, as many as the 512 words hold, and their count at 78.
+        /// While a session is held, its quantities are kept from address 79, as many as the 512
+        /// words hold, and their count at 78. The records are first written bare (no properties)
+        /// to find how much room each one's successors need.
         /// </summary>
         private void saveQuantities()
         {
             if (SessionId() == 0) return;
+            var bareEnds = new List<int>();
+            for (int i = 0, end = 79; i < physInstrumentHost.Count; i++) bareEnds.Add(end += saveQuantity(i, end, 512));
             int address = 79, count = 0;
-            while (count < physInstrumentHost.Count && !physInstrumentHost.Qs[count].IsMultiSerial && (address += saveQuantity(count, address)) <= 512) count++;
+            while (count < physInstrumentHost.Count && (address += saveQuantity(count, address, bareEnds.Last() - bareEnds[count])) <= 512) count++;
             EEPByte(78, (byte)count);
         }
 
@@ -816,6 +827,15 @@ namespace JalnoNor.Hardware
         private int resumeQuantity(int qIndex, int eepromAddress)
         {
             int qRd = 0;
+            // A bus device's quantity comes back with no device behind it: it reads NaN and
+            // answers as for an unknown property, until the program removes it.
+            if (EEPByte(eepromAddress) == (byte)ClassIDs.Defined.Unknown)
+            {
+                var cid = (ClassIDs.Defined)EEPByte(eepromAddress + 1);
+                if (qIndex == physInstrumentHost.Count)
+                    physInstrumentHost.Qs.Add(new MultiSerialQuantity(-1, new PhysInstrumentDevice(), cid) { Link = new VirtualMultiserialClientQuantity(new ClassIDs(cid), float.NaN) });
+                return 2;
+            }
             if (qIndex == physInstrumentHost.Count)
                 physInstrumentHost.Qs.Add(physInstrumentHost.makeQuantity((ClassIDs)(ClassIDs.Defined)EEPByte(eepromAddress)));
             qRd++;

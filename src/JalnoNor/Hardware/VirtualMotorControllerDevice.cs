@@ -53,12 +53,12 @@ namespace JalnoNor.Hardware
                             Title = value;
                         else if (prop == "suffix")
                             Suffix = value;
-                        else if (prop == "tf")
-                            TF = float.Parse(value);
+                        else if (prop == "tf" && float.TryParse(value, out float tf))
+                            TF = tf;
                         else
                             return false;
-                        // Returning false for an unknown property lets the caller tell that the
-                        // setting was not accepted.
+                        // Returning false for an unknown property, or a "tf" that is no number, lets
+                        // the caller tell that the setting was not accepted.
                         return true;
                     },
                     OnGetProperty= delegate (object s, VirtualMultiserialClientQuantity.QuantityPropertyEventArgs e) {

@@ -105,10 +105,12 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 else
                 {
                     // Any value other than the preset name is parsed as a point count. The table
-                    // is rebuilt as that many zero points, and earlier points are lost.
+                    // is rebuilt as that many zero points, and earlier points are lost; a value
+                    // that is no count is refused and leaves the table.
+                    if (!int.TryParse(value, out int count)) return false;
                     CustomX.Clear();
                     CustomY.Clear();
-                    for (int i = 0; i < int.Parse(value); i++)
+                    for (int i = 0; i < count; i++)
                     {
                         CustomX.Add(0);
                         CustomY.Add(0);
@@ -123,18 +125,16 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 if (prop.StartsWith(F("x")))
             {
                 if (DataType != LinearInterpolatorDataType.UserDefined) return false;
-                // The index follows the letter, as in "x3". The list indexer throws when the index
-                // is outside the current length.
-                int i = int.Parse(prop.Substring(1));
-                float x = float.Parse(value);
+                // The index follows the letter, as in "x3". An index outside the current length, or
+                // a value that is no number, is refused.
+                if (!int.TryParse(prop.Substring(1), out int i) || i < 0 || i >= CustomX.Count || !float.TryParse(value, out float x)) return false;
                 CustomX[i] = x;
             }
             else
                 if (prop.StartsWith(F("y")))
             {
                 if (DataType != LinearInterpolatorDataType.UserDefined) return false;
-                int i = int.Parse(prop.Substring(1));
-                float x = float.Parse(value);
+                if (!int.TryParse(prop.Substring(1), out int i) || i < 0 || i >= CustomY.Count || !float.TryParse(value, out float x)) return false;
                 CustomY[i] = x;
             }
             else
