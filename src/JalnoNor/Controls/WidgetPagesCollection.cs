@@ -166,7 +166,7 @@ namespace JalnoNor.Controls
             {
                 Cursor = Cursors.Hand
             };
-            preview.OnClick += (s, e) => GotoPage(page);
+            preview.OnClick += (s, e) => { GotoPage(page); OnStateChanged.Invoke(this, new EventArgs()); };
             var closeButton = preview.AddDXControl(new RectangularPatch("remove page_" + page.Name, this.SharedResources, new VisualState(preview.Width - 22 + 6, -6, 22, 22, 1)
             {
                 Text = new DXString(SharedResources, "x", 15)
@@ -242,6 +242,7 @@ namespace JalnoNor.Controls
                 page.UIExtension?.PageRemoved(page);
                 if (GotoPageAfterDelete >= 0)
                     GotoPage(Pages[GotoPageAfterDelete]);
+                OnStateChanged.Invoke(this, new EventArgs());
             };
 
             // Without animation the same slot shift is applied at once and the preview is added
@@ -454,7 +455,7 @@ namespace JalnoNor.Controls
             int firstAdded = Pages.Count;
             foreach (DataSaver dsPage in pages.Nodes)
             {
-                WidgetHolder page = AddNewPage(DefaultUIExtension, true);
+                WidgetHolder page = AddNewPage(bool.Parse(dsPage.Args["has ui extension"]) ? DefaultUIExtension : null, true);
                 page.ResumeState(dsPage, hw, ratioToExpectedWindowWidth, ratioToExpectedWindowHeight);
             }
             if (pages.Args.ContainsKey("active page") && int.Parse(pages.Args["active page"]) >= 0)
@@ -463,7 +464,7 @@ namespace JalnoNor.Controls
 
         /// <summary>
         /// The saved height is overwritten with the current one before pages are rebuilt, and the
-        /// pages are resumed at a scale of 1:1.
+        /// pages are resumed at a scale of 1:1. The saved active page is shown.
         /// </summary>
         internal void ResumeState(DataSaver ls, PhysLoggerHW hw)
         {
@@ -478,7 +479,7 @@ namespace JalnoNor.Controls
             this.Pages.Clear();
             foreach (DataSaver dsPage in pages.Nodes)
             {
-                WidgetHolder page = AddNewPage(DefaultUIExtension, true);
+                WidgetHolder page = AddNewPage(bool.Parse(dsPage.Args["has ui extension"]) ? DefaultUIExtension : null, true);
                 if (bool.Parse(dsPage.Args["has ui extension"]))
                 {
                     page.UIExtension = DefaultUIExtension;
@@ -486,6 +487,8 @@ namespace JalnoNor.Controls
                 }
                 page.ResumeState(dsPage, hw, 1, 1);
             }
+            if (pages.Args.ContainsKey("active page") && int.Parse(pages.Args["active page"]) >= 0)
+                this.GotoPage(Pages[int.Parse(pages.Args["active page"])]);
             if (uiext.Args["q index"] != "-1")
             {
                 //push widgets in tables

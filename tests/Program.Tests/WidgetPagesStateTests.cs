@@ -1,0 +1,76 @@
+using System.Linq;
+using JalnoNor;
+using JalnoNor.Controls;
+using JalnoNor.Hardware;
+using JalnoNor.Wizard;
+using Xunit;
+
+namespace Program.Tests
+{
+    [Collection("emulation")]
+    public class WidgetPagesStateTests
+    {
+        /// <summary>
+        /// A session with an extension page and a page without (a slider made after "Create → User
+        /// Interface") resumes the second page without the extension (MainForm.4.cs Resume).
+        /// </summary>
+        [Fact]
+        public void OnlyThePageSavedWithTheExtensionResumesWithIt()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = ProgramResources.StartVirtualLogger();
+            // Any bus device's quantity stands for the PhysUI's (PhysUI opens a window).
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
+            Assert.True(hw.begin(true));
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            pages.OnStateChanged += (s, e) => { };
+            pages.AddNewPage(dontAnimate: true);
+            pages.AddNewPage(dontAnimate: true);
+            var saved = new DataSaver("session");
+            pages.SaveLayoutData(saved);
+            var uiext = saved.FindNode("uiextension");
+            uiext.Args["q index"] = hw.Devices[0].Quantities[0].QIndex.ToString();
+            uiext.Args["width"] = "480";
+            uiext.Args["height"] = "320";
+            uiext.Nodes.Add(new DataSaver("sharedwith") { Args = { ["count"] = "0" } });
+            uiext.Nodes.Add(new DataSaver("outputqs") { Args = { ["count"] = "0" } });
+            saved.FindNode("pages").Nodes[0].Args["has ui extension"] = "True";
+
+            var resumed = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            resumed.OnStateChanged += (s, e) => { };
+            resumed.ResumeState(saved, hw);
+
+            Assert.Same(resumed.DefaultUIExtension, resumed.Pages[0].UIExtension);
+            Assert.Null(resumed.Pages[1].UIExtension);
+            Assert.Equal(new[] { true, false }, resumed.Pages.Select(p => p.DXControls.Any(c => c.Name == "ext label")));
+        }
+
+        /// <summary>
+        /// A click on a page's preview and a page closed by its "x" write the session (MainForm.cs
+        /// Pages.OnStateChanged), and Resume shows the page that was on screen.
+        /// </summary>
+        [Fact]
+        public void AClosedPageStaysGoneAndResumeShowsThePageLeft()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = ProgramResources.StartVirtualLogger();
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            DataSaver saved = null;
+            pages.OnStateChanged += (s, e) => { saved = new DataSaver("session"); pages.SaveLayoutData(saved); };
+            for (int i = 0; i < 3; i++)
+                pages.AddNewPage(dontAnimate: true);
+            var previews = pages.NavigationPane.DXControls.OfType<PreviewControl>().ToList();
+
+            previews[0].NotifyClick();
+            Assert.Equal("0", saved.FindNode("pages").Args["active page"]);
+            previews[2].DXControls.First(c => c.Name.StartsWith("remove page")).NotifyClick();
+            Assert.Equal(2, saved.FindNode("pages").Nodes.Count);
+
+            var resumed = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            resumed.OnStateChanged += (s, e) => { };
+            resumed.ResumeState(saved, hw);
+            Assert.Equal(2, resumed.Count);
+            Assert.Same(resumed.Pages[0], resumed.CurrentPage);
+        }
+    }
+}
