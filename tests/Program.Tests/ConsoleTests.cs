@@ -24,7 +24,11 @@ namespace Program.Tests
             var pc = JalnoNor.Hardware.PhysLoggerConsole.OpenConsole(null, null, hw, con);
             while (pc.Console == null) Thread.Sleep(30);
             hw.SharedResources.ParentForm.AddDXControl(con);
-            var loop = Task.Run(con.NotifyDisplayed);
+            // OpenConsole sets Console before it subscribes OnDisplayed: a call that comes first
+            // returns at once and is made again.
+            Task loop;
+            do loop = Task.Run(con.NotifyDisplayed);
+            while (await Task.WhenAny(loop, Task.Delay(100)) == loop);
             var clock = Stopwatch.StartNew();
 
             void Type(string line, string shown)

@@ -248,8 +248,7 @@ namespace JalnoNor.Hardware
                 physInstrumentHost.Qs.Add(DacChannels[i]);
             }
 
-            // A session is resumed only while the logger isn't marked fresh, as getVendor tells it.
-            if (SessionId() != 0 && EEPByte(77) == (byte)LoggerSession.NewLogger_HostIsInstrument && EEPByte(78) != 255)
+            if (SessionId() != 0 && EEPByte(78) != 255)
                 for (int pass = 0; pass < 2; pass++)
                     for (int i = 0, address = 79; i < EEPByte(78); i++) address += resumeQuantity(i, address);
         }
