@@ -25,10 +25,11 @@ namespace Program.Tests
             while (pc.Console == null) Thread.Sleep(30);
             hw.SharedResources.ParentForm.AddDXControl(con);
             // OpenConsole sets Console before it subscribes OnDisplayed: a call that comes first
-            // returns at once and is made again.
+            // returns at once and is made again, for at most ten seconds.
             Task loop;
+            int tries = 0;
             do loop = Task.Run(con.NotifyDisplayed);
-            while (await Task.WhenAny(loop, Task.Delay(100)) == loop);
+            while (await Task.WhenAny(loop, Task.Delay(100)) == loop && ++tries < 100);
             var clock = Stopwatch.StartNew();
 
             void Type(string line, string shown)
