@@ -46,6 +46,28 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// A scan that removed the PhysUI leaves the session with no extension ("q index" -1) and
+        /// its page saved with it; the page resumes plain.
+        /// </summary>
+        [Fact]
+        public void APageSavedWithAGoneExtensionResumesPlain()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = ProgramResources.StartVirtualLogger();
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            pages.OnStateChanged += (s, e) => { };
+            pages.AddNewPage(dontAnimate: true);
+            var saved = new DataSaver("session");
+            pages.SaveLayoutData(saved);
+            saved.FindNode("pages").Nodes[0].Args["has ui extension"] = "True";
+
+            var resumed = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            resumed.OnStateChanged += (s, e) => { };
+            resumed.ResumeState(saved, hw);
+            Assert.Null(resumed.Pages[0].UIExtension);
+        }
+
+        /// <summary>
         /// A click on a page's preview and a page closed by its "x" write the session (MainForm.cs
         /// Pages.OnStateChanged), and Resume shows the page that was on screen.
         /// </summary>

@@ -456,10 +456,12 @@ namespace JalnoNor.Controls
             foreach (DataSaver dsPage in pages.Nodes)
             {
                 WidgetHolder page = AddNewPage(bool.Parse(dsPage.Args["has ui extension"]) ? DefaultUIExtension : null, true);
+                if (page.UIExtension != null) DefaultUIExtension.Pages.Add(page);
                 page.ResumeState(dsPage, hw, ratioToExpectedWindowWidth, ratioToExpectedWindowHeight);
             }
             if (pages.Args.ContainsKey("active page") && int.Parse(pages.Args["active page"]) >= 0)
                 this.GotoPage(Pages[firstAdded + int.Parse(pages.Args["active page"])]);
+            OnStateChanged.Invoke(this, new EventArgs());
         }
 
         /// <summary>
@@ -480,7 +482,7 @@ namespace JalnoNor.Controls
             foreach (DataSaver dsPage in pages.Nodes)
             {
                 WidgetHolder page = AddNewPage(bool.Parse(dsPage.Args["has ui extension"]) ? DefaultUIExtension : null, true);
-                if (bool.Parse(dsPage.Args["has ui extension"]))
+                if (bool.Parse(dsPage.Args["has ui extension"]) && DefaultUIExtension != null)
                 {
                     page.UIExtension = DefaultUIExtension;
                     DefaultUIExtension.Pages.Add(page);
