@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using JalnoNor;
 using JalnoNor.Controls;
@@ -45,6 +46,32 @@ namespace Program.Tests
             Assert.Equal(hw.quantities.Qs.GetRange(1, 2), columns.ConvertAll(c => c.DroppedQuantity));
             drag(3, "Leave", "Enter", "Up");
             Assert.Equal(hw.quantities.Qs.GetRange(1, 3), columns.ConvertAll(c => c.DroppedQuantity));
+        }
+
+        /// <summary>
+        /// A PhysCloud widget from the Extensions menu (WidgetHolder.AddWidget) stays when another
+        /// device goes and goes with its own, as MainForm.4.cs HW_OnHWDeviceRemoved tells it.
+        /// </summary>
+        [Fact]
+        public void ThePhysCloudWidgetGoesWithItsOwnDeviceOnly()
+        {
+            var sr = ProgramResources.WithForm;
+            PhysLoggerMachine.DevicesToEmulate.AddRange(new[] { "PhysCloud", "PhysWatt" });
+            var hw = ProgramResources.StartVirtualLogger();
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            pages.OnStateChanged += (s, e) => { };
+            var page = pages.AddNewPage(dontAnimate: true);
+            hw.OnHWDeviceRemoved += d => page.Widgets.ToList().ForEach(w => w.OnDeviceRemovedFromHW(d));
+            var cloud = hw.Devices.Find(d => d.TryGetClassID() == ClassIDs.Defined.CloudHeader);
+            var widget = new CloudWidget2("PhysCloud", sr, hw, 0, 0, 1300, 600);
+            widget.begin(cloud);
+            page.AddWidget(widget);
+
+            hw.RemoveDevice(hw.Devices.Single(d => d != cloud));
+            Assert.Contains(widget, page.Widgets);
+            hw.RemoveDevice(cloud);
+            Assert.DoesNotContain(widget, page.Widgets);
+            hw.ClearSession();
         }
     }
 }

@@ -80,9 +80,7 @@ namespace JalnoNor.Controls
                             re.OnUserDeleted += (s, e) =>
                             {
                                 int i = Widgets.IndexOf(widget);
-                                RemoveWidget(widget);
-                                OnStateChanged.Invoke(this, new EventArgs());
-                                if (Widgets.Count == 0) AddDXControl(NoWidgetsControl);
+                                DeleteWidget(widget);
                                 PhysLoggerAction.OnUserDeletedWidget.Register(themedResources, Container.Pages.IndexOf(this), widget.AsDXControl().ObjectID);
                             };
                             // e.Answer only ever moves from true to false here. A move is refused
@@ -677,6 +675,12 @@ namespace JalnoNor.Controls
             widget.NotifyWidgetRemoved();
             UIExtension?.WidgetRemoved(widget, this, i);
         }
+        private void DeleteWidget(IPhysLoggerWidget widget)
+        {
+            RemoveWidget(widget);
+            OnStateChanged.Invoke(this, new EventArgs());
+            if (Widgets.Count == 0) AddDXControl(NoWidgetsControl);
+        }
         public void AddNonUIWidget(IPhysLoggerWidget widget)
         {
             RemoveDXControl(NoWidgetsControl);
@@ -698,6 +702,7 @@ namespace JalnoNor.Controls
             Widgets.Add(widget);
             UIExtension?.WidgetAdded(widget, this, forceDontAddToExtension);
             widget.AddedToPage(this, forceDontAddToExtension);
+            widget.RequestToRemoveTheWidget += (s, e) => { if (Widgets.Contains(widget)) DeleteWidget(widget); };
             // Raises OnStateChanged without a null check, so at least one subscriber must be
             // attached before widgets are added.
             OnStateChanged.Invoke(this, new EventArgs());

@@ -752,7 +752,7 @@ namespace JalnoNor.Forms
         private void HW_OnHWDeviceRemoved(PhysInstrumentDevice d)
         {
             foreach (var p in Pages.Pages)
-                foreach (var w in p.Widgets)
+                foreach (var w in p.Widgets.ToList())
                     w.OnDeviceRemovedFromHW(d);
         }
 

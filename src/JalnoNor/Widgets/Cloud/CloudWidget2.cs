@@ -714,7 +714,7 @@ namespace JalnoNor.Widgets.Cloud
 
         public void OnDeviceRemovedFromHW(PhysLoggerMath.Quantity.PhysInstrumentDevice d)
         {
-            RequestToRemoveTheWidget?.Invoke(this, new EventArgs());
+            if (d.Is(CloudDevice)) RequestToRemoveTheWidget?.Invoke(this, new EventArgs());
         }
 
 

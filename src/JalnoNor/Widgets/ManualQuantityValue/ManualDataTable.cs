@@ -625,7 +625,8 @@ namespace JalnoNor.Widgets.ManualQuantityValue
 
         public void OnQuantityRemovedFromHW(LoggerTerminalQuantity q)
         {
-            RemoveColumn( DataColumns.Find((c) => c.DroppedQuantity == q));
+            var column = DataColumns.Find((c) => c.DroppedQuantity == q);
+            if (column != null) RemoveColumn(column);
         }
 
         public void SaveOutputQuantittiesUserID(int uIExtensionUserIndex)
