@@ -86,5 +86,42 @@ namespace Program.Tests
             next.ClearSession();
             Thread.Sleep(200);
         }
+
+        /// <summary>
+        /// A bus scan after Resume that finds a new device while the session's device is gone
+        /// (MainForm.2.cs UpdateDevicesAfterBusRescan): the new device's quantities are read before
+        /// the gone one's are removed, and still answer their properties once added.
+        /// </summary>
+        [Fact]
+        public void ADeviceAttachedInTheScanThatRemovesAGoneOneAnswersItsProperties()
+        {
+            var sr = ProgramResources.WithForm;
+            // As the console's "emulate" PhysWatt and a bus scan, then Close.
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysWatt");
+            var hw = ProgramResources.StartVirtualLogger();
+            hw.SetNewSessionID();
+            var saved = new DataSaver("session");
+            hw.SaveStateData(saved);
+            Thread.Sleep(200);
+
+            // Resume, then "emulate" PhysCloud and one scan on the Q page.
+            var next = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            next.GetSession();
+            next.OnStateChanged += (s, e) => { };
+            next.begin(saved);
+            var gone = Assert.Single(next.Devices);
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
+            Assert.True(next.RescanTheBus());
+            var qs = next.GetHWQuantities();
+            var dvs = next.GetHWDevices();
+            next.PopulateDevices(qs, dvs);
+            next.RemoveDevice(gone);
+            var cloud = Assert.Single(dvs);
+            next.AddNewDevice(cloud);
+            Assert.Equal("3000", cloud.Quantities[0].getPropertyValue("period"));
+
+            next.ClearSession();
+            Thread.Sleep(200);
+        }
     }
 }

@@ -1301,6 +1301,8 @@ namespace JalnoNor.Hardware
                     this.OnPropertyChanged.NotifyPropertyChange(q, p, o, n);
                 };
 
+                // The logger holds a new device's quantities after its last one.
+                q.RemoteIndex = quantities.Qs.Count;
                 quantities.Qs.Add(q);
                 q.NotifyAddedToHW();
             }

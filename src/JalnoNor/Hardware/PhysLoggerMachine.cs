@@ -832,7 +832,10 @@ namespace JalnoNor.Hardware
             {
                 var cid = (ClassIDs.Defined)EEPByte(eepromAddress + 1);
                 if (qIndex == physInstrumentHost.Count)
+                {
                     physInstrumentHost.Qs.Add(new MultiSerialQuantity(-1, new PhysInstrumentDevice(), cid) { Link = new VirtualMultiserialClientQuantity(new ClassIDs(cid), float.NaN) });
+                    physInstrumentHost.Qs[qIndex].setValue(float.NaN);
+                }
                 return 2;
             }
             if (qIndex == physInstrumentHost.Count)

@@ -150,9 +150,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             else
                             if (prop.StartsWith(F("x")) && DataType == LinearInterpolatorDataType.UserDefined)
             {
-                int i = int.Parse(prop.Substring(1));
-                // Reads outside the table return "0" instead of throwing.
-                if (i < 0 || i >= Length())
+                // Reads outside the table, or with no index after the letter (as "xz"), return "0".
+                if (!int.TryParse(prop.Substring(1), out int i) || i < 0 || i >= Length())
                     return "0";
                 else
                     return X()[i].ToString();
@@ -160,8 +159,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             else
                 if (prop.StartsWith(F("y")) && DataType == LinearInterpolatorDataType.UserDefined)
             {
-                int i = int.Parse(prop.Substring(1));
-                if (i < 0 || i >= Length())
+                if (!int.TryParse(prop.Substring(1), out int i) || i < 0 || i >= Length())
                     return "0";
                 else
                     return Y()[i].ToString();
