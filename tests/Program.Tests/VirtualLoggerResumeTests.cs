@@ -88,20 +88,31 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// A bus scan after Resume that finds a new device while the session's device is gone
-        /// (MainForm.2.cs UpdateDevicesAfterBusRescan): the new device's quantities are read before
-        /// the gone one's are removed, and still answer their properties once added.
+        /// A bus scan (MainForm.2.cs UpdateDevicesAfterBusRescan) after Resume that finds a new device
+        /// while the session's device, itself attached by a scan, is gone: the new device's quantities
+        /// are read before the gone one's are removed, and still answer their properties once added.
         /// </summary>
         [Fact]
         public void ADeviceAttachedInTheScanThatRemovesAGoneOneAnswersItsProperties()
         {
             var sr = ProgramResources.WithForm;
-            // As the console's "emulate" PhysWatt and a bus scan, then Close.
+            void Scan(VirtualPhysLoggerHW hw)
+            {
+                var oldList = hw.Devices.ToList();
+                Assert.True(hw.RescanTheBus());
+                var qs = hw.GetHWQuantities();
+                var dvs = hw.GetHWDevices();
+                hw.PopulateDevices(qs, dvs);
+                foreach (var d in oldList.Where(d => !dvs.Any(n => n.Is(d)))) hw.RemoveDevice(d);
+                foreach (var d in dvs.Where(d => !oldList.Any(o => o.Is(d)))) hw.AddNewDevice(d);
+            }
+            // As the console's "emulate" PhysWatt and a bus scan in a new session, then Close.
+            var first = ProgramResources.StartVirtualLogger();
+            first.SetNewSessionID();
             PhysLoggerMachine.DevicesToEmulate.Add("PhysWatt");
-            var hw = ProgramResources.StartVirtualLogger();
-            hw.SetNewSessionID();
+            Scan(first);
             var saved = new DataSaver("session");
-            hw.SaveStateData(saved);
+            first.SaveStateData(saved);
             Thread.Sleep(200);
 
             // Resume, then "emulate" PhysCloud and one scan on the Q page.
@@ -109,15 +120,9 @@ namespace Program.Tests
             next.GetSession();
             next.OnStateChanged += (s, e) => { };
             next.begin(saved);
-            var gone = Assert.Single(next.Devices);
             PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
-            Assert.True(next.RescanTheBus());
-            var qs = next.GetHWQuantities();
-            var dvs = next.GetHWDevices();
-            next.PopulateDevices(qs, dvs);
-            next.RemoveDevice(gone);
-            var cloud = Assert.Single(dvs);
-            next.AddNewDevice(cloud);
+            Scan(next);
+            var cloud = Assert.Single(next.Devices);
             Assert.Equal("3000", cloud.Quantities[0].getPropertyValue("period"));
 
             next.ClearSession();

@@ -666,6 +666,8 @@ namespace JalnoNor.Hardware
 
 
                         physInstrumentHost.AllignTheBus();
+                        // The session keeps the quantities of the devices found, as the program's does.
+                        saveQuantities();
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.giveResidentPhysDeviceCount)
                     {
