@@ -86,5 +86,47 @@ namespace Program.Tests
             next.ClearSession();
             Thread.Sleep(200);
         }
+
+        /// <summary>
+        /// A bus scan (MainForm.2.cs UpdateDevicesAfterBusRescan) after Resume that finds a new device
+        /// while the session's device, itself attached by a scan, is gone: the new device's quantities
+        /// are read before the gone one's are removed, and still answer their properties once added.
+        /// </summary>
+        [Fact]
+        public void ADeviceAttachedInTheScanThatRemovesAGoneOneAnswersItsProperties()
+        {
+            var sr = ProgramResources.WithForm;
+            void Scan(VirtualPhysLoggerHW hw)
+            {
+                var oldList = hw.Devices.ToList();
+                Assert.True(hw.RescanTheBus());
+                var qs = hw.GetHWQuantities();
+                var dvs = hw.GetHWDevices();
+                hw.PopulateDevices(qs, dvs);
+                foreach (var d in oldList.Where(d => !dvs.Any(n => n.Is(d)))) hw.RemoveDevice(d);
+                foreach (var d in dvs.Where(d => !oldList.Any(o => o.Is(d)))) hw.AddNewDevice(d);
+            }
+            // As the console's "emulate" PhysWatt and a bus scan in a new session, then Close.
+            var first = ProgramResources.StartVirtualLogger();
+            first.SetNewSessionID();
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysWatt");
+            Scan(first);
+            var saved = new DataSaver("session");
+            first.SaveStateData(saved);
+            Thread.Sleep(200);
+
+            // Resume, then "emulate" PhysCloud and one scan on the Q page.
+            var next = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            next.GetSession();
+            next.OnStateChanged += (s, e) => { };
+            next.begin(saved);
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
+            Scan(next);
+            var cloud = Assert.Single(next.Devices);
+            Assert.Equal("3000", cloud.Quantities[0].getPropertyValue("period"));
+
+            next.ClearSession();
+            Thread.Sleep(200);
+        }
     }
 }

@@ -666,6 +666,8 @@ namespace JalnoNor.Hardware
 
 
                         physInstrumentHost.AllignTheBus();
+                        // The session keeps the quantities of the devices found, as the program's does.
+                        saveQuantities();
                     }
                     else if (mSc.CommandID == (byte)LoggerCommands.giveResidentPhysDeviceCount)
                     {
@@ -832,7 +834,10 @@ namespace JalnoNor.Hardware
             {
                 var cid = (ClassIDs.Defined)EEPByte(eepromAddress + 1);
                 if (qIndex == physInstrumentHost.Count)
+                {
                     physInstrumentHost.Qs.Add(new MultiSerialQuantity(-1, new PhysInstrumentDevice(), cid) { Link = new VirtualMultiserialClientQuantity(new ClassIDs(cid), float.NaN) });
+                    physInstrumentHost.Qs[qIndex].setValue(float.NaN);
+                }
                 return 2;
             }
             if (qIndex == physInstrumentHost.Count)
