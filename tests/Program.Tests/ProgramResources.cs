@@ -3,6 +3,7 @@ using System.IO;
 using JalnoNor;
 using JalnoNor.Forms;
 using JalnoNor.Hardware;
+using JalnoNor.Wizard;
 using Xunit;
 
 namespace Program.Tests
@@ -36,14 +37,16 @@ namespace Program.Tests
 
         /// <summary>
         /// The virtual logger as the start attaches it when V is held (MainForm.4.cs): its session
-        /// read, the state-change handler subscribed, then begun.
+        /// read, the state-change handler subscribed, then begun; with a session, as "Resume where
+        /// left" begins it.
         /// </summary>
-        public static VirtualPhysLoggerHW StartVirtualLogger()
+        public static VirtualPhysLoggerHW StartVirtualLogger(DataSaver session = null)
         {
             var hw = VirtualPhysLoggerHW.Create(WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
             hw.GetSession();
             hw.OnStateChanged += (s, e) => { };
-            Assert.True(hw.begin(true));
+            if (session == null) Assert.True(hw.begin(true));
+            else hw.begin(session);
             return hw;
         }
 

@@ -59,7 +59,6 @@ namespace Program.Tests
         [Fact]
         public void AQuantityMadeAfterABusDeviceIsResumedAtItsIndexAndStaysInStepWhenTheDeviceGoes()
         {
-            var sr = ProgramResources.WithForm;
             // As the console's "emulate" PhysCloud and a bus scan, then a slider's quantity set to 2.5.
             PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
             var hw = ProgramResources.StartVirtualLogger();
@@ -71,10 +70,7 @@ namespace Program.Tests
             Thread.Sleep(200);
 
             // "Resume where left" (MainForm.4.cs) on the next start.
-            var next = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            next.GetSession();
-            next.OnStateChanged += (s, e) => { };
-            next.begin(saved);
+            var next = ProgramResources.StartVirtualLogger(saved);
             var resumed = next.quantities.Qs[hw.quantities.Qs.IndexOf(slider)];
             Assert.Equal(2.5f, next.makeValueNTimes(resumed, 1, 0));
 
@@ -95,7 +91,6 @@ namespace Program.Tests
         [Fact]
         public void ADeviceAttachedInTheScanThatRemovesAGoneOneAnswersItsProperties()
         {
-            var sr = ProgramResources.WithForm;
             void Scan(VirtualPhysLoggerHW hw)
             {
                 var oldList = hw.Devices.ToList();
@@ -116,10 +111,7 @@ namespace Program.Tests
             Thread.Sleep(200);
 
             // Resume, then "emulate" PhysCloud and one scan on the Q page.
-            var next = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            next.GetSession();
-            next.OnStateChanged += (s, e) => { };
-            next.begin(saved);
+            var next = ProgramResources.StartVirtualLogger(saved);
             PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
             Scan(next);
             var cloud = Assert.Single(next.Devices);
