@@ -539,6 +539,24 @@ namespace JalnoNor.Controls
         }
 
         /// <summary>
+        /// Undoes AddExtensionAdditionButton once the extension's unit has left the logger: its
+        /// pages and their widgets are left plain, as a Resume without the extension leaves them.
+        /// </summary>
+        internal void DropUIExtension()
+        {
+            foreach (var page in Pages.FindAll(p => p.UIExtension == DefaultUIExtension))
+            {
+                page.UIExtension = null;
+                page.Widgets.FindAll(w => w != null).ForEach(w => w.UIExtension = null);
+                page.RemoveDXControl(page.DXControls.Find(c => c.Name == "ext label"));
+            }
+            var nbAddPageB = this.NavigationPane.DXControls.First().DXControls.First();
+            nbAddPageB.RemoveDXControl(nbAddPageB.DXControls.Find(c => c.Name == "add new ext page"));
+            nbAddPageB.VisualStates.SetHeight(150, true);
+            DefaultUIExtension = null;
+        }
+
+        /// <summary>
         /// The pane shrinks and shifts by half a slot for each preview, undoing the growth from
         /// adding pages, and the add button goes back to left 5.
         /// </summary>

@@ -735,7 +735,7 @@ namespace JalnoNor.Forms
 
         /// <summary>
         /// The quantity leaves the holder first, then every widget on every page is told, so that
-        /// none keeps using it.
+        /// none keeps using it. The extension whose unit it was goes with it.
         /// </summary>
         private void HW_OnHWQuantityRemoved(LoggerTerminalQuantity q)
         {
@@ -743,6 +743,8 @@ namespace JalnoNor.Forms
             foreach (var p in Pages.Pages)
                 foreach (var w in p.Widgets)
                     w.OnQuantityRemovedFromHW(q);
+            if (q == Pages.DefaultUIExtension?.BaseQuantity)
+                Pages.DropUIExtension();
         }
 
         /// <summary>

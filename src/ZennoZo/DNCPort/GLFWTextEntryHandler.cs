@@ -281,10 +281,14 @@ namespace ZennoZo.DNCPort {
                 if (selectionStart != selectionEnd) {
                     RemoveSelection();
                 } else {
-                    if (selectionEnd > 0) {
-                        lock (this) TextChars.RemoveAt(selectionEnd - 1);
-                        selectionEnd--;
-                        selectionStart = selectionEnd;
+                    // Each key press comes on its own thread, so the check and the removal are
+                    // taken together; the sentinel at Count - 1 stays.
+                    lock (this) {
+                        if (selectionEnd > 0 && selectionEnd < TextChars.Count) {
+                            TextChars.RemoveAt(selectionEnd - 1);
+                            selectionEnd--;
+                            selectionStart = selectionEnd;
+                        }
                     }
                 }
                 NotifyTextBoundsExpired();

@@ -64,24 +64,32 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         }
 
         /// <summary>
-        /// With no handler subscribed, every property answers as an unknown one: false here and
-        /// an empty string from getPropertyValue.
+        /// With no handler subscribed, or one that throws, every property answers as an unknown
+        /// one: false here and an empty string from getPropertyValue.
         /// </summary>
         public override bool setPropertyValue(string property, string value)
         {
-            return OnSetProperty?.Invoke(this, new QuantityPropertyEventArgs()
+            try
             {
-                Property = property,
-                Value = value
-            }) ?? false;
+                return OnSetProperty?.Invoke(this, new QuantityPropertyEventArgs()
+                {
+                    Property = property,
+                    Value = value
+                }) ?? false;
+            }
+            catch { return false; }
         }
 
         public override string getPropertyValue(string property)
         {
-            return OnGetProperty?.Invoke(this, new QuantityPropertyEventArgs()
+            try
             {
-                Property = property,
-            }) ?? "";
+                return OnGetProperty?.Invoke(this, new QuantityPropertyEventArgs()
+                {
+                    Property = property,
+                }) ?? "";
+            }
+            catch { return ""; }
         }
 
         private float v = 0;
