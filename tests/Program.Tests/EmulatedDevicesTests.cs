@@ -83,7 +83,7 @@ namespace Program.Tests
             Assert.NotNull(smc.Quantities.Find(q => q.ClassID.ID == ClassIDs.Defined.StepperMotorPositionQuantity));
         }
 
-        /// <summary>The PhysCloud widget (MainForm.7.cs) looks for a CloudHeader device. (PhysUI opens a window, so it is left to the GUI run.)</summary>
+        /// <summary>The PhysCloud widget (MainForm.7.cs) looks for a CloudHeader device.</summary>
         [Fact]
         public void ThePhysCloudWidgetFindsTheEmulatedPhysCloud()
         {
@@ -92,6 +92,18 @@ namespace Program.Tests
             var cloud = devs.Find(d => d.TryGetClassID() == ClassIDs.Defined.CloudHeader);
             Assert.Equal("PhysCloud", cloud.ParseName());
             Assert.Equal(9, cloud.Quantities.Count);
+        }
+
+        /// <summary>
+        /// The console lets the user select a PhysUI page quantity, which answers no property; a
+        /// get answers empty through the virtual logger, and the unit answers on.
+        /// </summary>
+        [Fact]
+        public void APhysUIPageQuantityAnswersNoPropertyAndTheUnitAnswersOn()
+        {
+            var (qs, _) = Rescan(Connect(), "PhysUI");
+            Assert.Equal("", qs.Find(q => q.ClassID == ClassIDs.Defined.UIExtensionPage).getPropertyValue("dep0"));
+            Assert.Equal("480", qs.Find(q => q.ClassID == ClassIDs.Defined.UIExtensionUnit).getPropertyValue("width"));
         }
 
         /// <summary>The PhysCloud configure dialog (CloudWidget2) asks the header quantity; it answers from the Wi-Fi settings.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using JalnoNor;
 using JalnoNor.Forms;
 using JalnoNor.Hardware;
@@ -48,6 +49,21 @@ namespace Program.Tests
             if (session == null) Assert.True(hw.begin(true));
             else hw.begin(session);
             return hw;
+        }
+
+        /// <summary>
+        /// A bus scan from the Q page (MainForm.2.cs UpdateDevicesAfterBusRescan): the gone devices
+        /// are removed, then the new ones added.
+        /// </summary>
+        public static void ScanTheBus(VirtualPhysLoggerHW hw)
+        {
+            var oldList = hw.Devices.ToList();
+            Assert.True(hw.RescanTheBus());
+            var qs = hw.GetHWQuantities();
+            var dvs = hw.GetHWDevices();
+            hw.PopulateDevices(qs, dvs);
+            foreach (var d in oldList.Where(d => !dvs.Any(n => n.Is(d)))) hw.RemoveDevice(d);
+            foreach (var d in dvs.Where(d => !oldList.Any(o => o.Is(d)))) hw.AddNewDevice(d);
         }
 
         static SharedResources MakeWithForm()

@@ -91,21 +91,11 @@ namespace Program.Tests
         [Fact]
         public void ADeviceAttachedInTheScanThatRemovesAGoneOneAnswersItsProperties()
         {
-            void Scan(VirtualPhysLoggerHW hw)
-            {
-                var oldList = hw.Devices.ToList();
-                Assert.True(hw.RescanTheBus());
-                var qs = hw.GetHWQuantities();
-                var dvs = hw.GetHWDevices();
-                hw.PopulateDevices(qs, dvs);
-                foreach (var d in oldList.Where(d => !dvs.Any(n => n.Is(d)))) hw.RemoveDevice(d);
-                foreach (var d in dvs.Where(d => !oldList.Any(o => o.Is(d)))) hw.AddNewDevice(d);
-            }
             // As the console's "emulate" PhysWatt and a bus scan in a new session, then Close.
             var first = ProgramResources.StartVirtualLogger();
             first.SetNewSessionID();
             PhysLoggerMachine.DevicesToEmulate.Add("PhysWatt");
-            Scan(first);
+            ProgramResources.ScanTheBus(first);
             var saved = new DataSaver("session");
             first.SaveStateData(saved);
             Thread.Sleep(200);
@@ -113,7 +103,7 @@ namespace Program.Tests
             // Resume, then "emulate" PhysCloud and one scan on the Q page.
             var next = ProgramResources.StartVirtualLogger(saved);
             PhysLoggerMachine.DevicesToEmulate.Add("PhysCloud");
-            Scan(next);
+            ProgramResources.ScanTheBus(next);
             var cloud = Assert.Single(next.Devices);
             Assert.Equal("3000", cloud.Quantities[0].getPropertyValue("period"));
 

@@ -1,7 +1,10 @@
 using System.Linq;
+using System.Threading;
 using JalnoNor;
 using JalnoNor.Controls;
 using JalnoNor.Hardware;
+using JalnoNor.PhysLoggerMath.Quantity;
+using JalnoNor.Widgets;
 using JalnoNor.Wizard;
 using Xunit;
 
@@ -65,6 +68,46 @@ namespace Program.Tests
             resumed.OnStateChanged += (s, e) => { };
             resumed.ResumeState(saved, hw);
             Assert.Null(resumed.Pages[0].UIExtension);
+        }
+
+        /// <summary>
+        /// A PhysUI page resumed, then a scan with a PhysUI attached anew removes the session's
+        /// gone unit (MainForm.4.cs HW_OnHWQuantityRemoved): the page is left plain, and "Create →
+        /// User Interface" (UIExtensionLayout) makes an extension on the new unit.
+        /// </summary>
+        [Fact]
+        public void AnExtensionGoesWithItsUnitAndANewUnitTakesTheNext()
+        {
+            var sr = ProgramResources.WithForm;
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysUI");
+            var hw = ProgramResources.StartVirtualLogger();
+            hw.SetNewSessionID();
+            var unit = hw.quantities.Qs.Find(q => q.ClassID == ClassIDs.Defined.UIExtensionUnit);
+            var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            pages.OnStateChanged += (s, e) => { };
+            UIExtension.ExtendUI(unit, pages);
+            pages.DefaultUIExtension.PageAdded(pages.AddNewPage(pages.DefaultUIExtension, true));
+            var saved = new DataSaver("session");
+            pages.SaveLayoutData(saved);
+            hw.SaveStateData(saved);
+            Thread.Sleep(200);
+
+            var next = ProgramResources.StartVirtualLogger(saved);
+            var resumed = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
+            resumed.OnStateChanged += (s, e) => { };
+            resumed.ResumeState(saved, next);
+            next.OnHWQuantityRemoved += q => { if (q == resumed.DefaultUIExtension?.BaseQuantity) resumed.DropUIExtension(); };
+            PhysLoggerMachine.DevicesToEmulate.Add("PhysUI");
+            ProgramResources.ScanTheBus(next);
+            Assert.Null(resumed.DefaultUIExtension);
+            Assert.Null(resumed.Pages[0].UIExtension);
+            Assert.DoesNotContain(resumed.Pages[0].DXControls, c => c.Name == "ext label");
+
+            var newUnit = next.quantities.Qs.Find(q => q.ClassID == ClassIDs.Defined.UIExtensionUnit);
+            UIExtension.ExtendUI(newUnit, resumed);
+            Assert.Same(newUnit, resumed.DefaultUIExtension.BaseQuantity);
+            next.ClearSession();
+            Thread.Sleep(200);
         }
 
         /// <summary>
