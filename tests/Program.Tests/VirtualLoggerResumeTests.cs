@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using JalnoNor;
+using JalnoNor.Controls.Quantity;
 using JalnoNor.Hardware;
 using JalnoNor.PhysLoggerMath.Quantity;
 using JalnoNor.Wizard;
@@ -110,5 +111,59 @@ namespace Program.Tests
             next.ClearSession();
             Thread.Sleep(200);
         }
+
+        /// <summary>
+        /// The visuals that Measure → Rotation and Measure → Presence set (AnalogWizardSensors,
+        /// PhysGate_FindHigh_ConfigurationStep) come back at Resume with the quantities they link,
+        /// so their tiles stay on the Q page.
+        /// </summary>
+        [Fact]
+        public void RotationAndPresenceVisualsComeBackWithTheirQuantitiesAtResume()
+        {
+            var sr = ProgramResources.WithForm;
+            var hw = ProgramResources.StartVirtualLogger();
+            var vinA = hw.quantities.Qs[1];
+            LoggerTerminalQuantity[] Rotation()
+            {
+                var edgeCounter = hw.MakeNewQuantity(ClassIDs.Defined.FrequencyCounter, true);
+                edgeCounter.setDependency(0, vinA);
+                var countToRotation = hw.MakeNewQuantity(ClassIDs.Defined.CombineLinear, true);
+                countToRotation.setDependency(0, edgeCounter);
+                var filter = hw.MakeNewQuantity(ClassIDs.Defined.ButterworthLowpass, true);
+                filter.setDependency(0, countToRotation);
+                return new[] { edgeCounter, countToRotation, filter };
+            }
+            var angle = Rotation();
+            angle[2].Visual = new JalnoNor.PhysLoggerMath.Quantity.Encoder_Angle_VisualGenerator(sr, angle[0], angle[1], angle[2]);
+            var velocity = Rotation();
+            var differentiator = hw.MakeNewQuantity(ClassIDs.Defined.DifferentiatorButterworth, true);
+            differentiator.setDependency(0, velocity[2]);
+            velocity[2].Visual = QuantityVisualGenerator.Null;
+            differentiator.Visual = new JalnoNor.PhysLoggerMath.Quantity.Encoder_AngularVelocity_VisualGenerator(sr, velocity[0], velocity[1], velocity[2], differentiator);
+            var gate = hw.MakeNewQuantity(ClassIDs.Defined.PhysGate, false);
+            gate.setDependency(0, vinA);
+            gate.Visual = new PhysGateQuantityVisualGenerator(sr, vinA, gate);
+            hw.SetNewSessionID();
+            var saved = new DataSaver("session");
+            hw.SaveStateData(saved);
+            Thread.Sleep(200);
+
+            var next = ProgramResources.StartVirtualLogger(saved);
+            foreach (var q in new[] { angle[2], differentiator, gate })
+            {
+                var visual = next.quantities.Qs[q.QIndex].Visual;
+                Assert.IsType(q.Visual.GetType(), visual);
+                Assert.Same(next.quantities.Qs[q.QIndex], visual.Quantity);
+                // The links saved again are those the wizard handed in.
+                DataSaver before = new DataSaver("quantity visual generator"), after = new DataSaver("quantity visual generator");
+                ((ICompoundQuantityVisualGenerator)q.Visual).SaveState(before);
+                ((ICompoundQuantityVisualGenerator)visual).SaveState(after);
+                Assert.Equal(before.Args, after.Args);
+            }
+
+            next.ClearSession();
+            Thread.Sleep(200);
+        }
     }
 }
+

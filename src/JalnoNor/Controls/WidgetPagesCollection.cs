@@ -331,8 +331,6 @@ namespace JalnoNor.Controls
             if (parentForm.DXControls.Contains(page))
                 parentForm.RemoveDXControl(page);
             parentForm.AddDXControl(page);
-            if (page.UIExtension != null)
-                page.UIExtension.GotoPage(page);
 
             var target = page.VisualStates.CurrentVisualState.Clone();
             target.Left = left;
@@ -347,6 +345,10 @@ namespace JalnoNor.Controls
             };
             page.VisualStates.AnimateInto(target, VisualState.MixType.Linear, 300);
             CurrentPage = page;
+            // After CurrentPage is set: a unit that is slow to take the page must not let the
+            // outgoing slide's end see this page as not current and take it off the form.
+            if (page.UIExtension != null)
+                page.UIExtension.GotoPage(page);
 
             // Index 0 is the add-button area, so only the previews after it get a border, 2 for
             // the current page and 0 for the rest.

@@ -1,5 +1,6 @@
 using JalnoNor.Graphics;
 using JalnoNor.PhysLoggerMath.Quantity;
+using JalnoNor.Wizard;
 
 namespace JalnoNor.Controls.Quantity
 {
@@ -7,13 +8,18 @@ namespace JalnoNor.Controls.Quantity
     /// Editor for a presence gate. The visual is built on the comparator, and the ADC is kept
     /// alongside it.
     /// </summary>
-    public class PhysGateQuantityVisualGenerator : QuantityVisualGenerator
+    public class PhysGateQuantityVisualGenerator : QuantityVisualGenerator, ICompoundQuantityVisualGenerator
     {
         private LoggerTerminalQuantity adc;
         public PhysGateQuantityVisualGenerator(SharedResources themedResources, LoggerTerminalQuantity adc, LoggerTerminalQuantity comparator) : base(themedResources, comparator)
         {
             this.adc = adc;
         }
+
+        /// <summary>
+        /// Used when a session or workspace is opened; ResumeState sets the ADC.
+        /// </summary>
+        public PhysGateQuantityVisualGenerator(SharedResources themedResources, LoggerTerminalQuantity comparator) : base(themedResources, comparator) { }
 
         public override QuantityVisual MakeEditorBasic()
         {
@@ -43,6 +49,16 @@ namespace JalnoNor.Controls.Quantity
         public override QuantityVisual MakeMainIcon()
         {
             return MakeInputIcon("Presence");
+        }
+
+        public void SaveState(DataSaver ds)
+        {
+            ds.Args["adc"] = adc.QIndex.ToString();
+        }
+
+        public void ResumeState(DataSaver ds)
+        {
+            adc = Quantity.HW.quantities.Qs[int.Parse(ds.Args["adc"])];
         }
     }
 }

@@ -2,6 +2,7 @@ using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
 using CSharpMath.SkiaSharp;
 using SkiaSharp;
+using JalnoNor.Wizard;
 
 namespace JalnoNor.PhysLoggerMath.Quantity
 {
@@ -9,7 +10,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     /// Edits an encoder chain through the filter quantity, which is the one passed to the base. The
     /// source field is redirected to the edge counter.
     /// </summary>
-    class Encoder_Angle_VisualGenerator : QuantityVisualGenerator
+    class Encoder_Angle_VisualGenerator : QuantityVisualGenerator, ICompoundQuantityVisualGenerator
     {
         LoggerTerminalQuantity edgeCounter;
         LoggerTerminalQuantity countToRotation;
@@ -19,6 +20,15 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         {
             this.edgeCounter = edgeCounter;
             this.countToRotation = countToRotation;
+            this.filter = filter;
+        }
+
+        /// <summary>
+        /// Used when a session or workspace is opened; ResumeState sets the edge counter and the
+        /// count-to-rotation stage.
+        /// </summary>
+        public Encoder_Angle_VisualGenerator(SharedResources themedResources, LoggerTerminalQuantity filter) : base(themedResources, filter)
+        {
             this.filter = filter;
         }
 
@@ -39,6 +49,18 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         public override QuantityVisual MakeMainIcon()
         {
             return this.MakeInputIcon("Encoder_Angle");
+        }
+
+        public void SaveState(DataSaver ds)
+        {
+            ds.Args["q1"] = edgeCounter.QIndex.ToString();
+            ds.Args["q2"] = countToRotation.QIndex.ToString();
+        }
+
+        public void ResumeState(DataSaver ds)
+        {
+            edgeCounter = Quantity.HW.quantities.Qs[int.Parse(ds.Args["q1"])];
+            countToRotation = Quantity.HW.quantities.Qs[int.Parse(ds.Args["q2"])];
         }
     }
 }

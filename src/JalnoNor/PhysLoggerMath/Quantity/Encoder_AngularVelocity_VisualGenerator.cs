@@ -2,6 +2,7 @@ using JalnoNor.Controls;
 using JalnoNor.Controls.Quantity;
 using CSharpMath.SkiaSharp;
 using SkiaSharp;
+using JalnoNor.Wizard;
 
 namespace JalnoNor.PhysLoggerMath.Quantity
 {
@@ -9,7 +10,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
     /// Edits a chain of quantities through the differentiator, which is the one passed to the base.
     /// The edge counter and filter are edited as its inputs.
     /// </summary>
-    class Encoder_AngularVelocity_VisualGenerator : QuantityVisualGenerator
+    class Encoder_AngularVelocity_VisualGenerator : QuantityVisualGenerator, ICompoundQuantityVisualGenerator
     {
         LoggerTerminalQuantity edgeCounter;
         LoggerTerminalQuantity countToRotation;
@@ -21,6 +22,14 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             this.edgeCounter = edgeCounter;
             this.countToRotation = countToRotation;
             this.filter = filter;
+            this.differntiator = differntiator;
+        }
+
+        /// <summary>
+        /// Used when a session or workspace is opened; ResumeState sets the other stages.
+        /// </summary>
+        public Encoder_AngularVelocity_VisualGenerator(SharedResources themedResources, LoggerTerminalQuantity differntiator) : base(themedResources, differntiator)
+        {
             this.differntiator = differntiator;
         }
 
@@ -42,6 +51,20 @@ namespace JalnoNor.PhysLoggerMath.Quantity
         public override QuantityVisual MakeMainIcon()
         {
             return this.MakeInputIcon("Encoder_AngularDisplacement");
+        }
+
+        public void SaveState(DataSaver ds)
+        {
+            ds.Args["q1"] = edgeCounter.QIndex.ToString();
+            ds.Args["q2"] = countToRotation.QIndex.ToString();
+            ds.Args["q3"] = filter.QIndex.ToString();
+        }
+
+        public void ResumeState(DataSaver ds)
+        {
+            edgeCounter = Quantity.HW.quantities.Qs[int.Parse(ds.Args["q1"])];
+            countToRotation = Quantity.HW.quantities.Qs[int.Parse(ds.Args["q2"])];
+            filter = Quantity.HW.quantities.Qs[int.Parse(ds.Args["q3"])];
         }
     }
 }

@@ -9,6 +9,13 @@ using GLFW;
 
 namespace System.Windows.Forms {
     public class Application {
+        /// <summary>
+        /// Each form runs its loop on its own thread, and the software GL driver reads the pending
+        /// drawing of every context on the display when one swaps; so a window's creation and each
+        /// frame's drawing and swap are done under this lock, one window at a time.
+        /// </summary>
+        static readonly object glLock = new object();
+
         public static string ExecutablePath { get { return Assembly.GetEntryAssembly().Location; } }
         public static string StartupPath { get { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); } }
 
@@ -21,7 +28,8 @@ namespace System.Windows.Forms {
             bool movedWhileDown = false;
             bool isDown = false;
 
-            f.HyG = HybridGraphics.CreateWindow(f.Width, f.Height, f.Text, f.FormBorderStyle, f.Icon);
+            lock (glLock)
+                f.HyG = HybridGraphics.CreateWindow(f.Width, f.Height, f.Text, f.FormBorderStyle, f.Icon);
             if (f.HyG == null) return;
 
             // Cursor.Position reads and writes through this window, so it must be set before any
@@ -95,23 +103,25 @@ namespace System.Windows.Forms {
                     } catch { }
                 }
 
-                // The matrix is reset each frame so the scale below is applied once rather than
-                // compounding.
-                f.HyG.Canvas.ResetMatrix();
+                lock (glLock) {
+                    // The matrix is reset each frame so the scale below is applied once rather than
+                    // compounding.
+                    f.HyG.Canvas.ResetMatrix();
 
-                int fwidth, fheight;
-                Glfw.GetFramebufferSize(f.HyG.Window, out fwidth, out fheight);
-                int wwidth, wheight;
-                Glfw.GetWindowSize(f.HyG.Window, out wwidth, out wheight);
-                // On high-density displays the framebuffer is larger than the window; a 2560-wide
-                // framebuffer on a 1280-wide window scales drawing by 2 so window coordinates
-                // still map correctly.
-                if (fwidth / (float)wwidth != 1) { f.HyG.ScaleTransform(fwidth / (float)wwidth, fwidth / (float)wwidth); }
+                    int fwidth, fheight;
+                    Glfw.GetFramebufferSize(f.HyG.Window, out fwidth, out fheight);
+                    int wwidth, wheight;
+                    Glfw.GetWindowSize(f.HyG.Window, out wwidth, out wheight);
+                    // On high-density displays the framebuffer is larger than the window; a 2560-wide
+                    // framebuffer on a 1280-wide window scales drawing by 2 so window coordinates
+                    // still map correctly.
+                    if (fwidth / (float)wwidth != 1) { f.HyG.ScaleTransform(fwidth / (float)wwidth, fwidth / (float)wwidth); }
 
-                f.OnPaint(f.HyG);
+                    f.OnPaint(f.HyG);
 
-                f.NeedsToRedraw = false;
-                f.HyG.Window.SwapBuffers();
+                    f.NeedsToRedraw = false;
+                    f.HyG.Window.SwapBuffers();
+                }
             }
         }
 
