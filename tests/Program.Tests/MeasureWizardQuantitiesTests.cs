@@ -32,5 +32,33 @@ namespace Program.Tests
             Assert.Equal(id, (ClassIDs.Defined)q.ClassID);
             Assert.Equal(expected, q.getValue(), 3);
         }
+
+        /// <summary>
+        /// The rotary encoder's chain (AnalogWizardSensors): a Butterworth low-pass at the wizard's
+        /// 50 Hz cutoff, then the differentiator, computed once per 10 ms as the virtual logger
+        /// fires. Fed a ramp of slope 1, the filter follows it and the velocity reads 1.
+        /// </summary>
+        [Fact]
+        public void TheRotaryEncodersFilterFollowsARampAndItsVelocityReadsTheSlope()
+        {
+            uint us = 0;
+            var host = new QuantitiesCollection(null);
+            var time = new HWTimeQuantity(() => us);
+            host.Add(time);
+            var filter = host.makeQuantity(new ClassIDs(ClassIDs.Defined.ButterworthLowpass));
+            filter.setDependency(0, time);
+            filter.setDependency(1, 50f);
+            var velocity = host.makeQuantity(new ClassIDs(ClassIDs.Defined.DifferentiatorButterworth));
+            velocity.setDependency(0, time);
+
+            for (int i = 1; i <= 6000; i++)
+            {
+                us += 10000;
+                time.invalidate(); filter.invalidate(); velocity.invalidate();
+                Assert.InRange(filter.getValue() - time.getValue(), -1f, 1f);
+                float v = velocity.getValue();
+                if (i > 4) Assert.Equal(1f, v, 2);
+            }
+        }
     }
 }

@@ -80,6 +80,8 @@ namespace JalnoNor.Forms
 
                 DXMessageBox.Build(SharedResources, DXMessageBox.Style.Error).SetTitle("Oops!")
                     .SetMessage(MultilingualText.Add("The template cannot be used because " + title + " requires " + (n > 1 ? "some devices which are" : "a device that is") + " not connected to the PhysLogger.\n", string.Join("\n", missingDevices.Select((cp) => cp.Value + "x " + cp.Key.ParseName())))).AddButton("OK", DXMessageBox.ButtonStyle.OK, true).ShowDialog();
+                // The reset or the bus scan above stopped the logger; it runs again unchanged.
+                HW.beginFire();
             }
             else
             {
@@ -118,8 +120,7 @@ namespace JalnoNor.Forms
                 if (Pages.Pages.Count > 0) foreach (var widget in Pages.CurrentPage.Widgets) if (widget is LivePlots) ((LivePlots)widget).ClearData();
                 waitMsg.CloseDialog();
                 foreach (RectangularPatch di in Dialogs.ToArray()) di.CloseDialog();
-                // Firing resumes only after pages are built; on the missing-device path it stays
-                // stopped only if stopped elsewhere, since stopFire is never reached.
+                // Firing resumes only after pages are built.
                 HW.beginFire();
             }
         }

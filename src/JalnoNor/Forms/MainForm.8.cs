@@ -119,9 +119,9 @@ namespace JalnoNor.Forms
             };
             qPageIcon.OnMouseClick += (s, e) =>
             {
-                // Keeps the bottom container above the current page, but only when a page exists
-                // to compare against.
-                if (Pages.Count > 0) BottomPaneContainer.ZOrder = Pages.CurrentPage.ZOrder + 1;
+                // Keeps the bottom container above the current page, and above the pages a
+                // workspace adds at ZOrder 0 when no page exists yet.
+                BottomPaneContainer.ZOrder = (Pages.Count > 0 ? Pages.CurrentPage.ZOrder : 0) + 1;
 
                 // qsListIsShowing records whether the container is expanded; each click flips it
                 // and swaps the icon to match.

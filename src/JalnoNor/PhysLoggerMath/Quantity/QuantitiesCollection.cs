@@ -213,7 +213,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             else if (qn == ClassIDs.Defined.FrequencyCounter)
                 temp = new EdgeCounterQuantity() { ClassID = qn };
             else if (qn == ClassIDs.Defined.ButterworthLowpass)
-                temp = new LowPassFilterQuantity(timeGenerator) { ClassID = qn };
+                temp = new ButterworthLowpassQuantity(timeGenerator) { ClassID = qn };
             else if (qn == ClassIDs.Defined.DifferentiatorButterworth)
                 temp = new _4PointDifferentiationLoggerQuantity(timeGenerator) { ClassID = qn };
             // The XY joypad's axis targets hold the value the app sets, as a user-controlled quantity does.

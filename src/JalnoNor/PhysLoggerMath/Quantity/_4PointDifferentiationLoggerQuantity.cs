@@ -26,7 +26,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
             dx = 0;
             for (int i = 0; i < 3; i++)
-                dx += (xHistory[i + 1] - xHistory[i]) / 4;
+                dx += (xHistory[i + 1] - xHistory[i]) / 3;
             // dx is zero or negative when time does not advance; the method then returns 0 instead
             // of dividing.
             if (dx > 0)
