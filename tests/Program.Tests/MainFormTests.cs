@@ -28,8 +28,9 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// A workspace saved with a PhysCloud attached, opened at the start without it, is refused
-        /// (MainForm.3.cs ApplyUserTemplate); the logger runs again for the plots made next.
+        /// A workspace saved with a PhysCloud attached, opened on top of a session without it, is
+        /// refused after the bus scan (MainForm.3.cs ApplyUserTemplate); the logger runs again for
+        /// the plots made next.
         /// </summary>
         [Fact]
         public void AWorkspaceRefusedForAMissingDeviceLeavesTheLoggerRunning()
@@ -43,7 +44,7 @@ namespace Program.Tests
 
             var hw = ProgramResources.StartVirtualLogger();
             var form = MakeForm(hw);
-            form.ApplyUserTemplate("workspace", true, saved);
+            form.ApplyUserTemplate("workspace", false, saved);
             Assert.True(hw.CanFire);
         }
 
