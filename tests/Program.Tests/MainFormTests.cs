@@ -22,7 +22,6 @@ namespace Program.Tests
             var form = new MainForm(resources, true);
             resources.Graphics = new HybridGraphics();
             form.HW = hw;
-            JalnoNor.Hardware.PhysLoggerConsole.ConnectedHW = hw;
             hw.stopFire(true);
             return form;
         }
