@@ -70,7 +70,7 @@ namespace JalnoNor.Controls
                             }
                             System.Threading.Thread.Sleep(1000);
                         };
-                    }).Start();
+                    }) { IsBackground = true }.Start();
                 }
             };
 

@@ -623,6 +623,7 @@ namespace JalnoNor.Graphics
                                 }
                             }
                         });
+                        focusSensitivityThread.IsBackground = true;
                         focusSensitivityThread.Start();
                     }
                 }

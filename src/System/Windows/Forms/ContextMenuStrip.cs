@@ -122,6 +122,7 @@ namespace System.Windows.Forms {
                         break;
                     }
                 });
+                autoHider.IsBackground = true;
                 autoHider.Start();
             });
         }
