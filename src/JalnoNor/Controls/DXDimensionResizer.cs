@@ -99,9 +99,8 @@ namespace JalnoNor.Controls
 			// Moves with no button held, such as hover, only get a redraw.
 			if (!mouseIsDown) return;
 			PointF newMouseLoc = MousePosition;
-			// This local hides the gs field, so the step is always 48 whatever gridSize was
-			// passed.
-			int gs = 48;
+			// This local copies the gs field, so the step is the gridSize that was passed.
+			float gs = this.gs;
 
 			{
 				// This is the sender's parent, not the Target element.
