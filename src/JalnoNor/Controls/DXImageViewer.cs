@@ -62,7 +62,7 @@ namespace JalnoNor.Controls
 
         private void InnerImage_OnMouseMove(object? sender, MouseEventArgs e)
         {
-            if(!float.IsNaN(lastPosition.X))
+            if(!float.IsNaN(lastPosition.X) && InnerImage != null)
             {
                 // Panning on an axis happens only when the image is larger than the viewer on that
                 // axis. Left is clamped to the range from Width − image width up to 0, so no empty
