@@ -12,11 +12,11 @@ namespace JalnoNor.Controls
         public DXControl scrollH;
 
         /// <summary>
-        /// Orientation 0 is compared as vertical, so a vertical bar starts 18 wide and a horizontal
+        /// A vertical bar starts 18 wide and a horizontal
         /// one 18 tall; the other side is set later from the target.
         /// </summary>
         private DXScrollBar(string name, SharedResources themedResources, Orientation orientation) :
-            base(name, themedResources, new VisualState(0, 0, orientation == 0 ? 18 : 0, orientation == Orientation.Horizontal ? 0 : 18, 1))
+            base(name, themedResources, new VisualState(0, 0, orientation == Orientation.Vertical ? 18 : 0, orientation == Orientation.Horizontal ? 18 : 0, 1))
         {
             Orientation = orientation;
         }
