@@ -25,8 +25,7 @@ namespace JalnoNor.Controls
         private void DXScrollingContainer_OnMouseWheel(object sender, MouseEventArgs e)
         {
             float sf = sb.ScrollFactor;
-            // One wheel notch (Delta 120) moves the factor by 12000/5000 = 2.4, so it always
-            // clamps straight to 0 or 1.
+            // One wheel notch (Delta 1) moves the factor by 100/5000 = 0.02.
             int delta = -e.Delta*100;
             // Clamped to [0, 1], the range the scroll bar maps onto its track.
             sf = Math.Max(Math.Min(delta / 5000f + sf, 1), 0);
@@ -144,9 +143,10 @@ namespace JalnoNor.Controls
                     Orientation == Orientation.Horizontal ? 0 : Container.DXControls[i - 1].Bottom + ItemPad, true);
             }
             // The holder grows along the stacking axis to the last item's edge and keeps the
-            // view's size across it. Last() throws when no items are left.
-            Container.VisualStates.SetSize((Orientation == 0 ? Width : Container.DXControls.Last().Right),
-                (Orientation == Orientation.Horizontal ? Height : Container.DXControls.Last().Bottom), true);
+            // view's size across it. The size is kept as it is when no items are left.
+            if (Container.DXControls.Count > 0)
+                Container.VisualStates.SetSize((Orientation == 0 ? Width : Container.DXControls.Last().Right),
+                    (Orientation == Orientation.Horizontal ? Height : Container.DXControls.Last().Bottom), true);
             if (Orientation == Orientation.Horizontal)
                 Container.CenterAllignCentersHorizontally(Container.DXControls.ToArray());
             else
