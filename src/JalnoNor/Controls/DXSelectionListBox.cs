@@ -50,22 +50,23 @@ namespace JalnoNor.Controls
                         Thread.Sleep(10);
                         scrollLoop();
                     }
-                }).Start();
+                }) { IsBackground = true }.Start();
             }
             OnAdded += DXListBox_OnAdded;
         }
 
         private void DXListBox_OnAdded(object sender, EventArgs ee)
         {
-            // After it is added, index 0 is taken by the scroll bar inserted below, so item
-            // controls start at index 1.
-            controlsIndexOffset = 1;
+            // When scrolling is enabled, after it is added, index 0 is taken by the scroll bar
+            // inserted below, so item controls start at index 1.
+            if (canScroll) controlsIndexOffset = 1;
             if (sb == null && canScroll)
             {
                 sb = DXScrollBar.Create(SharedResources, this, Orientation.Vertical);
                 AddDXControl(sb, 0);
                 sb.OnScrollFactorChanged += (s, e) =>
                 {
+                    if (DXControls.Count <= controlsIndexOffset) return;
                     float amountToScroll = DXControls.Last().Top + DXControls.Last().Height - DXControls[controlsIndexOffset].Top;
                     // The scroll range is the content extent minus the view, plus one item's
                     // height so the last item can come fully into view.
@@ -160,7 +161,7 @@ namespace JalnoNor.Controls
         public void SelectAnItem(string ItemString, bool raiseEvent = true)
         {
             int indx = Items.FindIndex(x => x.CurrentVisualState.Text.ToString() == ItemString);
-            if (indx < 0) return;
+            if (indx < 0 || Items[indx].Selected) return;
             if (raiseEvent)
                 C_OnClick(Items[indx], null);
             else
@@ -169,9 +170,10 @@ namespace JalnoNor.Controls
         void DrawSelectionBorder(object sender)
         {
             RectangularPatch c = (RectangularPatch)sender;
-            c.VisualStates.NormalVisualState.BorderThickness = 1f;
-            c.VisualStates.CurrentVisualState.BorderThickness = 1f;
             ((DXListBoxItem)sender).Selected = !((DXListBoxItem)sender).Selected;
+            float borderThickness = ((DXListBoxItem)sender).Selected ? 1f : 0;
+            c.VisualStates.NormalVisualState.BorderThickness = borderThickness;
+            c.VisualStates.CurrentVisualState.BorderThickness = borderThickness;
             if (((DXListBoxItem)sender).Selected == true)
             {
                 if (!Multiselect)
