@@ -44,9 +44,6 @@ namespace JalnoNor.Controls
 
                 for (int i = 0; i < GroupPairs.Count; i++)
                 {
-                    // Copy of the loop index so each save handler keeps its own pair rather than
-                    // the final value of i.
-                    var  finalI = i;
                     var column = AddColumn(i.ToString(), Height - 60);
                     column.RemoveColumnRequest += (s, e) =>
                     {
@@ -60,9 +57,11 @@ namespace JalnoNor.Controls
                         // written.
                         if (loc != "")
                         {
-                            // The save button saves the pair at this column's creation index, not
-                            // the quantity currently dropped in it.
-                            groupPairs[0].Key.SaveAgainst(SharedResources, loc, groupPairs[finalI].Value);
+                            // The save button saves the pair of the quantity currently dropped in
+                            // this column, and nothing when the column is empty.
+                            var pair = GroupPairs.Find(gp => column.DroppedQuantity != null && gp.Value.BindingQuantity == column.DroppedQuantity);
+                            if (pair.Value != null)
+                                groupPairs[0].Key.SaveAgainst(SharedResources, loc, pair.Value);
                         }
                     };
                     var dz = column.AddDropZone(i.ToString() + " dz", new RectangleF(2, 2, column.Width - 4, column.Height - 4), null);
