@@ -456,7 +456,7 @@ public class QuantitiesHolder : DXControl
                                                     };
                                                     WRPExist2 = new ReplaceProposal()
                                                     {
-                                                        Position = new Rectangle((int)oX2, (int)oY2, (int)ew2, (int)eh2),
+                                                        Position = exist2 == exist ? new Rectangle((int)oX, (int)oY, (int)ew, (int)eh) : new Rectangle((int)oX2, (int)oY2, (int)ew2, (int)eh2),
                                                         Widget = exist2
                                                     };
                                                     found = true;
