@@ -51,7 +51,7 @@ namespace JalnoNor.Controls.Quantity
                 }
             })
             {
-                Anchor = AnchorStyles.Bottom | AnchorStyles.Right,
+                Anchor = AnchorStyles.Top | AnchorStyles.Right,
                 ImageAllignment = ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 4
             }
@@ -68,7 +68,7 @@ namespace JalnoNor.Controls.Quantity
                 }
             })
             {
-                Anchor = AnchorStyles.Right | AnchorStyles.Top,
+                Anchor = AnchorStyles.Right | AnchorStyles.Bottom,
                 ImageAllignment = ContentAllignment.Fill_ImageOnRight,
                 ImageToTextPadding = 4
             }
