@@ -44,9 +44,9 @@ namespace JalnoNor.Controls.Quantity
             float lastSetDia = (float)Math.Sqrt(linVinSI_FlowRateInSIByAreaInSI.getConstantDependency(1) / Math.PI * 4) * 1000; //milimeters
             v.AddValueEditField("Syringe Diameter (mm)", lastSetDia, (newDiaMM) =>
             {
-                // Negative diameters are rejected. A zero diameter is accepted, but it makes the
-                // area 0, so the next rescale divides by zero.
-                if (newDiaMM < 0) return false;
+                // Zero and negative diameters are rejected, since a zero area cannot be used to
+                // rescale the slider limits.
+                if (newDiaMM <= 0) return false;
                 float lastSetArea = (float)(Math.PI * lastSetDia * lastSetDia / 1000/1000 / 4);
                 float newArea = (float)(Math.PI * newDiaMM * newDiaMM /1000/1000 / 4);
                 //set area
