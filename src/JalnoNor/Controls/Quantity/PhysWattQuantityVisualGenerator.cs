@@ -811,7 +811,10 @@ namespace JalnoNor.Controls.Quantity
                 ApplyChA_CP();
 
                 if (PSRange == SupplyRange.AC || PSRange == SupplyRange.DoubleRange)
+                {
                     cpB.NotifyClick();
+                    PSRemote.Power.IsEnabled = false;
+                }
             }
             void ChB_CVCC_Click(object s, MouseEventArgs e)
             {
