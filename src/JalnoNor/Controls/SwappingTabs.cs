@@ -19,6 +19,7 @@ namespace JalnoNor.Controls
 		int upDownButtonPad = 3;
 		int upDownButtonHeight = 12;
 		int itemsForNextPages = 0;
+		int populateGeneration = 0;
 		public SwappingTabs(string name, SharedResources themedResources, DXForm dXForm, PointF location, SizeF size, Color forecolor, float radius)
 			: base(name, themedResources, new JalnoNor.Graphics.VisualState()
 			{
@@ -64,6 +65,7 @@ namespace JalnoNor.Controls
 		}
 		public void PopulateControls()
 		{
+			int generation = ++populateGeneration;
 			float startingPoint = 4;
 			int startingItem = 2;
 			int itemsPerPage = 0;
@@ -124,11 +126,12 @@ namespace JalnoNor.Controls
 				int delayIndex = i;
 				
 				// Each item fades in 100 ms after the one before, using one background thread per
-				// item.
+				// item; a later pass makes the pending ones of this pass skip their fade.
 				new System.Threading.Thread(() =>
 				{
 					System.Threading.Thread.Sleep(delayIndex * 100);
-					current.FadeIn(500);
+					if (generation == populateGeneration)
+						current.FadeIn(500);
 				}).Start();
 
 			}
