@@ -116,7 +116,7 @@ namespace JalnoNor.Controls
                                 // zero or negative, overlaps another widget, or is rejected by the
                                 // widget's own IsWidthValid. The widget is checked last, and only
                                 // when everything else passed.
-                                if (wDX.Width + e.DV > Width || wDX.Width + e.DV <= 0) e.Answer = false;
+                                if (wDX.Right + e.DV > Width || wDX.Width + e.DV <= 0) e.Answer = false;
                                 RectangleF rect = new RectangleF(wDX.Left, wDX.Top, wDX.Width + e.DV, wDX.Height);
                                 foreach (DXControl d_ in Widgets.Select(w_ => w_.AsDXControl()))
                                 {
@@ -129,7 +129,7 @@ namespace JalnoNor.Controls
                             };
                             re.CheckHeightIncrementRequest += (s, e) =>
                             {
-                                if (wDX.Height + e.DV > Height || wDX.Height + e.DV <= 0) e.Answer = false;
+                                if (wDX.Bottom + e.DV > Height || wDX.Height + e.DV <= 0) e.Answer = false;
                                 RectangleF rect = new RectangleF(wDX.Left, wDX.Top, wDX.Width, wDX.Height + e.DV);
                                 foreach (DXControl d_ in Widgets.Select(w_ => w_.AsDXControl()))
                                 {
@@ -572,8 +572,8 @@ namespace JalnoNor.Controls
                                                                         if (dX + newW_ > Width) { c++; continue; }
                                                                         RectangleF newWR = new RectangleF(dX, dY, newW_, newH);
                                                                         bool passed = true;
-                                                                        // Only other is checked at its proposed rectangle.
-                                                                        // Every other widget, including single, is checked
+                                                                        // Other and single are checked at their proposed
+                                                                        // rectangles. Every other widget is checked
                                                                         // at its current position.
                                                                         for (int i = 0; i < Widgets.Count; i++)
                                                                         {
@@ -583,6 +583,7 @@ namespace JalnoNor.Controls
                                                                             int _overH = (int)_over.AsDXControl().Height;
                                                                             int _overW = (int)_over.AsDXControl().Width;
                                                                             if (_over == other) { _overX = finalOtherX; _overY = finalOtherY; _overH = otherH; _overW = otherW; }
+                                                                            if (_over == single) { _overX = finalSingleX; _overY = finalSingleY; _overH = singleH; _overW = singleW; }
                                                                             c++;
                                                                             if (newWR.IntersectsWith(new RectangleF(_overX, _overY, _overW, _overH))) passed = false;
                                                                         }
