@@ -76,15 +76,21 @@ namespace JalnoNor.Forms {
         /// </summary>
         int maxWidthBkp = 0;
         /// <summary>
-        /// On a language change an open box is laid out again through ShowDialog with the width
-        /// used last. This happens even for boxes that were opened as a notification or full
-        /// screen.
+        /// On a language change an open box is laid out again with the width used last: a
+        /// notification through ShowNotification, keeping its place, and a dialog through
+        /// ShowDialog. Full-screen boxes keep their layout.
         /// </summary>
         private void NotifyRTLChanged() {
-            if (!IsOpen)
+            if (!IsOpen || IsFullScreenMessageBox)
                 return;
 
-            ShowDialog(maxWidthBkp);
+            if (ParentForm.Notifications.Contains(this)) {
+                var top = VisualStates.NormalVisualState.Top;
+                ShowNotification(maxWidthBkp);
+                VisualStates.SetTop(top);
+            }
+            else
+                ShowDialog(maxWidthBkp);
         }
         #endregion
         #region Building a message box
