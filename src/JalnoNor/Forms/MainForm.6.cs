@@ -484,11 +484,10 @@ public partial class MainForm : DXForm
 
         for (ushort chunk = 50, offset = 0; offset < len8; offset += chunk)
         {
-            // When a chunk of 50 would overshoot the doubled length, it shrinks to the bytes still
-            // missing from len8. The loop still steps offset by the chunk size, so the last
-            // request is the shorter one.
-            if (eepData.Count + chunk > len8 * 2)
-                chunk = (ushort)(len8 - eepData.Count);
+            // When a chunk of 50 would run past len8, it shrinks to what is left of len8. The
+            // loop still steps offset by the chunk size, so the last request is the shorter one.
+            if (offset + chunk > len8)
+                chunk = (ushort)(len8 - offset);
 
             // Request layout, all little-endian: the 16-bit address, then the 16-bit count. For
             // example, start 0x0100 and offset 0x32 give bytes 0x32, 0x01.

@@ -507,7 +507,7 @@ namespace JalnoNor.Hardware
             ushort fetch = 50;
             for (ushort c = 0x00; c < len8; c += fetch)
             {
-                if (data.Count + fetch > (len8 * 2)) fetch = (ushort)(len8 - data.Count);
+                if (c + fetch > len8) fetch = (ushort)(len8 - c);
                 // 4000 ms timeout and 5 attempts per chunk. Any empty or missing reply aborts the
                 // whole read and returns null, so callers must check for null.
                 MultiSerialResponse resp1 = ConnectedHW.CommModule.getCommResponse(LoggerCommands.SdEepRead, new byte[] { (byte)(c + start), (byte)((c + start) >> 8), (byte)fetch, (byte)(fetch >> 8) }, 4000, 5);
