@@ -253,6 +253,7 @@ namespace JalnoNor.Forms
                 // The entry is cleared and echoed into the output area before it is returned.
                 string et = entryTB.Text;
                 entryTB.Text = "";
+                userCanType = false;
                 WriteLine(et);
                 return et;
 
@@ -307,7 +308,7 @@ namespace JalnoNor.Forms
                     {
                         // Only the typed tail is replaced by the suggestion, so any text before it
                         // stays.
-                        if (caller.Text.Length - TypedLength > 0)
+                        if (caller.Text.Length - TypedLength >= 0)
                             caller.Text = caller.Text.Substring(0, caller.Text.Length - TypedLength) + suggestions[suggestedInd];
 
                         typeCursor += suggestions[suggestedInd].Length - TypedLength;
