@@ -179,6 +179,7 @@ namespace JalnoNor.Graphics
             {
                 itsAClick = false;
                 if (showRoutineBusy) return;
+                showRoutineBusy = true;
                 new Thread(() =>
                 {
                     var started = DateTime.Now;
@@ -236,6 +237,7 @@ namespace JalnoNor.Graphics
                             return;
                         }
                     }
+                    showRoutineBusy = false;
                 }).Start();
             };
             return tip;
