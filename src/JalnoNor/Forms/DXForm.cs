@@ -970,20 +970,10 @@ namespace JalnoNor.Forms
 					float nxty = nxtControl.Top;
 					if (nxtControl.ClipDrawingOutsideParent || nxtControl.ClipDrawingOutsideBounds)
 					{
-						if (hyg.RTL)
-						{
-							if (nxtControl.ClipDrawingOutsideBounds)
-								hyg.SetClippingRegion(nxtControl.Left + nxtControl.Width, nxtControl.Top, nxtControl.Width, nxtControl.Height);
-							else
-								hyg.SetClippingRegion(0, 0, Width, Height);
-						}
+						if (nxtControl.ClipDrawingOutsideBounds)
+							hyg.SetClippingRegion(nxtControl.Left, nxtControl.Top, nxtControl.Width, nxtControl.Height);
 						else
-						{
-							if (nxtControl.ClipDrawingOutsideBounds)
-								hyg.SetClippingRegion(nxtControl.Left, nxtControl.Top, nxtControl.Width, nxtControl.Height);
-							else
-								hyg.SetClippingRegion(0, 0, Width, Height);
-						}
+							hyg.SetClippingRegion(0, 0, Width, Height);
 					}
 					hyg.TranslateTransform(nxtx, nxty);
 					nxtControl.BasePaint(hyg, debugData);

@@ -647,13 +647,9 @@ namespace JalnoNor.Graphics
                 con.CurrentVisualState.Opacity = o * CurrentVisualState.Opacity;
                 if (con.ClipDrawingOutsideParent || con.ClipDrawingOutsideBounds)
                 {
-                    // In right-to-left mode, the clip rectangle for a bounds-clipped child starts
-                    // at the child's right edge instead of its left edge.
-                    if (hyg.RTL)
-                        hyg.SetClippingRegion(con.ClipDrawingOutsideBounds ? con.Left + con.Width : 0,
-                            con.ClipDrawingOutsideBounds ? con.Top : 0, con.ClipDrawingOutsideBounds ? con.Width : Width, con.ClipDrawingOutsideBounds ? con.Height : Height);
-                    else
-                        hyg.SetClippingRegion(con.ClipDrawingOutsideBounds ? con.Left : 0,
+                    // In right-to-left mode the canvas itself is mirrored, so the clip rectangle
+                    // is the same as in left-to-right mode.
+                    hyg.SetClippingRegion(con.ClipDrawingOutsideBounds ? con.Left : 0,
                             con.ClipDrawingOutsideBounds ? con.Top : 0, con.ClipDrawingOutsideBounds ? con.Width : Width, con.ClipDrawingOutsideBounds ? con.Height : Height);
                 }
                 hyg.TranslateTransform(x, y);

@@ -509,8 +509,6 @@ namespace JalnoNor.Graphics
         }
         public void SetClippingRegion(Rectangle rect)
         {
-            if (RTL)
-                rect = new Rectangle(rect.Width, rect.Y, rect.Width, rect.Height);
             // Every clip pushes a save. Each SetClippingRegion must be paired with exactly one
             // ResetClippingRegion, or later Restore calls pop the wrong state.
             this.Canvas.Save();
