@@ -354,6 +354,7 @@ namespace JalnoNor.Graphics {
             return p < 0.5 ? s1 : s2;
         }
         public static MultilingualText Mix(MultilingualText s1, MultilingualText s2, float p, VisualState.MixType mt) {
+            if (s1 == null || s2 == null) return s1 ?? s2;
             return new MultilingualText(s1.SharedResources, Mix(s1.String1, s2.String1, p, mt), Mix(s1.String2, s2.String2, p, mt));
         }
         public static ThemedColor Mix(ThemedColor f1, ThemedColor f2, float p, VisualState.MixType mt) {
@@ -389,7 +390,7 @@ namespace JalnoNor.Graphics {
             DXFont font2 = null;
             if (s1 != null) font1 = s1.DXFont;
             if (s2 != null) font2 = s2.DXFont;
-            return new DXString(s1.SharedResources, "", 10, false) {
+            return new DXString(themedResources, "", 10, false) {
                 UniversalText = Mix(txt1, txt2, p, mt),
                 Color = Mix(col1, col2, p, mt),
                 DXFont = Mix(font1, font2, p, mt)
