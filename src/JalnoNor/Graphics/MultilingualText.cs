@@ -60,9 +60,9 @@ namespace JalnoNor.Graphics
 
         public static implicit operator string(MultilingualText text) => text.SingleCodedText();
         /// <summary>
-        /// Argument order is swapped, so the string is appended after t2 rather than before it.
+        /// The string is parsed and placed before t2.
         /// </summary>
-        public static MultilingualText Add(string t1, StandardText t2) => Add(t2, t1);
+        public static MultilingualText Add(string t1, StandardText t2) => Add(Parse(t2.SharedResources, t1), t2);
         public static MultilingualText Add(StandardText t1, string t2) => Add(t1, Parse(t1.SharedResources, t2));
         public static MultilingualText Add(MultilingualText t1, StandardText t2)
         {
