@@ -210,7 +210,7 @@ is same as A */
         /// </summary>
         public override void DrawRoundedBoundary(HybridGraphics g, System.Drawing.Pen pen, float width, float height, int radius)
         {
-            g.DrawLines(pen, pitchPath.ToArray());
+            g.DrawLines(pen, pitchPath.Concat(pitchPath.Take(1)).ToArray());
         }
 
         public override void FillRoundedFace(HybridGraphics g, ThemedColor faceColor, float width, float height, int radius)
