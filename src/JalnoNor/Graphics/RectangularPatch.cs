@@ -313,6 +313,8 @@ namespace JalnoNor.Graphics
                     _left           = BoundsOnTopParent.Width - ImageToTextPadding - _textWidth;                    
                 if (ImageAllignment.HasFlag(ContentAllignment.Fill_ImageOnRight))
                     _left           = ImageToTextPadding;               
+                if (ImageAllignment.HasFlag(ContentAllignment.Center_ImageOnRight))
+                    _left           = (BoundsOnTopParent.Width - (_textWidth + _imageWidth)) / 2;
                 // Left_ImageOnLeft places the text after the image and two paddings, plus the
                 // corner radius when it is positive. For example, padding 4, image 16 and radius
                 // 10 give 4 + 20 + 4 + 10 = 38.
