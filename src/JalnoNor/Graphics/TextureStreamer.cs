@@ -109,7 +109,7 @@ namespace JalnoNor.Graphics
             float ratio = (float)image.Width / (float)image.Height;
 
 
-            Bitmap2 bmp = null;
+            Bitmap2 bmp = new Bitmap2(image.Width, image.Height);
             if (image.Width > width)
                 bmp = new Bitmap2(width, (int)Math.Round(height / ratio));
             if (bmp.Height > height)
@@ -451,7 +451,7 @@ namespace JalnoNor.Graphics
                 foreach (var line in File.ReadAllLines(Path.Combine(dir, "animation_options.txt")).ToList().FindAll(f => !f.StartsWith("//")).Select(line => line.Split('=').Select(keyOrValue => keyOrValue.Trim()).ToArray()))
                 {
                     if (line[0].ToLower() == "seed")
-                        numberingSeed = line[1].ToLower();
+                        numberingSeed = line[1];
                     else if (line[0].ToLower() == "ignore")
                     {
                         if (line[1].ToLower().Trim() == "true")
@@ -500,7 +500,7 @@ namespace JalnoNor.Graphics
                                 break;
                             }
                             int nameLen = 0;
-                            for (int k = 0; k <= i; k++)
+                            for (int k = 0; k < i; k++)
                             {
                                 nameLen += name[k].Length;
                             }
