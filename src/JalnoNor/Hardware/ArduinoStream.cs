@@ -75,7 +75,8 @@ namespace JalnoNor.Hardware
         {
             if (str.Length == 0)
                 return;
-            this.write(new System.Text.UTF8Encoding().GetBytes(str), str.Length);
+            byte[] bytes = new System.Text.UTF8Encoding().GetBytes(str);
+            this.write(bytes, bytes.Length);
         }
 
         public void println(string str = "")
