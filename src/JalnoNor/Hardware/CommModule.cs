@@ -191,14 +191,14 @@ namespace JalnoNor.Hardware
                     if(resp.CommandID == LoggerCommands.Notification)
                     {
                         notifications.Add(resp.MakeString(0,resp.DataLength));
-                        continue;
                     }
-
-
-                    // The key is the next token to send. _getCommResponse matches on the reply's
-                    // own SequenceToken instead.
-                    responseBuffer.Add(new KeyValuePair<int, MultiSerialResponse>(responseToken, resp));
-                    responseAddedMRE.Set();
+                    else
+                    {
+                        // The key is the next token to send. _getCommResponse matches on the reply's
+                        // own SequenceToken instead.
+                        responseBuffer.Add(new KeyValuePair<int, MultiSerialResponse>(responseToken, resp));
+                        responseAddedMRE.Set();
+                    }
                 }
                 else
                 {
@@ -429,12 +429,13 @@ namespace JalnoNor.Hardware
                 }
                 if (responseBuffer.Count == 0)
                 { //it problably timedout
-                    gettingResponse = false;
-                    inGetResponse = false;
-
                     // Before the timeout has elapsed, the loop waits again.
                     if ((DateTime.Now - startTime).TotalMilliseconds > timeout)
+                    {
+                        gettingResponse = false;
+                        inGetResponse = false;
                         return null;
+                    }
 
                 }
                 else
@@ -460,10 +461,12 @@ namespace JalnoNor.Hardware
 
                         readCount++;
                     }
-                    inGetResponse = false;
 
                     if ((DateTime.Now - startTime).TotalMilliseconds > timeout)
+                    {
+                        inGetResponse = false;
                         return null;
+                    }
 
                 }
 
