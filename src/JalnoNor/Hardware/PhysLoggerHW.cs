@@ -75,6 +75,7 @@ namespace JalnoNor.Hardware
         private bool _hasBegun = false;
         private bool _activating = false;
         private bool _deactivating = false;
+        private volatile bool _isShutDown = false;
         private bool acceptsFeed = false;
         private bool appendToTimeOffset = false;
         bool resetTimeOffset = true;
@@ -100,11 +101,11 @@ namespace JalnoNor.Hardware
                 CommModule.onQuantityDataReceived += ComModule_onQuantityDataReceived;
 
                 // This loop measures the real sample rate over windows of about 2 s. For example,
-                // 500 samples in 2.0 s gives 250. It never exits, and it is started only when a
-                // stream exists.
+                // 500 samples in 2.0 s gives 250. It runs until the logger is shut down, and it is
+                // started only when a stream exists.
                 new Thread(() =>
                 {
-                    while (true)
+                    while (!_isShutDown)
                     {
                         totalSamplesReceived = 0;
                         DateTime d = DateTime.Now;
@@ -113,7 +114,7 @@ namespace JalnoNor.Hardware
 
                         ActualSamplingRate = (float)(totalSamplesReceived / (DateTime.Now - d).TotalSeconds);
                     }
-                }).Start();
+                }) { IsBackground = true }.Start();
             }
 
             EventLogs.LogEvent(EventLogs.LogType.Debug, tag, "PhysLoggerHW object created");
@@ -514,8 +515,8 @@ namespace JalnoNor.Hardware
 
             if (response != null)
             {
-                quantities.FiringQIndices.Remove(qIndex);
-                this.CommModule.quantitiesToReceive--;
+                if (quantities.FiringQIndices.Remove(qIndex))
+                    this.CommModule.quantitiesToReceive--;
                 quantity.NotifyPropertyChangeHW("fire", "1", "0");
             }
             NotifyUIStateChanged();
@@ -544,7 +545,7 @@ namespace JalnoNor.Hardware
             if (resp.Contains("nan"))
                 return float.NaN;
 
-            return float.Parse(resp);
+            return float.Parse(resp, System.Globalization.CultureInfo.InvariantCulture);
         }
 
 
@@ -680,7 +681,7 @@ namespace JalnoNor.Hardware
                     // whole scan return null.
                     if (dType == 1)//constant
                     {
-                        q.ConstantDependencyCache[j] = float.Parse(CommModule.GetArg(resp, "value"));
+                        q.ConstantDependencyCache[j] = float.Parse(CommModule.GetArg(resp, "value"), System.Globalization.CultureInfo.InvariantCulture);
                     }
                     else if (dType == 2)//dynamic
                     {
@@ -740,7 +741,7 @@ namespace JalnoNor.Hardware
             for (int i = 0; i < count; i++)
             {
                 resp = this.CommModule.getStringResponse(LoggerCommands.DeviceInfoAddress, new byte[] { (byte)i }, 300);
-                if (resp == "")
+                if (string.IsNullOrEmpty(resp))
                 {
                     return null;
                 }
@@ -748,7 +749,7 @@ namespace JalnoNor.Hardware
                 byte address = byte.Parse(resp);
 
                 resp = this.CommModule.getStringResponse(LoggerCommands.DeviceInfoHealth, new byte[] { (byte)i }, 300);
-                if (resp == "")
+                if (string.IsNullOrEmpty(resp))
                 {
                     return null;
                 }
@@ -756,7 +757,7 @@ namespace JalnoNor.Hardware
                 byte health = byte.Parse(resp);
 
                 resp = this.CommModule.getStringResponse(LoggerCommands.DeviceInfoSignature, new byte[] { (byte)i }, 300);
-                if (resp == "")
+                if (string.IsNullOrEmpty(resp))
                 {
                     return null;
                 }
@@ -1033,6 +1034,7 @@ namespace JalnoNor.Hardware
         {
             EventLogs.LogEvent(EventLogs.LogType.Debug, tag, "Shutdown");
 
+            _isShutDown = true;
             stopFire();
             this.CommModule.Close();
         }
@@ -1376,6 +1378,8 @@ namespace JalnoNor.Hardware
             DataSaver quantityIndices = hw.FindNode("quantity indices");
             int enabledCount = int.Parse(quantityIndices.Args["enabled quantities count"]);
 
+            quantities = new TerminalQuantitiesCollection();
+            Devices = new List<PhysInstrumentDevice>();
             for (int i = 0; i < enabledCount; i++)
                 quantities.OutputQIndices.Add(int.Parse(quantityIndices.Args["enabled " + i + " ind"]));
 
