@@ -198,6 +198,7 @@ namespace JalnoNor.Hardware
                     }
                 }
             }));
+            arduinosThread.IsBackground = true;
             arduinosThread.Start();
 
 
@@ -291,7 +292,7 @@ namespace JalnoNor.Hardware
                 {
                     // Fires at most once per hWTime.period milliseconds of simulated time,
                     // measured from the previous fire.
-                    if ((millis()-lastFireMillis)>=hWTime.period)
+                    if ((millis()-lastFireMillis)>=hWTime.period || millis() < lastFireMillis)
                     //if a quantity should fire, and it's time to do it, fire
                     {
                         lastFireMillis = millis();
@@ -710,7 +711,7 @@ namespace JalnoNor.Hardware
                             lq.invalidate();
                             sum += lq.getValue();
                         }
-                        mSr.AddData(lq == null ? F("nan") : (sum / n).ToString());
+                        mSr.AddData(lq == null ? F("nan") : (sum / n).ToString(System.Globalization.CultureInfo.InvariantCulture));
                     }
 
                     // Every synchronised command but a refused quantity gets a reply, even those that
@@ -972,7 +973,7 @@ namespace JalnoNor.Hardware
 
         void sendResponseChunk(float number)
         {
-            sendResponseChunk(number.ToString("F5"));
+            sendResponseChunk(number.ToString("F5", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         void sendResponseChunk(int number)
@@ -1058,7 +1059,7 @@ namespace JalnoNor.Hardware
                     }
                     fW.Close();
                 }
-            })).Start();
+            })) { IsBackground = true }.Start();
         }
 
         public ushort read(ushort address)
@@ -1107,8 +1108,11 @@ namespace JalnoNor.Hardware
             {
                 if (!File.Exists(saveFileID + ".plf")) File.WriteAllText(saveFileID + ".plf", "");
                 Shadow = File.ReadAllBytes(saveFileID + ".plf");
-                if (Shadow.Length == 0) Shadow = new byte[512];
-                for (int i = 0; i < Shadow.Length; i++) write(i, 255);
+                if (Shadow.Length == 0)
+                {
+                    Shadow = new byte[512];
+                    for (int i = 0; i < Shadow.Length; i++) write(i, 255);
+                }
             }
             new System.Threading.Thread(new ThreadStart(() =>
             {
@@ -1125,7 +1129,7 @@ namespace JalnoNor.Hardware
                     }
                     fW.Close();
                 }
-            })).Start();
+            })) { IsBackground = true }.Start();
         }
 
         public bool write(int address, byte data)
