@@ -12,6 +12,8 @@ public class SerialPortStream2 : ArduinoStream
 
     public RingByteBuffer.ConcurrentRingBuffer Buffer { get; private set; } = new(10000000);
 
+    private readonly object receiveLock = new();
+
 
     private SerialPortStream2(SerialPortW sp)
     {
@@ -34,18 +36,18 @@ public class SerialPortStream2 : ArduinoStream
             sp.Open();
             stream.streamIsOpen = true;
 
-            // Each DataReceived event starts one async read of up to ReadBufferSize bytes and
-            // copies what arrives into Buffer. Read failures are dropped silently.
+            // Each DataReceived event does one read of up to ReadBufferSize bytes, one event at a
+            // time, and copies what arrives into Buffer. Read failures are dropped silently.
             sp.DataReceived += (s, e) =>
             {
                 var buffer = new byte[sp.ReadBufferSize];
-                sp.BaseStream.BeginRead(buffer, 0, buffer.Length, ar =>
+                lock (stream.receiveLock)
                 {
 
                     try
                     {
                         if (sp == null) return;
-                        int actualLength = sp.BaseStream.EndRead(ar);
+                        int actualLength = sp.BaseStream.Read(buffer, 0, buffer.Length);
 
                         for (int i = 0; i < actualLength; i++)
                             stream.Buffer.Put(buffer[i]);
@@ -55,7 +57,7 @@ public class SerialPortStream2 : ArduinoStream
                     {
 
                     }
-                }, null);
+                }
             };
         }
 
