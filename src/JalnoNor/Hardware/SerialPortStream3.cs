@@ -17,13 +17,12 @@ namespace JalnoNor.Hardware
             get => sp;
             set
             {
-                // Clearing sp first makes the running read loop stop on its next callback, which
-                // then sets kickoffRead to null.
+                // Clearing sp and kickoffRead makes the running read loop stop on its next callback
+                // without adding what it read to the buffer.
                 sp = null;
 
-                // Waits until the old loop ends, so two loops never fill the buffer at once.
-                while (kickoffRead != null)
-                    Thread.Sleep(30); //Wait for commands that are currently awaiting a complete read
+                // The old loop no longer owns kickoffRead, so two loops never fill the buffer at once.
+                kickoffRead = null;
 
                 sp = value;
 
@@ -36,31 +35,33 @@ namespace JalnoNor.Hardware
             // The same receive array is reused for every read; it is safe only because a new read
             // starts after the previous bytes have been copied out.
             byte[] incomingBuffer = new byte[200000];
-            kickoffRead = delegate
+            SerialPortW? port = sp;
+            Action? loop = null;
+            loop = kickoffRead = delegate
             {
-                if (sp == null) { kickoffRead = null; return; }
-                if (!sp.IsOpen) { kickoffRead = null; return; }
-                sp.BaseStream.BeginRead(incomingBuffer, 0, incomingBuffer.Length, delegate (IAsyncResult ar)
+                if (kickoffRead != loop || port == null || sp != port) { if (kickoffRead == loop) kickoffRead = null; return; }
+                if (!port.IsOpen) { if (kickoffRead == loop) kickoffRead = null; return; }
+                port.BaseStream.BeginRead(incomingBuffer, 0, incomingBuffer.Length, delegate (IAsyncResult ar)
                 { //Runs async in the core and will not stop
                     try
                     {
-                        if (sp == null)
+                        if (sp == null || sp != port || kickoffRead != loop)
                         { //It's been aborted maybe from an async. Then, no kickoff so abort loop
-                            kickoffRead = null;
+                            if (kickoffRead == loop) kickoffRead = null;
                             return;
                         }
-                        int Read = sp.BaseStream.EndRead(ar);
+                        int Read = port.BaseStream.EndRead(ar);
                         for (int i = 0; i < Read; i++)
                             Buffer.Put(incomingBuffer[i]);
                     }
                     catch(Exception)
                     {
-                        kickoffRead = null; //Device was disconnected?
+                        if (kickoffRead == loop) kickoffRead = null; //Device was disconnected?
                         return; //end loop
                     }
                     // Starts the next read only after this one has completed, so at most one
-                    // BeginRead is in flight.
-                    kickoffRead(); //go next read.
+                    // BeginRead per loop is in flight.
+                    loop!(); //go next read.
                 }, null);
             };
 
