@@ -16,7 +16,7 @@ namespace JalnoNor.Hardware
 
         float TF = 1.000f;
 
-        public string Title { get; private set; }
+        public string Title { get; private set; } = "Setup displacement";
         public string Suffix { get; private set; }
 
         public VirtualMotorControllerDevice() : base("MotorController")
