@@ -59,7 +59,7 @@ namespace JalnoNor.Hardware
             System.Windows.Forms.Form? vExt = null;
             // The window gets its own thread and message loop, so the constructor returns without
             // waiting for it to appear.
-            new Thread(() => {
+            Thread uiThread = new Thread(() => {
                 EEPROM.begin();
                 EEPROM.read(0);
 
@@ -74,7 +74,9 @@ namespace JalnoNor.Hardware
                 vExt.Size = new Size(480, 320); //virtual size
                 vExt.TopMost = true;
                 System.Windows.Forms.Application.Run(vExt);
-            }).Start();
+            });
+            uiThread.IsBackground = true;
+            uiThread.Start();
 
             // One quantity per widget slot, plus the device quantity in the last slot.
             Qs = new VirtualMultiserialClientQuantity[QUICom.SentBytePE.ExtWidgetsMax + 1];
