@@ -97,7 +97,7 @@ namespace JalnoNor.Help
                         System.Threading.Thread.Sleep(100);
                         CurrentStep = Steps[Steps.IndexOf(step) - 1];
                         Proceed();
-                    }).Start();
+                    }) { IsBackground = true }.Start();
                     return;
                 }
                 bool buttonWasPressed = false;
@@ -159,6 +159,8 @@ namespace JalnoNor.Help
                     // steps to move on.
                     if (buttonWasPressed == false && step.Buttons.Count > 0)
                     {
+                        if (step is DescribeAControl)
+                            ThemedResources.ParentForm.HighlightedControlsCanInteract = true;
                         Proceed();
                     }
                 };
@@ -354,7 +356,7 @@ namespace JalnoNor.Help
                         System.Threading.Thread.Sleep(100);
                     }
                     Proceed();
-                }).Start();
+                }) { IsBackground = true }.Start();
             }
             else if (CurrentStep is DelayStep)
             {
