@@ -22,9 +22,9 @@ namespace JalnoNor.PhysLoggerMath
         public virtual void Register(SharedResources sharedResources) => this.SharedResources = sharedResources;
 
         /// <summary>
-        /// The action is added to the log only when the log is empty. Otherwise it is passed to the
+        /// The action is added to the log directly when the log is empty. Otherwise it is passed to the
         /// last entry if that entry is an ActionGroup, which nests it into the innermost open
-        /// group. If the last entry is not a group, the action is not recorded at all.
+        /// group. If the last entry is not a group, the action is added to the log.
         /// </summary>
         public void Register(SharedResources sharedResources, PhysLoggerAction action)
         {
@@ -35,6 +35,7 @@ namespace JalnoNor.PhysLoggerMath
                 {
                     ag.Append(action);
                 }
+                else this.SharedResources.SessionActions.Add(action);
             }
             else this.SharedResources.SessionActions.Add(action);
         }
@@ -114,8 +115,8 @@ namespace JalnoNor.PhysLoggerMath
     {
         public List<PhysLoggerAction> Actions { get; set; } = new();
         /// <summary>
-        /// Uses the same rule as PhysLoggerAction.Register: the first action goes in directly, and
-        /// later ones are added only through a trailing nested group.
+        /// Uses the same rule as PhysLoggerAction.Register: an action goes in directly unless the
+        /// last child is a nested group, which then receives it.
         /// </summary>
         internal void Append(PhysLoggerAction action)
         {
@@ -125,6 +126,7 @@ namespace JalnoNor.PhysLoggerMath
                 {
                     ag.Append(action);
                 }
+                else this.Actions.Add(action);
             }
             else this.Actions.Add(action);
         }
