@@ -26,7 +26,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                     // The raw count is read through a one-element array, so it updates without a
                     // new object. For example, with selectedGain 0, a count of 2048 gives (0.05 -
                     // 0.05) * 1000 = 0, and 4096 gives 0.05 * 1000 = 50.
-                    return (pointerToRawADCValue[0] / 4096f * 0.1f - 0.05f) * (float)Math.Pow(10, 3- selectedGain);
+                    return (pointerToRawADCValue[0] / 4096f * 0.1f - 0.05f) * (1000f / gainMultiplier[selectedGain]);
         }
 
         public override string getPropertyValue(string property)
@@ -81,7 +81,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 }
                 else if (property[2] == 'c')
                 {
-                    calibC[property[3] - '0'] = (ushort)int.Parse(value);
+                    calibC[property[3] - '0'] = int.Parse(value);
                 }
                 return true;
             }
