@@ -75,7 +75,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             customData.OnSelected += (object s, EventArgs e) =>
                 {
 
-                    if (CurrentType == "custom")
+                    if (CurrentType != "AD8495-K")
                     {
                         return;
                         
