@@ -369,6 +369,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             HW.NotifyUIStateChanged();
             // Up to five attempts, each with the full timeout. At the default 1200 ms, a silent
             // device can hold the caller for about 6 s.
+            try
+            {
             for (int i = 0; i < 5; i++)
             {
                 if (_setPropertyValue(property, value, timeout))
@@ -379,6 +381,15 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                         HW.beginFire();
                     return true;
                 }
+            }
+            }
+            catch
+            {
+                if (canFire)
+                    settingHWPropValue = false;
+                if (_wasFiring)
+                    HW.beginFire();
+                throw;
             }
             if (_wasFiring)
                 HW.beginFire();
@@ -579,6 +590,8 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                 ConstantDependencyCache.Remove(depIndex);
             if (dQuantity != null)
                 DynamicDependencyCache[depIndex] = (LoggerTerminalQuantity)dQuantity;
+            else
+                DynamicDependencyCache.Remove(depIndex);
             HW.NotifyUIStateChanged();
             NotifyDependencyChange(depIndex);
         }
