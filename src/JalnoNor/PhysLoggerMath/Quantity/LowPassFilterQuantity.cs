@@ -44,7 +44,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
             // about 0.063 rad.
             float c = (float)(2.0 * (Math.PI) * cutoffFrequency() / sf);
 
-            float a = (float)(0.5 * (1 - 0 * Math.Sin(c)) / (1 + 0.5 * Math.Sin(c)));
+            float a = (float)(0.5 * (1 - 0.5 * Math.Sin(c)) / (1 + 0.5 * Math.Sin(c)));
             float b = (float)((0.5 + a) * Math.Cos(c));
             float c0 = (float)((0.5 + a - b) / 2);
             float c1 = (float)(0.5 + a - b);
