@@ -372,6 +372,7 @@ namespace JalnoNor.PhysLoggerMath.Quantity
                     HostDebugln(F("Make device"));
                     var newPhysDev = new PhysInstrumentDevice();
                     newPhysDev.Address = (byte)di;
+                    newPhysDev.Signature = GetSignature((byte)di);
                     newPhysDev.LinkVirtualDevice(AttachedEmulatedDevices);
                     List<LoggerVMQuantity> mside = new List<LoggerVMQuantity>();
 
@@ -444,11 +445,12 @@ namespace JalnoNor.PhysLoggerMath.Quantity
 
         private void DisperseDevices(byte address, byte targetID, byte dispersionProbability, byte signatureThatCanStay)
         {
-            // Each device sharing the address independently moves with a one-in-four chance per
-            // call.
-            foreach (var dev in AttachedEmulatedDevices.FindAll(ad => ad.Address == address && ad.Address != targetID))
+            // Each device sharing the address, other than the one allowed to stay, independently
+            // moves with the given percent chance per call.
+            foreach (var dev in AttachedEmulatedDevices.FindAll(ad => ad.Address == address && ad.Address != targetID
+                && (signatureThatCanStay == 0 || ad.Signature != signatureThatCanStay)))
             {
-                if (new Random().Next(0, 100) < 25)
+                if (new Random().Next(0, 100) < dispersionProbability)
                     dev.Address = targetID;
             }
         }
