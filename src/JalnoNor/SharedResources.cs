@@ -27,7 +27,7 @@ namespace JalnoNor
         /// </summary>
         public string SettingsFile { get; private set; }
 
-        static string prefixes = "afpum kMTPA";
+        static string prefixes = "fpnum kMGTP";
 
         private OpenALAudioContext audContext;
         private static Thread wdThread;
@@ -358,7 +358,8 @@ namespace JalnoNor
                 Buffer.BlockCopy(BitConverter.GetBytes(payload.Length), 0, request, com.Length + 4, 4);
                 Buffer.BlockCopy(new UTF8Encoding().GetBytes(com), 0, request, 4, com.Length);
                 Buffer.BlockCopy(payload, 0, request, 8 + com.Length, payload.Length);
-                Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                using (Socket socket = new Socket(SocketType.Stream, ProtocolType.Tcp))
+                {
                 try
                 {
                     socket.Connect(CommunityServer.Split(':')[0], int.Parse(CommunityServer.Split(':')[1]));
@@ -379,6 +380,7 @@ namespace JalnoNor
                 }
                 response = RecieveBytes(socket);
                 resp = new UTF8Encoding().GetString(status);
+                }
             }
             catch (Exception)
             {
@@ -405,7 +407,7 @@ namespace JalnoNor
         {
             foreach (string dir in new string[] { "quantities", quantitiesRoot })
             {
-                if (!Directory.Exists(dir)) return null;
+                if (!Directory.Exists(dir)) continue;
                 foreach (string qDir in Directory.GetDirectories(dir))
                 {
                     string defFile = Path.Combine(qDir, "qDef.plf");
@@ -1311,6 +1313,7 @@ namespace JalnoNor
                 if (!File.Exists(Path.Combine(dataLocation, sp)))
                 {
                     byte[] spData = GetDataFromCommunityServer(dataCommand + " " + sp, silent: true);
+                    if (spData == null) continue;
                     File.WriteAllBytes(Path.Combine(dataLocation, sp), spData);
                     if (Path.GetExtension(sp).ToLower() == ".zip")
                     {
