@@ -29,6 +29,7 @@ namespace JalnoNor.Widgets
         private float max = 100;
         private float Value = 0;
         private float ExactValue = 0;
+        private volatile bool widgetRemoved = false;
         private LoggerTerminalQuantity _q;
         private LoggerTerminalQuantity Quantity
         {
@@ -168,15 +169,15 @@ namespace JalnoNor.Widgets
             NotifyUserResized();
             new Thread(() =>
             {
-                while (true)
+                while (!widgetRemoved)
                 {
                     // Exponential smoothing every 30 ms moves the needle 30% of the remaining gap.
                     // Example: from 0 toward 100 it reads 30, 51, 65.7 and passes 95 after about
-                    // nine ticks (~270 ms). This loop never exits.
+                    // nine ticks (~270 ms). This loop exits once the widget is removed.
                     Value = ExactValue * 0.3f + Value * (1 - 0.3f);
                     Thread.Sleep(30);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
         private string round(float v) => SharedResources.FormatNumber(v);
 
@@ -263,7 +264,7 @@ namespace JalnoNor.Widgets
             // The reading is clamped to [min, max], and that span maps onto 270 degrees. The -5π/4
             // offset equals the tick start of 3π/4 modulo 2π. Example: a mid-scale value gives
             // -5π/4 + 3π/4 = -π/2, straight up.
-            double arrowAngle = ((drawnValue - min) / (max - min)) * 3 * (Math.PI) / 2;
+            double arrowAngle = (max > min) ? ((drawnValue - min) / (max - min)) * 3 * (Math.PI) / 2 : 0;
             float angleFinalOfArc = (float)(-(Math.PI) - Math.PI / 4 + arrowAngle);
             float length = bigRadius * anglePoints;
             // The needle is drawn as nested triangle outlines that shrink by one pixel per step.
@@ -360,6 +361,7 @@ namespace JalnoNor.Widgets
 
         public void NotifyWidgetRemoved()
         {
+            widgetRemoved = true;
             Quantity = null;
         }
 
