@@ -59,6 +59,7 @@ namespace Jalnonor.Widgets.Cloud
 
         public bool IgnoreStateChanges { get; set; } = false;
         private bool beginCalled = false;
+        private volatile bool feedStopped = false;
 
         public CloudWidget(string name, SharedResources themedResources, PridaTraHW hw, float left, float top, float width, float height) : base(name, themedResources,
             new VisualState(left, top, width, height) { FaceColor = new ThemedColor(themedResources, "background") })
@@ -180,17 +181,17 @@ namespace Jalnonor.Widgets.Cloud
             // double.Parse throws if the stored property is not numeric.
             PacketPeriod = double.Parse(period);
 
-            // This loop runs for the lifetime of the process and shifts every column's history
+            // This loop runs until the widget is removed and shifts every column's history
             // once per period. Disabled columns return immediately from Feed.
             new Thread(() => { 
-                while(true)
+                while(!feedStopped)
                 {
                     foreach (CloudTableColumn tableElement in Table) {
                         tableElement.Feed();
                     }
                     Thread.Sleep((int)PacketPeriod);
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         private void AddToNewColumn(LoggerTerminalQuantity q, int index)
@@ -245,6 +246,7 @@ namespace Jalnonor.Widgets.Cloud
         }
 
         public void NotifyRemoved() {
+            feedStopped = true;
         }
 
         public void NotifyTimeStopped() { }
@@ -266,6 +268,7 @@ namespace Jalnonor.Widgets.Cloud
 
         public void NotifyWidgetRemoved()
         {
+            feedStopped = true;
         }
 
         public void OnQuantityRemovedFromHW(LoggerTerminalQuantity q)

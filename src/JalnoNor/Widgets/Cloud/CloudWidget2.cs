@@ -33,6 +33,7 @@ namespace JalnoNor.Widgets.Cloud
         float padding = 10;
         float appliedScrollPx=0;
         bool isLogging = false;
+        volatile bool feedStopped = false;
 
         public CloudWidget2(string name, SharedResources themedResources, PhysLoggerHW HW, float left, float top, float width, float height) : base(name, themedResources, new VisualState(left, top, width, height, 1))
         {
@@ -561,6 +562,7 @@ namespace JalnoNor.Widgets.Cloud
 
         public void NotifyWidgetRemoved()
         {
+            feedStopped = true;
             // A copy is iterated, because RemoveColumn removes entries from DataColumns.
             foreach(var c in DataColumns.ToArray()) RemoveColumn(c);
             CloudManager.Usages.Clear();
@@ -676,7 +678,7 @@ namespace JalnoNor.Widgets.Cloud
             new Thread(() => 
             {
                 DateTime lastSample = DateTime.Now;
-                while(true)
+                while(!feedStopped)
                 {
                     // A reading is taken only after more than "period" milliseconds have passed
                     // and logging is on. "period" is read from the device and updated by the
@@ -709,7 +711,7 @@ namespace JalnoNor.Widgets.Cloud
                         Thread.Sleep(100);
                     }
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         public void OnDeviceRemovedFromHW(PhysLoggerMath.Quantity.PhysInstrumentDevice d)
