@@ -90,26 +90,25 @@ namespace JalnoNor.Widgets.ManualQuantityValue
 
             // Only rows after the removed one move; removing the last row needs no slide.
             if(index<DataPoints.Count)
+            {
+            // The cells to move are taken now, so rows added or removed during the slide
+            // do not change which cells move.
+            DXControl[] moving = DataPoints.Skip(index).ToArray();
             new Thread(() =>{
 
                 int n = 10;
                 // The slide is split into 10 steps 30 ms apart, about 300 ms in all; e.g. a 30 px
                 // gap moves 3 px per step.
-                float incr = (t - DataPoints[index].Top)/n;
+                float incr = (t - moving[0].Top)/n;
                 for (int i = 0; i < n; i++)
                 {
-
-                    
-                    // Runs on a background thread and reads DataPoints live, so rows added or
-                    // removed during the slide change which cells move.
-                    for (int d = index; d < DataPoints.Count; d++)
-                    {
-                        DataPoints[d].VisualStates.IncrementTop(incr);
-                    }
+                    foreach (DXControl c in moving)
+                        c.VisualStates.IncrementTop(incr);
                     Thread.Sleep(30);
                 }
 
             }).Start();
+            }
 
 
 
