@@ -35,13 +35,12 @@ namespace JalnoNor.Widgets.ManualQuantityValue
                             ImageHolder.VisualStates.SetImage(SharedResources.GetDXImage("q_icon_" + value.ClassID, ((GenericQuantityVisualGenerator)value.Visual).QDataRoot));
                         }
                     }
-                // A null value or a failed icon lookup throws here and is swallowed, leaving the
-                // previous icon and title.
+                // A failed icon lookup throws here and is swallowed, leaving the previous icon.
                 try
                 {
-                    ImageHolder.VisualStates.SetImage(SharedResources.GetDXImage("q_icon_" + value.ClassID));
                     if (Title is DXTextBoxWrapper) ((DXTextBoxWrapper)Title).Text = value.TitleWithUnit;
                     else Title.VisualStates.SetText(value.TitleWithUnit);
+                    ImageHolder.VisualStates.SetImage(SharedResources.GetDXImage("q_icon_" + value.ClassID));
                 }
                 catch { /*whatever..*/ }
                 
