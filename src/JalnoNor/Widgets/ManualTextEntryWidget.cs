@@ -111,22 +111,15 @@ public class ManualTextEntryWidget : UserControlledQuantityDXControl
         {
             qToWorkWith = TargetQuantity;
         }
-        // These handlers compare Value with 0.5 and send a literal 0 or 1, which replaces the
-        // typed number.
+        // These handlers send the typed number again when a soft limit changes.
         minChangeSub = qToWorkWith.OnPropertyChanged.Subscribe(minChangeSub, "{soft}min", (PropertyChangeAction pe) =>
         {
-            if (Value <= 0.5)
-            {
-                SetOutputValue(0);
-            }
+            SetOutputValue(Value);
             NotifyStateChanged();
         });
         maxChangeSub = qToWorkWith.OnPropertyChanged.Subscribe(maxChangeSub, "{soft}max", (PropertyChangeAction pe) =>
         {
-            if (Value > 0.5)
-            {
-                SetOutputValue(1);
-            }
+            SetOutputValue(Value);
             NotifyStateChanged();
         });
     }
