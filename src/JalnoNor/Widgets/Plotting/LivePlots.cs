@@ -132,12 +132,12 @@ namespace JalnoNor.Widgets.Plotting
                     // state set below; the Include/Exclude toggle adds and removes pairs from this
                     // list.
                     List<KeyValuePair<DataSeries, DataSeries>> selectedPairs =
-                    allSaveTargets.FindAll(ds => ds.Key == x).ToList();  // <= include all by default
+                    allSaveTargets.FindAll(ds => ds.Key.BindingQuantity == x.BindingQuantity).ToList();  // <= include all by default
 
                     RectangularPatch b;
                     // Each pair's row is stacked under the previous one: the first row sits 5 px
                     // down, the next starts at the last row's Bottom.
-                    foreach (var pair in allSaveTargets.FindAll(ds => ds.Key == x))
+                    foreach (var pair in allSaveTargets.FindAll(ds => ds.Key.BindingQuantity == x.BindingQuantity))
                     {
                         float offset = 5;
                         if (dxControl.DXControls.Count > 0) offset = dxControl.DXControls.Last().Bottom;
