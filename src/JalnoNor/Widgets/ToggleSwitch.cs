@@ -42,7 +42,7 @@ public class ToggleSwitch : UserControlledQuantityDXControl
             v2.Text.Text = Value > 0.5 ? "1" : "0";
             v2.OnAnimationComplete += (s2, e2) =>
             {
-                SetOutputValue(Value > 0.5 ? 1 : 0);
+                if (TargetQuantity != null) SetOutputValue(Value > 0.5 ? 1 : 0);
                 NotifyStateChanged();
             };
             knob.VisualStates.AnimateInto(v2, VisualState.MixType.EaseOut, 300);
