@@ -120,6 +120,7 @@ public class PushButton : UserControlledQuantityDXControl
 
     void UpdateButtonAppearance()
     {
+        if (TargetQuantity == null) return;
         // The property is parsed as hex ARGB. Example: "ff2a9d8f" is opaque with RGB 2a,9d,8f.
         knobContainer.VisualStates.SetBorderColor(Color.FromArgb(int.Parse(TargetQuantity.getPropertyValue("{soft}button color"), NumberStyles.HexNumber)));
         knobContainer.VisualStates.SetBorderThickness(2);

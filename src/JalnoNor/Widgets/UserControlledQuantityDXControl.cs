@@ -146,6 +146,7 @@ public abstract class UserControlledQuantityDXControl : RectangularPatch, IPhysL
                     Thread.Sleep(200);
                 }
             });
+            valueSetter.IsBackground = true;
             valueSetter.Start();
         }
     }
@@ -204,7 +205,7 @@ public abstract class UserControlledQuantityDXControl : RectangularPatch, IPhysL
         int qIndex;
         string qIndexStr = ds.Args["q index"];
         qIndex = int.Parse(qIndexStr);
-        begin(HW.quantities.Qs[qIndex]);
+        if (qIndex >= 0) begin(HW.quantities.Qs[qIndex]); else SetupTitleUpdate();
         titleTB.VisualStates.SetText(ds.Args["title"]);
     }
 
@@ -247,8 +248,11 @@ public abstract class UserControlledQuantityDXControl : RectangularPatch, IPhysL
     {
         // The quantity title and the extension label are updated before the text box, and the
         // box's text is set last.
-        TargetQuantity.Title = MultilingualText.Parse(SharedResources, str);
-        UIExtension?.SetWidgetProp(this, "label", TargetQuantity.ShortTitleWithUnit);
+        if (TargetQuantity != null)
+        {
+            TargetQuantity.Title = MultilingualText.Parse(SharedResources, str);
+            UIExtension?.SetWidgetProp(this, "label", TargetQuantity.ShortTitleWithUnit);
+        }
         titleTB.Text = str;
     }
 
