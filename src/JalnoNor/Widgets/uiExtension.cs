@@ -262,7 +262,7 @@ public class UIExtension {
     internal void PageRemoved(WidgetHolder page) {
             // The index must be read before Remove. The trailing number is the page count after
             // removal.
-            this.BaseQuantity.setPropertyValue("page", "removep" + this.Pages.IndexOf(page) + "f" + (this.Pages.Count-1));
+            this.BaseQuantity.setPropertyValue("p", "removep" + this.Pages.IndexOf(page) + "f" + (this.Pages.Count-1));
             this.Pages.Remove(page);
         }
 
@@ -355,13 +355,17 @@ public class UIExtension {
             if (!this.SharedWith.ContainsKey(quantity))
                 return null;
 
+            LoggerTerminalQuantity slot = this.FindExistingSharedComStackQuantity(quantity);
             this.SharedWith[quantity].Remove(obj);
             if (this.SharedWith[quantity].Count == 0) {
                 this.SharedWith.Remove(quantity);
+                if (slot != null && slot != quantity) {
+                    slot.IsEnabled = false;
+                    slot.setDependency(0, null);
+                }
             }
-            this.QuantityStack.ToList().Find(qf => qf.getDynamicDependency(0) == quantity).IsEnabled = false;
 
-            return this.QuantityStack.ToList().Find(qf => qf.getDynamicDependency(0) == quantity);
+            return slot;
         }
 
     /// <summary>
