@@ -78,9 +78,9 @@ namespace JalnoNor.Wizard
             }
             List<RectangularPatch> USBIndicators = new List<RectangularPatch>();
             List<RectangularPatch> terminalIndicators = new List<RectangularPatch>();
-            // Indicator arrays hold four entries, so more than four ADC channels would index past
-            // them here.
-            for (int i = 0; i < adcChannels.Count; i++)
+            // Indicator arrays hold four entries, so at most four indicators are built; channels of
+            // further loggers are reached through CurrentLogger.
+            for (int i = 0; i < Math.Min(adcChannels.Count, USBIndicatorsVisuals.Length); i++)
             {
                 // Copied so each click handler keeps its own index instead of the shared loop
                 // variable.
