@@ -128,9 +128,9 @@ namespace JalnoNor.Wizard
             // Dependency 1 is the divisor used for the conversion: current = voltage / 10.
             newResultQuantity.setDependency(1, 10f);                   //current = voltage/resistance,     here resistance = 10
 
-            // This runs after the range line above and sets "sr" to "1" for every range, so the
-            // earlier value does not stay.
-            analogChannelSelector.SelectedQuantity.setPropertyValue("sr", "1");//sets the gain of the ADC channel (as connncted to the Ammeter) to 1
+            // This runs after the range line above and sets "sr" to the same range-dependent
+            // value, so the earlier value stays.
+            analogChannelSelector.SelectedQuantity.setPropertyValue("sr", selectedRange == 0?"1":"2");//sets the gain of the ADC channel (as connncted to the Ammeter) for the selected range
             // Registers this step as a user of the channel; NotifyStepRemoved removes the same
             // name.
             analogChannelSelector.SelectedQuantity.Usages.Add(this.GetCompleteConfiguredName()); //so that people know that this has been  'used'/'reserved'
