@@ -52,7 +52,7 @@ namespace JalnoNor.Wizard
             // arrays are indexed by channel, so at most two channels can be shown.
             RectangleF[] boundsT = { new RectangleF(211.5f, 116, 81, 20), new RectangleF(211.5f, 136, 81, 20) };
             List<RectangularPatch> terminalIndicators = new List<RectangularPatch>();
-            for (int i = 0; i < dacChannels.Count; i++)
+            for (int i = 0; i < Math.Min(dacChannels.Count, boundsT.Length); i++)
             {
                 RectangularPatch terminalIndicator = null;
                 AddDXControl(terminalIndicator = new RectangularPatch("terminal " + (char)(i + 65), SharedResources, new VisualState() {
