@@ -147,10 +147,23 @@ namespace JalnoNor.Wizard
                     return null;
                 }
                 // The busy box stays open while SetHW opens and resets the port, and is closed
-                // only after navigation.
+                // after navigation or when the port cannot be opened.
                 var dxm = DXMessageBox.Build(SharedResources, DXMessageBox.Preset.Busy,(string)SharedResources.GetDXText("wait for physlogger")).ShowDialog(true);
 
-                SetHW();
+                try
+                {
+                    SetHW();
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    dxm.CloseDialog();
+                    DXMessageBox.Build(SharedResources, DXMessageBox.Style.Error)
+                        .SetTitle("Error")
+                        .SetMessage("The serial port is probably open somewhere else.")
+                        .AddButton("OK", DXMessageBox.ButtonStyle.OK, true)
+                        .ShowDialog(800);
+                    return null;
+                }
 
                 JalnoNor.Hardware.PhysLoggerConsole.ConnectedHW = HW;
                 JalnoNor.Hardware.PhysLoggerConsole.Devices = FinderControlMap.Keys.ToList();
@@ -310,7 +323,19 @@ namespace JalnoNor.Wizard
                                     // Opening the console goes through the shared cache without
                                     // reset, so the console and the main menu use the same
                                     // hardware object.
-                                    SetHW(true);
+                                    try
+                                    {
+                                        SetHW(true);
+                                    }
+                                    catch (UnauthorizedAccessException)
+                                    {
+                                        DXMessageBox.Build(SharedResources, DXMessageBox.Style.Error)
+                                            .SetTitle("Error")
+                                            .SetMessage("The serial port is probably open somewhere else.")
+                                            .AddButton("OK", DXMessageBox.ButtonStyle.OK, true)
+                                            .ShowDialog(800);
+                                        return;
+                                    }
                                     var console = JalnoNor.Hardware.PhysLoggerConsole.OpenConsole(FinderControlMap.Keys.ToList(),device, HW);
                                     console.OnFlashCompleted += (object s2, EventArgs e2) =>
                                     {
