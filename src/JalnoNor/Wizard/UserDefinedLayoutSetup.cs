@@ -39,6 +39,7 @@ namespace JalnoNor.Wizard
                     vs.Width = previewDatas[i].Rectangle.Width; //width
                     vs.Height = previewDatas[i].Rectangle.Height; //height
                     vs.FaceColor = Color.FromArgb(255, (System.Drawing.Color)vs.FaceColor); //the face color of the little preview, made fully opaque
+                    vs.Opacity = 1; //show the little preview again if it was hidden earlier
                     vs.Image = previewDatas[i].Icon; //what icon should appear on the preview
                     var finalI = i;
                     // The handler is added on every call, so calling this method again adds more
