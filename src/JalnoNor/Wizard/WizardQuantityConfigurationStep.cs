@@ -310,20 +310,19 @@ namespace JalnoNor.Wizard
                 return ((WizardQuantityConfigurationStep)DefaultPreviousStep).FindFinalStep();
         }
         /// <summary>
-        /// Walks forward from the group's first step. A step is collected only if it has a
-        /// DefaultNextStep, and collection stops after the first step whose next step is outside
-        /// the group. For G1→G2→X this returns G1 and G2; if G2 has no next step, it returns only
-        /// G1.
+        /// Walks forward from the group's first step, collecting each step, and collection stops
+        /// after the last step or the first step whose next step is outside the group. For
+        /// G1→G2→X this returns G1 and G2; if G2 has no next step, it also returns G1 and G2.
         /// </summary>
         public WizardQuantityConfigurationStep[] FindAllSteps(Type type)
         {
             WizardQuantityConfigurationStep s = FindFirstStep(type);
             WizardQuantityConfigurationStep t = s;
             List<WizardQuantityConfigurationStep> steps = new List<WizardQuantityConfigurationStep>();
-            for (; t.DefaultNextStep != null; t = (WizardQuantityConfigurationStep)t.DefaultNextStep)
+            for (; t != null; t = (WizardQuantityConfigurationStep)t.DefaultNextStep)
             {
                 steps.Add(t);
-                if (!type.IsAssignableFrom(t.DefaultNextStep.GetType()))
+                if (t.DefaultNextStep == null || !type.IsAssignableFrom(t.DefaultNextStep.GetType()))
                 {
                     break;
                 }
