@@ -66,9 +66,9 @@ namespace JalnoNor.Hardware
                     if (prop == "mode") //Displacement or Speed Mode
                         return SpeedControlMode == 1 ? "speed" : "disp";
                     else if (prop == "min v") //In speed in SI Units
-                        return minimumSpeedInSI.ToString();
+                        return minimumSpeedInSI.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     else if (prop == "max v")//In speed in SI Units
-                        return maximumSpeedInSI.ToString();
+                        return maximumSpeedInSI.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     else if (prop == "power")//Power On or off
                         return p ? "1" : "0";
                     else if (prop == "label")
@@ -76,7 +76,7 @@ namespace JalnoNor.Hardware
                     else if (prop == "suffix")
                         return Suffix;
                     else if (prop == "tf")
-                        return TF.ToString();
+                        return TF.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     // Unknown properties read as an empty string rather than failing.
                     return "";
                     }

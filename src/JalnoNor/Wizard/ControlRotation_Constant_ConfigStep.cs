@@ -264,8 +264,8 @@ namespace JalnoNor.Wizard
             {
                 new System.Threading.Thread(() =>
                 {
-                    minNUD.Minimum = SelectedUnit.Selected.TF(float.Parse(MotorController.TryGetManager().getPropertyValue("min v")));
-                    minNUD.Maximum = SelectedUnit.Selected.TF(float.Parse(MotorController.TryGetManager().getPropertyValue("max v")));
+                    minNUD.Minimum = SelectedUnit.Selected.TF(float.Parse(MotorController.TryGetManager().getPropertyValue("min v"), System.Globalization.CultureInfo.InvariantCulture));
+                    minNUD.Maximum = SelectedUnit.Selected.TF(float.Parse(MotorController.TryGetManager().getPropertyValue("max v"), System.Globalization.CultureInfo.InvariantCulture));
                     maxNUD.Minimum = minNUD.Minimum;
                     maxNUD.Maximum = minNUD.Maximum;
                 }).Start();

@@ -425,7 +425,7 @@ namespace JalnoNor.Wizard
             PhysPumpQuantity.Visual = QuantityVisualGenerator.Null;
             // The "min v" and "max v" properties are parsed with float.Parse, which throws if
             // either one is missing or not numeric.
-            Slider.TargetQuantity.Visual = new PhysPumpVisualGenerator(SharedResources, PhysPumpQuantity, quantity_velocity_in_v, quantity_velocity_in_ms, float.Parse(PhysPumpQuantity.getPropertyValue("min v")), float.Parse(PhysPumpQuantity.getPropertyValue("max v")), Slider);
+            Slider.TargetQuantity.Visual = new PhysPumpVisualGenerator(SharedResources, PhysPumpQuantity, quantity_velocity_in_v, quantity_velocity_in_ms, float.Parse(PhysPumpQuantity.getPropertyValue("min v"), System.Globalization.CultureInfo.InvariantCulture), float.Parse(PhysPumpQuantity.getPropertyValue("max v"), System.Globalization.CultureInfo.InvariantCulture), Slider);
 
             // Usages are keyed by the full configured name. NotifyStepRemoved removes that same
             // string, so the name parts must not change between adding and removing.

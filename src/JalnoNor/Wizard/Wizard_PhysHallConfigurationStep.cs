@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
@@ -280,8 +281,8 @@ namespace JalnoNor.Wizard
                 // Both limits are read on a worker thread behind the busy box. float.Parse throws
                 // if the property text is not a number.
                 PhysPumpQuantity.setPropertyValue("message","under config...");
-                maxVinSI = MotorControllerAngVToLinV(float.Parse(PhysPumpQuantity.getPropertyValue("max v")));
-                minVinSI = MotorControllerAngVToLinV(float.Parse(PhysPumpQuantity.getPropertyValue("min v")));
+                maxVinSI = MotorControllerAngVToLinV(float.Parse(PhysPumpQuantity.getPropertyValue("max v"), CultureInfo.InvariantCulture));
+                minVinSI = MotorControllerAngVToLinV(float.Parse(PhysPumpQuantity.getPropertyValue("min v"), CultureInfo.InvariantCulture));
 
                 BeginControls();
                 waitBox.CloseDialog();
