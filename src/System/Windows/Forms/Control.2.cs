@@ -607,7 +607,7 @@ namespace System.Windows.Forms
                     sb.Append(MultilingualText.DecodeUniversalText(WordWrap(s, font, width, g))[0] + "\r\n");
                     sb2.Append(MultilingualText.DecodeUniversalText(WordWrap(s, font, width, g))[1] + "\r\n");
                 }
-                return sb.ToString();
+                return sb.ToString(0, sb.Length - 2);
             }
 
             char[] splitChars = new char[] { ' ', '-', '\t' };
