@@ -139,7 +139,8 @@ namespace System.Windows.Forms {
                     if (t == null) {
                         // Interrupting during the sleep ends the loop and clears the thread
                         // reference.
-                        t = new Thread(() => { try { while (true) { Tick?.Invoke(this, new EventArgs()); Thread.Sleep(Interval); } } catch (ThreadInterruptedException) { t = null; } });
+                        t = new Thread(() => { try { while (true) { Tick?.Invoke(this, new EventArgs()); Thread.Sleep(Interval); } } catch (ThreadInterruptedException) { Interlocked.CompareExchange(ref t, null, Thread.CurrentThread); } });
+                        t.IsBackground = true;
                         t.Start();
                     }
                 }
