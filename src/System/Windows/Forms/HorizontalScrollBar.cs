@@ -108,7 +108,7 @@ namespace System.Windows.Forms
             float begin = LeftB.Width;
             // Thumb width equals the visible share of the track. For example, 200 of 1000 on a
             // 300-pixel track gives 60.
-            SeekB.Width = (int)(AvailableDistance/TotalDistance*bounds);
+            SeekB.Width = TotalDistance > 0 ? (int)(AvailableDistance/TotalDistance*bounds) : (int)bounds;
             if (SeekB.Left < begin) SeekB.Left = (int)begin;
             if (SeekB.Left + SeekB.Width > Width - begin) SeekB.Left = (int)(Width - begin - SeekB.Width);
 
