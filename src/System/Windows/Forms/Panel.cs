@@ -14,9 +14,9 @@ namespace System.Windows.Forms
         {
             if (BackgroundImage != null)
             {
-                // The image is converted once and cached, so assigning a new BackgroundImage later
-                // keeps drawing the first one.
-                if (dxi == null) dxi = JalnoNor.Graphics.DXImage.FromImage(BackgroundImage);
+                // The image is converted and cached, and converted again when a new BackgroundImage
+                // is assigned.
+                if (dxi == null || dxiSource != BackgroundImage) { dxi = JalnoNor.Graphics.DXImage.FromImage(BackgroundImage); dxiSource = BackgroundImage; }
                 g.FillRectangle(BackColor, 0, 0, Width, Height);
                 // Center and Zoom both center the image at its own size; nothing is scaled.
                 if(BackgroundImageLayout == ImageLayout.Center) g.DrawImage(dxi, 1, Width / 2 - dxi.Width / 2, Height / 2 - dxi.Height / 2);
@@ -26,5 +26,6 @@ namespace System.Windows.Forms
         }
 
         JalnoNor.Graphics.DXImage dxi;
+        System.Drawing.Image2 dxiSource;
     }
 }
