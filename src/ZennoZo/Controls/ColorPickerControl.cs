@@ -43,7 +43,8 @@ namespace ZennoZo.Controls
         {
             // Reports the chip found under the mouse during the last paint, not one recomputed
             // from the click position.
-            OnColorChanged?.Invoke(this, new ColorChangeEventArgs() { Color = lastHoverColor });
+            if (currentInCircle != -1)
+                OnColorChanged?.Invoke(this, new ColorChangeEventArgs() { Color = lastHoverColor });
             FadeOut(300, () => {
                 Parent.RemoveDXControl(this);
                 // Puts back the owner's z-order, raised in Show so the picker draws above its
@@ -59,10 +60,10 @@ namespace ZennoZo.Controls
             var name = "color picker";
             var sharedResources = owner.SharedResources;
             var vs = new VisualState();
-            // Left and top are the owner's top-parent offset minus the mouse position, stored
+            // Left and top are the mouse position minus the owner's top-parent offset, stored
             // before the picker is added to the owner.
-            vs.Left = owner.BoundsOnTopParent.X - owner.MousePosition.X;
-            vs.Top = owner.BoundsOnTopParent.Y - owner.MousePosition.Y;
+            vs.Left = owner.MousePosition.X - owner.BoundsOnTopParent.X;
+            vs.Top = owner.MousePosition.Y - owner.BoundsOnTopParent.Y;
             vs.Opacity = 0;
             ColorPickerControl cp = new ColorPickerControl(name, sharedResources, vs);
             owner.AddDXControl(cp);
@@ -166,6 +167,7 @@ namespace ZennoZo.Controls
         public override void OnPaint(HybridGraphics hyg, StringBuilder debugS)
         {
             int inCircle = 0;
+            int hoveredCircle = -1;
             
             sizeFactor = CurrentVisualState.Opacity;
             rotationFactor = sizeFactor;
@@ -246,7 +248,7 @@ namespace ZennoZo.Controls
                     if (hasMouse)
                     {
                         lastHoverColor = Color.FromArgb(clr.Red, clr.Green, clr.Blue);
-                        currentInCircle = inCircle;
+                        hoveredCircle = inCircle;
                         SkiaSharp.SKPaint shadowPaint = new SKPaint()
                         {
                             Color = clr,
@@ -264,6 +266,8 @@ namespace ZennoZo.Controls
                     inCircle++;
                 }
             }
+            // Set once per paint, so the mouse and click threads never see a passing -1.
+            currentInCircle = hoveredCircle;
 
             hyg.DrawRectangle(Pens.Red, 0, 0, Width, Height);
         }
