@@ -141,6 +141,7 @@ namespace GLFW
         public static void SetWindowPosition(Window window, int x, int y) { glfwSetWindowPos(H(window), x, y); Check(); }
         public static void IconifyWindow(Window window) { glfwIconifyWindow(H(window)); Check(); }
         internal static void HideWindow(Window window) { glfwHideWindow(H(window)); Check(); }
+        public static void DestroyWindow(Window window) { glfwDestroyWindow(H(window)); Check(); }
 
         public static void SetWindowAttribute(Window window, WindowAttribute attribute, bool value)
         {
@@ -207,6 +208,7 @@ namespace GLFW
         [DllImport(Lib)] private static extern void glfwSetWindowPos(IntPtr window, int x, int y);
         [DllImport(Lib)] private static extern void glfwIconifyWindow(IntPtr window);
         [DllImport(Lib)] private static extern void glfwHideWindow(IntPtr window);
+        [DllImport(Lib)] private static extern void glfwDestroyWindow(IntPtr window);
         [DllImport(Lib)] private static extern void glfwSetWindowAttrib(IntPtr window, int attrib, int value);
         [DllImport(Lib)] private static extern void glfwSetWindowIcon(IntPtr window, int count, Image* images);
         [DllImport(Lib)] private static extern void glfwGetCursorPos(IntPtr window, double* x, double* y);

@@ -13,6 +13,7 @@ namespace ZennoZo.DNCPort
     public class GLFWSplash
     {
         private Window Window;
+        private volatile bool closeRequested;
 
         public float Opacity { get; set; } = 0;
 
@@ -35,8 +36,6 @@ namespace ZennoZo.DNCPort
                 Glfw.WindowHint(Hint.Decorated, false);
                 Glfw.WindowHint(Hint.OpenglForwardCompatible, true);
                 Glfw.WindowHint(Hint.TransparentFramebuffer, true);
-                // Window stays null until the thread gets here, so a Close call made sooner uses
-                // that null window.
                 splash.Window = Glfw.CreateWindow(w, h, title, GLFW.Monitor.None, Window.None);
                 Glfw.MakeContextCurrent(splash.Window);
 
@@ -56,7 +55,7 @@ namespace ZennoZo.DNCPort
 
                 var cr = HybridGraphics.FromCanvas(canvas);
 
-                while (!Glfw.WindowShouldClose(splash.Window))
+                while (!splash.closeRequested && !Glfw.WindowShouldClose(splash.Window))
                 {
                     Glfw.PollEvents();
                     // Swaps before drawing, so each frame shows what the previous loop drew.
@@ -69,6 +68,10 @@ namespace ZennoZo.DNCPort
                     Thread.Sleep(30);
                 }
 
+                s.Dispose();
+                c.Dispose();
+                Glfw.DestroyWindow(splash.Window);
+
             })
             .Start();
             return splash;
@@ -76,8 +79,8 @@ namespace ZennoZo.DNCPort
 
         public void Close()
         {
-            // Only asks the splash thread's loop to exit; the window is not destroyed here.
-            Glfw.SetWindowShouldClose(Window, true);
+            // Only asks the splash thread's loop to exit; that thread destroys the window.
+            closeRequested = true;
         }
     }
 }
