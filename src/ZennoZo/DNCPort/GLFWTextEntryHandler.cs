@@ -79,7 +79,7 @@ namespace ZennoZo.DNCPort {
         public string Text { get { lock (this) return string.Join(null, TextChars.Take(TextChars.Count - 1).Select(tc => tc.Char)); } set { lock (this) { TextChars = value.ToCharArray().Select(c => new TextChar() { Char = c }).ToList(); TextChars.Add(new TextChar() { Char = '\0' }); NotifyTextBoundsExpired(); selectionStart = TextChars.Count - 1; selectionEnd = TextChars.Count - 1; } } }
         public string SelectedText {
             get {
-                return string.Join(null, TextChars.Take(selectionStart..selectionEnd).Select(tc => tc.Char));
+                return string.Join(null, TextChars.Take(Math.Min(selectionStart, selectionEnd)..Math.Max(selectionStart, selectionEnd)).Select(tc => tc.Char));
             }
         }
         /// <summary>
@@ -331,14 +331,14 @@ namespace ZennoZo.DNCPort {
                             plain = "_";
                         }
                     }
-                    else if (((char)(int)e.KeyCode).ToString().Length == 1) {
+                    else if (e.KeyCode >= System.Windows.Forms.Keys.Space && (int)e.KeyCode < 128) {
                         plain = ((char)(int)e.KeyCode).ToString();
                     }
                     char[] shiftify = new char[] { ')', '!', '@', '#', '$', '%', '^', '&', '*', '(' };
-                    // Any key whose name contains a digit becomes that digit. With Shift it
+                    // A digit key, on the top row or the keypad, becomes that digit. With Shift it
                     // becomes the US-layout symbol above it, for example 2 gives '@'.
                     for (int i = 0; i <= 9; i++) {
-                        if (e.KeyCode.ToString().Contains(i.ToString())) {
+                        if (e.KeyCode == System.Windows.Forms.Keys.Alpha0 + i || e.KeyCode == System.Windows.Forms.Keys.Numpad0 + i) {
                             plain = i.ToString();
                             if (e.Modifiers.HasFlag(GLFW.ModifierKeys.Shift))
                                 plain = shiftify[i].ToString();
@@ -348,10 +348,10 @@ namespace ZennoZo.DNCPort {
                     // If nothing matched, the key name is used, and names longer than one char are
                     // dropped below.
                     if (plain == "") { plain = e.KeyCode.ToString(); }
-                    // In NumbersOnly mode a key is typed only when its enum name parses as an int.
+                    // In NumbersOnly mode a key is typed only when its resolved text parses as an int.
                     if (NumbersOnly) {
                         try {
-                            int.Parse(e.KeyCode.ToString());
+                            int.Parse(plain);
                         }
                         catch {
                             plain = "";
