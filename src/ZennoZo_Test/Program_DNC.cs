@@ -339,7 +339,7 @@ namespace ZennoZo_Test
 
                 try
                 {
-                    Process.Start("CrashFormApp", "String1 String2");
+                    Process.Start("CrashFormApp", new[] { arg1, arg2 });
                     File.Delete(tempFile);
                     // On success the process exits here, so RunningForms.Clear runs only if the
                     // crash reporter could not be started.
