@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -37,7 +38,7 @@ namespace ZennoZo_Test
             new CpuInfoMatch(@"^vendor_id\s+:\s+(.+)", value => metrics.VendorId = value),
             new CpuInfoMatch(@"^cpu family\s+:\s+(.+)", value => metrics.CpuFamily = value),
             new CpuInfoMatch(@"^model name\s+:\s+(.+)", value => metrics.CPUModelName = value),
-            new CpuInfoMatch(@"^cpu MHz\s+:\s+(.+)", value => metrics.CPUMHz = Double.Parse(value)),
+            new CpuInfoMatch(@"^cpu MHz\s+:\s+(.+)", value => metrics.CPUMHz = Double.Parse(value, CultureInfo.InvariantCulture)),
             };
 
             foreach (var line in lines)
