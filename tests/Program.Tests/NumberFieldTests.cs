@@ -33,5 +33,30 @@ namespace Program.Tests
             ClickAndType(Keys.X);
             Assert.Equal(42, field.Value);
         }
+
+        /// <summary>
+        /// A numbers-only box (a quantity editor's field, QuantityVisual.AddPropertyEditField) takes
+        /// the digit keys of the top row and the keypad, and a function key types nothing.
+        /// </summary>
+        [Fact]
+        public void ANumbersOnlyBoxTakesDigitKeysAndNoFunctionKey()
+        {
+            _ = ProgramResources.Home;
+            var form = new DXForm();
+            var box = new DXTextBoxWrapper("Edge Threshold editor", form.SharedResources, new System.Drawing.PointF(0, 0), new System.Drawing.SizeF(200, 30), System.Drawing.Color.White, new DXString(form.SharedResources, "", 22, false)) { NumbersOnly = true };
+            form.AddDXControl(box);
+            box.HasCaretFocus = true;
+            foreach (var key in new[] { Keys.Alpha4, Keys.F5, Keys.Numpad2 }) form.CaretFocus.ProcessKeyDown(new KeyEventArgs(key));
+            Assert.Equal("42", box.Text);
+        }
+
+        /// <summary>Numbers are shown with the SI prefix of their power of 1000 (SharedResources.FormatNumber).</summary>
+        [Fact]
+        public void NumbersAreShownWithTheirSIPrefix()
+        {
+            var suffix = JalnoNor.SharedResources.NumberFormatting.Suffix;
+            Assert.Equal("2.5G", JalnoNor.SharedResources.FormatNumber(2.5e9f, 2, suffix));
+            Assert.Equal("4n", JalnoNor.SharedResources.FormatNumber(4e-9f, 2, suffix));
+        }
     }
 }
