@@ -50,7 +50,7 @@ namespace Program.Tests
 
         /// <summary>
         /// A PhysCloud widget from the Extensions menu (WidgetHolder.AddWidget) stays when another
-        /// device goes and goes with its own, as MainForm.4.cs HW_OnHWDeviceRemoved tells it.
+        /// device goes and goes with its own, as MainForm.Startup.cs HW_OnHWDeviceRemoved tells it.
         /// </summary>
         [Fact]
         public void ThePhysCloudWidgetGoesWithItsOwnDeviceOnly()

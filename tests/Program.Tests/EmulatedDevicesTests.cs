@@ -17,7 +17,7 @@ namespace Program.Tests
     public class EmulationCollection { }
 
     /// <summary>
-    /// The console's "emulate" queues devices in PhysLoggerMachine; "scan the bus" (MainForm.6.cs
+    /// The console's "emulate" queues devices in PhysLoggerMachine; "scan the bus" (MainForm.BottomPaneActions.cs
     /// fastListAction → RescanTheBusWithUIUpdate → UpdateDevicesAfterBusRescan) attaches them.
     /// </summary>
     [Collection("emulation")]
@@ -83,7 +83,7 @@ namespace Program.Tests
             Assert.NotNull(smc.Quantities.Find(q => q.ClassID.ID == ClassIDs.Defined.StepperMotorPositionQuantity));
         }
 
-        /// <summary>The PhysCloud widget (MainForm.7.cs) looks for a CloudHeader device.</summary>
+        /// <summary>The PhysCloud widget (MainForm.ExtensionsMenu.cs) looks for a CloudHeader device.</summary>
         [Fact]
         public void ThePhysCloudWidgetFindsTheEmulatedPhysCloud()
         {

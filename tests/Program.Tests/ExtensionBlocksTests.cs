@@ -9,7 +9,7 @@ namespace Program.Tests
     public class ExtensionBlocksTests
     {
         /// <summary>
-        /// The extensions menu's blocks (MainForm.7.cs), made on the virtual logger and fed the same
+        /// The extensions menu's blocks (MainForm.ExtensionsMenu.cs), made on the virtual logger and fed the same
         /// A, B pairs in turn, as their editor's Quantity A and Quantity B.
         /// </summary>
         [Fact]

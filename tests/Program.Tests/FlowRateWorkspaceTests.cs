@@ -14,7 +14,7 @@ namespace Program.Tests
     {
         /// <summary>
         /// A workspace holding a Control → Flow rate setup (Phys_SyringePump.cs), opened on top of
-        /// a session with more quantities (MainForm.8.cs "Apply on top of my session"): the pump
+        /// a session with more quantities (MainForm.Panes.cs "Apply on top of my session"): the pump
         /// editor works the pump quantity it was saved with.
         /// </summary>
         [Fact]

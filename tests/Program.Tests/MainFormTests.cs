@@ -10,7 +10,7 @@ namespace Program.Tests
 {
     /// <summary>
     /// The main form, made as Program_DNC.Main makes it and not shown, on the virtual logger as
-    /// the start (MainForm.4.cs) attaches it: stopped while the session is read.
+    /// the start (MainForm.Startup.cs) attaches it: stopped while the session is read.
     /// </summary>
     [Collection("emulation")]
     public class MainFormTests
@@ -28,7 +28,7 @@ namespace Program.Tests
 
         /// <summary>
         /// A workspace saved with a PhysCloud attached, opened on top of a session without it, is
-        /// refused after the bus scan (MainForm.3.cs ApplyUserTemplate); the logger runs again for
+        /// refused after the bus scan (MainForm.Workspaces.cs ApplyUserTemplate); the logger runs again for
         /// the plots made next.
         /// </summary>
         [Fact]

@@ -37,7 +37,7 @@ namespace Program.Tests
         public static SharedResources WithForm => withForm.Value;
 
         /// <summary>
-        /// The virtual logger as the start attaches it when V is held (MainForm.4.cs): its session
+        /// The virtual logger as the start attaches it when V is held (MainForm.Startup.cs): its session
         /// read, the state-change handler subscribed, then begun; with a session, as "Resume where
         /// left" begins it.
         /// </summary>
@@ -52,7 +52,7 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// A bus scan from the Q page (MainForm.2.cs UpdateDevicesAfterBusRescan): the gone devices
+        /// A bus scan from the Q page (MainForm.SavingAndWidgets.cs UpdateDevicesAfterBusRescan): the gone devices
         /// are removed, then the new ones added.
         /// </summary>
         public static void ScanTheBus(VirtualPhysLoggerHW hw)

@@ -95,7 +95,7 @@ namespace Program.Tests
             var added = new ConcurrentBag<string>();
             var ready = new BlockingCollection<SerialInstrumentFinder.SerialDevice>();
             var rejected = new BlockingCollection<SerialInstrumentFinder.SerialDevice>();
-            // The baud rate and name the program looks for the logger with (MainForm.4.cs).
+            // The baud rate and name the program looks for the logger with (MainForm.Startup.cs).
             var finder = SerialInstrumentFinder.BeginGet("PhysLogger", 2000000, false, 1000,
                 portNames: new[] { logger.Port, other.Port, silent.Port, missing });
             try

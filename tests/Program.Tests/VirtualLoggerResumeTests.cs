@@ -54,7 +54,7 @@ namespace Program.Tests
         /// <summary>
         /// Emulated devices last one run: at Resume the logger keeps a device's quantities in their
         /// places, with no device behind them, so a quantity made after the device keeps its index,
-        /// and the program's removal of the gone device's quantities (MainForm.2.cs
+        /// and the program's removal of the gone device's quantities (MainForm.SavingAndWidgets.cs
         /// UpdateDevicesAfterBusRescan) goes in step with the logger.
         /// </summary>
         [Fact]
@@ -70,7 +70,7 @@ namespace Program.Tests
             hw.SaveStateData(saved);
             Thread.Sleep(200);
 
-            // "Resume where left" (MainForm.4.cs) on the next start.
+            // "Resume where left" (MainForm.Startup.cs) on the next start.
             var next = ProgramResources.StartVirtualLogger(saved);
             var resumed = next.quantities.Qs[hw.quantities.Qs.IndexOf(slider)];
             Assert.Equal(2.5f, next.makeValueNTimes(resumed, 1, 0));
@@ -85,7 +85,7 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// A bus scan (MainForm.2.cs UpdateDevicesAfterBusRescan) after Resume that finds a new device
+        /// A bus scan (MainForm.SavingAndWidgets.cs UpdateDevicesAfterBusRescan) after Resume that finds a new device
         /// while the session's device, itself attached by a scan, is gone: the new device's quantities
         /// are read before the gone one's are removed, and still answer their properties once added.
         /// </summary>

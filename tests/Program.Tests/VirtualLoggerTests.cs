@@ -19,7 +19,7 @@ namespace Program.Tests
         public void TheVirtualLoggerAnswersWhatTheProgramAsksAConnectedLogger()
         {
             var sr = ProgramResources.Shared;
-            // As MainForm.4.cs does when V is held at start.
+            // As MainForm.Startup.cs does when V is held at start.
             var device = new SerialInstrumentFinder.VirtualDevice { InstrumentName = sr.GetDXText("virtual physllogger") };
             var hw = VirtualPhysLoggerHW.Create(sr, device);
 
@@ -41,7 +41,7 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// Opening a saved workspace (MainForm.3.cs ApplyUserTemplate) writes every cached property
+        /// Opening a saved workspace (MainForm.Workspaces.cs ApplyUserTemplate) writes every cached property
         /// back to the logger, the read-only ones the Measure wizard reads included. The workspace
         /// saved is the session saved on the last state change, so it holds the wizard's LivePlot
         /// at the size and on the page it grows into.
@@ -51,7 +51,7 @@ namespace Program.Tests
         {
             var sr = ProgramResources.WithForm;
             var hw = VirtualPhysLoggerHW.Create(sr, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            // As the start (MainForm.4.cs) reads the session and saves it on each state change
+            // As the start (MainForm.Startup.cs) reads the session and saves it on each state change
             // (MainForm.HW_OnStateChanged), the pages' changes included (MainForm.cs).
             hw.GetSession();
             var pages = new WidgetPagesCollection(sr, sr.ParentForm, 0, 0, 1366, 768);
@@ -79,7 +79,7 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// A workspace applied on top of the session (MainForm.3.cs ApplyUserTemplate) adds its
+        /// A workspace applied on top of the session (MainForm.Workspaces.cs ApplyUserTemplate) adds its
         /// pages, shows each, and at once shows again its own page it was saved on: that page
         /// stays shown.
         /// </summary>
@@ -134,7 +134,7 @@ namespace Program.Tests
 
         /// <summary>
         /// A layout opened on a logger whose quantities stand at other indices than the file's
-        /// (MainForm.3.cs ApplyUserTemplate): the plot shows the quantity it showed when saved.
+        /// (MainForm.Workspaces.cs ApplyUserTemplate): the plot shows the quantity it showed when saved.
         /// </summary>
         [Fact]
         public void AnOpenedLayoutsPlotShowsTheQuantityItWasSavedWith()
@@ -151,7 +151,7 @@ namespace Program.Tests
             var plot = new LivePlots("axis group", sr, hw, 0, 0, 600, 400);
             pages.AddNewPage().AddWidget(plot);
             plot.AddNewPlotter();
-            // As Extensions → Binary Adder (MainForm.7.cs), put on the plot.
+            // As Extensions → Binary Adder (MainForm.ExtensionsMenu.cs), put on the plot.
             plot.AddYSource(hw.MakeNewQuantity(ClassIDs.Defined.add));
             var saved = new DataSaver("session");
             hw.SaveStateData(saved);
@@ -252,7 +252,7 @@ namespace Program.Tests
         }
 
         /// <summary>
-        /// The start's three branches (MainForm.4.cs) rest on the session the logger reports: fresh,
+        /// The start's three branches (MainForm.Startup.cs) rest on the session the logger reports: fresh,
         /// one whose session file is in the data folder (resume), and one set elsewhere (clean it).
         /// </summary>
         [Fact]

@@ -15,7 +15,7 @@ namespace Program.Tests
     {
         /// <summary>
         /// A session with an extension page and a page without (a slider made after "Create → User
-        /// Interface") resumes the second page without the extension (MainForm.4.cs Resume).
+        /// Interface") resumes the second page without the extension (MainForm.Startup.cs Resume).
         /// </summary>
         [Fact]
         public void OnlyThePageSavedWithTheExtensionResumesWithIt()
@@ -72,7 +72,7 @@ namespace Program.Tests
 
         /// <summary>
         /// A PhysUI page resumed, then a scan with a PhysUI attached anew removes the session's
-        /// gone unit (MainForm.4.cs HW_OnHWQuantityRemoved): the page is left plain, and "Create →
+        /// gone unit (MainForm.Startup.cs HW_OnHWQuantityRemoved): the page is left plain, and "Create →
         /// User Interface" (UIExtensionLayout) makes an extension on the new unit.
         /// </summary>
         [Fact]

@@ -10,7 +10,7 @@ namespace Program.Tests
     {
         /// <summary>
         /// A workspace file carries the strings cache, whose list characters begin with their
-        /// space (" B"); opening the file resumes them (MainForm.3.cs) before the channels are
+        /// space (" B"); opening the file resumes them (MainForm.Workspaces.cs) before the channels are
         /// named again, so "Voltage input B" must not become "Voltage inputB".
         /// </summary>
         [Fact]
