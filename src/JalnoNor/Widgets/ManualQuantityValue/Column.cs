@@ -88,12 +88,11 @@ namespace JalnoNor.Widgets.ManualQuantityValue
             DataPoints.RemoveAt(index);
 
 
-            // Only rows after the removed one move; removing the last row needs no slide.
-            if(index<DataPoints.Count)
-            {
             // The cells to move are taken now, so rows added or removed during the slide
             // do not change which cells move.
             DXControl[] moving = DataPoints.Skip(index).ToArray();
+            // Only rows after the removed one move; removing the last row needs no slide.
+            if(index<DataPoints.Count)
             new Thread(() =>{
 
                 int n = 10;
@@ -108,7 +107,6 @@ namespace JalnoNor.Widgets.ManualQuantityValue
                 }
 
             }).Start();
-            }
 
 
 
