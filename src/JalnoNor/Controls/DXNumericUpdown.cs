@@ -240,11 +240,13 @@ namespace JalnoNor.Controls
                     mp.Y = mp.Y + SharedResources.WindowSize.Height;
                 }
 
-                // If the formatted value has not changed, the method returns early, so LastMouse
-                // is not updated. The next delta is then measured from the older position, which
-                // lets tiny moves add up.
+                // If the formatted value has not changed, the method returns early. LastMouse is
+                // still moved on, as valueForMove already holds this delta; tiny moves add up there.
                 if (Value == float.Parse(valueForMove.ToString(Format)))
+                {
+                    LastMouse = new PointF(mp.X + ((int)ScreenLoopOffset.X), mp.Y + ((int)ScreenLoopOffset.Y));
                     return;
+                }
                 Value = valueForMove;
                 this.NeedsToRedraw = true;
             }

@@ -201,10 +201,13 @@ namespace JalnoNor.Controls
             // Closes 10% of the gap on each step. The later items shift directly by that amount,
             // with no animation.
             scrollby *= 0.1f;
-            for (int i = 0; i < DXControls.Count; i++)
+            // This runs on its own thread while items are added and removed, so it walks a copy
+            // taken under the list's lock.
+            var controls = CopyLocked(DXControls);
+            for (int i = 0; i < controls.Count; i++)
             {
-                DXControl c = DXControls[i];
-                if (DXControls.IndexOf(c) < controlsIndexOffset) continue;
+                DXControl c = controls[i];
+                if (controls.IndexOf(c) < controlsIndexOffset) continue;
                 // Items that go past the top or bottom edge fade in proportion to how far they
                 // overshoot, reaching 0 after one item height.
                 if (c.Top < 0)
@@ -231,9 +234,9 @@ namespace JalnoNor.Controls
             {
 
                 appliedScroll += scrollby;
-                foreach (DXControl c in DXControls)
+                foreach (DXControl c in controls)
                 {
-                if (DXControls.IndexOf(c) < controlsIndexOffset) continue;
+                if (controls.IndexOf(c) < controlsIndexOffset) continue;
                 c.VisualStates.IncrementLocation(0, scrollby);
                 
                 }

@@ -156,8 +156,7 @@ namespace JalnoNor.Forms
 			mg.AddButton("View saved data", DXMessageBox.ButtonStyle.Extra, () => { try { SharedResources.OpenSavedData(); } catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception_Handled, "explorer", e.Message); } }, false);
 
 			mg.ShowDialog();
-			// Runs after ShowDialog returns, so it lays out the icons only once the dialog has
-			// been closed.
+			// ShowDialog returns at once, so this lays out the icons in the open box.
 			quantityPatch.DistributeHorizontally(qpas);
 		}
 		void MainForm_KeyUp(object sender, KeyEventArgs e)

@@ -157,16 +157,26 @@ namespace JalnoNor.Widgets
                 if (e.Control is Controls.Quantity.QuantityVisual) e.Response = DropResult.Accept;
             };
             // A drag hovering over the zone already attaches the quantity as a preview. A
-            // cancelled drag puts back the earlier quantity, and a completed drop sets it for good.
+            // cancelled drag puts back the earlier quantity with its extremes, and a completed
+            // drop sets it for good.
             LoggerTerminalQuantity beforePreview = null;
+            float minBeforePreview = 0, maxBeforePreview = 0;
             qDropZone.OnDropPreviewRequested += (s, e) =>
             {
                 beforePreview = this.Quantity;
+                minBeforePreview = minValue;
+                maxBeforePreview = maxValue;
                 this.Quantity = ( (Controls.Quantity.QuantityVisual) e.Control).Quantity;
             };
             qDropZone.OnDropPreviewCancel += (s, e) =>
             {
+                bool restoreExtremes = this.Quantity != beforePreview && beforePreview != null && minBeforePreview <= maxBeforePreview;
                 this.Quantity = beforePreview;
+                if (!restoreExtremes) return;
+                minValue = minBeforePreview;
+                maxValue = maxBeforePreview;
+                minL.VisualStates.SetText(round(minValue));
+                maxL.VisualStates.SetText(round(maxValue));
             };
             qDropZone.OnPackageDropped += (s, e) =>
             {
@@ -209,10 +219,9 @@ namespace JalnoNor.Widgets
             if (Quantity != null) t = Quantity.getValue();
             else t = 0;
 
-            // An unchanged reading returns early, so the labels and the redraw flag are touched
-            // only when the value moves. A reading equal to the cached one is therefore never
-            // compared against the extremes.
-            if (ValueCache == t) return;
+            // An unchanged reading returns early once the extremes hold a value, so the labels
+            // and the redraw flag are touched only when the value moves.
+            if (ValueCache == t && minValue <= maxValue) return;
             ValueCache = t;
 
             if (ValueCache > maxValue) {

@@ -74,7 +74,9 @@ namespace JalnoNor.Wizard
             {
                 if (kvp.Value == null)
                     sb.AppendLine(tabs + "\t" + encode(kvp.Key) + " = " + encode("[[NULL]]") + ";");
-                else sb.AppendLine(tabs + "\t" + encode(kvp.Key) + " = " + encode(kvp.Value) + ";");
+                // ';' ends the line, so a value's own ';' is written as a token that extractNext
+                // turns back.
+                else sb.AppendLine(tabs + "\t" + encode(kvp.Key) + " = " + encode(kvp.Value).Replace(";", "{$sc$}") + ";");
             }
 
             foreach (var node in Nodes)
@@ -154,7 +156,7 @@ namespace JalnoNor.Wizard
                 String[] tmp = curCommand.Split(new char[] { '=' }, 2);
                 // Splits on the first '=' only; a duplicate key in one block throws from
                 // Dictionary.Add.
-                saver.Args.Add(tmp[0].Trim(), tmp[1] != "[[NULL]]" ? tmp[1].Replace("{$rtl$}", "<:>") : null);
+                saver.Args.Add(tmp[0].Trim(), tmp[1] != "[[NULL]]" ? tmp[1].Replace("{$rtl$}", "<:>").Replace("{$sc$}", ";") : null);
                 inner = inner.Substring(inner.IndexOf(curCommand) + curCommand.Length + 1);
             }
             while (hasMoreTags(inner))

@@ -451,8 +451,7 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
         LoggerTerminalQuantity quantity_F = null;
 
         // Without a PhysWatt manager, A_0 and A_f keep the default span of -10 to 10, so the
-        // amplitude and offset sliders run from 0 to 20. Triangular has no case here and also
-        // keeps that span.
+        // amplitude and offset sliders run from 0 to 20.
         float A_0 = -10, A_f = 10;
         if (PhysWattManager != null)
         {
@@ -462,6 +461,11 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
                 A_f = SelectedOffset + SelectedAmplitude;
             }
             else if (SelectedFunction == FunctionTypeEnum.SawTooth)
+            {
+                A_0 = SelectedOffset;
+                A_f = SelectedOffset + SelectedAmplitude;
+            }
+            else if (SelectedFunction == FunctionTypeEnum.Triangular)
             {
                 A_0 = SelectedOffset;
                 A_f = SelectedOffset + SelectedAmplitude;

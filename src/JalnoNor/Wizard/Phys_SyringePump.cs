@@ -103,9 +103,8 @@ namespace JalnoNor.Wizard
             // stack controls. On the first load NUD is still null.
             RemoveDXControl(NUD);
             NUD = new DXNumericUpdown("default", SharedResources, new VisualState { Width = 200, Height = 100, Text = new DXString(SharedResources, "", 10) { DXFont = SharedResources.GetSharedFont(60), Color = System.Drawing.Color.Black, Text = "0" } });
-            // The lower limit is the diameter currently stored, which starts at 3 mm. The upper
-            // limit is fixed at 30 mm.
-            NUD.Minimum = SyringeDiaMM;
+            // The limits are fixed at 3 mm, the starting diameter, and 30 mm.
+            NUD.Minimum = 3f;
             NUD.Maximum = 30f;
             NUD.Format = "F2";
             NUD.Suffix = " mm";

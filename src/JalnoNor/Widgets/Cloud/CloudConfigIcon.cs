@@ -77,8 +77,11 @@ namespace JalnoNor.Widgets.Cloud
             userid.VisualStates.SetOpacity(0.3f);
             username.VisualStates.SetOpacity(0.3f);
 
-            RectangularPatch overlay1 = new RectangularPatch("overlay1", themedResources, new VisualState(userid.Left, userid.Top, userid.Width, userid.Height, 1) { FaceColor = new ThemedColor(Color.Black) });
-            RectangularPatch overlay2 = new RectangularPatch("overlay2", themedResources, new VisualState(username.Left, username.Top, username.Width, username.Height, 1));
+            RectangularPatch overlay1 = new RectangularPatch("overlay1", themedResources, new VisualState(0, 0, userid.Width, userid.Height, 1) { FaceColor = new ThemedColor(Color.Black) });
+            RectangularPatch overlay2 = new RectangularPatch("overlay2", themedResources, new VisualState(0, 0, username.Width, username.Height, 1));
+            // The overlays cover the dimmed fields, so they take no input in this mode.
+            userid.AddDXControl(overlay1);
+            username.AddDXControl(overlay2);
 
             editor.AddPropertyEditField("Period", "period",true);
             
@@ -88,16 +91,16 @@ namespace JalnoNor.Widgets.Cloud
                 // write waits up to 3000 ms.
                 qty.setPropertyValue("wifimode","1",3000);
                 userid.VisualStates.SetOpacity(0.3f);
-                userid.RemoveDXControl(overlay1);
+                userid.AddDXControl(overlay1);
                 username.VisualStates.SetOpacity(0.3f);
-                username.RemoveDXControl(overlay2);
+                username.AddDXControl(overlay2);
             };
             eduroamWifi.OnSelected += (s, e) => {
                 qty.setPropertyValue("wifimode", "0", 3000);
                 userid.VisualStates.SetOpacity(1);
-                userid.AddDXControl(overlay1);
+                userid.RemoveDXControl(overlay1);
                 username.VisualStates.SetOpacity(1);
-                username.AddDXControl(overlay2);
+                username.RemoveDXControl(overlay2);
             };
 
         }
@@ -128,7 +131,7 @@ namespace JalnoNor.Widgets.Cloud
             // Items leave both the child controls and the item list, so no stale entry remains
             // drawn.
             foreach (DXListBoxItem ses_ in ssidList.Items)
-                ssidList.DXControls.Remove(ses_);
+                ssidList.RemoveDXControl(ses_);
             ssidList.Items.Clear();
             foreach (string ses_ in ssids)
             {

@@ -131,8 +131,10 @@ namespace JalnoNor.Widgets.Cloud
                 { 
                         // A quantity already shown in a column is refused, so each quantity
                         // appears at most once. New drops are also refused while logging, since
-                        // the rows then being recorded would not line up.
-                        if (!DataColumns.Any(c => c.DroppedQuantity == ((QuantityVisual)e.Control).Quantity))
+                        // the rows then being recorded would not line up, and when no cloud
+                        // channel is free.
+                        if (!DataColumns.Any(c => c.DroppedQuantity == ((QuantityVisual)e.Control).Quantity)
+                            && CloudDevice.Quantities.Any(cq => cq.Usages.Count == 0 && cq != CloudManager))
                         e.Response = DropResult.Accept;
                 }
             };
@@ -410,7 +412,7 @@ namespace JalnoNor.Widgets.Cloud
                 string str = ToString();
                 appliedScrollPx += diff;
                 srNoColumn.SetScroll(appliedScrollPx);
-                foreach (var column in DataColumns)
+                foreach (var column in CopyLocked(DataColumns))
                 {
                     column.SetScroll(appliedScrollPx);
                 }
@@ -463,7 +465,7 @@ namespace JalnoNor.Widgets.Cloud
                 RemoveColumn(column);
             };
             AddDXControl(column);
-            DataColumns.Add(column);
+            lock (DataColumns) DataColumns.Add(column);
 
             ResetSizes();
             return column;
@@ -471,7 +473,7 @@ namespace JalnoNor.Widgets.Cloud
         void RemoveColumn(QuantityColumn c)
         {
             RemoveDXControl(c);
-            DataColumns.Remove(c);
+            lock (DataColumns) DataColumns.Remove(c);
             c.NotifyColumnRemoved();
             ResetSizes();
             if(DataColumns.Count==0)
@@ -696,9 +698,10 @@ namespace JalnoNor.Widgets.Cloud
                         lastSample = DateTime.Now;
                         // The serial number is the count of rows plus one, so rows are numbered
                         // from 1 in order. Every row gets exactly one value per column, which
-                        // keeps all columns the same length.
+                        // keeps all columns the same length. A column can be removed meanwhile, so
+                        // a copy taken under the list's lock is walked.
                         srNoColumn.FeedData((srNoColumn.DataPoints.Count + 1).ToString());
-                        foreach (var column in DataColumns)
+                        foreach (var column in CopyLocked(DataColumns))
                         {
                             column.FeedData(SharedResources.FormatNumber(column.DroppedQuantity.getValue()));
                         }

@@ -129,9 +129,9 @@ namespace JalnoNor.Widgets.Cloud
             SurrogateCloudQuantity = surrogate;
             if (SurrogateCloudQuantity == null)
             {
-                // Find returns null when every cloud channel already has a usage. The next line
-                // then throws, because nothing has been claimed.
-                SurrogateCloudQuantity = CloudDevice.Quantities.Find(cq => cq.Usages.Count == 0)!;
+                // The device's manager is no channel. The widget accepts a drop only while a
+                // channel is free, so Find claims one.
+                SurrogateCloudQuantity = CloudDevice.Quantities.Find(cq => cq.Usages.Count == 0 && cq != CloudDevice.TryGetManager())!;
                 SurrogateCloudQuantity.setDependency(0, DroppedQuantity);
                 SurrogateCloudQuantity.IsEnabled = true;
                 // This usage entry is what marks the channel as taken, so later columns skip it.
