@@ -49,6 +49,35 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// Each column takes one of the PhysCloud's channels, never its manager; once every channel
+        /// is taken the widget takes no more drops.
+        /// </summary>
+        [Fact]
+        public void ThePhysCloudWidgetTakesNoDropOnceEveryChannelIsTaken()
+        {
+            var sr = ProgramResources.WithForm;
+            PhysLoggerMachine.DevicesToEmulate.AddRange(new[] { "PhysCloud", "PhysWatt" });
+            var hw = ProgramResources.StartVirtualLogger();
+            var cloud = hw.Devices.Find(d => d.TryGetClassID() == ClassIDs.Defined.CloudHeader);
+            var widget = new CloudWidget2("PhysCloud", sr, hw, 0, 0, 1300, 600);
+            sr.ParentForm.AddDXControl(widget);
+            widget.begin(cloud);
+            var zone = (DropZone)typeof(CloudWidget2).GetField("newQDropZone", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(widget);
+            var columns = (List<QuantityColumn>)typeof(CloudWidget2).GetField("DataColumns", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(widget);
+
+            int channels = cloud.Quantities.Count - 1;
+            foreach (var q in hw.quantities.Qs.Where(q => !cloud.Quantities.Contains(q)).Take(channels + 2))
+            {
+                widget.AdvertizeDropZones(new QuantityVisual("q", sr, q, new VisualState()));
+                zone.NotifyMouseEnter(zone, null);
+                zone.NotifyMouseUp(zone, null);
+            }
+            Assert.Equal(channels, columns.Count);
+            Assert.DoesNotContain(columns, c => c.SurrogateCloudQuantity == cloud.TryGetManager());
+            hw.ClearSession();
+        }
+
+        /// <summary>
         /// A PhysCloud widget from the Extensions menu (WidgetHolder.AddWidget) stays when another
         /// device goes and goes with its own, as MainForm.Startup.cs HW_OnHWDeviceRemoved tells it.
         /// </summary>

@@ -191,6 +191,33 @@ namespace Program.Tests
             Assert.InRange(hw.makeValueNTimes(pw[5], 1, 0), 6.86f, 7.14f);
         }
 
+        /// <summary>The channel step before the function generator's live editor, on PhysWatt A.</summary>
+        class PhysWattChannelStep : JalnoNor.Wizard.Output_FunctionGenerator_ConfigStep
+        {
+            public override LoggerTerminalQuantity SelectedOutputChannel { get; }
+            public PhysWattChannelStep(LoggerTerminalQuantity manager) : base(ProgramResources.WithForm, "channel", manager.HW, null, null, manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Voltage)
+                => SelectedOutputChannel = manager.GetManagedQuantities()[0];
+        }
+
+        /// <summary>Control → Voltage on a PhysWatt → function generator: a triangle, like a sawtooth, runs from the offset to offset + amplitude, which is the span of its sliders.</summary>
+        [Fact]
+        public void AFunctionGeneratorsTriangleOnAPhysWattSpansItsAmplitudeAboveTheOffset()
+        {
+            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            var (qs, _) = Rescan(hw, "PhysWatt");
+            hw.OnStateChanged += (s, e) => { };
+            var manager = qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
+            var editor = new JalnoNor.Wizard.OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep(ProgramResources.WithForm, hw, new PhysWattChannelStep(manager), null, manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Voltage)
+            {
+                SelectedFunction = JalnoNor.Wizard.Output_FunctionGenerator_ConfigStep.FunctionTypeEnum.Triangular,
+                SelectedAmplitude = 5,
+                SelectedOffset = 0
+            };
+            editor.ConfigureHardware_Core();
+
+            Assert.Equal(5, ((JalnoNor.Widgets.UserControlledSlider)editor.Sliders[1]).max);
+        }
+
         /// <summary>The XY joypad's settings give an axis the emulated SMC (XYJoyPadVisualEditor.XManager): the motor's displacement follows the axis target.</summary>
         [Fact]
         public void TheJoypadsAxisMovesTheEmulatedMotor()
@@ -254,6 +281,19 @@ namespace Program.Tests
             System.Threading.Thread.Sleep(1500);
 
             Assert.InRange(hw.makeValueNTimes(manager, 1, 0), 30.2f, 30.5f);
+        }
+
+        /// <summary>Control → Flow rate: the syringe's diameter step, shown again (Back) after 10 mm was chosen, still takes a smaller diameter.</summary>
+        [Fact]
+        public void TheSyringeDiameterStepShownAgainTakesASmallerDiameter()
+        {
+            var step = new JalnoNor.Wizard.PhysPump_SyringeDia_ConfigStep(ProgramResources.WithForm, null, null, null);
+            JalnoNor.Controls.DXNumericUpdown field() => (JalnoNor.Controls.DXNumericUpdown)typeof(JalnoNor.Wizard.PhysPump_SyringeDia_ConfigStep).GetField("NUD", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(step);
+            step.StepReloaded();
+            field().Value = 10;
+            step.StepReloaded();
+            field().Value = 5;
+            Assert.Equal(5, step.SyringeDiaMM);
         }
     }
 }

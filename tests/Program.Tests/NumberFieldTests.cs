@@ -35,6 +35,25 @@ namespace Program.Tests
         }
 
         /// <summary>
+        /// A number field dragged upward by one pixel at a time counts each pixel once: twelve
+        /// pixels over a range of 10 add 0.12, which shows as 0 with no decimals.
+        /// </summary>
+        [Fact]
+        public void ASlowDragCountsEachPixelOnce()
+        {
+            _ = ProgramResources.Home;
+            var form = new DXForm();
+            var field = new DXNumericUpdown("range", form.SharedResources, new VisualState { Width = 100, Height = 30, Text = new DXString(form.SharedResources, "", 16) }) { Maximum = 10, Format = "F0", Value = 0 };
+            form.AddDXControl(field);
+            Cursor.Window = new GLFW.NativeWindow(1366, 768, "number field"); // the drag reads the cursor
+            field.DXNumericUpdown_OnMouseMove(null, new MouseEventArgs(MouseButtons.None, 0, 50, 100, 0));
+            field.NotifyMouseDown(null, new MouseEventArgs(MouseButtons.Left, 1, 50, 100, 0));
+            for (int y = 99; y >= 88; y--)
+                field.DXNumericUpdown_OnMouseMove(null, new MouseEventArgs(MouseButtons.Left, 0, 50, y, 0));
+            Assert.Equal(0, field.Value);
+        }
+
+        /// <summary>
         /// A numbers-only box (a quantity editor's field, QuantityVisual.AddPropertyEditField) takes
         /// the digit keys of the top row and the keypad, and a function key types nothing.
         /// </summary>

@@ -29,5 +29,18 @@ namespace Program.Tests
 
             Assert.Equal("Voltage input B", res.AddListNumber(res.GetDXText("voltage input title"), 1).String1);
         }
+
+        /// <summary>A saved value keeps a ';' of its own, e.g. a widget titled "A;B".</summary>
+        [Fact]
+        public void ASavedValueIsReadBackWithItsSemicolon()
+        {
+            var session = new DataSaver("session");
+            session.Nodes.Add(new DataSaver("widget") { Args = { ["title"] = "A;B" } });
+            string file = Path.Combine(ProgramResources.Home, "semicolon workspace.plf");
+            session.Save(file);
+            DataSaver.WaitForSaves();
+
+            Assert.Equal("A;B", DataSaver.Read(file).Nodes[0].Args["title"]);
+        }
     }
 }
