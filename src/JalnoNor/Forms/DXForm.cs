@@ -154,8 +154,8 @@ namespace JalnoNor.Forms
 				if (DXControl.CopyLocked(DXControls).Any((c) => c.NeedsToRedraw)) return true;
 				if (Dialogs.ToList().Any((d) => d.NeedsToRedraw)) return true;
 				if (DXControl.CopyLocked(Notifications).Any((n) => n.NeedsToRedraw)) return true;
-				if (GhostControl != null)
-					if (GhostControl.NeedsToRedraw)
+				if (GhostControl is DXControl ghost)
+					if (ghost.NeedsToRedraw)
 						return true;
 
 				return false;
@@ -171,8 +171,8 @@ namespace JalnoNor.Forms
 					d.NeedsToRedraw = false;
 				foreach (DXMessageBox n in DXControl.CopyLocked(Notifications))
 					n.NeedsToRedraw = false;
-				if (GhostControl != null)
-					GhostControl.NeedsToRedraw = false;
+				if (GhostControl is DXControl ghost)
+					ghost.NeedsToRedraw = false;
 			}
 		}
 
@@ -435,7 +435,7 @@ namespace JalnoNor.Forms
 			MouseDown += DXForm_MouseDown;
 			MouseWheel += DXForm_MouseWheel;
 			MouseUp += DXForm_MouseUp;
-			System.Windows.Forms.Timer gdigRefreshTimer = new System.Windows.Forms.Timer();
+			gdigRefreshTimer = new System.Windows.Forms.Timer();
 			gdigRefreshTimer.Tick += (s2, e2) => NeedsToRedraw = true;
 			gdigRefreshTimer.Interval = 100;
 			gdigRefreshTimer.Enabled = true;
@@ -1047,7 +1047,8 @@ namespace JalnoNor.Forms
 				hyg.CameraBlur = _bb;
 			}
 
-			if (GhostControl != null)
+			// Read once: CancelGhost clears GhostControl on another thread.
+			if (GhostControl is DXControl ghost)
 			{
 				// The ghost is drawn at the mouse position minus the grab offset, so the grabbed
 				// point stays under the cursor. For example, a grab at 30,10 inside the control
@@ -1055,7 +1056,7 @@ namespace JalnoNor.Forms
 				var basePoint = new PointF(GhostPosition.X - GhostLocationOffset.X, GhostPosition.Y - GhostLocationOffset.Y);
 
 				hyg.TranslateTransform(basePoint.X, basePoint.Y);
-				GhostControl.DrawGhost(hyg, debugData);
+				ghost.DrawGhost(hyg, debugData);
 				hyg.TranslateTransform(-basePoint.X, -basePoint.Y);
 			}
 			if (HelpButton != null)
@@ -1244,7 +1245,8 @@ namespace JalnoNor.Forms
 			// the press point, and no control sees the move.
 			if (movingFormStartedAt != null)
 			{
-				Left = Left + (e.X - ((Point)movingFormStartedAt).X);
+				// Both points are mirrored in RTL, so the horizontal distance is turned back.
+				Left = Left + (SharedResources.SelectedLanguage.IsRTL ? -1 : 1) * (e.X - ((Point)movingFormStartedAt).X);
 				Top = Top + (e.Y - ((Point)movingFormStartedAt).Y);
 				return;
 			}
@@ -1401,19 +1403,18 @@ namespace JalnoNor.Forms
 		}
 
 		/// <summary>
-		/// DXForm_MouseUp does not mirror coordinates itself, so the RTL mirroring is done here
-		/// before calling it.
+		/// DXForm_MouseUp mirrors the coordinates in RTL, as the other mouse handlers do.
 		/// </summary>
 		public void forceMouseUp()
 		{
 			var msp = MousePosition;
 			var e2 = new MouseEventArgs(MouseButtons.Left, 1, msp.X, msp.Y, 0);
-			if (SharedResources.SelectedLanguage.IsRTL)
-				e2 = new MouseEventArgs(e2.Button, e2.Clicks, Width - e2.X, e2.Y, e2.Delta);
 			DXForm_MouseUp(this, e2);
 		}
 		private void DXForm_MouseUp(object sender, MouseEventArgs e)
 		{
+			if (SharedResources.SelectedLanguage.IsRTL)
+				e = new MouseEventArgs(e.Button, e.Clicks, Width - e.X, e.Y, e.Delta);
 			if (HelpButton != null)
 				HelpButton.ProcessMouseUp(sender, e, currentControlUnderMouse);
 			if (GhostControl != null)

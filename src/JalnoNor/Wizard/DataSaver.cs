@@ -47,7 +47,10 @@ namespace JalnoNor.Wizard
                     {
                         while (AsyncSaveData.Count<=0) Thread.Sleep(100);
                         KeyValuePair<string, string> data = AsyncSaveData.Take();
-                        File.WriteAllText(data.Key, data.Value);
+                        // A file that can't be written (a missing folder, a locked file) is logged and
+                        // skipped, so the writer goes on with the next save.
+                        try { File.WriteAllText(data.Key, data.Value); }
+                        catch (Exception e) { SharedResources.EventLogs.LogEvent(SharedResources.EventLogs.LogType.Exception, "DataSaver", "Couldn't save " + data.Key + ": " + e.Message); }
                         Interlocked.Decrement(ref pendingSaves);
                     }
                 }));
@@ -137,9 +140,9 @@ namespace JalnoNor.Wizard
             var nextTagStart = source.IndexOf("<" + tag + ">");
             var nextTagEnd = source.IndexOf("</" + tag + ">");
             if (nextTagStart >= nextTagEnd) throw new Exception("Tag end not found");
-            DataSaver saver = new DataSaver(tag);
+            DataSaver saver = new DataSaver(decode(tag));
             // Skips "<tag>", which is the tag length plus the two bracket characters.
-            var inner = source.Substring(nextTagStart + saver.TagHead.Length + 2);
+            var inner = source.Substring(nextTagStart + tag.Length + 2);
             inner = inner.Substring(0, inner.IndexOf("</" + tag + ">"));
             // Removes this block, including "</tag>" (tag length plus three), from the caller's
             // string so the next sibling can be read.
@@ -156,7 +159,7 @@ namespace JalnoNor.Wizard
                 String[] tmp = curCommand.Split(new char[] { '=' }, 2);
                 // Splits on the first '=' only; a duplicate key in one block throws from
                 // Dictionary.Add.
-                saver.Args.Add(tmp[0].Trim(), tmp[1] != "[[NULL]]" ? tmp[1].Replace("{$rtl$}", "<:>").Replace("{$sc$}", ";") : null);
+                saver.Args.Add(decode(tmp[0].Trim()), tmp[1] != "[[NULL]]" ? decode(tmp[1]).Replace("{$rtl$}", "<:>").Replace("{$sc$}", ";") : null);
                 inner = inner.Substring(inner.IndexOf(curCommand) + curCommand.Length + 1);
             }
             while (hasMoreTags(inner))
@@ -201,10 +204,10 @@ namespace JalnoNor.Wizard
         }
         private static String cleanToParse(String source)
         {
-            // Lines are joined with no separator, so the parser sees one continuous string;
-            // decoding happens after cleaning so escaped characters in values do not disturb the
-            // split.
-            return String.Join("", source.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(line => decode(DataSaver.cleanLineToParse(line.Trim()))));
+            // Lines are joined with no separator, so the parser sees one continuous string; tags,
+            // keys and values are decoded only once extractNext has split them, so escaped
+            // characters don't disturb the split.
+            return String.Join("", source.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(line => DataSaver.cleanLineToParse(line.Trim())));
         }
         [System.Diagnostics.DebuggerStepThrough]
         public DataSaver FindNode(String title)

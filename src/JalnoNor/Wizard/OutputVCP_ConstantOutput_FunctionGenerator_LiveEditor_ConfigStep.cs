@@ -156,6 +156,7 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
     private JalnoNor.Widgets.Plotting.XYPlot Plot;
 
     private Thread FeederThread;
+    private bool previewShown = true;
 
     private OutputVCP_FunctionPreview_F_SoftwareQuantity FunctionQuantity;
     private OutputVPC_FunctionPreview_Time_SoftwareQuantity time;
@@ -221,8 +222,8 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
         Plot.ResetAxisBounds();
 
         // Background feeder that advances the preview time by 1 ms per elapsed wall-clock
-        // millisecond and pushes one plot sample per step. It stops only when interrupted in
-        // ConfigureHardware_Core.
+        // millisecond and pushes one plot sample per step while the step is shown. It stops only
+        // when interrupted in ConfigureHardware_Core.
         FeederThread = new Thread(() =>
         {
             uint index = 0;
@@ -235,7 +236,7 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
                 while (true)
                 {
                     int elapsedDT = (int)Math.Round((DateTime.Now - before_DT).TotalMilliseconds);
-                    for (int i = 0; i < elapsedDT; i++)
+                    for (int i = 0; previewShown && i < elapsedDT; i++)
                     {
                         time.setValue(value);
                         Plot.FeedData(index);
@@ -425,7 +426,13 @@ public class OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep : 
 
     public override void StepReloaded()
     {
+        previewShown = true;
         ResetSaturation();
+    }
+
+    public override void StepUnloaded()
+    {
+        previewShown = false;
     }
 
     public override WizardStep GetNextStep()

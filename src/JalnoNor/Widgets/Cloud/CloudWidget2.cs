@@ -249,11 +249,9 @@ namespace JalnoNor.Widgets.Cloud
                     }
                     string refScanRslt = CloudManager.getPropertyValue("refssid", 10000);
                     int refScans;
-                    // If the scan count is unreadable or not positive, the method returns early.
-                    // The list then keeps showing "Searching..." and any busy dialog opened here
-                    // stays open.
-                    try { refScans = int.Parse(refScanRslt); } catch { return; }
-                    if (!(refScans > 0)) return;
+                    // An unreadable scan count is taken as no networks, so the list and any busy
+                    // dialog opened here are still brought to an end.
+                    try { refScans = int.Parse(refScanRslt); } catch { refScans = 0; }
                     List<string> ssids = new List<string>();
                     for (int i = 0; i < refScans; i++)
                     {
