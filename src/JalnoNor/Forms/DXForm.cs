@@ -608,7 +608,8 @@ namespace JalnoNor.Forms
 			mainControl.MouseWheel += dxForm.DXForm_MouseWheel;
 			mainControl.MouseUp += dxForm.DXForm_MouseUp;
 
-			System.Windows.Forms.Timer refreshTimer = new System.Windows.Forms.Timer();
+			// Kept as the form's own timer, so that Pause, Close and Exit stop it.
+			System.Windows.Forms.Timer refreshTimer = dxForm.gdigRefreshTimer = new System.Windows.Forms.Timer();
 			refreshTimer.Tick += (s2, e2) => dxForm.NeedsToRedraw = true;
 			refreshTimer.Interval = 100;
 			refreshTimer.Enabled = true;
