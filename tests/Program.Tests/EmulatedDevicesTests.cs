@@ -218,6 +218,34 @@ namespace Program.Tests
             Assert.Equal(5, ((JalnoNor.Widgets.UserControlledSlider)editor.Sliders[1]).max);
         }
 
+        /// <summary>The live editor's preview runs while its step is shown, and stands still once the step is left (Back, Cancel) until it is shown again.</summary>
+        [Fact]
+        public void TheFunctionGeneratorsPreviewStandsStillWhileItsStepIsLeft()
+        {
+            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
+            var (qs, _) = Rescan(hw, "PhysWatt");
+            hw.OnStateChanged += (s, e) => { };
+            var manager = qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
+            var editor = new JalnoNor.Wizard.OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep(ProgramResources.WithForm, hw, new PhysWattChannelStep(manager), null, manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Voltage);
+            var time = (LoggerTerminalQuantity)editor.GetType().GetField("time", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
+            editor.StepLoaded_Base();
+            editor.StepReloaded();
+            System.Threading.Thread.Sleep(300);
+            editor.StepUnloaded();
+            System.Threading.Thread.Sleep(100);
+            float left = time.getValue();
+            System.Threading.Thread.Sleep(300);
+            float later = time.getValue();
+            editor.StepReloaded();
+            System.Threading.Thread.Sleep(300);
+            float shownAgain = time.getValue();
+            editor.ConfigureHardware_Core();
+
+            Assert.True(left > 0);
+            Assert.Equal(left, later);
+            Assert.True(shownAgain > later);
+        }
+
         /// <summary>The XY joypad's settings give an axis the emulated SMC (XYJoyPadVisualEditor.XManager): the motor's displacement follows the axis target.</summary>
         [Fact]
         public void TheJoypadsAxisMovesTheEmulatedMotor()

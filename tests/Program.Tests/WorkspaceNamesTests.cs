@@ -30,17 +30,35 @@ namespace Program.Tests
             Assert.Equal("Voltage input B", res.AddListNumber(res.GetDXText("voltage input title"), 1).String1);
         }
 
-        /// <summary>A saved value keeps a ';' of its own, e.g. a widget titled "A;B".</summary>
+        /// <summary>
+        /// A saved key or value keeps the characters that the file itself uses: a ';' (a widget
+        /// titled "A;B"), an '=' in a key, and spaces or a line break at a value's ends.
+        /// </summary>
         [Fact]
-        public void ASavedValueIsReadBackWithItsSemicolon()
+        public void ASavedKeyOrValueIsReadBackWithItsOwnSeparators()
         {
             var session = new DataSaver("session");
-            session.Nodes.Add(new DataSaver("widget") { Args = { ["title"] = "A;B" } });
+            session.Nodes.Add(new DataSaver("widget") { Args = { ["title"] = "A;B", ["x = y"] = " 2\n" } });
             string file = Path.Combine(ProgramResources.Home, "semicolon workspace.plf");
             session.Save(file);
             DataSaver.WaitForSaves();
 
-            Assert.Equal("A;B", DataSaver.Read(file).Nodes[0].Args["title"]);
+            var args = DataSaver.Read(file).Nodes[0].Args;
+            Assert.Equal("A;B", args["title"]);
+            Assert.Equal(" 2\n", args["x = y"]);
+        }
+
+        /// <summary>A save to a folder that is gone fails alone: the writer goes on with the next.</summary>
+        [Fact]
+        public void ASaveIntoAMissingFolderLeavesTheNextSaveWritten()
+        {
+            _ = ProgramResources.Shared; // the failure is logged
+            string file = Path.Combine(ProgramResources.Home, "next workspace.plf");
+            new DataSaver("session").Save(Path.Combine(ProgramResources.Home, "no such folder", "workspace.plf"));
+            new DataSaver("session").Save(file);
+            DataSaver.WaitForSaves();
+
+            Assert.Equal("session", DataSaver.Read(file).TagHead);
         }
     }
 }

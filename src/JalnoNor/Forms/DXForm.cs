@@ -1238,7 +1238,8 @@ namespace JalnoNor.Forms
 
 		private void DXFromMouseMove(object sender, MouseEventArgs e)
 		{
-			SharedResources.MousePosition = new PointF(e.X, e.Y);
+			// Kept mirrored in RTL, like the events, since controls test it against their bounds.
+			SharedResources.MousePosition = new PointF(SharedResources.SelectedLanguage.IsRTL ? Width - e.X : e.X, e.Y);
 			if (SharedResources.SelectedLanguage.IsRTL)
 				e = new MouseEventArgs(e.Button, e.Clicks, Width - e.X, e.Y, e.Delta);
 			PaintEventThread.WaitOne();
