@@ -199,20 +199,24 @@ namespace Program.Tests
                 => SelectedOutputChannel = manager.GetManagedQuantities()[0];
         }
 
-        /// <summary>Control → Voltage on a PhysWatt → function generator: a triangle, like a sawtooth, runs from the offset to offset + amplitude, which is the span of its sliders.</summary>
-        [Fact]
-        public void AFunctionGeneratorsTriangleOnAPhysWattSpansItsAmplitudeAboveTheOffset()
+        /// <summary>The function generator's live editor for Voltage on an emulated PhysWatt's A.</summary>
+        static JalnoNor.Wizard.OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep LiveEditorOnPhysWattA()
         {
             var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
             var (qs, _) = Rescan(hw, "PhysWatt");
             hw.OnStateChanged += (s, e) => { };
             var manager = qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
-            var editor = new JalnoNor.Wizard.OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep(ProgramResources.WithForm, hw, new PhysWattChannelStep(manager), null, manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Voltage)
-            {
-                SelectedFunction = JalnoNor.Wizard.Output_FunctionGenerator_ConfigStep.FunctionTypeEnum.Triangular,
-                SelectedAmplitude = 5,
-                SelectedOffset = 0
-            };
+            return new JalnoNor.Wizard.OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep(ProgramResources.WithForm, hw, new PhysWattChannelStep(manager), null, manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Voltage);
+        }
+
+        /// <summary>Control → Voltage on a PhysWatt → function generator: a triangle, like a sawtooth, runs from the offset to offset + amplitude, which is the span of its sliders.</summary>
+        [Fact]
+        public void AFunctionGeneratorsTriangleOnAPhysWattSpansItsAmplitudeAboveTheOffset()
+        {
+            var editor = LiveEditorOnPhysWattA();
+            editor.SelectedFunction = JalnoNor.Wizard.Output_FunctionGenerator_ConfigStep.FunctionTypeEnum.Triangular;
+            editor.SelectedAmplitude = 5;
+            editor.SelectedOffset = 0;
             editor.ConfigureHardware_Core();
 
             Assert.Equal(5, ((JalnoNor.Widgets.UserControlledSlider)editor.Sliders[1]).max);
@@ -222,11 +226,7 @@ namespace Program.Tests
         [Fact]
         public void TheFunctionGeneratorsPreviewStandsStillWhileItsStepIsLeft()
         {
-            var hw = VirtualPhysLoggerHW.Create(ProgramResources.WithForm, new SerialInstrumentFinder.VirtualDevice { InstrumentName = "virtual" });
-            var (qs, _) = Rescan(hw, "PhysWatt");
-            hw.OnStateChanged += (s, e) => { };
-            var manager = qs.Find(q => q.ClassID == ClassIDs.Defined.PhysWattManager);
-            var editor = new JalnoNor.Wizard.OutputVCP_ConstantOutput_FunctionGenerator_LiveEditor_ConfigStep(ProgramResources.WithForm, hw, new PhysWattChannelStep(manager), null, manager, JalnoNor.Wizard.WizardQuantityConfigurationStep.QuantityOptions.Voltage);
+            var editor = LiveEditorOnPhysWattA();
             var time = (LoggerTerminalQuantity)editor.GetType().GetField("time", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(editor);
             editor.StepLoaded_Base();
             editor.StepReloaded();
